@@ -1,0 +1,8 @@
+namespace BraraTix.MIRSpiroInterface
+{
+    public enum CommandTypeEnum
+    {
+        Perform,
+        Review
+    }
+}

@@ -1,0 +1,8 @@
+namespace BraraTix.MIRSpiroInterface
+{
+    public enum MIRSpiroXPTestTypeEnum
+    {
+        Pre,Post,Results
+    }
+
+}
