@@ -1,4 +1,4 @@
-using MiraRen;
+using BobsMethods;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

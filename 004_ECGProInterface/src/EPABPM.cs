@@ -1,5 +1,5 @@
 using DeviceInterfaces;
-using MiraRen;
+using BobsMethods;
 using System;
 using System.IO;
 

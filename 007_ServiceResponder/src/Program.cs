@@ -5,7 +5,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using MiraRen;
+using BobsMethods;
 
 namespace ServiceResponder
 {
@@ -149,8 +149,8 @@ namespace ServiceResponder
 						{
 							CopyAcross(CurrentDirectory, destinationFolder, "ServiceResponder.exe", true);
 							CopyAcross(CurrentDirectory, destinationFolder, "ServiceResponder.pdb", false);
-							CopyAcross(CurrentDirectory, destinationFolder, "MiraRen.dll", true);
-							CopyAcross(CurrentDirectory, destinationFolder, "MiraRen.pdb", false);
+							CopyAcross(CurrentDirectory, destinationFolder, "BobsMethods.dll", true);
+							CopyAcross(CurrentDirectory, destinationFolder, "BobsMethods.pdb", false);
 						}
 					}
 					finally

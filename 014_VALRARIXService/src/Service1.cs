@@ -1,4 +1,4 @@
-using MiraRen;
+using BobsMethods;
 using System;
 using System.IO.Pipes;
 using System.ServiceProcess;
@@ -182,7 +182,7 @@ namespace VALRARIX.Service {
 			try {
 				string param = Shared.GetMessageFromPipe(svrRequestReceiver, 100);
 				string response = PerformRequest(param);
-				MiraRen.Misc.SendPipeMessage(svrRequestReceiver, response, false);
+				BobsMethods.Misc.SendPipeMessage(svrRequestReceiver, response, false);
 			} catch (Exception e) {
 				Shared.FileNote(e.ToString());
 				Shared.ReportError(e);
@@ -194,7 +194,7 @@ namespace VALRARIX.Service {
 		}
 
 		string PerformRequest(string parameterString) {
-			Shared.LoggingNote(3, "PerformRequest: " + MiraRen.Misc.WriteStringOrNull(parameterString));
+			Shared.LoggingNote(3, "PerformRequest: " + BobsMethods.Misc.WriteStringOrNull(parameterString));
 			MatchCollection matches = rgxUnescapedString.Matches(parameterString);
 			string param_0 = matches[0].Value;
 

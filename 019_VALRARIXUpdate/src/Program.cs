@@ -1,4 +1,4 @@
-using MiraRen;
+using BobsMethods;
 using CloudSql;
 using VALRARIX.Properties;
 using Microsoft.Win32;
@@ -307,8 +307,8 @@ namespace VALRARIX.Update
 
                 String updateHref = updateCheckInfo[1];
                 string offeredVersionString = updateCheckInfo[2] ;
-                MiraRen.FourPartVersion desiredVersion = FourPartVersion.FromFile( Shared.SETUP_PATH );
-                MiraRen.FourPartVersion offeredVersion = new FourPartVersion( offeredVersionString );
+                BobsMethods.FourPartVersion desiredVersion = FourPartVersion.FromFile( Shared.SETUP_PATH );
+                BobsMethods.FourPartVersion offeredVersion = new FourPartVersion( offeredVersionString );
                 Shared.LoggingNote( Shared.NoteLogType.DEBUG , "Update: SETUP_PATH = " + Misc.WriteStringOrNull( Shared.SETUP_PATH ) ) ;
                 Shared.LoggingNote( Shared.NoteLogType.DEBUG , "Update: offeredVersion = " + Misc.WriteStringOrNull( offeredVersion ) ) ;
                 // The offered version is compared with the version read from the installed setup

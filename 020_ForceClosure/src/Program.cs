@@ -1,4 +1,4 @@
-using MiraRen;
+using BobsMethods;
 using VALRARIX;
 using static VALRARIX.Shared;
 using System;

@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
-using MiraRen;
+using BobsMethods;
 
 namespace UnitTestSpec
 {
@@ -208,7 +208,7 @@ namespace UnitTestSpec
 				EMRID = "2",
 				DateComplete = new DateTime(2023, 9, 30, 0, 0, 0, DateTimeKind.Utc)
 			};
-			var file = MiraRen.Misc.hex2bin(
+			var file = BobsMethods.Misc.hex2bin(
 "25c941debe88a0dda5094e32f4239b38c46f1f369d4c45a229ce3fffdf31e5efae5f70e5f9e40d95f312aaa60953ff5fafadac57e0ac34f89ff878faeebfae2a81"
 +
 "6a74b03ac3b7c20a6301eabb2eadc472d980b5830b29a1aab5a1754cfd51dc69ed5ba1c4ac65a2bdedc90905d0ad4d779b39abc546ecdf59e7d5fd1f2f0d6f3d218"
@@ -237,7 +237,7 @@ namespace UnitTestSpec
 				EMRID = "2",
 				DateComplete = new DateTime(2023, 9, 30, 0, 0, 0, DateTimeKind.Utc)
 			};
-			var file = MiraRen.Misc.hex2bin(
+			var file = BobsMethods.Misc.hex2bin(
 "dfacfaed9ab3908faa3755c36085ff1cf7a270394fee8f8692eb60b99c6b5273af04e3776cfb2e0c6401ffbf7895b7695fb814bacdc5d1574d8fdc0b8b13e625f56460f9dfe5b16a4d0146e2d7aeb79ffd6bb323d876f68b1021db71fccf33c4d6a9de3e839bfe4b7840a50cfda9da080db048e38bcbff1796f7eec252215f8abda9018af1e225bbab64ac136ec3895678cd069440c99a8b5a75a91e68119cbf433d6b0c5c0662e20db42bd1718f9af76c8bf3b91aafe39722d37b406d14e762e7506498f696a882c03aa6673042035574ff33c27dd6550cc359285724c978b06ae883ad1d474a3e5d02e46dff397c267db93eee0ec9a089e66e6792e1d2b7eaf74fa33c71167f3e2c6b55e30a8a36571400789c16e3760aa27128d5430d316a");
 			using var memoryStream = new MemoryStream(file);
 			// This input carries an extra layer of encryption but goes through the same call.

@@ -178,11 +178,11 @@ namespace UnitTestSpec
         {
             SpirometryTest obj = TestItems[spiroTestIndex];
             Assert.IsNotNull(obj);
-            byte[] ef1 = MiraRen.Misc.Encrypt(obj.WriteAsFile(), VALRARIX.Shared.GetKey(), true);
+            byte[] ef1 = BobsMethods.Misc.Encrypt(obj.WriteAsFile(), VALRARIX.Shared.GetKey(), true);
             SpirometryTest result = Session.CreateSpirometryTest();
             result.PopulateFromFile(ef1);
-            byte[] ef2 = MiraRen.Misc.Encrypt(result.WriteAsFile(), VALRARIX.Shared.GetKey(), true);
-            Assert.IsTrue(MiraRen.Misc.Decrypt(ef1, VALRARIX.Shared.GetKey(), true).SequenceEqual(MiraRen.Misc.Decrypt(ef2, VALRARIX.Shared.GetKey(), true)), "Binary doesn't rebuild the same as it unbuilds");
+            byte[] ef2 = BobsMethods.Misc.Encrypt(result.WriteAsFile(), VALRARIX.Shared.GetKey(), true);
+            Assert.IsTrue(BobsMethods.Misc.Decrypt(ef1, VALRARIX.Shared.GetKey(), true).SequenceEqual(BobsMethods.Misc.Decrypt(ef2, VALRARIX.Shared.GetKey(), true)), "Binary doesn't rebuild the same as it unbuilds");
         }
     }
 }

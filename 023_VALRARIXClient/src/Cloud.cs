@@ -1,4 +1,4 @@
-using MiraRen;
+using BobsMethods;
 using DeviceInterfaces;
 using System;
 using System.Collections.Concurrent;

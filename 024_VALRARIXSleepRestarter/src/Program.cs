@@ -1,4 +1,4 @@
-using AlbevexMethods;
+using BobsMethods;
 using VALRARIX;
 using Microsoft.Win32;
 using System;

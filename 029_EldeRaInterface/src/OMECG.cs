@@ -1,7 +1,7 @@
 using DeviceInterfaces;
 using System;
 using System.IO;
-using AlbevexMethods;
+using BobsMethods;
 using SCPInterface;
 using System.Text;
 

@@ -47,7 +47,7 @@ namespace DeviceInterfaces
             // The file is opened read-only and its bytes are copied out, so later changes to the
             // file do not affect this object.
             using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read))
-            _Content = MiraRen.Misc.WringStream(stream, 2000);
+            _Content = BobsMethods.Misc.WringStream(stream, 2000);
             return true;
         }
 

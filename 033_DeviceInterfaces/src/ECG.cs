@@ -1,4 +1,4 @@
-using MiraRen;
+using BobsMethods;
 using System;
 using System.IO;
 using System.Linq;
