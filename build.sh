@@ -3,3 +3,8 @@
 set -e
 cd "$(dirname "$0")"
 dotnet build Program.slnx -c Debug -nologo -v q
+# The Windows API stand-in (stubs/win32): one native library per DLL, out/lib<dll>.so, where Mono
+# finds [DllImport("<dll>.dll")] beside the assemblies.
+for c in stubs/win32/*.c; do
+    gcc -shared -fPIC -O2 -Wall -o "out/lib$(basename "$c" .c).so" "$c"
+done
