@@ -1096,7 +1096,7 @@ namespace VALRARIX.Client
 					if (Settings.IsPinnedIn())
 					{
 						String siteID = null;
-						if (lockedDeviceSettings.ContainsKey(Settings.UserSettings.SiteID)) { siteID = (String)lockedDeviceSettings[Settings.UserSettings.SiteID]; }
+						if (lockedDeviceSettings.ContainsKey(Settings.UserSettings.Username)) { siteID = (String)lockedDeviceSettings[Settings.UserSettings.Username]; }
 						String oldPracticeName = Settings.GetSiteDetails(cmdSite)?.PracticeName;
 
 						if (siteID == null)
@@ -1247,7 +1247,7 @@ namespace VALRARIX.Client
 			{ throw new ArgumentException(String.Format("Invalid value for argument ({0})", scheduledTestType), nameof(scheduledTestType)); }
 
 			CloudSqlParameter prmID = new CloudSqlParameter("@ID", CloudSqlDbType.Int64, 8) { Value = cloudID };
-			CloudSqlParameter prmSiteID = new CloudSqlParameter("@SiteID", CloudSqlDbType.VarChar, 20) { Value = Settings.CurrentSettings[Settings.UserSettings.SiteID] };
+			CloudSqlParameter prmSiteID = new CloudSqlParameter("@SiteID", CloudSqlDbType.VarChar, 20) { Value = Settings.CurrentSettings[Settings.UserSettings.Username] };
 			CloudSqlParameter prmIdentityHash = new CloudSqlParameter("@IdentityHash", CloudSqlDbType.Binary, 64) { Value = identityHash };
 			CloudSqlParameter prmTestType = new CloudSqlParameter("@TestType", CloudSqlDbType.VarChar, 10);
 			if (scheduledTestType == null)
@@ -1421,7 +1421,7 @@ namespace VALRARIX.Client
 		{
 			CloudSqlParameter prmName = new CloudSqlParameter("@Name", CloudSqlDbType.VarChar, 48);
 			CloudSqlParameter prmDeviceID = new CloudSqlParameter("@DeviceID", CloudSqlDbType.VarBinary, 256) { Value = Shared.ComputerID };
-			CloudSqlParameter prmSiteID = new CloudSqlParameter("@SiteID", CloudSqlDbType.VarChar, 20) { Value = Settings.CurrentSettings[Settings.UserSettings.SiteID] };
+			CloudSqlParameter prmSiteID = new CloudSqlParameter("@SiteID", CloudSqlDbType.VarChar, 20) { Value = Settings.CurrentSettings[Settings.UserSettings.Username] };
 			CloudSqlParameter prmHashKey = new CloudSqlParameter("@WeakHashKey", CloudSqlDbType.Binary, 64) { Value = Settings.GetWeakHashKey() };
 			CloudSqlParameter prmDatabase = new CloudSqlParameter("@Database", CloudSqlDbType.LongBlob, 8);
 			CloudSqlParameter prmHash = new CloudSqlParameter("@Hash", CloudSqlDbType.Binary, 20);
@@ -1583,7 +1583,7 @@ namespace VALRARIX.Client
 			Shared.LoggingNote(4, "ValidateCurrentSiteKeyAsync()");
 			if (Settings.IsPinnedIn() == false) { throw new InvalidOperationException("'ValidateCurrentSiteKey' cannot be called before the user has entered their pin"); }
 
-			CloudSqlParameter prmUsername = new CloudSqlParameter("@Username", CloudSqlDbType.VarChar, 20) { Value = Settings.CurrentSettings[Settings.UserSettings.SiteID] };
+			CloudSqlParameter prmUsername = new CloudSqlParameter("@Username", CloudSqlDbType.VarChar, 20) { Value = Settings.CurrentSettings[Settings.UserSettings.Username] };
 			CloudSqlParameter prmHashKey = new CloudSqlParameter("@WeakHashKey", CloudSqlDbType.Binary, 64) { Value = Settings.GetWeakHashKey() };
 
 			// A result greater than 0 means the stored weak key still matches the site.
@@ -1634,10 +1634,10 @@ namespace VALRARIX.Client
 			Byte[] newGeneratedKey = null;
 			try
 			{
-				oldGeneratedKey = await Cryptography.GeneratePasswordKeyAsync(Settings.CurrentSettings[Settings.UserSettings.SiteID], oldPassword).ConfigureAwait(false);
-				newGeneratedKey = await Cryptography.GeneratePasswordKeyAsync(Settings.CurrentSettings[Settings.UserSettings.SiteID], newPassword).ConfigureAwait(false);
+				oldGeneratedKey = await Cryptography.GeneratePasswordKeyAsync(Settings.CurrentSettings[Settings.UserSettings.Username], oldPassword).ConfigureAwait(false);
+				newGeneratedKey = await Cryptography.GeneratePasswordKeyAsync(Settings.CurrentSettings[Settings.UserSettings.Username], newPassword).ConfigureAwait(false);
 
-				CloudSqlParameter prmSiteID = new CloudSqlParameter("@SiteID", CloudSqlDbType.VarChar, 20) { Value = Settings.CurrentSettings[Settings.UserSettings.SiteID] };
+				CloudSqlParameter prmSiteID = new CloudSqlParameter("@SiteID", CloudSqlDbType.VarChar, 20) { Value = Settings.CurrentSettings[Settings.UserSettings.Username] };
 				cmd.Parameters.Add(prmSiteID);
 				CloudSqlParameter prmOldHashKey = new CloudSqlParameter("@OldHashKey", CloudSqlDbType.Binary, 64);
 				cmd.Parameters.Add(prmOldHashKey);

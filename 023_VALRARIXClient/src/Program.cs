@@ -305,7 +305,7 @@ namespace VALRARIX.Client
 				return;
 			}
 			Shared.LoggingNote(Shared.NotableTypeEnum.BEGINNING, "EvlaLor.exe started (" + Shared.CurrentVersion + ")");
-			Settings.CurrentSettings = Settings.GetUserSettings();
+			Settings.CurrentSettings = Settings.GetUserSettings(null);
 
 			// "Global\" makes it visible across sessions. A failed WaitOne(0) means another
 			// session, or this one mid-restart, still holds it.
@@ -382,7 +382,7 @@ namespace VALRARIX.Client
 			// a count this process does not own.
 			GotGlobalSemaphore = true;
 			// "-m" starts the notification state hidden. StartSleepRestarter passes it when
-			// MinimizeAtStartup is 1.
+			// AutoStartSoftware is 1.
 			_IsVisibleNotificationState = !args.Contains("-m");
 			Shared.WatchOnForceClosing(Application.Exit);
 
@@ -480,7 +480,7 @@ namespace VALRARIX.Client
 		{
 			// When sleep was forced, "-l" is left out. Otherwise it is passed to the restarter.
 			bool forceLogout = AlreadySetToSleep == 1;
-			byte minimize = (byte)Settings.CurrentSettings[Settings.UserSettings.MinimizeAtStartup];
+			byte minimize = (byte)Settings.CurrentSettings[Settings.UserSettings.AutoStartSoftware];
 			string evlaLorArgs = string.Empty;
 			if (minimize == 1)
 				Misc.AddToArgsString(ref evlaLorArgs, "-m");
@@ -572,7 +572,7 @@ namespace VALRARIX.Client
 				Application.ThreadException -= HandleThread;
 				SystemEvents.SessionSwitch -= OnSessionSwitch;
 				if (Settings.CurrentSettings != null)
-					Settings.SaveSettings(Settings.CurrentSettings);
+					Settings.SaveSettings(Settings.CurrentSettings, null, null);
 				if (Settings.GetSiteID() != null)
 				{
 					SQLiteConnection cnSite = new SQLiteConnection(Settings.GetSiteConnectionString(true));

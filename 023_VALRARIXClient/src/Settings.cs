@@ -191,7 +191,9 @@ namespace VALRARIX.Client
 			UserSettings.DoNotShowEULA,
 			UserSettings.AutoStartTests,
 			UserSettings.SetRprtHeadingsToSiteName,
-			UserSettings.MinimiseAfterReport
+			UserSettings.MinimiseAfterReport,
+			UserSettings.HideArchiveWarning,
+			UserSettings.HideUploadWarning
 		};
 		internal static readonly UserSettings[] StringSettings = new UserSettings[]
 		{
@@ -881,6 +883,8 @@ namespace VALRARIX.Client
 			HideHelpMessage = 82,			//bool		default false
 			DoNotShowEULA = 83,				//bool		default false
 			DeviceIDVersion = 84,			//uint8		Default value should be 0 (the very first version)
+			HideArchiveWarning = 85,		//bool		default false
+			HideUploadWarning = 86,			//bool		default false
 		}
 		/// <summary>
 		/// String used to reference strings
@@ -3322,6 +3326,8 @@ namespace VALRARIX.Client
 			{UserSettings.MinimiseAfterReport, true},
 			{UserSettings.HidePDFMessage, false},
 			{UserSettings.HideHelpMessage, false },
+			{UserSettings.HideArchiveWarning, false},
+			{UserSettings.HideUploadWarning, false},
 			{UserSettings.DoNotShowEULA, false},
 			{UserSettings.UploadLocalDatabases, false},
 			{UserSettings.DeviceDescription, string.Empty },

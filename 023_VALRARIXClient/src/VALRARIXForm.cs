@@ -190,12 +190,12 @@ namespace VALRARIX.Client
 
 			object eulaSeenObj;
 			// The start page is chosen in this order: EULA, then login, then PIN, then the licence
-			// check. A missing EULASeen setting counts as not seen.
-			if (!(Settings.CurrentSettings.TryGetValue(Settings.UserSettings.EULASeen, out eulaSeenObj) && (bool)eulaSeenObj))
+			// check. A missing DoNotShowEULA setting counts as not seen.
+			if (!(Settings.CurrentSettings.TryGetValue(Settings.UserSettings.DoNotShowEULA, out eulaSeenObj) && (bool)eulaSeenObj))
 				StartingPage = EULAPageAddress;
 			else if (Settings.IsLoggedIn())
 				if (Settings.EnterPinKey())
-					if ((bool)Settings.CurrentSettings[Settings.UserSettings.LicenceDisabled])
+					if ((bool)Settings.CurrentSettings[Settings.UserSettings.HasBaseLicence])
 						StartingPage = HomePageAddress;
 					else
 						StartingPage = NoLicencePageAddress;
@@ -444,11 +444,11 @@ namespace VALRARIX.Client
 			Shared.LoggingNote(3, "VALRARIXForm.OnPinEntered starts");
 			Shared.KeyOwner = (string)Settings.CurrentSettings[Settings.UserSettings.Username];
 
-			// A PIN entry loads the patients only when the LicenceDisabled setting is true. In all
+			// A PIN entry loads the patients only when the HasBaseLicence setting is true. In all
 			// other cases it shows the no-licence page.
-			if ((bool)Settings.CurrentSettings[Settings.UserSettings.LicenceDisabled])
+			if ((bool)Settings.CurrentSettings[Settings.UserSettings.HasBaseLicence])
 			{
-				Settings.RefreshPatients();
+				Settings.RefreshPatients(null);
 
 				StartingPage = HomePageAddress;
 			}
@@ -493,7 +493,7 @@ namespace VALRARIX.Client
 		/// <summary>
 		/// The checks run in this order: PIN, then the cloud-access flag, then the connection, then
 		/// optionally the time, then the licence. The first one that fails sets the error state and
-		/// returns false. A missing CloudAccess setting counts as allowed.
+		/// returns false. A missing CloudAccessEnabled setting counts as allowed.
 		/// </summary>
 		private async Task<bool> ValidateForCloudSyncAsync(bool checkTime, bool checkIsPinned, bool checkCloudAccess)
 		{
@@ -504,8 +504,8 @@ namespace VALRARIX.Client
 				return false;
 			}
 
-			if (checkCloudAccess && Settings.CurrentSettings.ContainsKey(Settings.UserSettings.CloudAccess)
-				&& !(bool)Settings.CurrentSettings[Settings.UserSettings.CloudAccess])
+			if (checkCloudAccess && Settings.CurrentSettings.ContainsKey(Settings.UserSettings.CloudAccessEnabled)
+				&& !(bool)Settings.CurrentSettings[Settings.UserSettings.CloudAccessEnabled])
 			{
 				await this.AlertJavascriptAsync($"Access to the cloud has been disabled for this EvlaLor device. Please contact technical support on 1300 000 000, and quote serial number {(Settings.GetFormattedSerialNumber() ?? "????-????")}.").ConfigureAwait(false);
 				Shared.LoggingNote(1, false, "DoDataSyncAsync failed because cloud-access is disabled");
@@ -673,7 +673,7 @@ namespace VALRARIX.Client
 		{
 			Shared.LoggingNote(3, false, "OnDataSyncFinishedAsync start");
 
-			Settings.ClearOldArchivedTests();
+			Settings.ClearOldArchivedTests(null);
 			int newtests = 0;
 			foreach (var kvp in Settings.IndexedScheduledTests)
 			{
@@ -700,7 +700,7 @@ namespace VALRARIX.Client
 				this.WasScheduledTestPerformed = false;
 				// After a scheduled test, the window hides to the tray only when the minimise
 				// setting is on and no new tests arrived. Remote desktops are restored either way.
-				if ((bool)Settings.CurrentSettings[Settings.UserSettings.MinimiseResultsWindow] && newtests == 0)
+				if ((bool)Settings.CurrentSettings[Settings.UserSettings.MinimiseAfterReport] && newtests == 0)
 				{
 					Shared.LoggingNote(3, "OnDataSyncFinishedAsync: Test was performed, MinimiseAfterReport is on, and there are no new tests; hide in notification bar");
 					await Program.SetVisibleNotificationStateAsync(false).ConfigureAwait(false);
@@ -1257,7 +1257,7 @@ namespace VALRARIX.Client
 					// A scheduled test is removed locally only after the cloud confirms the
 					// deletion. For a patient, only the cloud call is made.
 					if (await Cloud.DeleteScheduledAsync(Settings.IndexedPatients[p.PatientID].CloudID.Value, pat, tty).ConfigureAwait(false))
-						p.Delete();
+						p.Delete(null);
 
 				}
 				else if (popped is Patient p2)
@@ -1298,7 +1298,7 @@ namespace VALRARIX.Client
 				await this._DeleteScheduledAsync().ConfigureAwait(false); 
 				#endregion
 				
-				Settings.RefreshAutoStartTestInfo();
+				Settings.RefreshAutoStartTestInfo(null);
 
 				if (requireValidation)
 					this.HandleCloudSyncSuccess();
@@ -1721,11 +1721,11 @@ namespace VALRARIX.Client
 
 			public void ConfirmEULA(bool rememberInFuture)
 			{
-				// EULASeen is saved only when the user asks for it to be remembered. Otherwise the
+				// DoNotShowEULA is saved only when the user asks for it to be remembered. Otherwise the
 				// EULA shows again at the next start.
 				if (rememberInFuture)
 				{
-					Settings.CurrentSettings[Settings.UserSettings.EULASeen] = true;
+					Settings.CurrentSettings[Settings.UserSettings.DoNotShowEULA] = true;
 					Settings.SaveSettings(Settings.CurrentSettings, null, null, null, false, true);
 				}
 
@@ -2180,7 +2180,7 @@ namespace VALRARIX.Client
 				}
 
 				DemographicEnum invalidDemographic = default(DemographicEnum);
-				if (!test.Validate(ref invalidDemographic) || invalidDemographic != default(DemographicEnum))
+				if (!test.Validate(out invalidDemographic) || invalidDemographic != default(DemographicEnum))
 				{
 					Shared.LoggingNote(1, "CefSharp_Patient.StartTest ended due to failed demographic validation (should have been handled in javascript)");
 					await Program.MainForm.AlertJavascriptAsync("Patient demographics aren't suited for this test: " + invalidDemographic.ToString()).ConfigureAwait(false);
