@@ -463,7 +463,7 @@ namespace BraraTix.MIRSpiroInterface
                 return _IsInstalled.Value;
             }
 
-            string toComplete = RegistryKeyExtension.GetRunPathSearchingUninstall("Mir Spiro", PROCESS_FILENAME);
+            string toComplete = RegistryKeyExtension.GetRunPathSearchingUninstall("Mir Spiro", PROCESS_FILENAME, message => Diagnostic.Log(message));
             if (SetRunPath(toComplete))
             {
                 _IsInstalled = true;

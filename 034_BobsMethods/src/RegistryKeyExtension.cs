@@ -5,7 +5,7 @@ using Microsoft.Win32;
 using System.Runtime.Serialization;
 using System.IO;
 
-namespace BraraTix.MIRSpiroInterface
+namespace BobsMethods
 {
     public static class RegistryKeyExtension
     {
@@ -77,9 +77,10 @@ namespace BraraTix.MIRSpiroInterface
             return false;
         }
 
-        public static string GetRunPathSearchingUninstall(string valueDataContains, string exeFileName)
+        /// <param name="log">Receives the search's diagnostic notes; may be null.</param>
+        public static string GetRunPathSearchingUninstall(string valueDataContains, string exeFileName, Action<string> log = null)
         {
-            Diagnostic.Log("GetRunPathSearchingUninstall");
+            log?.Invoke("GetRunPathSearchingUninstall");
             List<RegistryKey> subkeys = new List<RegistryKey>();
 
             var rvs = new List<RegistryView>() { RegistryView.Registry32 };
@@ -109,7 +110,7 @@ namespace BraraTix.MIRSpiroInterface
 
             if (string.IsNullOrEmpty(subKeyFullPath))
             {
-                Diagnostic.Log("Application not found searching registry");
+                log?.Invoke("Application not found searching registry");
                 return null;
             }
 
@@ -117,7 +118,7 @@ namespace BraraTix.MIRSpiroInterface
 
             if (!File.Exists(toComplete))
             {
-                Diagnostic.Log("Application not found in path suggested by registry");
+                log?.Invoke("Application not found in path suggested by registry");
                 return null;
             }
 
