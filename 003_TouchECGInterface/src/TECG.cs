@@ -230,7 +230,7 @@ namespace TouchECGInterface
 
             if (!Validate(out problem))
                 return false;
-            else if (problem != DemographicEnum.OK)
+            else if (problem != DemographicEnum.None)
                 return false;
 
             //No longer run on starting of TouchECGInterface, as this might actually

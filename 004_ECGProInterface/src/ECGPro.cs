@@ -386,7 +386,7 @@ namespace ECGProInterface
 
         public override DeviceInterfaces.Test CreateTest(DeviceInterfaces.TestTypeEnum testType)
         {
-            if (testType == DeviceInterfaces.TestTypeEnum.ECG12)
+            if (testType == DeviceInterfaces.TestTypeEnum.ECG)
                 return new EPECG();
             if (testType == DeviceInterfaces.TestTypeEnum.ABPM)
                 return new EPABPM();
@@ -395,7 +395,7 @@ namespace ECGProInterface
 
         public override DeviceInterfaces.TestTypeEnum[] TestTypes => new DeviceInterfaces.TestTypeEnum[]
         {
-            DeviceInterfaces.TestTypeEnum.ECG12,
+            DeviceInterfaces.TestTypeEnum.ECG,
             DeviceInterfaces.TestTypeEnum.ABPM,
         };
 
@@ -426,7 +426,7 @@ namespace ECGProInterface
         /// </summary>
         internal bool Run(DeviceInterfaces.Test test, CommandType command)
         {
-            DeviceInterfaces.DemographicEnum demographic = DeviceInterfaces.DemographicEnum.Nothing;
+            DeviceInterfaces.DemographicEnum demographic = DeviceInterfaces.DemographicEnum.None;
             if (test == null)
                 throw new ArgumentNullException("test");
             IECGProTest ecgProTest = test as IECGProTest;
@@ -499,7 +499,7 @@ namespace ECGProInterface
 
             // Validation must report no demographic problem at all; any flagged demographic
             // rejects the test.
-            if (!test.Validate(out demographic) || demographic != DeviceInterfaces.DemographicEnum.Nothing)
+            if (!test.Validate(out demographic) || demographic != DeviceInterfaces.DemographicEnum.None)
             {
                 AddLog(1, $"ECGPro.Run({command}) should pass an ECGPro-valid test");
                 return false;

@@ -492,7 +492,7 @@ namespace BraraTix.ANDMedicalInterface
     {
       Diagnostic.Log("IsPatientValid");
       DeviceInterfaces.DemographicEnum reason;
-      bool valid = this.Validate(out reason) && reason == DeviceInterfaces.DemographicEnum.VALID;
+      bool valid = this.Validate(out reason) && reason == DeviceInterfaces.DemographicEnum.None;
       if (!valid && DeviceInterfaces.IOManager.IsDiagnostic)
       {
         Diagnostic.Log("{0} fails with {1}", nameof(this.Validate), reason);

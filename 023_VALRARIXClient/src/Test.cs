@@ -71,7 +71,7 @@ namespace VALRARIX.Client {
 			}
 			// Only ECG, Spirometer, ABPM or OAE pass; any other value, including a combination of
 			// them, is rejected.
-			if (testType != TestTypeEnum.ECG && testType != TestTypeEnum.Spirometer && testType != TestTypeEnum.ABPM && !(testType == TestTypeEnum.OAE)) {
+			if (testType != TestTypeEnum.ECG && testType != TestTypeEnum.Spirometry && testType != TestTypeEnum.ABPM && !(testType == TestTypeEnum.OAE)) {
 				throw new ArgumentException("Must have exactly one flag", nameof(testType));
 			}
 

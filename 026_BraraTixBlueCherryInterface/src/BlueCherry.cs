@@ -308,10 +308,10 @@ namespace BraraTix.BlueCherryInterface
                 throw new ArgumentException("Expects a Test object of type BCSpirometry.", "testMe");
             }
             base.AddLog(2, "BlueCherry.Run ({0})", new object[] { command });
-            DemographicEnum enum2 = DemographicEnum.NONE;
+            DemographicEnum enum2 = DemographicEnum.None;
             // Validation reports which demographic limits failed in enum2; any flag set aborts the
             // run before files are touched.
-            if (!testMe.Validate(ref enum2) || (enum2 != DemographicEnum.NONE))
+            if (!testMe.Validate(ref enum2) || (enum2 != DemographicEnum.None))
             {
                 MessageBox.Show(string.Format("BlueCherry Spirometry Software can't start a test with the specified demographics.The limit(s) exceeded are as follows:\n\n{0}", enum2), enum2.ToString());
                 base.AddLog(1, "BlueCherry.Run({0}) should pass a BlueCherry-valid test", new object[0]);

@@ -552,7 +552,7 @@ namespace BraraTix.HuntleighInterface
 		protected virtual bool IsPatientValid()
 		{
 			Diagnostic.Log("IsPatientValid");
-			var valid = Validate(out var result) && result == DeviceInterfaces.DemographicEnum.Valid;
+			var valid = Validate(out var result) && result == DeviceInterfaces.DemographicEnum.None;
 			if (!valid && IOManager.IsDiagnostic)
 			{
 				Diagnostic.Log($"{nameof(Validate)} fails with {result}");
