@@ -141,7 +141,7 @@ namespace BraraTix.NoravInterface
             test.Diagnostic.Log($"Run {command}");
 
             var errors = default(DemographicEnum);
-            if (!test.Validate(ref errors)
+            if (!test.Validate(out errors)
                 || errors != DemographicEnum.None)
             {
                 test.Diagnostic.Log("NECG.Run({0}) should pass a Norav-valid test, invalid fields: {1}", command, errors.ToString());

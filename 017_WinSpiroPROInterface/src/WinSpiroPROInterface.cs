@@ -172,7 +172,7 @@ namespace WinSpiroPROInterface {
 
             }
 
-            if (!test.Validate(ref demographicIssue) || demographicIssue != DemographicEnum.None) {
+            if (!test.Validate(out demographicIssue) || demographicIssue != DemographicEnum.None) {
                 Diagnostic.Log("should pass a winspiroPRO-valid test, invalid demographic: {0}", demographicIssue);
                 return false;
             }

@@ -311,7 +311,7 @@ namespace BraraTix.BlueCherryInterface
             DemographicEnum enum2 = DemographicEnum.None;
             // Validation reports which demographic limits failed in enum2; any flag set aborts the
             // run before files are touched.
-            if (!testMe.Validate(ref enum2) || (enum2 != DemographicEnum.None))
+            if (!testMe.Validate(out enum2) || (enum2 != DemographicEnum.None))
             {
                 MessageBox.Show(string.Format("BlueCherry Spirometry Software can't start a test with the specified demographics.The limit(s) exceeded are as follows:\n\n{0}", enum2), enum2.ToString());
                 base.AddLog(1, "BlueCherry.Run({0}) should pass a BlueCherry-valid test", new object[0]);
