@@ -11,7 +11,6 @@ using CloudSql;
 using BobsMethods;
 using DeviceInterfaces;
 using VALRARIX.Server.Properties;
-using Shared;
 
 namespace VALRARIX.Server
     {
@@ -103,12 +102,12 @@ namespace VALRARIX.Server
                     return null;
                 if (!Offset.HasValue)
                     {
-                    Shared.Shared.LoggingNote(4, "ScheduledTest: Offset was null");
+                    Shared.LoggingNote(4, "ScheduledTest: Offset was null");
                     return DateComplete.Value.ToLocalTime();
                     }
                 else
                     {
-                    Shared.Shared.LoggingNote(4, "ScheduledTest: Offset used");
+                    Shared.LoggingNote(4, "ScheduledTest: Offset used");
                     return DateTime.SpecifyKind(DateComplete.Value.AddMinutes(Offset.Value), DateTimeKind.Local);
                     }
                 }
@@ -125,12 +124,12 @@ namespace VALRARIX.Server
             int versionFromFile = fileIn.ReadByte();
             if (versionFromFile > 0)
                 {
-                Shared.Shared.LoggingNote(2, string.Format("The version of the ST file is {0}, which has not been implemented here.", versionFromFile));
+                Shared.LoggingNote(2, string.Format("The version of the ST file is {0}, which has not been implemented here.", versionFromFile));
                 return false;
                 }
             else if (versionFromFile < 0)
                 {
-                Shared.Shared.LoggingNote(2, "The file didn't have a version (the file is empty)");
+                Shared.LoggingNote(2, "The file didn't have a version (the file is empty)");
                 return false;
                 }
 
@@ -161,8 +160,8 @@ namespace VALRARIX.Server
                     || (emr != null && this.EMR != null && !string.Equals(this.EMR, emr))
                     || (testDateTime != this.DateComplete))
                     {
-                    Shared.Shared.LoggingNote(1, "PopulateFromBinaryTestFile testfile doesn't match");
-                    Shared.Shared.ReportMessage(string.Format("PopulateFromBinaryTestFile testfile doesn't match" +
+                    Shared.LoggingNote(1, "PopulateFromBinaryTestFile testfile doesn't match");
+                    Shared.ReportMessage(string.Format("PopulateFromBinaryTestFile testfile doesn't match" +
                       "\ncloud ID: {0}\nEMR ID: {1}\nEMR: {2}\ntestDateTime: {3: yyyy-MM-dd HH:mm:ss.fffffff}" +
                       "\nSession ID: {4}\nSession EMRID: {5}\nSession EMR: {6}\nSession DateComplete: {7}",
                       patientID, emrid, emr, testDateTime, this.ID, this.EMRID, this.EMR, this.DateComplete), true);
@@ -193,7 +192,7 @@ namespace VALRARIX.Server
             IVCryptoStream stream1 = null, stream2 = null;
             long testFileInIntialPosition = testFileIn.Position;
 
-            using (RijndaelManaged crypto = Misc.GetRijndael(Shared.Shared.GetKey(), (byte[])null))
+            using (RijndaelManaged crypto = Misc.GetRijndael(Shared.GetKey(), (byte[])null))
                 {
                 // Two passes over the same bytes. Pass 0 decrypts the stream once. Pass 1 decrypts
                 // it twice, feeding one decryption stream into another. The stream is rewound to
@@ -287,7 +286,7 @@ namespace VALRARIX.Server
             // the fields stay null.
             if ((sbyte) argSuccess.Value < 1)
                 {
-                Shared.Shared.LoggingNote(2, "GetSpirometryTestFiles procedure failed with {0}", argSuccess.Value);
+                Shared.LoggingNote(2, "GetSpirometryTestFiles procedure failed with {0}", argSuccess.Value);
                 return;
                 }
 
@@ -300,7 +299,7 @@ namespace VALRARIX.Server
                 // later property read queries the cloud again.
                 if (!((byte[]) get["Hash"]).SequenceEqual(csp.ComputeHash((byte[]) get["File"])))
                     {
-                    Shared.Shared.LoggingNote(1, "Transmission corrupted test file (GetSpirometryTestFiles) ({0}, {1})",
+                    Shared.LoggingNote(1, "Transmission corrupted test file (GetSpirometryTestFiles) ({0}, {1})",
                         this.ID.Value, this.DateComplete.Value.Ticks);
                     return;
                     }
@@ -665,7 +664,7 @@ namespace VALRARIX.Server
 
             string directory = Path.GetDirectoryName(filepath);
             if (!Directory.Exists(directory))
-                Directory.CreateDirectory(directory).SetAccessControl(Shared.Shared.DesiredDirectorySecurity);
+                Directory.CreateDirectory(directory).SetAccessControl(Shared.DesiredDirectorySecurity);
 
             try
                 {
@@ -717,7 +716,7 @@ namespace VALRARIX.Server
             }
 
         public ScheduledTest(string firstName, string lastName, DateTime dob)
-            : this(Shared.Shared.GenerateIdentityHash(firstName, lastName, dob))
+            : this(Shared.GenerateIdentityHash(firstName, lastName, dob))
             {
             this.FirstName = firstName;
             this.LastName = lastName;
@@ -742,7 +741,7 @@ namespace VALRARIX.Server
                 settings.Schemas = schemas;
                 settings.ValidationEventHandler += new ValidationEventHandler((s, e) =>
                     {
-                    Shared.Shared.ReportError(e.Exception, false);
+                    Shared.ReportError(e.Exception, false);
                     System.Environment.Exit(1);
                     });
                 using (XmlReader validatingReader = XmlReader.Create(xmlPath, settings))
@@ -869,7 +868,7 @@ namespace VALRARIX.Server
                             }
                         else
                             {
-                            Shared.Shared.LoggingNote(1, false, "Comments alert: Text node expected, got {0}", readFromMe.NodeType);
+                            Shared.LoggingNote(1, false, "Comments alert: Text node expected, got {0}", readFromMe.NodeType);
                             skipRead = true;
                             }
                         }
@@ -880,13 +879,13 @@ namespace VALRARIX.Server
                             {
                             // Duplicate file paths are logged and dropped, so Files stays unique.
                             if (this.Files.Contains(readFromMe.Value))
-                                Shared.Shared.LoggingNote(1, "ReadXml: Attempt to add duplicate file to Files");
+                                Shared.LoggingNote(1, "ReadXml: Attempt to add duplicate file to Files");
                             else
                                 this.Files.Add(readFromMe.Value);
                             }
                         else
                             {
-                            Shared.Shared.LoggingNote(1, false, "File alert: Text node expected, got {0}", readFromMe.NodeType);
+                            Shared.LoggingNote(1, false, "File alert: Text node expected, got {0}", readFromMe.NodeType);
                             skipRead = true;
                             }
                         }
@@ -961,12 +960,12 @@ namespace VALRARIX.Server
             var argSuccess = new CloudSql.CloudSqlParameter("@Success", CloudSql.CloudSqlDbType.Int1, 8) { Direction = System.Data.ParameterDirection.Output, Value = 0 };
             CloudSqlMisc.OpenNonQuery("SimpleUnlockTest", null, argUser, argHash, argUserId, argTestDate, argSuccess);
 
-            Shared.Shared.LoggingNote(2, string.Format("ScheduledTest.Unlock - Patient ID: {0}; test date: {1}; success: {2}", this.ID, this.DateComplete.Value, argSuccess.Value));
+            Shared.LoggingNote(2, string.Format("ScheduledTest.Unlock - Patient ID: {0}; test date: {1}; success: {2}", this.ID, this.DateComplete.Value, argSuccess.Value));
             }
 
         public void ConcludeTest(ScheduledTest likeTest = null)
             {
-            Shared.Shared.LoggingNote(3, "ConcludeTest starts");
+            Shared.LoggingNote(3, "ConcludeTest starts");
             if (this.DateComplete == null)
                 throw new InvalidOperationException("DateComplete is null in ScheduledTest");
             // Both dates must be set before concluding, since the cloud call uses them to identify
@@ -976,7 +975,7 @@ namespace VALRARIX.Server
 
             this._ConcludeTest(likeTest, false);
 
-            Shared.Shared.LoggingNote(3, "ConcludeTest ends");
+            Shared.LoggingNote(3, "ConcludeTest ends");
             }
 
         private void _ConcludeTest(ScheduledTest templateTest, bool doCancel)
@@ -1136,13 +1135,13 @@ namespace VALRARIX.Server
                 foreach (string file in this.Files)
                     {
                     if (file == null)
-                        Shared.Shared.LoggingNote(2, "WriteHL7: Files element is null; skip");
+                        Shared.LoggingNote(2, "WriteHL7: Files element is null; skip");
                     else if (!file.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
                         { }     // only pdf files are attached
                     else if (!File.Exists(file))
-                        Shared.Shared.LoggingNote(2, "WriteHL7: Files element file doesn't exist; skip");
+                        Shared.LoggingNote(2, "WriteHL7: Files element file doesn't exist; skip");
                     else if (new FileInfo(file).Length > 3355443L)
-                        Shared.Shared.LoggingNote(2, "WriteHL7: Files element file > 3.2MB; skip");
+                        Shared.LoggingNote(2, "WriteHL7: Files element file > 3.2MB; skip");
                     else
                         files.Add(file);
                     }
@@ -1163,7 +1162,7 @@ namespace VALRARIX.Server
                     {
                     string file = files[i];
                     if (file != null)
-                        Shared.Shared.LoggingNote(3, "Writing {0} to HL7", Path.GetFileName(file));
+                        Shared.LoggingNote(3, "Writing {0} to HL7", Path.GetFileName(file));
                     _WriteHL7(hl7Writer, startTicks + i, description);
                     if (file == null)
                         continue;

@@ -683,7 +683,7 @@ namespace VALRARIX.Server
             this.Controls.Add(this.btnDownload);
             this.Font = new System.Drawing.Font("Arial", 12F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedSingle;
-            this.Icon = VALRARIX.Server.Shared.FormIcon;
+            this.Icon = Shared.FormIcon;
             this.Margin = new System.Windows.Forms.Padding(4, 4, 4, 4);
             this.MaximizeBox = false;
             this.MinimizeBox = false;
