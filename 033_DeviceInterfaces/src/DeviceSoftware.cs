@@ -282,6 +282,13 @@ namespace DeviceInterfaces
 
             SetInstance(this);
         }
+        /// <summary>
+        /// Priorities for AddLog.
+        /// </summary>
+        public static class DiagnosticLevel
+        {
+            public const int INTERFACE = 2;
+        }
         public void AddLog(int priority, string log, params object[] args)
         {
             if (log == null) throw new ArgumentNullException("log");
