@@ -1634,8 +1634,8 @@ namespace VALRARIX.Client
 			Byte[] newGeneratedKey = null;
 			try
 			{
-				oldGeneratedKey = await Cryptography.GeneratePasswordKeyAsync(Settings.CurrentSettings[Settings.UserSettings.Username], oldPassword).ConfigureAwait(false);
-				newGeneratedKey = await Cryptography.GeneratePasswordKeyAsync(Settings.CurrentSettings[Settings.UserSettings.Username], newPassword).ConfigureAwait(false);
+				oldGeneratedKey = await Cryptography.GeneratePasswordKeyAsync((String)Settings.CurrentSettings[Settings.UserSettings.Username], oldPassword).ConfigureAwait(false);
+				newGeneratedKey = await Cryptography.GeneratePasswordKeyAsync((String)Settings.CurrentSettings[Settings.UserSettings.Username], newPassword).ConfigureAwait(false);
 
 				CloudSqlParameter prmSiteID = new CloudSqlParameter("@SiteID", CloudSqlDbType.VarChar, 20) { Value = Settings.CurrentSettings[Settings.UserSettings.Username] };
 				cmd.Parameters.Add(prmSiteID);

@@ -11,11 +11,11 @@ namespace VALRARIX.Client
 	/// birth date ticks, then gender, height, weight, race, pack years and smoking status as
 	/// nullable values. Cloud.cs reads the first four to build the identity hash.
 	/// </summary>
-	internal static class PatientInfoExtension
+	public static class PatientInfoExtension
 	{
 		private const byte VERSION = 0;
 
-		internal static void UnfillPatientParameters(PatientInfo patient, BlobWriter writer)
+		public static void UnfillPatientParameters(PatientInfo patient, BlobWriter writer)
 		{
 			writer.Write(VERSION);
 			// Names are never null in the blob; a missing name is written empty and read back
@@ -32,7 +32,7 @@ namespace VALRARIX.Client
 			writer.WriteNullable((byte?)patient.SmokingStatus);
 		}
 
-		internal static void FillPatientParameters(PatientInfo patient, BlobReader reader)
+		public static void FillPatientParameters(PatientInfo patient, BlobReader reader)
 		{
 			reader.ReadByte(); // version
 			patient.FirstName = reader.ReadString();

@@ -25,6 +25,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using static BobsMethods.Win32;
+using MessageBox = System.Windows.Forms.MessageBox;
 
 namespace VALRARIX.Client
 {

@@ -460,8 +460,8 @@ namespace VALRARIX.Client
 
 		/// <summary>
 		/// Returns null when the cloud query throws CloudSqlException. A Disabled result turns the
-		/// local licence switch off, and Valid or any other non-invalid result turns it on. An
-		/// Invalid result leaves the switch unchanged.
+		/// local licence switch off, and Valid turns it on. A None result (not licensed) leaves
+		/// the switch unchanged.
 		/// </summary>
 		internal async Task<Cloud.LicenceEnum?> ConfirmLicenceAsync()
 		{
@@ -469,7 +469,7 @@ namespace VALRARIX.Client
 			{
 				var licence = await Cloud.GetLicenceStatusAsync().ConfigureAwait(false);
 
-				if (licence == Cloud.LicenceEnum.Invalid)
+				if (licence == Cloud.LicenceEnum.None)
 					SetNavigationStateJavascriptAsync(VALRARIXForm.NavigationStateEnum.Error, null, "Client component isn't licenced");
 				else if (licence == Cloud.LicenceEnum.Disabled)
 				{
@@ -540,7 +540,7 @@ namespace VALRARIX.Client
 				SetNavigationStateJavascriptAsync(VALRARIXForm.NavigationStateEnum.Error, null, "Connection failed");
 				return false;
 			}
-			else if (licence.Value == Cloud.LicenceEnum.Invalid)
+			else if (licence.Value == Cloud.LicenceEnum.None)
 			{
 				Shared.LoggingNote(1, false, "ValidateForCloudSyncAsync returned false (shouldn't happen)");
 				this.LoadBrowserPage(AvailablePageEnum.Login);

@@ -1,6 +1,8 @@
 /*
  * Stand-in for wtsapi32.dll (Remote Desktop Services sessions), for the entry points that
- * BobsMethods.Win32 calls: the user name of a session, and freeing what it returned.
+ * BobsMethods.Win32 calls: the user name of a session, its lock state (WTSSessionInfoEx, read by
+ * Misc.IsLockedOut; Xvfb has no lock screen, so the session is always unlocked), and freeing what
+ * it returned.
  *
  * Under Mono every process reports session 0, so this machine has one session, 0 (also reached as
  * WTS_CURRENT_SESSION), whose user is the one running the calling process. Other sessions do not
@@ -14,6 +16,9 @@
 
 #define WTS_CURRENT_SESSION ((DWORD)-1)
 #define WTSUserName 5
+#define WTSSessionInfoEx 25
+#define WTS_SESSIONSTATE_UNLOCK 1
+#define WTSINFOEXA_SIZE 144
 
 EXPORT BOOL WTSQuerySessionInformationA(HANDLE hServer, DWORD SessionId, int WTSInfoClass, char **ppBuffer, DWORD *pBytesReturned)
 {
@@ -26,6 +31,24 @@ EXPORT BOOL WTSQuerySessionInformationA(HANDLE hServer, DWORD SessionId, int WTS
     {
         SetLastError(ERROR_CTX_WINSTATION_NOT_FOUND);
         return FALSE;
+    }
+    if (WTSInfoClass == WTSSessionInfoEx)
+    {
+        /* WTSINFOEXA: Level 1, then level 1's SessionId 0, SessionState WTSActive (0),
+           SessionFlags UNLOCK; names, times and counters are left zero. */
+        DWORD *info = calloc(1, WTSINFOEXA_SIZE);
+        if (info == NULL)
+        {
+            SetLastError(ERROR_NOT_ENOUGH_MEMORY);
+            return FALSE;
+        }
+        info[0] = 1;
+        info[1] = 0;
+        info[2] = 0;
+        info[3] = WTS_SESSIONSTATE_UNLOCK;
+        *ppBuffer = (char *)info;
+        *pBytesReturned = WTSINFOEXA_SIZE;
+        return TRUE;
     }
     if (WTSInfoClass != WTSUserName)
     {
