@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -177,17 +180,20 @@ namespace VALRARIX
         #region Reports
 
         /// <summary>
-        /// Records an error in the log at once.
+        /// Records an error in the log at once, and queues it for VALRARIX when allowUpload.
         /// </summary>
         /// <param name="exitProgram">The error ends the program: a message loop on this thread is
         /// asked to end (the program then runs its own exit code), otherwise the process exits with
         /// code 1.</param>
-        /// <param name="allowUpload">Whether the report may be sent to VALRARIX; reports are kept
-        /// in the local log only.</param>
+        /// <param name="allowUpload">Whether the report may be sent to VALRARIX (see
+        /// SynchroniseErrorReporting).</param>
         public static void ReportError(Exception ex, bool exitProgram = false, string message = "", bool allowUpload = true)
         {
-            LoggingNote(1, "{0}{1}{2}{3}", exitProgram ? "Fatal error" : "Error", string.IsNullOrEmpty(message) ? string.Empty : ": " + message, Environment.NewLine, ex);
+            string report = string.Format("{0}{1}{2}{3}", exitProgram ? "Fatal error" : "Error", string.IsNullOrEmpty(message) ? string.Empty : ": " + message, Environment.NewLine, ex);
+            LoggingNote(1, report);
             FlushLogger();
+            if (allowUpload)
+                QueueReport(report);
             if (exitProgram)
             {
                 if (Application.MessageLoop)
@@ -201,6 +207,52 @@ namespace VALRARIX
         {
             LoggingNote(1, "Reported: {0}", message);
             FlushLogger();
+            if (allowUpload)
+                QueueReport(message);
+        }
+
+        private static string ErrorReportFolder => Path.Combine(DataFolder, "ErrorReports");
+        private static readonly object ErrorReportLock = new object();
+
+        /// <summary>
+        /// Keeps the report in this program's data folder and starts sending the queue.
+        /// </summary>
+        private static void QueueReport(string report)
+        {
+            string content = string.Format("Program: {0} {1}{7}Computer: {2}{7}User: {3}{7}Key owner: {4}{7}Time (UTC): {5:yyyy-MM-dd HH:mm:ss}{7}{7}{6}{7}",
+                ProgramName, CurrentVersion, Misc.bin2hex(ComputerID), Environment.UserName, KeyOwner, DateTime.UtcNow, report, Environment.NewLine);
+            Directory.CreateDirectory(ErrorReportFolder);
+            File.WriteAllText(Path.Combine(ErrorReportFolder, string.Format("{0:yyyyMMdd-HHmmss-fffffff}_{1}.txt", DateTime.UtcNow, ProgramName)), content);
+            Task.Run((Action)SynchroniseErrorReporting);
+        }
+
+        /// <summary>
+        /// Sends the queued error reports to the cloud (cloud/ReportError.php) and forgets those
+        /// sent; the rest wait for the next call. Nothing is sent while no cloud is set.
+        /// </summary>
+        public static void SynchroniseErrorReporting()
+        {
+            string server = CloudSql.CloudSqlMisc.CloudServer;
+            if (server == null)
+                return;
+            lock (ErrorReportLock)
+            {
+                if (!Directory.Exists(ErrorReportFolder))
+                    return;
+                try
+                {
+                    foreach (string file in Directory.GetFiles(ErrorReportFolder, "*.txt").OrderBy(f => f, StringComparer.Ordinal))
+                    {
+                        using (var client = new WebClient { Encoding = Encoding.UTF8 })
+                            client.UploadString(server + "cloud/ReportError.php", File.ReadAllText(file));
+                        File.Delete(file);
+                    }
+                }
+                catch (WebException ex)
+                {
+                    LoggingNote(2, "Error reports stay queued: {0}", ex.Message);
+                }
+            }
         }
 
         /// <summary>
