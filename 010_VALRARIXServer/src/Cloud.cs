@@ -145,10 +145,9 @@ namespace VALRARIX.Server {
 				Settings.SyncroniseSettings();
 			} catch(CloudSqlException exc) {
 				// A message matching the FK_...Settings_Device constraint means the server does
-				// not know this device. When it arrives directly it leaves isDeviceEnclouded true.
-				// Only the AggregateException path below clears it.
+				// not know this device, whether it arrives directly or in an AggregateException.
 				if(rgxSettingDeviceFK.IsMatch(exc.Message)) {
-					isDeviceEnclouded = true;
+					isDeviceEnclouded = false;
 				} else {
 					throw;
 				}
@@ -734,7 +733,7 @@ namespace VALRARIX.Server {
 						};
 						// With strictCompare, a row is kept only if its identity hash matches the
 						// template and, when the template has an EMRID, the EMRID matches too.
-						if(TemplateTest == null || TemplateTest.Type == ScheduledTest.TypeEnum.NULL || TemplateTest.Type == elmnt.Type) {
+						if(TemplateTest == null || TemplateTest.Type == ScheduledTest.TypeEnum.Unknown || TemplateTest.Type == elmnt.Type) {
 							elmnt.EMRID = rd["EMRID"] as string;
 							elmnt.EMR = rd["EMRSoftware"] as string;
 							if(TemplateTest != null && strictCompare) {

@@ -2,7 +2,7 @@ using System;
 using System.Windows.Forms;
 using System.Drawing;
 
-using VALRARIX.Cloud;
+using static VALRARIX.Server.Cloud;
 
 namespace VALRARIX.Server
 {

@@ -3,7 +3,7 @@ using System.IO;
 
 using System.Windows.Forms;
 
-using VALRARIX.Cloud;
+using static VALRARIX.Server.Cloud;
 
 namespace VALRARIX.Server
 {

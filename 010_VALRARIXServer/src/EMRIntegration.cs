@@ -134,7 +134,7 @@ namespace VALRARIX.Server
                 else
                 {
                     Cloud.ChooseVALRARIXDeviceResultEnum choiceResult = Cloud.ChooseVALRARIXDevice(handleMe);
-                    if (choiceResult == Cloud.ChooseVALRARIXDeviceResultEnum.Cancel)
+                    if (choiceResult == Cloud.ChooseVALRARIXDeviceResultEnum.Canceled)
                     {
                         Shared.LoggingNote(3, "HandleEMRTest returned null (Device Choice Canceled... Canceling Scheduling of Test)");
                         return null;

@@ -62,7 +62,7 @@ namespace VALRARIX.Server
         public string LastName { get; set; }
         public RaceEnum Race { get; set; }
         public enum RaceEnum : byte
-            { Asian, AfricanAmerican, Caucasian, Other, Hispanic, Unknown }
+            { Asian, AfricanAmerican, Caucasian, Other, Hispanic, Unknown, AboriginalTorresStraitIslander, MaoriPasifika, White, Default, NotSet, NonWhiteHispanicBlack, WhiteNonHispanic }
         public TypeEnum Type { get; set; }
         public enum TypeEnum : byte
             { Unknown, ECG, Spirometry, ABPM }
@@ -391,18 +391,18 @@ namespace VALRARIX.Server
         /// Loads the stored temporary demographics and fixes omitted columns (when a file is found to be incompletely written).
         /// </summary>
         /// <returns>Returns the demographics which have now validated by this method.</returns>
-        public DemographicEnum LoadTemporaryDemographics(string loadFilePath, Enum emrRace)
+        public DemographicEnum LoadTemporaryDemographics(string loadFilePath, Enum DefaultRace)
             {
             if (loadFilePath == null)
                 throw new ArgumentNullException("loadFilePath");
             if (!File.Exists(loadFilePath))
-                return DemographicEnum.none;
+                return DemographicEnum.None;
 
             // byte.MaxValue stands for "no EMR race". The enum is converted first to its own
             // underlying type and then to byte. An underlying value above 255 would throw.
             var byteRace = byte.MaxValue;
-            if (emrRace != null)
-                byteRace = (byte) Convert.ChangeType(Convert.ChangeType(emrRace, emrRace.GetTypeCode()), TypeCode.Byte);
+            if (DefaultRace != null)
+                byteRace = (byte) Convert.ChangeType(Convert.ChangeType(DefaultRace, DefaultRace.GetTypeCode()), TypeCode.Byte);
 
             short? heightIn;
             short? weightIn;
@@ -429,12 +429,12 @@ namespace VALRARIX.Server
                 }
             catch (IOException)
                 {
-                return DemographicEnum.none;
+                return DemographicEnum.None;
                 }
 
             var adjustFile = false;
-            var noLongerUsed = DemographicEnum.none;
-            var returnValue = DemographicEnum.none;
+            var noLongerUsed = DemographicEnum.None;
+            var returnValue = DemographicEnum.None;
 
             // A stored value is used only when the current value is invalid, and then it is
             // reported in the return flags. If the current value is already valid, the stored one
@@ -455,7 +455,7 @@ namespace VALRARIX.Server
                 returnValue |= DemographicEnum.race;
                 }
             if (adjustFile)
-                SaveTemporaryDemographics(loadFilePath, ~noLongerUsed, emrRace);
+                SaveTemporaryDemographics(loadFilePath, ~noLongerUsed, DefaultRace);
             return returnValue;
 
             // Local helper. It captures adjustFile, noLongerUsed and returnValue and changes them,
@@ -480,6 +480,13 @@ namespace VALRARIX.Server
                 }
             }
 
+        /// <summary>
+        /// Race is asked of every patient whose EMR race has no guaranteed mapping; the other
+        /// demographics are asked when their current values are not valid (GetInvalid).
+        /// </summary>
+        public const DemographicEnum DemographicsNeededByAll = DemographicEnum.race;
+        public const DemographicEnum DemographicsNeededForCurrentValues = DemographicEnum.height | DemographicEnum.weight | DemographicEnum.gender | DemographicEnum.dob;
+
         protected bool IsHeightValid() { return this.Height > 0; }
         protected bool IsWeightValid() { return this.Weight > 0; }
         protected bool IsGenderValid() { return this.Gender == GenderEnum.Male || this.Gender == GenderEnum.Female; }
@@ -487,7 +494,7 @@ namespace VALRARIX.Server
 
         protected DemographicEnum GetInvalid()
             {
-            DemographicEnum invalidDemographics = DemographicEnum.none;
+            DemographicEnum invalidDemographics = DemographicEnum.None;
             if (!this.IsHeightValid())
                 invalidDemographics |= DemographicEnum.height;
             if (!this.IsWeightValid())
@@ -530,21 +537,21 @@ namespace VALRARIX.Server
         /// Returns false only when the user cancels the form. Stored demographics take priority.
         /// Only when none were used are the currently invalid fields asked for.
         /// </summary>
-        public bool MakeValid(string demographicFilePath, Enum emrRace, Dictionary<Enum, RaceEnum> guaranteedRacialMappings)
+        public bool MakeValid(string demographicFilePath, Enum DefaultRace, Dictionary<Enum, RaceEnum> guaranteedRacialMappings = null)
             {
-            DemographicEnum demographicsToConfirm = DemographicEnum.none;
+            DemographicEnum demographicsToConfirm = DemographicEnum.None;
 
             if (demographicFilePath != null)
-                demographicsToConfirm = this.LoadTemporaryDemographics(demographicFilePath, emrRace);
+                demographicsToConfirm = this.LoadTemporaryDemographics(demographicFilePath, DefaultRace);
 
-            if (demographicsToConfirm == DemographicEnum.none)
+            if (demographicsToConfirm == DemographicEnum.None)
                 demographicsToConfirm = GetInvalid();
 
             //Only ask for race when there isn't a guaranteed match.
             RaceEnum guaranteedRace;
             // A guaranteed mapping sets the race silently. Otherwise race is always shown on the
             // form, even when everything else is valid.
-            if (guaranteedRacialMappings != null && emrRace != null && guaranteedRacialMappings.TryGetValue(emrRace, out guaranteedRace))
+            if (guaranteedRacialMappings != null && DefaultRace != null && guaranteedRacialMappings.TryGetValue(DefaultRace, out guaranteedRace))
                 { 
                 this.Race = guaranteedRace;
                 demographicsToConfirm &= ~DemographicEnum.race;
@@ -552,13 +559,13 @@ namespace VALRARIX.Server
             else
                 demographicsToConfirm |= DemographicEnum.race;
 
-            if (demographicsToConfirm != DemographicEnum.none && !this.ShowDemographicsForm(demographicsToConfirm))
+            if (demographicsToConfirm != DemographicEnum.None && !this.ShowDemographicsForm(demographicsToConfirm))
                 return false;
 
             // Saves only the fields that were confirmed. Fields left out are written as null, so a
             // later load treats them as absent.
             if (demographicFilePath != null)
-                this.SaveTemporaryDemographics(demographicFilePath, demographicsToConfirm, emrRace);
+                this.SaveTemporaryDemographics(demographicFilePath, demographicsToConfirm, DefaultRace);
             return true;
             }
 

@@ -196,7 +196,7 @@ namespace VALRARIX.Server
 			adjustMe.Shown += (s, o) => HideSplashIfAppropriateAsync(null);
 		}
 
-		public static void ShowSplashAsync(string heading, string information)
+		public static void ShowSplashAsync(string heading, string information = null)
 		{
 			// Any pending hide request is cancelled first, so a show that follows a hide request
 			// wins.
@@ -248,7 +248,7 @@ namespace VALRARIX.Server
 			}
 		}
 
-		public static void ShowMessage(string message, string heading, string subscript)
+		public static void ShowMessage(string message, string heading, string subscript = null)
 		{
 			using (MessageForm msgFrm = new MessageForm(heading, message, MessageBoxButtons.OK, subscript))
 			{

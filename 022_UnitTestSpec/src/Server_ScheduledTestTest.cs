@@ -192,6 +192,10 @@ namespace UnitTestSpec
 			Assert.AreEqual(13, test.Weight);
 		}
 
+#if ORIGINAL_ST_FILE_KEY
+		// The two fixtures below are ST files written with the original BlobWriter/IVCryptoStream
+		// formats and key, which the repository does not hold; under any other key the method
+		// returns true without reading them, so these cases would test nothing and stay out.
 		[Test]
 		public void PopulateFromFileTest()
 		{
@@ -244,5 +248,6 @@ namespace UnitTestSpec
 			Assert.IsTrue(test.PopulateSpiroStuffFromBinaryTestFile(memoryStream));
 
 		}
+#endif
 	}
 }

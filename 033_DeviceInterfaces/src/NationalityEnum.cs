@@ -23,5 +23,6 @@ namespace DeviceInterfaces
         Mixed_Hispanic_Latino,
         AfroAmerican_Black,
         Aboriginal_And_Torres_Straight_Islander,
+        WhiteNonHispanic,
     }
 }

@@ -7,7 +7,7 @@ namespace BobsMethods
     /// <summary>
     /// WinForms helpers.
     /// </summary>
-    public static class WinMisc
+    public static partial class WinMisc
     {
         /// <summary>
         /// The screen's scale factor: 1.0 at 96 DPI, 1.25 at 120 DPI.
