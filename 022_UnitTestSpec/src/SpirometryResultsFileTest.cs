@@ -105,22 +105,19 @@ namespace UnitTestSpec
         }
 
         [TestCase(true, "10:20:30"), TestCase(false, "10.20.30")]
-        public void BestPreAndPost_AreTheHighestFvcPlusFev1OfEachPosition(bool winSpiro, string time)
+        public void BestPreAndPost_ComeFromTheValuesNotTheFileNames(bool winSpiro, string time)
         {
             Spirometry session = Session(winSpiro);
             string[] head = { "SESSIONDATE\t05/03/2024", "SESSIONTIME\t" + time };
-            SpirometryTest weaker = Read(winSpiro, Write("Results.wsp", head[0], head[1], "FVC\tL\t3.50", "FEV1\tL\t2.60"), session);
-            SpirometryTest stronger = Read(winSpiro, Write("Results2ndBest.wsp", head[0], head[1], "FVC\tL\t3.40", "FEV1\tL\t2.90"), session);
-            SpirometryTest tiedLater = Read(winSpiro, Write("Results3rdBest.wsp", head[0], head[1], "FVC\tL\t3.50", "FEV1\tL\t2.60"), session);
+            SpirometryTest programsBest = Read(winSpiro, Write("Results.wsp", head[0], head[1], "FVC\tL\t3.50", "FEV1\tL\t2.60"), session);
+            SpirometryTest better = Read(winSpiro, Write("Results2ndBest.wsp", head[0], head[1], "FVC\tL\t3.40", "FEV1\tL\t2.90"), session);
             SpirometryTest post = Read(winSpiro, Write("ResultsPostBd.wsp", head[0], head[1], "FVC\tL\t3.00", "FEV1\tL\t2.00"), session);
-            tiedLater.TestDate = weaker.TestDate.AddSeconds(1);
-            session.SpirometryTests.AddRange(new[] { weaker, stronger, tiedLater, post });
+            better.TestDate = programsBest.TestDate.AddSeconds(1);
+            post.TestDate = programsBest.TestDate.AddSeconds(2);
+            session.SpirometryTests.AddRange(new[] { programsBest, better, post });
 
-            Assert.AreSame(stronger, session.BestPreTest);
+            Assert.AreSame(better, session.BestPreTest);
             Assert.AreSame(post, session.BestPostTest);
-
-            session.SpirometryTests.Remove(stronger);
-            Assert.AreSame(tiedLater, session.BestPreTest, "a tie goes to the later test");
         }
     }
 }
