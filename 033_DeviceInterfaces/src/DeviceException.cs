@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 
-namespace TouchECGInterface
+namespace DeviceInterfaces
 {
     /// <summary>
     /// Exception raised when some configuration error is encountered
