@@ -1,4 +1,5 @@
 using DeviceInterfaces;
+using Microsoft.Win32;
 using NUnit.Framework;
 using System;
 using System.IO;
@@ -97,6 +98,64 @@ namespace UnitTestSpec
 
             Assert.AreEqual(24, ecg.LastName.Length); // cut to touchECG's limit, and the user asked again
             Assert.AreEqual(requests, Directory.Exists(input) ? Directory.GetFiles(input).Length : 0);
+        }
+
+        #endregion
+
+        #region 004 ECGpro
+
+        const string ECGProPlugin = "ECGProInterface.dll", ECGProKey = @"SOFTWARE\AMEDTEC\S05";
+
+        /// <summary>
+        /// ECGpro's exchange files are in %TEMP%, which Linux does not set; and where its installer
+        /// registers it (what register-ecg.sh writes).
+        /// </summary>
+        static void InstallECGPro(bool installed)
+        {
+            if (Environment.GetEnvironmentVariable("TEMP") == null)
+                Environment.SetEnvironmentVariable("TEMP", Path.GetTempPath().TrimEnd('/'));
+            if (!installed) { Registry.LocalMachine.DeleteSubKeyTree(ECGProKey, false); return; }
+            using (var key = Registry.LocalMachine.CreateSubKey(ECGProKey)) key.SetValue("Path", Path.Combine(Devices, "s05Main"));
+        }
+
+        [Test, Order(0)]
+        public void ECGPro_NotInstalled_IsNotOffered()
+        {
+            InstallECGPro(false);
+            Assert.IsNull(Load(ECGProPlugin));
+        }
+
+        [Test]
+        public void ECGPro_SettingsThenPerform_ImportsTheECG()
+        {
+            InstallECGPro(true);
+            DeviceSoftware ecgPro = Load(ECGProPlugin);
+            File.Delete(Path.Combine(Devices, "s05Main", "Settings.cnf"));
+            ecgPro.SaveSettings();
+            var ecg = NewTest<ECG>(ecgPro, TestTypeEnum.ECG);
+
+            Assert.IsTrue(ecg.Perform());
+
+            Assert.AreEqual(Test.StateEnum.Done, ecg.State);
+            Assert.AreEqual(DateTime.Today, ecg.TestDateTime.ToLocalTime().Date);
+            Assert.AreEqual("VX4711", new SCPInterface.SCP(ecg.DataFiles["scp"].Content).ID);
+            AssertPdf(ecg);
+        }
+
+        [Test]
+        public void ECGPro_NoGender_IsReportedAndNoRequestWritten()
+        {
+            InstallECGPro(true);
+            var ecg = NewTest<ECG>(Load(ECGProPlugin), TestTypeEnum.ECG);
+            ecg.Gender = null;
+            string request = Environment.ExpandEnvironmentVariables(@"%TEMP%/AmedTecInput.gdt");
+            File.Delete(request);
+
+            Assert.IsFalse(ecg.Perform());
+
+            Assert.IsFalse(ecg.Validate(out DemographicEnum invalid));
+            Assert.AreEqual(DemographicEnum.Gender, invalid);
+            Assert.IsFalse(File.Exists(request));
         }
 
         #endregion
