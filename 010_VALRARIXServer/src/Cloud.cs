@@ -301,7 +301,7 @@ namespace VALRARIX.Server {
 						}
 
 						// store the login information in the cache
-						Settings.SetSiteID(wrpCredentials.SiteID, wrpCredentials.IsWindowsUserEncrypted, (byte[])AESReader.Decode(enEncryptedPasswordKey, typeof(byte[]), false, wrpCredentials.GeneratedKey, null));
+						Settings.SetSiteID(wrpCredentials.SiteID, wrpCredentials.IsWindowsUserEncrypted, Misc.Decrypt(enEncryptedPasswordKey, wrpCredentials.GeneratedKey, false));
 						break;
 					}
 				}

@@ -65,7 +65,7 @@ namespace VALRARIX.Service {
 				try {
 					Shared.LoggingNote(3, "PerformAutomaticDownload: Entered TimerLock");
 
-					if (!Server.Cloud.Login(Server.Cloud.LoginUIEnum.Prohibited)) {
+					if (!Server.Cloud.Login(Server.Cloud.LoginUIEnum.Silent)) {
 						//Auto download can't fork to log in.
 						return;
 					}
@@ -120,20 +120,20 @@ namespace VALRARIX.Service {
 					tmrAutoDownload = null;
 				}
 
-				AutoDownloadFrequency = (byte)VALRARIX.Server.Settings.GetSetting(AutoFrequency);
-				AutoDownloadType = (byte)VALRARIX.Server.Settings.GetSetting(AutoType); //Keep this before OpenTime/CloseTime, because it may change the Frequency setting. (can't move it after because it passes byte by ref in the functions where we change it.)
+				AutoDownloadFrequency = (byte)VALRARIX.Server.Settings.GetSetting(SettingsEnum.AutoDownloadFrequency);
+				AutoDownloadType = (byte)VALRARIX.Server.Settings.GetSetting(SettingsEnum.AutoDownloadType); //Keep this before OpenTime/CloseTime, because it may change the Frequency setting. (can't move it after because it passes byte by ref in the functions where we change it.)
 																					//if they've ever done an incremental, silently adjust these & save the settings.  They were really never functional anyway, we just didn't test for them before.
 				if (AutoDownloadType == 1) {
 					AutoDownloadType = 0;
-					SetSetting(AutoType, AutoDownloadType);
+					SetSetting(SettingsEnum.AutoDownloadType, AutoDownloadType);
 					AutoDownloadFrequency = 0;
-					SetSetting(AutoFrequency, AutoDownloadFrequency);
+					SetSetting(SettingsEnum.AutoDownloadFrequency, AutoDownloadFrequency);
 				}
 				if (AutoDownloadFrequency != 0 && AutoDownloadType == 0) {  //if we are using the auto download
 					int Until = 0;
 					if (AutoDownloadFrequency == 1) {//one time
-						AutoDownloadStopTime = DateTime.Today.Add(TimeSpan.Parse((string)VALRARIX.Server.Settings.GetSetting(AutoCloseTime)));
-						DateTime Next = DateTime.Today.Add(TimeSpan.Parse((string)VALRARIX.Server.Settings.GetSetting(AutoOpenTime)));
+						AutoDownloadStopTime = DateTime.Today.Add(TimeSpan.Parse((string)VALRARIX.Server.Settings.GetSetting(SettingsEnum.AutoDownloadStopTime)));
+						DateTime Next = DateTime.Today.Add(TimeSpan.Parse((string)VALRARIX.Server.Settings.GetSetting(SettingsEnum.AutoDownloadStartTime)));
 						if (DateTime.Now > AutoDownloadStopTime) {
 							AutoDownloadStopTime = AutoDownloadStopTime.AddDays(1);
 							Next = Next.AddDays(1);
@@ -147,7 +147,7 @@ namespace VALRARIX.Service {
 						new TimerCallback(PerformAutomaticDownload),
 						null,
 						Until,
-						(int)VALRARIX.Server.Settings.GetSetting(AutoRetry)
+						(int)VALRARIX.Server.Settings.GetSetting(SettingsEnum.AutoDownloadInterval)
 					);
 				}
 				Shared.LoggingNote(3, "RefreshTimer End");
