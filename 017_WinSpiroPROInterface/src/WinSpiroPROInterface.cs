@@ -464,17 +464,6 @@ namespace WinSpiroPROInterface {
             }
         }
     }
-    [Serializable]
-    
-    public class DeviceException : Exception {
-        
-        public DeviceException(string message) : base(message) {
-        }
-
-        
-        protected DeviceException(SerializationInfo info, StreamingContext context) : base(info, context) {
-        }
-    }
     public class WinSpiroXP {
 
         public readonly string FirstName;
