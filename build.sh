@@ -8,3 +8,5 @@ dotnet build Program.slnx -c Debug -nologo -v q
 for c in stubs/win32/*.c; do
     gcc -shared -fPIC -O2 -Wall -o "out/lib$(basename "$c" .c).so" "$c"
 done
+# The notification-area stand-in (stubs/tray): a system tray for Xvfb, out/tray.
+gcc -O2 -Wall -o out/tray stubs/tray/tray.c -lX11

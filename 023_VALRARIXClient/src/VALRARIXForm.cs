@@ -65,6 +65,9 @@ namespace VALRARIX.Client
 			this.components = new System.ComponentModel.Container();
 			this.notifyIconMenu = new System.Windows.Forms.ContextMenu();
 			this.NotifyIcon = new System.Windows.Forms.NotifyIcon(this.components);
+			// Mono's NotifyIcon(IContainer) does not join the container, and a tray icon left to
+			// the finalizer at exit crashes its X11 driver; Add is a no-op where it joined.
+			this.components.Add(this.NotifyIcon);
 			pnlBrowser = new Panel();
 			this.SuspendLayout();
 
@@ -2418,8 +2421,11 @@ namespace VALRARIX.Client
 
 				using (var viewer = new Process())
 				{
-					// Starting the file path opens it in the default viewer for PDF files.
-					viewer.StartInfo.FileName = path;
+					// Starting the file path opens it in the default viewer for PDF files. Mono opens
+					// no document itself, so there the desktop's opener (xdg-open) is given the file.
+					bool mono = Type.GetType("Mono.Runtime") != null;
+					viewer.StartInfo.FileName = mono ? "xdg-open" : path;
+					viewer.StartInfo.Arguments = mono ? "\"" + path + "\"" : "";
 					try
 					{
 						viewer.Start();
