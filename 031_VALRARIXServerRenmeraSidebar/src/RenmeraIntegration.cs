@@ -7,7 +7,6 @@ using System.Text;
 using OldShared = global::VALRARIX.Shared;
 using MiroTra;
 using VALRARIX.Server;
-using VALRARIX.Server.Integration;
 using System.Reflection;
 
 namespace VALRARIX.Server.RenmeraSidebar
