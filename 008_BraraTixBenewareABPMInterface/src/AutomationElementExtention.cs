@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using System.Windows.Automation;
 
 
-namespace BraraTix.BenewareABPMInterface
+namespace BraraTix
 {
 
 	public static class AutomationElementExtention

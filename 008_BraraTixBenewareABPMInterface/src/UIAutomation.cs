@@ -13,6 +13,7 @@ using System.Threading;
 using System.Windows.Automation;
 using System.Windows.Forms;
 using BraraTix.WaitHelperNS;
+using DeviceInterfaces;
 
 
 namespace BraraTix.BenewareABPMInterface

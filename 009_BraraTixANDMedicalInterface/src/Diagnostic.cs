@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 
-namespace BraraTix.ANDMedicalInterface
+namespace BraraTix
 {
   public static class Diagnostic
   {

@@ -9,6 +9,7 @@ using System.Windows.Automation;
 using System.Windows.Forms;
 using BraraTix;
 using BraraTix.WaitHelperNS;
+using DeviceInterfaces;
 
 namespace BraraTix.ANDMedicalInterface
 {
@@ -247,11 +248,11 @@ namespace BraraTix.ANDMedicalInterface
 
             // Waits up to 30 s for each report to appear with a write time after DateOfStart, then
             // throws.
-            OutputPDFPath = PerformWPH.WaitTillExists(() => GetRecentExistingFilePath(TempPath, "pdf"), timeout: 30000,
-              onTimeout: WaitHelper.ThrowTimeout("Finding recent existing pdf"));
+            OutputPDFPath = PerformWPH.WaitTillExists(() => GetRecentExistingFilePath(TempPath, "pdf"), timeoutMilliSeconds: 30000,
+              timeoutAction: WaitHelper.ThrowTimeout("Finding recent existing pdf"));
 
-            OutputCSVPath = PerformWPH.WaitTillExists(() => GetRecentExistingFilePath(TempPath, "csv"), timeout: 30000,
-              onTimeout: WaitHelper.ThrowTimeout("Finding recent existing csv"));
+            OutputCSVPath = PerformWPH.WaitTillExists(() => GetRecentExistingFilePath(TempPath, "csv"), timeoutMilliSeconds: 30000,
+              timeoutAction: WaitHelper.ThrowTimeout("Finding recent existing csv"));
           }
             ))
         {
@@ -449,11 +450,11 @@ namespace BraraTix.ANDMedicalInterface
 
       PerformWPH.WhenProcessOpen(() =>
         {
-          var dialog = PerformWPH.WaitTillExists(() => UIAutomation.GetDialog(process, false, "Save before quit?"), timeout: 2000);
+          var dialog = PerformWPH.WaitTillExists(() => UIAutomation.GetDialog(process, false, "Save before quit?"), timeoutMilliSeconds: 2000);
           if (dialog != null)
           {
             dialog.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.NameProperty, "Yes")).Click();
-            var saveSuccessWindow = PerformWPH.WaitTillExists(() => UIAutomation.GetDialog(process, false, "Save Success"), timeout: 2000);
+            var saveSuccessWindow = PerformWPH.WaitTillExists(() => UIAutomation.GetDialog(process, false, "Save Success"), timeoutMilliSeconds: 2000);
             if (saveSuccessWindow != null)
             {
               saveSuccessWindow.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.NameProperty, "OK")).Click();

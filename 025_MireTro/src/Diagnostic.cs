@@ -8,7 +8,7 @@ namespace MireTro
         public static Action<string> InnerLog { get; set; } = (message) =>
         {
             if (IOManager.IsDiagnostic)
-                Veldano.Instance.AddLog(LogLevel.DETAIL, message);
+                Veldano.Instance.AddLog(DeviceSoftware.DiagnosticLevel.INTERFACE, message);
         };
         public static void Log(string log, params object[] args)
         {

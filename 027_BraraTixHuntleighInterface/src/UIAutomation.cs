@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Automation;
 using BraraTix.WaitHelperNS;
+using DeviceInterfaces;
 
 namespace BraraTix.HuntleighInterface
 {
@@ -579,85 +580,6 @@ namespace BraraTix.HuntleighInterface
 
 			// A found dialog without an OK button makes this call throw a null reference.
 			okButton.Click();
-		}
-
-		public static void Click(this AutomationElement clickable)
-		{
-			// This needs the element to support InvokePattern, otherwise the cast gives null and
-			// Invoke throws. The call blocks until the target handles it, and modal dialogs can
-			// keep it blocked.
-			var invokePtn = clickable.GetCurrentPattern(InvokePattern.Pattern) as InvokePattern;
-			invokePtn.Invoke();
-		}
-
-		public static void ClickAsync(this AutomationElement clickable)
-		{
-			// Invoke runs on a pool thread so that a modal dialog opened by the click does not
-			// block the caller. The pattern is still fetched on the calling thread first.
-			Task.Run(new Action((clickable.GetCurrentPattern(InvokePattern.Pattern) as InvokePattern).Invoke));
-		}
-
-		public static string GetText(this AutomationElement e)
-		{
-			// This needs ValuePattern; elements without it throw a null reference instead of
-			// returning empty text.
-			return (e.GetCurrentPattern(ValuePattern.Pattern) as ValuePattern).Current.Value;
-		}
-
-		public static void SetText(this AutomationElement e, string val)
-		{
-			(e.GetCurrentPattern(ValuePattern.Pattern) as ValuePattern).SetValue(val);
-		}
-
-		public static void Toggle(this AutomationElement checkBox)
-		{
-			var togglePattern = checkBox.GetCurrentPattern(TogglePattern.Pattern) as TogglePattern;
-
-			togglePattern.Toggle();
-		}
-
-		public static bool IsElementToggledOn(this AutomationElement element)
-		{
-			// Elements without TogglePattern count as off instead of throwing.
-			if (element.TryGetCurrentPattern(TogglePattern.Pattern, out object tPattern))
-			{
-				TogglePattern checkboxElem = tPattern as TogglePattern;
-				return checkboxElem.Current.ToggleState == ToggleState.On;
-			}
-			return false;
-		}
-
-		public static bool SelectComboboxItem(this AutomationElement comboBox, string item)
-		{
-			// Each missing step (combo box, its list, or the named item) returns false instead of
-			// throwing. The item name must match exactly.
-			if (comboBox == null)
-			{
-				return false;
-			}
-
-			AutomationElement compoxBoxItem = comboBox.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.List));
-
-			if (compoxBoxItem == null)
-			{
-				return false;
-			}
-
-			AutomationElement listItem = compoxBoxItem.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.NameProperty, item));
-
-			if (listItem == null)
-			{
-				return false;
-			}
-
-			// An item that cannot be selected returns false even though it was found.
-			if (listItem.TryGetCurrentPattern(SelectionItemPatternIdentifiers.Pattern, out object tPattern))
-			{
-				(tPattern as SelectionItemPattern).Select();
-
-				return true;
-			}
-			return false;
 		}
 	}
 }
