@@ -5,6 +5,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 
 namespace UnitTestSpec
@@ -156,6 +157,159 @@ namespace UnitTestSpec
             Assert.IsFalse(ecg.Validate(out DemographicEnum invalid));
             Assert.AreEqual(DemographicEnum.Gender, invalid);
             Assert.IsFalse(File.Exists(request));
+        }
+
+        #endregion
+
+        #region 015 Norav
+
+        const string NoravPlugin = "BraraTix.NoravInterface.dll";
+        /// <summary>
+        /// Norav's folder under Program Files, which Mono names "": the plug-in looks for its
+        /// programs in "Norav Medical\PCECG" of the current directory, one folder of that name on
+        /// Linux, and Mono starts them in "Norav Medical/PCECG" (it turns the backslashes of a
+        /// working directory round). Like register-ecg.sh, the test links both to the stand-in's
+        /// folder (with libc, since MONO_IOMAP would read the backslash as a separator). The
+        /// plug-in starts the programs by name, so their folder is on PATH.
+        /// </summary>
+        static string[] NoravFolders => new[] { Path.Combine(Environment.CurrentDirectory, @"Norav Medical\PCECG"), Path.Combine(Environment.CurrentDirectory, "Norav Medical", "PCECG") };
+
+        [DllImport("libc", SetLastError = true)]
+        static extern int symlink(string target, string linkPath);
+        [DllImport("libc", SetLastError = true)]
+        static extern int unlink(string path);
+
+        static void InstallNorav(bool installed)
+        {
+            string programs = Path.Combine(Devices, "Norav");
+            foreach (string folder in NoravFolders)
+            {
+                unlink(folder);
+                if (!installed) continue;
+                Directory.CreateDirectory(Path.GetDirectoryName(folder));
+                Assert.AreEqual(0, symlink(programs, folder));
+            }
+            string path = Environment.GetEnvironmentVariable("PATH");
+            if (installed && !path.Split(Path.PathSeparator).Contains(programs))
+                Environment.SetEnvironmentVariable("PATH", programs + Path.PathSeparator + path);
+        }
+
+        [Test]
+        public void Norav_NotInstalled_IsNotOffered()
+        {
+            InstallNorav(false);
+            Assert.IsNull(Load(NoravPlugin));
+        }
+
+        [Test]
+        public void Norav_Perform_ImportsTheRecording()
+        {
+            InstallNorav(true);
+            var ecg = NewTest<ECG>(Load(NoravPlugin), TestTypeEnum.ECG);
+
+            Assert.IsTrue(ecg.Perform());
+
+            Assert.AreEqual(Test.StateEnum.Done, ecg.State);
+            Assert.AreEqual("VX4711", new SCPInterface.SCP(ecg.DataFiles["scp"].Content).ID);
+            AssertPdf(ecg);
+            StringAssert.Contains(ecg.TestDateTime.ToLocalTime().ToString("yyyyMMddHHmmss"), Encoding.UTF8.GetString(ecg.DataFiles["xml"].Content));
+        }
+
+        [Test]
+        public void Norav_HeightOutOfRange_IsReportedAndNothingStarts()
+        {
+            InstallNorav(true);
+            var ecg = NewTest<ECG>(Load(NoravPlugin), TestTypeEnum.ECG);
+            ecg.Height = 400;
+
+            Assert.IsFalse(ecg.Perform());
+
+            Assert.IsFalse(ecg.Validate(out DemographicEnum invalid));
+            Assert.AreEqual(DemographicEnum.Height, invalid);
+            Assert.AreEqual(0, ecg.DataFiles.Count);
+        }
+
+        #endregion
+
+        #region 029 EldeRa
+
+        const string EldeRaPlugin = "EldeRaInterface.dll", EldeRaKey = @"SOFTWARE\EldeRa";
+
+        /// <summary>Where EldeRa's installer registers it (what register-ecg.sh writes).</summary>
+        static void InstallEldeRa(bool installed)
+        {
+            if (!installed) { Registry.LocalMachine.DeleteSubKeyTree(EldeRaKey, false); return; }
+            using (var key = Registry.LocalMachine.CreateSubKey(EldeRaKey)) key.SetValue("Path", Path.Combine(Devices, "EldeRa"));
+        }
+
+        static T NewEldeRaTest<T>(TestTypeEnum type) where T : Test
+        {
+            InstallEldeRa(true);
+            var test = NewTest<T>(Load(EldeRaPlugin), type);
+            test.Race = NationalityEnum.Caucasian;
+            test.PackYears = 0;
+            return test;
+        }
+
+        [Test]
+        public void EldeRa_NotInstalled_IsNotOffered()
+        {
+            InstallEldeRa(false);
+            Assert.IsNull(Load(EldeRaPlugin));
+        }
+
+        [Test]
+        public void EldeRa_PerformECG_ImportsTheScp()
+        {
+            var ecg = NewEldeRaTest<ECG>(TestTypeEnum.ECG);
+
+            Assert.IsTrue(ecg.Perform());
+
+            Assert.AreEqual(Test.StateEnum.Done, ecg.State);
+            Assert.AreEqual("VX4711", new SCPInterface.SCP(ecg.DataFiles["scp"].Content).ID);
+            Assert.AreEqual(DateTime.Today, ecg.TestDateTime.ToLocalTime().Date);
+            AssertPdf(ecg);
+        }
+
+        [Test]
+        public void EldeRa_ReviewECG_TakesTheConfirmedECG()
+        {
+            var ecg = NewEldeRaTest<ECG>(TestTypeEnum.ECG);
+            Assert.IsTrue(ecg.Perform());
+            DateTime taken = ecg.TestDateTime;
+
+            Assert.IsTrue(ecg.Review());
+
+            StringAssert.StartsWith("Reviewed", ecg.Comments);
+            Assert.AreEqual(taken, ecg.TestDateTime);
+        }
+
+        [Test]
+        public void EldeRa_PerformSpirometry_ImportsTheSession()
+        {
+            var session = NewEldeRaTest<Spirometry>(TestTypeEnum.Spirometry);
+
+            Assert.IsTrue(session.Perform());
+
+            Assert.AreEqual(Test.StateEnum.Done, session.State);
+            Assert.AreEqual(4, session.SpirometryTests.Count);
+            Assert.AreEqual(SpirometryTestPositionEnum.Post, session.BestPostTest.Position);
+            Assert.AreEqual(50 * 8, session.SpirometryTests[0].GraphData.Length);
+            Assert.AreEqual(DateTime.Today, session.TestDateTime.ToLocalTime().Date);
+            AssertPdf(session);
+        }
+
+        [Test]
+        public void EldeRa_HeightOutOfRange_IsReportedAndNothingStarts()
+        {
+            var ecg = NewEldeRaTest<ECG>(TestTypeEnum.ECG);
+            ecg.Height = 120;
+
+            Assert.IsFalse(ecg.Perform());
+
+            Assert.IsFalse(ecg.Validate(out DemographicEnum invalid));
+            Assert.AreEqual(DemographicEnum.Height, invalid);
+            Assert.AreEqual(0, ecg.DataFiles.Count);
         }
 
         #endregion
