@@ -48,13 +48,6 @@ namespace UnitTestSpec
             Environment.SetEnvironmentVariable("PATH", Environment.GetEnvironmentVariable("PATH") + ":" + Path.Combine(Devices, "Beneware") + ":" + Path.GetFullPath("ANDTools"));
         }
 
-        [OneTimeTearDown]
-        public void RemoveStandIns()
-        {
-            foreach (string key in new[] { BlueCherryKey, "Beneware ABPM", "Dopplex DR4" })
-                Registry.LocalMachine.DeleteSubKeyTree(Uninstall + key, false);
-        }
-
         static void SetUninstallEntry(string key, string displayName, string location)
         {
             using (RegistryKey entry = Registry.LocalMachine.CreateSubKey(Uninstall + key))
