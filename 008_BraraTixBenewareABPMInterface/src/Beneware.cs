@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using BobsMethods;
 using DeviceInterfaces;
-using Microsoft.Win32;
 
 namespace BraraTix.BenewareABPMInterface
 {
@@ -59,39 +57,16 @@ namespace BraraTix.BenewareABPMInterface
 		}
 
 		/// <summary>
-		/// Installed when an Uninstall entry named "Beneware ABPM…" has an InstallLocation holding
+		/// Installed when an Uninstall entry mentioning "Beneware ABPM" has an InstallLocation holding
 		/// BeneABPMonitor.exe. The answer is kept for later calls.
 		/// </summary>
 		public override bool IsInstalled()
 		{
-			if (_IsInstalled.HasValue)
+			if (!_IsInstalled.HasValue)
 			{
-				return _IsInstalled.Value;
+				RunPath = RegistryKeyExtension.GetRunPathSearchingUninstall(DISPLAY_NAME, PROCESS_NAME + ".exe", message => Diagnostic.Log(message));
+				_IsInstalled = RunPath != null;
 			}
-			using (RegistryKey machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
-			using (RegistryKey uninstall = machine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"))
-			{
-				foreach (string name in uninstall?.GetSubKeyNames() ?? new string[0])
-				{
-					using (RegistryKey entry = uninstall.OpenSubKey(name))
-					{
-						string displayName = entry?.GetValue("DisplayName") as string;
-						string location = entry?.GetValue("InstallLocation") as string;
-						if (displayName == null || location == null || !displayName.StartsWith(DISPLAY_NAME, StringComparison.OrdinalIgnoreCase))
-						{
-							continue;
-						}
-						string path = Path.Combine(location, PROCESS_NAME + ".exe");
-						Diagnostic.Log("possiblePath = " + path);
-						if (File.Exists(path))
-						{
-							RunPath = path;
-							break;
-						}
-					}
-				}
-			}
-			_IsInstalled = RunPath != null;
 			return _IsInstalled.Value;
 		}
 
