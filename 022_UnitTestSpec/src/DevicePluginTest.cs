@@ -183,6 +183,24 @@ namespace UnitTestSpec
             Assert.IsFalse(test.DataFiles.ContainsKey("abi"));
         }
 
+        [Test]
+        public void Huntleigh_Review_OpensTheTestsAbiFileInTheProgram()
+        {
+            var test = NewTest<ABPM>(Load("BraraTix.HuntleighInterface.dll"), TestTypeEnum.ABPM);
+            test.AddFile("abi", Encoding.ASCII.GetBytes("stand-in ABI test"));
+            bool? reviewed = null;
+            var review = new Thread(() => reviewed = test.Review()) { IsBackground = true };
+            review.Start();
+            Process program = WaitForProgram("DR4.exe");
+
+            StringAssert.Contains("DR4Review.abi", CommandLine(program.Id));
+            Assert.AreEqual("stand-in ABI test", File.ReadAllText(Tmp(@"VALRARIX\Huntleigh\DR4Review.abi")));
+            program.Kill();
+
+            Assert.IsTrue(review.Join(20000));
+            Assert.IsFalse(reviewed);
+        }
+
         static string RecordType(string gdtFile) => File.ReadAllLines(gdtFile).First(line => line.Substring(3, 4) == "8000").Substring(7);
 
         [Test]
@@ -324,6 +342,32 @@ namespace UnitTestSpec
             Assert.IsTrue(perform.Join(20000));
             Assert.IsFalse(performed);
             Assert.AreEqual(0, test.SpirometryTests.Count);
+        }
+
+        [Test]
+        public void Veldano_Review_HandsTheSessionOverAsGDT3ThenGoesBackToXML()
+        {
+            string exchange = RegisterVeldano(), diagnostic = Tmp("veldano-diagnostic"), output = Tmp("veldano-output.xml");
+            Directory.CreateDirectory(diagnostic);
+            var test = NewTest<VeldanoSpirometry>(Load("MireTroInterface.dll", diagnostic), TestTypeEnum.Spirometry);
+            File.WriteAllText(output, string.Format(VeldanoOutput, ""));
+            test.PopulateFromSpiroXML(new SpiroXML2(output));
+            bool? reviewed = null;
+            var review = new Thread(() => reviewed = test.Review()) { IsBackground = true };
+            review.Start();
+            Process program = WaitForProgram("PersonsAndStudies.exe");
+
+            // The program, reading "system=2" (GDT 3), took the GDT request; then Veldano is set back to XML.
+            Assert.IsTrue(SpinWait.SpinUntil(() => !File.Exists(Path.Combine(exchange, "Input.gdt")) && File.ReadAllText(@"C:\ProgramData\Veldano\Veldano.ini").Contains("\nsystem=3\n"), 20000));
+            var request = new GDTPatient(Path.Combine(diagnostic, "Input.gdt"));
+            Assert.AreEqual("VX4711", request.ID);
+            Assert.AreEqual("3.00", request.Version);
+            Assert.AreEqual("LUFU02", request.DeviceMapping);
+            Assert.AreEqual(new DateTime(2024, 3, 5, 10, 0, 0), request.TestDateTime.ToUniversalTime());
+            program.Kill();
+
+            Assert.IsTrue(review.Join(20000));
+            Assert.IsFalse(reviewed);
         }
 
         [Test]
