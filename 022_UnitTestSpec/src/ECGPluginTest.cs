@@ -101,6 +101,36 @@ namespace UnitTestSpec
             Assert.AreEqual(requests, Directory.Exists(input) ? Directory.GetFiles(input).Length : 0);
         }
 
+        /// <summary>
+        /// touchECG keeps the user's display and filter choices in its user.config; after a test
+        /// the tracked ones are carried into VALRARIX's configuration (with a dated backup), so the
+        /// next start keeps them. Untracked settings are not carried; a broken file is reported.
+        /// </summary>
+        [Test]
+        public void TouchECG_TrackedSettings_AreCarriedIntoTheConfiguration()
+        {
+            InstallTouchECG(true);
+            var ecg = (TouchECGInterface.TECG)NewTest<ECG>(Load(TouchECGPlugin), TestTypeEnum.ECG);
+            string folder = Path.Combine(Path.GetTempPath(), "touchecg-settings");
+            Directory.CreateDirectory(folder);
+            foreach (string old in Directory.GetFiles(folder)) File.Delete(old);
+            string user = Path.Combine(folder, "user.config"), conf = Path.Combine(folder, "valrarix.conf");
+            string Config(string leads, string other) => "<configuration><userSettings><Cardioline.Properties.Settings>"
+                + "<setting name=\"LEADS_VIEW\" serializeAs=\"String\"><value>" + leads + "</value></setting>"
+                + "<setting name=\"LANGUAGE\" serializeAs=\"String\"><value>" + other + "</value></setting>"
+                + "</Cardioline.Properties.Settings></userSettings></configuration>";
+            File.WriteAllText(user, Config("12x1", "de"));
+            File.WriteAllText(conf, Config("3x4", "en"));
+
+            ecg.ReplaceTrackedSettings(user, conf);
+
+            Assert.AreEqual("12x1", ecg.GetDataToTrackFromConfig(conf)["LEADS_VIEW"]);
+            StringAssert.Contains("<value>en</value>", File.ReadAllText(conf));
+            Assert.AreEqual(3, Directory.GetFiles(folder).Length); // and the dated backup of valrarix.conf
+            File.WriteAllText(user, "<configuration><userSettings>");
+            Assert.Throws<DeviceException>(() => ecg.GetDataToTrackFromConfig(user));
+        }
+
         #endregion
 
         #region 004 ECGpro
@@ -297,6 +327,47 @@ namespace UnitTestSpec
             Assert.AreEqual(50 * 8, session.SpirometryTests[0].GraphData.Length);
             Assert.AreEqual(DateTime.Today, session.TestDateTime.ToLocalTime().Date);
             AssertPdf(session);
+        }
+
+        /// <summary>
+        /// EldeRa's spirometry export: a session of another patient is refused and leaves the test
+        /// as it was; a graph file not in the order of the tests is refused; a zero volume means
+        /// the manoeuvre was not done. The session EldeRa keeps is edited, then opened again.
+        /// </summary>
+        [Test]
+        public void EldeRa_SpirometryExport_Rules()
+        {
+            var session = NewEldeRaTest<Spirometry>(TestTypeEnum.Spirometry);
+            Assert.IsTrue(session.Perform());
+            string kept = Path.Combine(Devices, "EldeRa", "Sessions", "VX4711");
+            string sessionFile = Path.Combine(kept, "Session.txt"), tests = Path.Combine(kept, "SpTest.txt"), graph = Path.Combine(kept, "SpGraph.txt");
+            string[] original = { File.ReadAllText(sessionFile), File.ReadAllText(tests), File.ReadAllText(graph) };
+            try
+            {
+                var rows = File.ReadAllLines(tests);
+                var first = rows[1].Split('\t');
+                first[9] = "0"; // FVC
+                rows[1] = string.Join("\t", first);
+                File.WriteAllLines(tests, rows);
+                Assert.IsTrue(session.Review());
+                Assert.IsNull(session.SpirometryTests.Single(t => t.TestSequenceNumber == 1).FVC);
+
+                File.WriteAllText(sessionFile, original[0].Replace("\nVX4711\t", "\nVX4712\t"));
+                session.Comments = "kept";
+                Assert.IsFalse(session.Review());
+                Assert.AreEqual("kept", session.Comments);
+
+                File.WriteAllText(sessionFile, original[0]);
+                var blocks = original[2].Split(new[] { "VX4711\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                File.WriteAllText(graph, "VX4711\r\n" + blocks[1] + "VX4711\r\n" + blocks[0] + string.Concat(blocks.Skip(2).Select(b => "VX4711\r\n" + b)));
+                Assert.IsFalse(session.Review());
+            }
+            finally
+            {
+                File.WriteAllText(sessionFile, original[0]);
+                File.WriteAllText(tests, original[1]);
+                File.WriteAllText(graph, original[2]);
+            }
         }
 
         [Test]
