@@ -33,7 +33,7 @@ namespace VALRARIX.Server
 		private const int SERVER_GLOBAL_SETTINGS_SEMAPHORE_TIMEOUT = 5000;
 		public const string FOLDER_NAME = "Server";
 		public const string PROGRAM_EXE_NAME = "VALRARIXServer.exe";
-		public static readonly string DEFAULT_DOWNLOAD_FOLDER = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "VALRARIX Downloads");
+		public static readonly string DEFAULT_DOWNLOAD_FOLDER = Path.Combine(Shared.COMMON_DOCUMENTS_FOLDER, "VALRARIX Downloads");
 		private static readonly string GENERATED_KEY_USER_FILE_PATH = Path.Combine(USER_DATA_FOLDER, "Convenience.txt"); // this file
 		private static readonly byte[] ENCRYPTED_SETTING_SALT = Encoding.UTF8.GetBytes("CloudInterface.dll");
 
@@ -43,7 +43,7 @@ namespace VALRARIX.Server
 		public static readonly string RENMERA_BACKGROUND_PATH = Path.Combine(Shared.PROGRAM_FOLDER, "VALRARIXRenmeraSidebar.exe");
 		public const string COMMAND_XSD_NAMESPACE = "http://valrarix.example/ScheduledTest";
 		public const string SETTINGS_XSD_NAMESPACE = "http://valrarix.example/VALRARIXServerSettings";
-		public static readonly string DEFAULT_UPLOAD_FOLDER = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "VALRARIX Uploads");
+		public static readonly string DEFAULT_UPLOAD_FOLDER = Path.Combine(Shared.COMMON_DOCUMENTS_FOLDER, "VALRARIX Uploads");
 		private static readonly SettingsEnum[] StringSettings = { SettingsEnum.AutoDownloadStartTime, SettingsEnum.AutoDownloadStopTime, SettingsEnum.HL7DirectoryPath, SettingsEnum.SCPOutputDirectory, SettingsEnum.PDFOutputDirectory, SettingsEnum.XMLOutputDirectory, SettingsEnum.ABIOutputDirectory, SettingsEnum.LastTargetDevice };
 		private static readonly SettingsEnum[] ZippedStringSettings = { SettingsEnum.DefaultInputDirectory, SettingsEnum.DefaultOutputDirectory };
 		private static readonly SettingsEnum[] VersionSettings = { SettingsEnum.Version, SettingsEnum.DesiredVersion };

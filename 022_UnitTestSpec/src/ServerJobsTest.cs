@@ -1,0 +1,438 @@
+using BobsMethods;
+using CloudSql;
+using Microsoft.Win32;
+using NUnit.Framework;
+using System;
+using System.Data;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using VALRARIX;
+using VALRARIX.Server;
+using VALRARIX.Server.RenmeraSidebar;
+
+namespace UnitTestSpec
+{
+    using Shared = VALRARIX.Shared;
+
+    /// <summary>
+    /// The jobs of VALRARIX Server (010), its service (014) and the Renmera sidebar (031), run
+    /// against the cloud stand-in (stubs/cloud, started by .ci/run). A site is made as the client
+    /// makes one; its saved credentials are the site's ID and password key in Convenience.txt,
+    /// as the login dialog leaves them for all Windows users. The client's part (registering a
+    /// device, uploading a test and its files) is done here the way the client does it.
+    /// </summary>
+    [NonParallelizable]
+    class ServerJobsTest
+    {
+        private static readonly string OutFolder = Path.GetDirectoryName(typeof(ServerJobsTest).Assembly.Location);
+        private static readonly string CredentialsPath = Path.Combine(Settings.DATA_FOLDER, "Convenience.txt");
+        private string SiteID, Folder;
+        private byte[] GeneratedKey, SiteKey;
+        private bool HadDataFolder, HadUserFolder, HadUploadFolder;
+        private Func<byte[]> PreviousGetKey;
+        private string PreviousProgramName, PreviousDataFolder, PreviousLoggingFolder;
+
+        private static byte[] RandomBytes(int count)
+        {
+            byte[] bytes = new byte[count];
+            using (var random = RandomNumberGenerator.Create())
+                random.GetBytes(bytes);
+            return bytes;
+        }
+
+        private static byte[] Sha512(byte[] data)
+        {
+            using (var sha = SHA512.Create())
+                return sha.ComputeHash(data);
+        }
+
+        private static CloudSqlParameter In(string name, CloudSqlDbType type, object value) => new CloudSqlParameter(name, type, 0) { Value = value ?? DBNull.Value };
+        private static CloudSqlParameter Out(string name, CloudSqlDbType type) => new CloudSqlParameter(name, type, 0) { Direction = ParameterDirection.Output };
+
+        [OneTimeSetUp]
+        public void OneTimeSetUp()
+        {
+            HadDataFolder = Directory.Exists(Settings.DATA_FOLDER);
+            HadUserFolder = Directory.Exists(Settings.USER_DATA_FOLDER);
+            HadUploadFolder = Directory.Exists(Settings.DEFAULT_UPLOAD_FOLDER);
+            PreviousGetKey = Shared.GetKey;
+            PreviousProgramName = Shared.ProgramName;
+            PreviousDataFolder = Shared.DataFolder;
+            PreviousLoggingFolder = Shared.LoggingDataFolder;
+            Settings.SetSharedProperties();
+
+            // The site as the client's CreateSiteAsync makes it: the site key wrapped with the
+            // password-derived key, which the cloud knows by its SHA-512.
+            SiteID = "srv" + BitConverter.ToString(RandomBytes(6)).Replace("-", "");
+            GeneratedKey = Cryptography.GeneratePasswordKeyAsync(SiteID, "correct horse").Result;
+            SiteKey = RandomBytes(32);
+            CloudSqlParameter success = Out("@Success", CloudSqlDbType.Byte);
+            CloudSqlMisc.OpenNonQuery("AddSite2", null, In("@DeviceID", CloudSqlDbType.VarBinary, RandomBytes(32)), In("@Username", CloudSqlDbType.VarChar, SiteID),
+                In("@HashKey", CloudSqlDbType.Binary, Sha512(GeneratedKey)), In("@WeakHashKey", CloudSqlDbType.Binary, Sha512(SiteKey)),
+                In("@PasswordKey", CloudSqlDbType.Binary, Misc.Encrypt(SiteKey, GeneratedKey, false)), In("@RSAKey", CloudSqlDbType.VarBinary, RandomBytes(256)),
+                In("@Details", CloudSqlDbType.VarBinary, RandomBytes(80)), success);
+            Assert.AreEqual((sbyte)1, success.Value);
+        }
+
+        [OneTimeTearDown]
+        public void OneTimeTearDown()
+        {
+            Settings.SetSiteID(null, null, null);
+            Cloud.HashKey = null;
+            Shared.GetKey = PreviousGetKey;
+            Shared.ProgramName = PreviousProgramName;
+            Shared.DataFolder = PreviousDataFolder;
+            Shared.LoggingDataFolder = PreviousLoggingFolder;
+            if (!HadDataFolder && Directory.Exists(Settings.DATA_FOLDER))
+                Directory.Delete(Settings.DATA_FOLDER, true);
+            if (!HadUserFolder && Directory.Exists(Settings.USER_DATA_FOLDER))
+                Directory.Delete(Settings.USER_DATA_FOLDER, true);
+            // Made by Login for the user's uploads.
+            if (!HadUploadFolder && Directory.Exists(Settings.DEFAULT_UPLOAD_FOLDER))
+                Directory.Delete(Settings.DEFAULT_UPLOAD_FOLDER, true);
+        }
+
+        /// <summary>
+        /// Each test starts logged out, with the site's credentials saved and the settings as
+        /// they were made, downloading into its own folder.
+        /// </summary>
+        [SetUp]
+        public void SetUp()
+        {
+            Settings.SetSiteID(null, null, null);
+            Cloud.HashKey = null;
+            SaveCredentials(GeneratedKey);
+            Folder = Path.Combine(Path.GetTempPath(), "ServerJobsTest_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Folder);
+            Settings.GetSettings();
+            foreach (var setting in Settings.GetFactoryDefaultSettings())
+                Settings.SetSetting(setting.Key, setting.Value.Value, true);
+            Settings.SetSetting(Settings.SettingsEnum.DefaultOutputDirectory, Path.Combine(Folder, "Downloads"));
+            Settings.SaveSettings();
+        }
+
+        [TearDown]
+        public void TearDown()
+        {
+            Directory.Delete(Folder, true);
+            if (File.Exists(CredentialsPath))
+                File.Delete(CredentialsPath);
+        }
+
+        private void SaveCredentials(byte[] generatedKey)
+        {
+            Shared.WriteEncryptedContentToFile(Misc.ConcatenateArrays(Encoding.UTF8.GetBytes(SiteID + ";"), generatedKey), CredentialsPath, false, Shared.CREDENTIALS_SALT);
+        }
+
+        /// <summary>
+        /// A client device of the site (023 RegisterBear); its serial as the server shows it.
+        /// </summary>
+        private string RegisterClientDevice(byte[] deviceID)
+        {
+            CloudSqlParameter userID = Out("@UserID", CloudSqlDbType.Binary);
+            CloudSqlMisc.OpenNonQuery("RegisterBear", null, In("@DeviceID", CloudSqlDbType.VarBinary, deviceID), In("@Username", CloudSqlDbType.VarChar, SiteID),
+                In("@HashKey", CloudSqlDbType.Binary, Sha512(GeneratedKey)), Out("@PasswordKey", CloudSqlDbType.Binary), userID, Out("@Success", CloudSqlDbType.Byte));
+            return new Cloud.EvlaLorDevice(deviceID, (byte[])userID.Value).FormattedUserID;
+        }
+
+        /// <summary>
+        /// An ECG of the patient uploaded as the client uploads it (UploadPatient2 when the cloud
+        /// has no patient ID for it, UploadECG2, UploadTestFile2), everything encrypted with the
+        /// site key; the patient's cloud ID.
+        /// </summary>
+        private long UploadECG(ScheduledTest patient, long? patientID, params (string Name, byte[] Content)[] files)
+        {
+            byte[] weakHashKey = Sha512(SiteKey), deviceID = RandomBytes(32);
+            long now = DateTime.UtcNow.Ticks;
+            byte[] Encrypt(byte[] data)
+            {
+                using (RijndaelManaged rij = Misc.GetRijndael(SiteKey))
+                    return Misc.Encrypt(data, rij);
+            }
+            CloudSqlParameter success = Out("@Success", CloudSqlDbType.Byte);
+            if (patientID == null)
+            {
+                CloudSqlParameter id = new CloudSqlParameter("@ID", CloudSqlDbType.Int64, 8) { Direction = ParameterDirection.InputOutput, Value = DBNull.Value };
+                CloudSqlMisc.OpenNonQuery("UploadPatient2", null, In("@SiteID", CloudSqlDbType.VarChar, SiteID), In("@HashKey", CloudSqlDbType.Binary, weakHashKey), id,
+                    In("@DateUploaded", CloudSqlDbType.Int64, now), In("@DateRecorded", CloudSqlDbType.Int64, now), In("@Details", CloudSqlDbType.VarBinary, Encrypt(patient.Details)),
+                    In("@IdentityHash", CloudSqlDbType.Binary, patient.IdentityHash), success);
+                patientID = (long)id.Value;
+            }
+            CloudSqlMisc.OpenNonQuery("UploadECG2", null, In("@SiteID", CloudSqlDbType.VarChar, SiteID), In("@WeakHashKey", CloudSqlDbType.Binary, weakHashKey),
+                In("@DeviceID", CloudSqlDbType.VarBinary, deviceID), In("@DeviceSoftware", CloudSqlDbType.VarChar, "TouchECG"), In("@ID", CloudSqlDbType.Int64, patientID),
+                In("@DateRecorded", CloudSqlDbType.Int64, now), In("@DateOffset", CloudSqlDbType.Int32, 600), In("@DateUploaded", CloudSqlDbType.Int64, now),
+                In("@Comments", CloudSqlDbType.Blob, Encrypt(Encoding.UTF8.GetBytes("sinus rhythm"))), In("@PatientDetails", CloudSqlDbType.VarBinary, Encrypt(patient.Details)),
+                In("@Other", CloudSqlDbType.Blob, null), In("@IsStatTest", CloudSqlDbType.Byte, 0), In("@FileCount", CloudSqlDbType.Int32, files.Length), success);
+            Assert.AreEqual((sbyte)1, success.Value);
+            for (int i = 0; i < files.Length; i++)
+                CloudSqlMisc.OpenNonQuery("UploadTestFile2", null, In("@SiteID", CloudSqlDbType.VarChar, SiteID), In("@WeakHashKey", CloudSqlDbType.Binary, weakHashKey),
+                    In("@ID", CloudSqlDbType.Int64, patientID), In("@DateRecorded", CloudSqlDbType.Int64, now), In("@FileName", CloudSqlDbType.VarChar, files[i].Name),
+                    In("@TestFile", CloudSqlDbType.MediumBlob, Encrypt(files[i].Content)), In("@IsFirst", CloudSqlDbType.Byte, i == 0 ? 1 : 0),
+                    In("@IsLast", CloudSqlDbType.Byte, i == files.Length - 1 ? 1 : 0), success);
+            return patientID.Value;
+        }
+
+        private static ScheduledTest NewPatient() => new ScheduledTest("Ann" + Guid.NewGuid().ToString("N").Substring(0, 6), "Tester", new DateTime(1961, 7, 19)) { Gender = ScheduledTest.GenderEnum.Female, Height = 170, Weight = 70 };
+
+        private ScheduledTest FindTest(long patientID, bool includeArchived) => Cloud.GetTestInfo(null, includeArchived, false)?.SingleOrDefault(t => t.ID == patientID);
+
+        /// <summary>
+        /// The files downloaded into the test's folder (below it whether or not MONO_IOMAP turns
+        /// the program's "\PDF" into a subfolder).
+        /// </summary>
+        private string[] FilesIn(string pattern) => Directory.GetFiles(Folder, pattern, SearchOption.AllDirectories);
+
+        private static void RunRenmera(string args)
+        {
+            using (Process process = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(OutFolder, "RenmeraStandIn.exe")}\" {args}") { UseShellExecute = false }))
+                Assert.IsTrue(process.WaitForExit(30000));
+        }
+
+        [Test]
+        public void Login_WithTheSavedCredentials_TakesTheSiteKeyAndRegistersThisServer()
+        {
+            CloudSqlMisc.OpenNonQuery("DELETE FROM `Device` WHERE `DeviceID` = @DeviceID AND `Program` = 'valrarix-server';", null, In("@DeviceID", CloudSqlDbType.VarBinary, Shared.ComputerID));
+
+            Assert.IsTrue(Cloud.Login(Cloud.LoginUIEnum.Silent));
+
+            Assert.AreEqual(SiteID, Settings.SiteID);
+            CollectionAssert.AreEqual(SiteKey, Settings.GetKey());
+            Assert.AreEqual(1L, Convert.ToInt64(CloudSqlMisc.OpenScalar("SELECT COUNT(*) FROM `Device` WHERE `DeviceID` = @DeviceID AND `Program` = 'valrarix-server' AND `SiteID` = @SiteID;", null,
+                In("@DeviceID", CloudSqlDbType.VarBinary, Shared.ComputerID), In("@SiteID", CloudSqlDbType.VarChar, SiteID))));
+        }
+
+        [Test]
+        public void Login_WithCredentialsTheCloudRefuses_FailsAndForgetsThem()
+        {
+            SaveCredentials(RandomBytes(32));
+
+            Assert.IsFalse(Cloud.Login(Cloud.LoginUIEnum.Silent));
+
+            Assert.IsNull(Settings.SiteID);
+            Assert.IsFalse(File.Exists(CredentialsPath));
+        }
+
+        [Test]
+        public void SyncroniseSettings_ASettingTheCloudLocks_IsTakenAndCannotBeChangedHere()
+        {
+            Assert.IsTrue(Cloud.Login(Cloud.LoginUIEnum.Silent));
+            CloudSqlParameter device = In("@DeviceID", CloudSqlDbType.VarBinary, Shared.ComputerID);
+            CloudSqlMisc.OpenNonQuery("INSERT INTO `SmallDeviceSettings` (`DeviceID`, `Program`, `Setting`, `State`, `Value`) VALUES (@DeviceID, 'valrarix-server', 'IsRenmeraIntegrated', 2, 0) " +
+                "ON DUPLICATE KEY UPDATE `State` = 2, `Value` = 0;", null, device);
+            try
+            {
+                Assert.IsTrue(Settings.SyncroniseSettings());
+                Settings.GetSettings();
+                Assert.AreEqual(false, Settings.GetSetting(Settings.SettingsEnum.IsRenmeraIntegrated));
+
+                Settings.SetSetting(Settings.SettingsEnum.IsRenmeraIntegrated, true);
+                Assert.AreEqual(false, Settings.GetSetting(Settings.SettingsEnum.IsRenmeraIntegrated));
+            }
+            finally
+            {
+                CloudSqlMisc.OpenNonQuery("DELETE FROM `SmallDeviceSettings` WHERE `DeviceID` = @DeviceID AND `Program` = 'valrarix-server';", null, device);
+            }
+        }
+
+        [Test]
+        public void GetTestInfo_ListsAnUploadedTestWithThePatientsDetails()
+        {
+            ScheduledTest patient = NewPatient();
+            long id = UploadECG(patient, null, ("pdf", RandomBytes(100)));
+            Assert.IsTrue(Cloud.Login(Cloud.LoginUIEnum.Silent));
+
+            ScheduledTest listed = FindTest(id, false);
+
+            Assert.IsNotNull(listed);
+            Assert.AreEqual(ScheduledTest.TypeEnum.ECG, listed.Type);
+            Assert.AreEqual(patient.FirstName, listed.FirstName);
+            Assert.AreEqual(patient.DateOfBirth, listed.DateOfBirth);
+            Assert.AreEqual("sinus rhythm", listed.Comments);
+            Assert.AreEqual(600, listed.Offset);
+        }
+
+        /// <summary>
+        /// The automatic download of the service (and the Download All button): with the ECG
+        /// import setting at its default (PDF), only the PDF is written, with its XML sidecar,
+        /// and the test is archived in the cloud.
+        /// </summary>
+        [Test]
+        public void DownloadAll_WritesThePdfAndXmlAndArchivesTheTest()
+        {
+            byte[] pdf = RandomBytes(2000);
+            long id = UploadECG(NewPatient(), null, ("pdf", pdf), ("scp", RandomBytes(300)));
+            Assert.IsTrue(Cloud.Login(Cloud.LoginUIEnum.Silent));
+
+            Cloud.DownloadAll(true, true);
+
+            string written = FilesIn("*.pdf").Single(f => f.Contains("- " + id + "-"));
+            CollectionAssert.AreEqual(pdf, File.ReadAllBytes(written));
+            Assert.IsEmpty(FilesIn("*.scp"));
+            Assert.AreEqual(1, FilesIn("*.xml").Count(f => f.Contains("- " + id + "-")));
+            Assert.IsNull(FindTest(id, false));
+            Assert.IsTrue(FindTest(id, true).IsArchived);
+        }
+
+        /// <summary>
+        /// One of the test's files arrives corrupted three times: the download fails, the file
+        /// is not written and the test is not archived.
+        /// </summary>
+        [Test]
+        public void DownloadTest_AFileCorruptedOnTheWay_ThrowsAndIsNotWritten()
+        {
+            long id = UploadECG(NewPatient(), null, ("pdf", RandomBytes(500)), ("scp", RandomBytes(300)));
+            CloudSqlParameter patientID = In("@ID", CloudSqlDbType.Int64, id);
+            CloudSqlMisc.OpenNonQuery("UPDATE `TestFile` SET `Hash` = UNHEX(SHA2('other', 512)) WHERE `PatientID` = @ID AND `Name` = 'scp';", null, patientID);
+            Settings.SetSetting(Settings.SettingsEnum.ECGImport, (byte)0);
+            Settings.SaveSettings();
+            Assert.IsTrue(Cloud.Login(Cloud.LoginUIEnum.Silent));
+            try
+            {
+                Assert.Throws<InvalidDataException>(() => Cloud.DownloadTest(FindTest(id, false), true, true));
+
+                Assert.IsEmpty(FilesIn("*.scp"));
+                Assert.IsFalse(FindTest(id, false).IsArchived);
+            }
+            finally
+            {
+                // Later downloads of the whole site would stop at it.
+                CloudSqlMisc.OpenNonQuery("DELETE FROM `Test` WHERE `PatientID` = @ID;", null, patientID);
+            }
+        }
+
+        [Test]
+        public void SaveXml_ThenTheXmlConstructor_GivesTheSameTest()
+        {
+            ScheduledTest test = NewPatient();
+            test.Type = ScheduledTest.TypeEnum.Spirometry;
+            test.ID = 77;
+            test.EMRID = "E77";
+            test.DateComplete = new DateTime(2024, 2, 3, 4, 5, 6, DateTimeKind.Utc);
+            test.Comments = "post bronchodilator";
+            test.Files.Add(Path.Combine(Folder, "a.pdf"));
+            string path = Path.Combine(Folder, "test.xml");
+
+            test.SaveXml(path);
+            ScheduledTest read = new ScheduledTest(path);
+
+            Assert.AreEqual(test.ToString(), read.ToString());
+            CollectionAssert.AreEqual(test.IdentityHash, read.IdentityHash);
+            Assert.AreEqual(test.Type, read.Type);
+            Assert.AreEqual(test.DateComplete, read.DateComplete);
+            Assert.AreEqual(test.Comments, read.Comments);
+            CollectionAssert.AreEqual(test.Files, read.Files);
+        }
+
+        /// <summary>
+        /// The service as mono-service runs it: its timer downloads the site's tests at once
+        /// (frequency 2, every interval), "-l" re-reads the settings, and "--startup" sets the
+        /// client's start with Windows for all users.
+        /// </summary>
+        [Test]
+        public void Service_DownloadsOnItsTimerAndAnswersItsPipe()
+        {
+            byte[] pdf = RandomBytes(700);
+            long id = UploadECG(NewPatient(), null, ("pdf", pdf));
+            Assert.IsTrue(Cloud.Login(Cloud.LoginUIEnum.Silent));
+            Settings.SetSetting(Settings.SettingsEnum.AutoDownloadFrequency, (byte)2);
+            Settings.SaveSettings();
+            bool wasIntegrated = Shared.IsServerIntegrated;
+            Shared.IsServerIntegrated = true;
+            string lockFile = Path.Combine(Folder, "service.lock");
+            try
+            {
+                using (Process service = Process.Start(new ProcessStartInfo("mono-service", $"-l:\"{lockFile}\" -d:\"{OutFolder}\" VALRARIXService.exe") { UseShellExecute = false }))
+                    service.WaitForExit(10000);
+                var waited = Stopwatch.StartNew();
+                while (FindTest(id, true)?.IsArchived != true && waited.ElapsedMilliseconds < 60000)
+                    Thread.Sleep(200);
+
+                CollectionAssert.AreEqual(pdf, File.ReadAllBytes(FilesIn("*.pdf").Single(f => f.Contains("- " + id + "-"))));
+                Assert.IsNull(Shared.SendServiceRequest("-l"));
+                // The service answers one request a connection and then makes its pipe anew. A
+                // client that connects again at once, under Mono, reaches the old pipe as it closes.
+                Thread.Sleep(1000);
+                Assert.AreEqual("True", Shared.SendServiceRequest("--startup YesButMinimized"));
+                using (RegistryKey run = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run"))
+                    StringAssert.EndsWith(" -m", (string)run.GetValue("valrarix-client"));
+                Thread.Sleep(1000);
+                Assert.AreEqual("True", Shared.SendServiceRequest("--startup No"));
+                using (RegistryKey run = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run"))
+                    Assert.IsNull(run?.GetValue("valrarix-client"));
+            }
+            finally
+            {
+                // mono-service ends the service (OnStop) on SIGTERM.
+                if (File.Exists(lockFile))
+                    using (Process service = Process.GetProcessById(int.Parse(File.ReadAllText(lockFile).Trim())))
+                    using (Process kill = Process.Start(new ProcessStartInfo("kill", service.Id.ToString()) { UseShellExecute = false }))
+                    {
+                        kill.WaitForExit();
+                        if (!service.WaitForExit(10000))
+                            service.Kill();
+                    }
+                Shared.IsServerIntegrated = wasIntegrated;
+            }
+        }
+
+        /// <summary>
+        /// The sidebar's ECG button for the patient open in Renmera, whose ECG the server had
+        /// scheduled on a client and the client has uploaded: the test comes from the cloud
+        /// (EMRIntegration.HandleEMRTest), its PDF is filed in the patient's images in Renmera
+        /// and the test is archived.
+        /// </summary>
+        [Test]
+        public void Sidebar_ECGOfTheOpenPatient_IsFiledInRenmeraAndArchived()
+        {
+            string renmera = Path.Combine(Folder, "Renmera");
+            int port = 20000 + new Random().Next(20000);
+            string downloads = Path.GetFullPath(Settings.DEFAULT_DOWNLOAD_FOLDER);
+            bool hadDownloads = Directory.Exists(downloads);
+            Process standIn = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(OutFolder, "RenmeraStandIn.exe")}\" serve http://127.0.0.1:{port}/soap/IPatientWebService \"{renmera}\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            try
+            {
+                standIn.StandardOutput.ReadLine();
+                RunRenmera("open 4242 Jane Sidebar 1970-03-04 Female");
+
+                // The server scheduled the ECG of Renmera's patient 4242 on a client, which
+                // performed it and uploaded it for the patient the cloud made.
+                Assert.IsTrue(Cloud.Login(Cloud.LoginUIEnum.Silent));
+                ScheduledTest scheduled = new ScheduledTest("Jane", "Sidebar", new DateTime(1970, 3, 4)) { EMR = "Renmera", EMRID = "4242", Type = ScheduledTest.TypeEnum.ECG, Gender = ScheduledTest.GenderEnum.Female };
+                scheduled.TargetMachineID = RegisterClientDevice(RandomBytes(32));
+                Assert.IsTrue(Cloud.ScheduleTest(scheduled, false));
+                long id = Convert.ToInt64(CloudSqlMisc.OpenScalar("SELECT `ID` FROM `Patient` WHERE `SiteID` = @SiteID AND `EMRID` = '4242';", null, In("@SiteID", CloudSqlDbType.VarChar, SiteID)));
+                byte[] pdf = RandomBytes(900);
+                UploadECG(scheduled, id, ("pdf", pdf));
+
+                Program.Integration = new RenmeraIntegration();
+                using (Background sidebar = new Background())
+                {
+                    sidebar.Show();
+                    Application.DoEvents();
+                    sidebar.Controls.Find("pnlButtons", false)[0].Controls.OfType<Button>().Single(b => b.Text == "ECG").PerformClick();
+                }
+
+                string filed = Directory.GetFiles(Path.Combine(renmera, "4242", "Images"), "*.pdf").Single();
+                CollectionAssert.AreEqual(pdf, File.ReadAllBytes(filed));
+                Assert.IsTrue(FindTest(id, true).IsArchived);
+            }
+            finally
+            {
+                standIn.Kill();
+                standIn.WaitForExit(10000);
+                RunRenmera("remove");
+                // Under Mono the common documents folder is "", so the program downloads into
+                // "VALRARIX Downloads" (with MONO_IOMAP its subfolders, else "...\PDF" beside it).
+                if (!hadDownloads)
+                    foreach (string made in Directory.GetDirectories(Path.GetDirectoryName(downloads), Path.GetFileName(downloads) + "*"))
+                        if (Directory.Exists(made))
+                            Directory.Delete(made, true);
+            }
+        }
+    }
+}
