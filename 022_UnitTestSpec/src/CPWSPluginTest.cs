@@ -11,8 +11,7 @@ namespace UnitTestSpec
     /// <summary>
     /// The CardioPerfect plug-in (011), loaded from out/ as the client loads it, against the
     /// stand-in CardioPerfect, GDT Interface and File Link plugin (stubs/devices/CardioPerfect,
-    /// built into out/devices/CardioPerfect/), installed as register-ecg.sh installs them. Its
-    /// install check keeps what it found for the process, so the not-installed case runs first.
+    /// built into out/devices/CardioPerfect/), installed as register-ecg.sh installs them.
     /// </summary>
     class CPWSPluginTest
     {
@@ -52,14 +51,14 @@ namespace UnitTestSpec
             }
         }
 
-        [Test, Order(0)]
+        [Test]
         public void NotInstalled_IsNotOffered()
         {
             Install(false);
-            Assert.IsNull(ECGPluginTest.Load(CPWSPlugin));
+            Assert.IsFalse(ECGPluginTest.IsOfferedInFreshDomain(CPWSPlugin));
         }
 
-        [Test, Order(1)]
+        [Test]
         public void Installed_PointsTheGDTInterfaceAndFileLinkAtVALRARIX()
         {
             Install(true);
@@ -82,7 +81,7 @@ namespace UnitTestSpec
         /// its process name; then it waits (60 s) for CardioPerfect's window, which the UI
         /// Automation stand-in's empty desktop never shows, gives up and closes CardioPerfect.
         /// </summary>
-        [Test, Order(2)]
+        [Test]
         public void Perform_WithoutCardioPerfectsWindow_GivesUpAndClosesIt()
         {
             Install(true);

@@ -34,6 +34,34 @@ namespace UnitTestSpec
             return software.IsInstalled() ? software : null;
         }
 
+        /// <summary>
+        /// Whether the client would offer the plug-in, asked in a fresh application domain: some
+        /// plug-ins keep what their install check found for the whole process.
+        /// </summary>
+        internal static bool IsOfferedInFreshDomain(string plugin)
+        {
+            AppDomain domain = AppDomain.CreateDomain(plugin, null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.SetData("plugin", Path.Combine(Out, plugin));
+                domain.DoCallBack(IsOfferedHere);
+                return (bool)domain.GetData("offered");
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        static void IsOfferedHere()
+        {
+            AppDomain domain = AppDomain.CurrentDomain;
+            Type type = Assembly.LoadFrom((string)domain.GetData("plugin")).GetExportedTypes().Single(t => typeof(DeviceSoftware).IsAssignableFrom(t) && !t.IsAbstract);
+            var software = (DeviceSoftware)type.GetConstructor(new[] { typeof(Func<string, string>), typeof(Func<string, string>), typeof(string), typeof(Action<int, string>) })
+                .Invoke(new object[] { (Func<string, string>)(id => id), (Func<string, string>)(id => id), null, null });
+            domain.SetData("offered", software.IsInstalled());
+        }
+
         internal static T NewTest<T>(DeviceSoftware software, TestTypeEnum type) where T : Test
         {
             var test = (T)software.CreateTest(type);
@@ -149,11 +177,11 @@ namespace UnitTestSpec
             using (var key = Registry.LocalMachine.CreateSubKey(ECGProKey)) key.SetValue("Path", Path.Combine(Devices, "s05Main"));
         }
 
-        [Test, Order(0)]
+        [Test]
         public void ECGPro_NotInstalled_IsNotOffered()
         {
             InstallECGPro(false);
-            Assert.IsNull(Load(ECGProPlugin));
+            Assert.IsFalse(IsOfferedInFreshDomain(ECGProPlugin));
         }
 
         [Test]
