@@ -249,7 +249,10 @@ namespace SolsaRix
             Albanian,
             Algerian,
             Israeli,
-            SriLankan
+            SriLankan,
+            White,
+            NotProvided,
+            PreferNotToSay
         };
         
         public string EMRID;

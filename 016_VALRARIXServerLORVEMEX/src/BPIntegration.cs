@@ -43,10 +43,10 @@ namespace VALRARIX.Server.LORVEMEX
 			if (!Enum.TryParse(copyMe.Gender.ToString(), out ScheduledTest.GenderEnum gender))
 				gender = 0;
 			adjustMe.Gender = gender;
-			// AutoBp has no same-named ScheduledTest type, so it maps to BloodPressure; every
+			// BP has no same-named ScheduledTest type, so it maps to ABPM; every
 			// other type must share a name, or Enum.Parse throws ArgumentException.
-			if (copyMe.Type == SolsaRix.Test.TypeEnum.AutoBp)
-				adjustMe.Type = ScheduledTest.TypeEnum.BloodPressure;
+			if (copyMe.Type == SolsaRix.Test.TypeEnum.BP)
+				adjustMe.Type = ScheduledTest.TypeEnum.ABPM;
 			else
 				adjustMe.Type = (ScheduledTest.TypeEnum)Enum.Parse(typeof(ScheduledTest.TypeEnum), copyMe.Type.ToString());
 			adjustMe.DateUploaded = copyMe.DateUploaded;
@@ -65,13 +65,13 @@ namespace VALRARIX.Server.LORVEMEX
 
 			switch (copyMe.Race)
 			{
-				case SolsaRix.Test.RaceEnum.AboriginalOrTorresStraitIslanderOrig:
-				case SolsaRix.Test.RaceEnum.AboriginalOnly:
-				case SolsaRix.Test.RaceEnum.TorresStraitIslanderOnly:
+				case SolsaRix.Test.RaceEnum.ATSI:
+				case SolsaRix.Test.RaceEnum.Aboroginal:
+				case SolsaRix.Test.RaceEnum.TSI:
 				case SolsaRix.Test.RaceEnum.Other:
 					adjustMe.Race = ScheduledTest.RaceEnum.AboriginalTorresStraitIslander;
 					break;
-				case SolsaRix.Test.RaceEnum.MaoriMaoriPasifika:
+				case SolsaRix.Test.RaceEnum.Maori:
 					adjustMe.Race = ScheduledTest.RaceEnum.MaoriPasifika;
 					break;
 				case SolsaRix.Test.RaceEnum.White:
@@ -103,10 +103,10 @@ namespace VALRARIX.Server.LORVEMEX
 			if (copyMe.TestDateTime != DateTime.MinValue)
 				adjustMe.DateComplete = copyMe.TestDateTime;
 
-			// SmokingStatus stays null for NotSet or for a value with no same-named SmokingEnum
+			// SmokingStatus stays null for Unknown or for a value with no same-named SmokingEnum
 			// member.
 			adjustMe.SmokingStatus = null;
-			if (copyMe.SmokingStatus != SolsaRix.Test.SmokingStatusEnum.NotSet)
+			if (copyMe.SmokingStatus != SolsaRix.Test.SmokingStatusEnum.Unknown)
 				if (Enum.TryParse(copyMe.SmokingStatus.ToString(), out DeviceInterfaces.SmokingEnum smoking))
 					adjustMe.SmokingStatus = smoking;
 		}
@@ -139,10 +139,10 @@ namespace VALRARIX.Server.LORVEMEX
 			// Gender and non-blood-pressure types are matched by enum name, so a value with no
 			// same-named member makes Enum.Parse throw.
 			adjustMe.Gender = (SolsaRix.Test.GenderEnum)Enum.Parse(typeof(SolsaRix.Test.GenderEnum), copyMe.Gender.ToString());
-			if (copyMe.Type == ScheduledTest.TypeEnum.BloodPressure)
+			if (copyMe.Type == ScheduledTest.TypeEnum.ABPM)
 			{
 				adjustMe.Device = "VALRARIX ABPM";
-				adjustMe.Type = SolsaRix.Test.TypeEnum.AutoBp;
+				adjustMe.Type = SolsaRix.Test.TypeEnum.BP;
 			}
 			else
 			{
@@ -170,7 +170,7 @@ namespace VALRARIX.Server.LORVEMEX
 			// The file list is copied into a new list, so later changes to one side's list don't
 			// affect the other.
 			adjustMe.DataFiles = copyMe.Files == null ? null : new List<string>(copyMe.Files);
-			adjustMe.SmokingStatus = SolsaRix.Test.SmokingStatusEnum.NotSet;
+			adjustMe.SmokingStatus = SolsaRix.Test.SmokingStatusEnum.Unknown;
 			if (copyMe.SmokingStatus != null)
 				if (Enum.TryParse(copyMe.SmokingStatus.Value.ToString(), out SolsaRix.Test.SmokingStatusEnum smokingEnum))
 					adjustMe.SmokingStatus = smokingEnum;
@@ -183,7 +183,7 @@ namespace VALRARIX.Server.LORVEMEX
 		public override Dictionary<Enum, ScheduledTest.RaceEnum> GuaranteedRacialMappings =>
 		new Dictionary<Enum, ScheduledTest.RaceEnum>
 		{
-			{ SolsaRix.Test.RaceEnum.NeitherAboriginalNorTorresStraitIslander, ScheduledTest.RaceEnum.NotSet},
+			{ SolsaRix.Test.RaceEnum.NonATSI, ScheduledTest.RaceEnum.NotSet},
 			{ SolsaRix.Test.RaceEnum.NotProvided, ScheduledTest.RaceEnum.NotSet},
 			{ SolsaRix.Test.RaceEnum.PreferNotToSay, ScheduledTest.RaceEnum.NotSet}
 		};
@@ -248,11 +248,11 @@ namespace VALRARIX.Server.LORVEMEX
 				case ScheduledTest.TypeEnum.Spirometry:
 					shortDescription = "Spirometry";
 					break;
-				case ScheduledTest.TypeEnum.BloodPressure:
+				case ScheduledTest.TypeEnum.ABPM:
 					shortDescription = "Blood Pressure";
 					break;
 				default:
-					// Only ECG, Spirometry and BloodPressure are handled; any other type throws
+					// Only ECG, Spirometry and ABPM are handled; any other type throws
 					// before anything is stored.
 					throw new NotImplementedException("Not implemented for tests of type " + test.Type + ".");
 			}

@@ -13,6 +13,7 @@ using System.Threading;
 using System.Windows.Forms;
 using VALRARIX;
 using VALRARIX.Server;
+using VALRARIX.Server.LORVEMEX;
 using VALRARIX.Server.RenmeraSidebar;
 
 namespace UnitTestSpec
@@ -381,6 +382,46 @@ namespace UnitTestSpec
         }
 
         /// <summary>
+        /// Best Practice asks LORVEMEX for an ECG of its patient 5150, whose ECG the server had
+        /// scheduled and the client has uploaded: the test comes from the cloud, goes back to
+        /// Best Practice with its file, and is archived once Best Practice has kept it.
+        /// </summary>
+        [Test]
+        public void LORVEMEX_BestPracticesECG_ComesFromTheCloudAndIsConcluded()
+        {
+            Assert.IsTrue(Cloud.Login(Cloud.LoginUIEnum.Silent));
+            ScheduledTest scheduled = new ScheduledTest("Bob", "Practice", new DateTime(1955, 1, 2)) { EMR = "Best Practice", EMRID = "5150", Type = ScheduledTest.TypeEnum.ECG, Gender = ScheduledTest.GenderEnum.Male };
+            scheduled.TargetMachineID = RegisterClientDevice(RandomBytes(32));
+            Assert.IsTrue(Cloud.ScheduleTest(scheduled, false));
+            long id = Convert.ToInt64(CloudSqlMisc.OpenScalar("SELECT `ID` FROM `Patient` WHERE `SiteID` = @SiteID AND `EMRID` = '5150';", null, In("@SiteID", CloudSqlDbType.VarChar, SiteID)));
+            byte[] pdf = RandomBytes(800);
+            UploadECG(scheduled, id, ("pdf", pdf));
+            string downloads = Settings.DEFAULT_DOWNLOAD_FOLDER;
+            bool hadDownloads = Directory.Exists(downloads);
+            try
+            {
+                BPIntegration integration = new BPIntegration();
+                var bpTest = new SolsaRix.Test { EMRID = "5150", FirstName = "Bob", LastName = "Practice", BirthDate = new DateTime(1955, 1, 2), Type = SolsaRix.Test.TypeEnum.ECG, Gender = SolsaRix.Test.GenderEnum.Male };
+
+                var tests = integration.HandleTest(bpTest);
+                SolsaRix.Test returned = integration.ConvertToEMRTest(tests.Single());
+                integration.ConcludeTest(tests);
+
+                Assert.AreEqual("5150", returned.EMRID);
+                Assert.AreEqual("VALRARIX", returned.Device);
+                CollectionAssert.AreEqual(pdf, File.ReadAllBytes(returned.DataFiles.Single()));
+                Assert.IsTrue(FindTest(id, true).IsArchived);
+            }
+            finally
+            {
+                if (!hadDownloads)
+                    foreach (string made in Directory.GetDirectories(Path.GetDirectoryName(downloads), Path.GetFileName(downloads) + "*"))
+                        if (Directory.Exists(made))
+                            Directory.Delete(made, true);
+            }
+        }
+
+        /// <summary>
         /// The sidebar's ECG button for the patient open in Renmera, whose ECG the server had
         /// scheduled on a client and the client has uploaded: the test comes from the cloud
         /// (EMRIntegration.HandleEMRTest), its PDF is filed in the patient's images in Renmera
@@ -432,6 +473,56 @@ namespace UnitTestSpec
                     foreach (string made in Directory.GetDirectories(Path.GetDirectoryName(downloads), Path.GetFileName(downloads) + "*"))
                         if (Directory.Exists(made))
                             Directory.Delete(made, true);
+            }
+        }
+    }
+
+    /// <summary>
+    /// How LORVEMEX (016) reads Best Practice's ethnicity into the race that the test's
+    /// demographics carry.
+    /// </summary>
+    class LORVEMEXRaceTest
+    {
+        [TestCase(SolsaRix.Test.RaceEnum.ATSI, ScheduledTest.RaceEnum.AboriginalTorresStraitIslander)]
+        [TestCase(SolsaRix.Test.RaceEnum.Maori, ScheduledTest.RaceEnum.MaoriPasifika)]
+        [TestCase(SolsaRix.Test.RaceEnum.Chinese, ScheduledTest.RaceEnum.Default)]
+        [TestCase(SolsaRix.Test.RaceEnum.English, ScheduledTest.RaceEnum.NotSet)]
+        public void BestPracticesEthnicity_GivesTheRace(SolsaRix.Test.RaceEnum ethnicity, ScheduledTest.RaceEnum race)
+        {
+            var bpTest = new SolsaRix.Test { EMRID = "1", FirstName = "A", LastName = "B", BirthDate = new DateTime(1980, 1, 1), Type = SolsaRix.Test.TypeEnum.ECG, Race = ethnicity };
+
+            Assert.AreEqual(race, new BPIntegration().ConvertToScheduledTest(bpTest).Race);
+        }
+
+        /// <summary>
+        /// Best Practice's "not provided" answers need no question: MakeValid takes NotSet
+        /// without asking for race.
+        /// </summary>
+        [Test]
+        public void AnEthnicityNotProvided_IsNotAskedFor()
+        {
+            var asked = new AskingScheduledTest();
+            string file = Path.Combine(Path.GetTempPath(), "LORVEMEXRaceTest_" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                Assert.IsTrue(asked.MakeValid(file, SolsaRix.Test.RaceEnum.NotProvided, new BPIntegration().GuaranteedRacialMappings));
+                Assert.AreEqual(ScheduledTest.RaceEnum.NotSet, asked.Race);
+                Assert.AreEqual(DeviceInterfaces.DemographicEnum.None, asked.Asked & DeviceInterfaces.DemographicEnum.race);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        private class AskingScheduledTest : ScheduledTest
+        {
+            public DeviceInterfaces.DemographicEnum Asked;
+            public AskingScheduledTest() : base("A", "B", new DateTime(1980, 1, 1)) { Height = 170; Weight = 70; Gender = GenderEnum.Male; }
+            protected override bool ShowDemographicsForm(DeviceInterfaces.DemographicEnum necessaryDemographics)
+            {
+                Asked = necessaryDemographics;
+                return true;
             }
         }
     }
