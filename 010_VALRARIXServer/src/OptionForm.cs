@@ -42,7 +42,7 @@ namespace VALRARIX.Server
 				// controls. Nothing is saved until Save is pressed.
 				getSetting = delegate (Settings.SettingsEnum setting)
 				{
-					return defaultSettings[setting];
+					return defaultSettings[setting].Value;
 				};
 			}
 			else
