@@ -57,11 +57,11 @@ namespace BobsMethods
             {
                 if (nullable && !reader.ReadBoolean())
                     return null;
-                int length = reader.ReadInt32();
-                // A wrong key decrypts the length to garbage before the padding check is reached.
-                if (length < 0 || length > data.Length)
-                    throw new CryptographicException("The data did not decrypt with this key");
-                return reader.ReadBytes(length);
+                using (var bytes = new MemoryStream())
+                {
+                    reader.BaseStream.CopyTo(bytes);
+                    return bytes.ToArray();
+                }
             }
         }
     }

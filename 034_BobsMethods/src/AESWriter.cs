@@ -54,13 +54,14 @@ namespace BobsMethods
                 Write(value.Value.Ticks);
         }
 
+        /// <summary>
+        /// The bytes as they are, up to the end of the data (as Misc.Encrypt writes them), so the
+        /// client reads the test files that Save wrote with Misc.Encrypt through AESReader.Decode.
+        /// </summary>
         public void Write(byte[] value, bool nullable)
         {
             if (WritePresence(value != null, nullable))
-            {
-                Write(value.Length);
                 Write(value);
-            }
         }
 
         private bool WritePresence(bool hasValue, bool nullable)
