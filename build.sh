@@ -10,3 +10,6 @@ for c in stubs/win32/*.c; do
 done
 # The notification-area stand-in (stubs/tray): a system tray for Xvfb, out/tray.
 gcc -O2 -Wall -o out/tray stubs/tray/tray.c -lX11
+# The package inside 013's SelfUnzip.exe is the suite as built: staged from out/ now that
+# everything is there, and built into SelfUnzip.exe again.
+dotnet build 013_SelfUnzip/SelfUnzip.csproj -c Debug -nologo -v q -p:StagePackage=true
