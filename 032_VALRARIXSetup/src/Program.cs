@@ -704,7 +704,7 @@ namespace VALRARIX.Setup
                 {
                     isInjected_bpECG = BestPractice.IsIntegrated(SolsaRix.Test.TypeEnum.ECG, VALRARIX.Server.Settings.BESTPRACTICE_INTEGRATION_PATH);
                     isInjected_bpSpiro = BestPractice.IsIntegrated(SolsaRix.Test.TypeEnum.Spirometry, VALRARIX.Server.Settings.BESTPRACTICE_INTEGRATION_PATH);
-                    isInjected_bpMonitor = BestPractice.IsIntegrated(SolsaRix.Test.TypeEnum.BloodPressure, VALRARIX.Server.Settings.BESTPRACTICE_INTEGRATION_PATH);
+                    isInjected_bpMonitor = BestPractice.IsIntegrated(SolsaRix.Test.TypeEnum.BP, VALRARIX.Server.Settings.BESTPRACTICE_INTEGRATION_PATH);
                     bpInjectECG = new SetupInclusion("Best Practice Integration (ECG)", isInjected_bpECG.Value, true);
                     bpInjectSpiro = new SetupInclusion("Best Practice Integration (Spirometry)", isInjected_bpSpiro.Value, true);
                     bpInjectMonitor = new SetupInclusion("Best Practice Integration (Blood Pressure)", isInjected_bpMonitor.Value, true);
@@ -748,9 +748,9 @@ namespace VALRARIX.Setup
                         }
                         // The call comes before "|| errorsOccurrred" so each integration is always
                         // attempted, even after an earlier failure.
-                        errorsOccurrred = !IntegrateWithBestPractice(SolsaRix.Test.TypeEnum.ECG, VALRARIX.Server.Settings.SettingsEnum.bpInjectECGBIT, "Best Practice (for ECGs)", bpInjectECG, hasRepaired, isInjected_bpECG) || errorsOccurrred;
-                        errorsOccurrred = !IntegrateWithBestPractice(SolsaRix.Test.TypeEnum.Spirometry, VALRARIX.Server.Settings.SettingsEnum.bpInjectSpiroBIT, "Best Practice (for Spirometries)", bpInjectSpiro, hasRepaired, isInjected_bpSpiro) || errorsOccurrred;
-                        errorsOccurrred = !IntegrateWithBestPractice(SolsaRix.Test.TypeEnum.BloodPressure, VALRARIX.Server.Settings.SettingsEnum.bpInjectBpBIT, "Best Practice (for Blood Pressure tests)", bpInjectMonitor, hasRepaired, isInjected_bpMonitor) || errorsOccurrred;
+                        errorsOccurrred = !IntegrateWithBestPractice(SolsaRix.Test.TypeEnum.ECG, VALRARIX.Server.Settings.SettingsEnum.IsBPECGIntegrated, "Best Practice (for ECGs)", bpInjectECG, hasRepaired, isInjected_bpECG) || errorsOccurrred;
+                        errorsOccurrred = !IntegrateWithBestPractice(SolsaRix.Test.TypeEnum.Spirometry, VALRARIX.Server.Settings.SettingsEnum.IsBPSpiroIntegrated, "Best Practice (for Spirometries)", bpInjectSpiro, hasRepaired, isInjected_bpSpiro) || errorsOccurrred;
+                        errorsOccurrred = !IntegrateWithBestPractice(SolsaRix.Test.TypeEnum.BP, VALRARIX.Server.Settings.SettingsEnum.IsBPABPMIntegrated, "Best Practice (for Blood Pressure tests)", bpInjectMonitor, hasRepaired, isInjected_bpMonitor) || errorsOccurrred;
                     }
                     if (Renmera.IsInstalled())
                     {
@@ -760,13 +760,13 @@ namespace VALRARIX.Setup
                             {
                                 SetupInterface.UpdateStep("Integrate with Renmera", null);
                                 Renmera.Integrate(VALRARIX.Server.Settings.RENMERA_BACKGROUND_PATH, !Shared.IsSystemUser, null, null);
-                                VALRARIX.Server.Settings.SetSetting(VALRARIX.Server.Settings.SettingsEnum.renmeraInjectBIT, true, true);
+                                VALRARIX.Server.Settings.SetSetting(VALRARIX.Server.Settings.SettingsEnum.IsRenmeraIntegrated, true, true);
                             }
                             else if (isInjected_renmera == true)
                             {
                                 SetupInterface.UpdateStep("Remove integration with Renmera", null);
                                 Renmera.DisintegrateBackground(VALRARIX.Server.Settings.RENMERA_BACKGROUND_PATH);
-                                VALRARIX.Server.Settings.SetSetting(VALRARIX.Server.Settings.SettingsEnum.renmeraInjectBIT, false, true);
+                                VALRARIX.Server.Settings.SetSetting(VALRARIX.Server.Settings.SettingsEnum.IsRenmeraIntegrated, false, true);
                             }
                         }
                         catch (Exception ex)
@@ -853,7 +853,7 @@ namespace VALRARIX.Setup
 
             AddToRegistry();
             if (DoInstallClient == true)
-                VALRARIX.Client.Settings.SetVersion();
+                VALRARIX.Client.Settings.SetVersion(null);
             SetupInterface.FinishStep("Finalised install", true);
             if (!IsRunningFromProgramFolder)
                 WasPackageSuccessful = true;
@@ -931,7 +931,7 @@ namespace VALRARIX.Setup
             if (DoInstallClient != false && DoInstallServer != false)
                 throw new InvalidOperationException($"{nameof(PerformUninstall)} expects at least one component to be set for uninstalling");
             if (DoInstallClient == false)
-                ClearProcesses("VALRARIXProcessRestarter");
+                ClearProcesses("TalriVex");
             // The variable is named the opposite of the question: Yes means keep settings, so
             // deleteSettings is true when settings are kept and the block below is skipped.
             bool deleteSettings = DialogResult.Yes == MessageBox.Show((IWin32Window)SetupInterface, "Do you want to keep settings and data?", "Keep Settings?", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
@@ -961,7 +961,7 @@ namespace VALRARIX.Setup
                 {
                     // The watcher is killed first because it may keep files in the base data
                     // folder open.
-                    foreach (var P in Process.GetProcessesByName("VALRARIXProcessWatcher"))
+                    foreach (var P in Process.GetProcessesByName("SeldeZa"))
                     {
                         P.Kill();
                         P.Close();
@@ -990,12 +990,12 @@ namespace VALRARIX.Setup
             // Remove integration
             if (DoInstallServer == false)
             {
-                if (BestPractice.IsIntegrated(SolsaRix.Test.TypeEnum.ECG, VALRARIX.Server.Settings.BESTPRACTICE_INTEGRATION_PATH) || BestPractice.IsIntegrated(SolsaRix.Test.TypeEnum.Spirometry, VALRARIX.Server.Settings.BESTPRACTICE_INTEGRATION_PATH) || BestPractice.IsIntegrated(SolsaRix.Test.TypeEnum.BloodPressure, VALRARIX.Server.Settings.BESTPRACTICE_INTEGRATION_PATH))
+                if (BestPractice.IsIntegrated(SolsaRix.Test.TypeEnum.ECG, VALRARIX.Server.Settings.BESTPRACTICE_INTEGRATION_PATH) || BestPractice.IsIntegrated(SolsaRix.Test.TypeEnum.Spirometry, VALRARIX.Server.Settings.BESTPRACTICE_INTEGRATION_PATH) || BestPractice.IsIntegrated(SolsaRix.Test.TypeEnum.BP, VALRARIX.Server.Settings.BESTPRACTICE_INTEGRATION_PATH))
                 {
                     SetupInterface.UpdateStep("Removing Best Practice integration", null);
                     BestPractice.Disintegrate(SolsaRix.Test.TypeEnum.ECG, VALRARIX.Server.Settings.BESTPRACTICE_INTEGRATION_PATH);
                     BestPractice.Disintegrate(SolsaRix.Test.TypeEnum.Spirometry, VALRARIX.Server.Settings.BESTPRACTICE_INTEGRATION_PATH);
-                    BestPractice.Disintegrate(SolsaRix.Test.TypeEnum.BloodPressure, VALRARIX.Server.Settings.BESTPRACTICE_INTEGRATION_PATH);
+                    BestPractice.Disintegrate(SolsaRix.Test.TypeEnum.BP, VALRARIX.Server.Settings.BESTPRACTICE_INTEGRATION_PATH);
                     SetupInterface.AddNote("Removed Best Practice integration");
                 }
                 if (Renmera.IsIntegrated(VALRARIX.Server.Settings.RENMERA_BACKGROUND_PATH, null, null))
@@ -1008,7 +1008,7 @@ namespace VALRARIX.Setup
             }
 
             if (DoInstallClient == false)
-                VALRARIX.Client.Settings.SetupStartup(false);
+                VALRARIX.Client.Settings.SetupStartup(false, VALRARIX.Client.Settings.AutoStartSoftwareEnum.No);
 
             // Start menu shortcuts
             if (DoInstallClient == false)

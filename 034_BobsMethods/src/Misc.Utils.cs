@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Security.Principal;
+using System.ServiceProcess;
 using System.Text;
 
 namespace BobsMethods
@@ -183,6 +185,85 @@ namespace BobsMethods
                 return process;
             process.Dispose();
             return null;
+        }
+
+        #endregion
+
+        #region Folders
+
+        /// <summary>
+        /// The folder's own name: "C:\a\b\" and "C:\a\b" give "b".
+        /// </summary>
+        public static string GetDirectoryNameFromDirectoryPath(string directoryPath) =>
+            Path.GetFileName(directoryPath.TrimEnd('\\', '/'));
+
+        /// <summary>
+        /// Copies a folder with its files and sub-folders, replacing files of the same name.
+        /// </summary>
+        public static void CopyDirectory(string sourceDirectory, string destinationDirectory)
+        {
+            Directory.CreateDirectory(destinationDirectory);
+            foreach (string file in Directory.GetFiles(sourceDirectory))
+                File.Copy(file, Path.Combine(destinationDirectory, Path.GetFileName(file)), true);
+            foreach (string directory in Directory.GetDirectories(sourceDirectory))
+                CopyDirectory(directory, Path.Combine(destinationDirectory, GetDirectoryNameFromDirectoryPath(directory)));
+        }
+
+        #endregion
+
+        #region Windows services
+
+        private const int SERVICE_START_TIMEOUT = 30000;
+
+        /// <summary>
+        /// Starts the service unless it runs, and waits until it does. A service that is not
+        /// installed throws the InvalidOperationException that says it "was not found on
+        /// computer"; one that cannot start throws InvalidOperationException or Win32Exception.
+        /// </summary>
+        public static void StartService(string serviceName)
+        {
+            using (var service = new ServiceController(serviceName))
+            {
+                if (service.Status == ServiceControllerStatus.Running)
+                    return;
+                if (service.Status != ServiceControllerStatus.StartPending)
+                    service.Start();
+                service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMilliseconds(SERVICE_START_TIMEOUT));
+            }
+        }
+
+        /// <summary>
+        /// Runs sc.exe; a failure throws Win32Exception with its exit code.
+        /// </summary>
+        private static void RunServiceControl(string args)
+        {
+            using (var sc = Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "sc.exe"), args) { UseShellExecute = false, CreateNoWindow = true }))
+            {
+                sc.WaitForExit();
+                if (sc.ExitCode != 0)
+                    throw new Win32Exception(sc.ExitCode, "sc.exe " + args + " failed with " + sc.ExitCode);
+            }
+        }
+
+        /// <summary>
+        /// Installs the program as a service that starts with Windows.
+        /// </summary>
+        public static void InstallService(string serviceName, string displayName, string exePath)
+        {
+            string args = string.Empty;
+            AddToArgsString(ref args, "create", serviceName, "binPath=", exePath, "DisplayName=", displayName, "start=", "auto");
+            RunServiceControl(args);
+        }
+
+        /// <summary>
+        /// What Windows does when the service fails: restart it after a minute (each time, the
+        /// count reset daily), or nothing.
+        /// </summary>
+        public static void ModifyServiceAutomaticResetSettings(string serviceName, bool restartOnFailure)
+        {
+            string args = string.Empty;
+            AddToArgsString(ref args, "failure", serviceName, "reset=", "86400", "actions=", restartOnFailure ? "restart/60000/restart/60000/restart/60000" : string.Empty);
+            RunServiceControl(args);
         }
 
         #endregion
