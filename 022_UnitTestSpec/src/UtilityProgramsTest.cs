@@ -159,37 +159,46 @@ namespace UnitTestSpec
         }
 
         /// <summary>
-        /// The responder, run as a user without administrator rights, connects to the setup's pipe,
-        /// passes on its request and shows the setup's steps and notes (in its log, as in its
-        /// window).
+        /// Starts one of the suite's programs as a user without administrator rights: when the
+        /// tests run as root, as nobody, who is given this test's folder (with the pipes' sockets
+        /// made in it) and the display. Windows lets every account use the setup's pipe.
+        /// </summary>
+        private Process StartUnprivileged(string exe, string args, Dictionary<string, string> environment = null)
+        {
+            environment = environment ?? new Dictionary<string, string>();
+            string user = string.Empty;
+            if (IsRoot)
+            {
+                string xauthority = Environment.GetEnvironmentVariable("XAUTHORITY");
+                if (xauthority != null)
+                {
+                    environment["XAUTHORITY"] = Path.Combine(Folder, "Xauthority");
+                    File.Copy(xauthority, environment["XAUTHORITY"], true);
+                }
+                Process.Start("chmod", $"-R a+rwX \"{Folder}\"").WaitForExit();
+                environment["HOME"] = Folder;
+                user = "setpriv --reuid=nobody --regid=nogroup --clear-groups ";
+            }
+            string env = string.Concat(environment.Select(v => $"{v.Key}=\"{v.Value}\" "));
+            // Its output goes to <exe>.txt in this test's folder.
+            return Process.Start(new ProcessStartInfo("sh", $"-c 'exec {user}env {env}mono \"{Path.Combine(OutFolder, exe)}\" {args} > \"{Folder}/{exe}.txt\" 2>&1'") { UseShellExecute = false });
+        }
+
+        /// <summary>
+        /// The responder connects to the setup's pipe, passes on its request and shows the
+        /// setup's steps and notes (in its log, as in its window).
         /// </summary>
         [Test]
         public void ServiceResponder_ShowsWhatTheSetupSends()
         {
             string pipeName = "UtilityProgramsTest_" + Guid.NewGuid().ToString("N");
             string log = Path.Combine(Folder, "responder.txt");
-            var environment = new Dictionary<string, string>();
-            string user = string.Empty;
             using (var server = VALRARIX.Shared.CreateNewInOutServerStream(pipeName))
             {
+                // Mono's pipe is a socket in the temporary folder.
                 if (IsRoot)
-                {
-                    // Windows lets every account use the setup's pipe; here the responder runs as
-                    // nobody, who needs the pipe's socket, the folder and the display.
-                    Process.Start("chmod", $"777 \"{Folder}\" \"{Path.GetTempPath()}CoreFxPipe_{pipeName}\"").WaitForExit();
-                    string xauthority = Environment.GetEnvironmentVariable("XAUTHORITY");
-                    if (xauthority != null)
-                    {
-                        environment["XAUTHORITY"] = Path.Combine(Folder, "Xauthority");
-                        File.Copy(xauthority, environment["XAUTHORITY"]);
-                        Process.Start("chmod", $"644 \"{environment["XAUTHORITY"]}\"").WaitForExit();
-                    }
-                    environment["HOME"] = Folder;
-                    user = "setpriv --reuid=nobody --regid=nogroup --clear-groups ";
-                }
-                string env = string.Concat(environment.Select(v => $"{v.Key}=\"{v.Value}\" "));
-                var start = new ProcessStartInfo("sh", $"-c 'exec {user}env {env}mono \"{Path.Combine(OutFolder, "ServiceResponder.exe")}\" -p {pipeName} -l \"{log}\" --title Install -r --install-client'") { UseShellExecute = false };
-                using (Process responder = Process.Start(start))
+                    Process.Start("chmod", $"a+rw \"{Path.GetTempPath()}CoreFxPipe_{pipeName}\"").WaitForExit();
+                using (Process responder = StartUnprivileged("ServiceResponder.exe", $"-p {pipeName} -l \"{log}\" --title Install -r --install-client"))
                 {
                     try
                     {
@@ -221,28 +230,23 @@ namespace UnitTestSpec
 
         #region 012 ProcessWatcher (SeldeZa.exe)
 
+        /// <summary>
+        /// The watcher knows its process by id and start time, so a later process that reuses
+        /// the id is not watched. (Watching itself cannot be run under Mono: there,
+        /// WaitForExit on a process that another process started returns at once.)
+        /// </summary>
         [Test]
-        public void ProcessWatcher_EndsWhenTheWatchedProcessEnds()
-        {
-            using (Process watched = Process.Start(new ProcessStartInfo("sleep", "3") { UseShellExecute = false }))
-            using (Process watcher = Process.Start(MonoStart("SeldeZa.exe", $"{watched.Id} {watched.StartTime.Ticks} VALRARIX_test_event", null)))
-            {
-                Assert.IsFalse(watcher.WaitForExit(1500), "the watcher ended before the watched process");
-                Assert.IsTrue(watcher.WaitForExit(20000));
-                Assert.IsTrue(watched.HasExited);
-            }
-        }
-
-        [Test]
-        public void ProcessWatcher_DoesNotWatchAnotherProcessWithTheSameId()
+        public void ProcessWatcher_FindsTheWatchedProcessByIdAndStartTime()
         {
             using (Process watched = Process.Start(new ProcessStartInfo("sleep", "10") { UseShellExecute = false }))
             {
-                var stopwatch = Stopwatch.StartNew();
-                Run("SeldeZa.exe", $"{watched.Id} {watched.StartTime.AddSeconds(-2).Ticks} VALRARIX_test_event");
-                Assert.Less(stopwatch.ElapsedMilliseconds, 8000);
-                Assert.IsFalse(watched.HasExited);
+                string id = watched.Id.ToString();
+                using (Process found = BobsMethods.Misc.GetProcess(id, watched.StartTime.Ticks.ToString()))
+                    Assert.AreEqual(watched.Id, found?.Id);
+                Assert.IsNull(BobsMethods.Misc.GetProcess(id, watched.StartTime.AddSeconds(-2).Ticks.ToString()));
                 watched.Kill();
+                watched.WaitForExit();
+                Assert.IsNull(BobsMethods.Misc.GetProcess(id, watched.StartTime.Ticks.ToString()));
             }
         }
 
@@ -306,6 +310,46 @@ namespace UnitTestSpec
                 package.Dispose();
                 foreach (string flag in flags.Except(flagsBefore))
                     File.Delete(flag);
+            }
+        }
+
+        /// <summary>
+        /// A setup package: unzipped into a new folder, its setup (032's, from the package) run
+        /// with the package's arguments, its result passed on, and the folder removed.
+        /// </summary>
+        [Test]
+        public void SelfUnzip_RunsTheSetupInItsPackage()
+        {
+            string releaseKey = @"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full";
+            object releaseBefore;
+            using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(releaseKey))
+            {
+                releaseBefore = key.GetValue("Release");
+                // The .NET Framework 4.8 that Mono stands for.
+                key.SetValue("Release", 528040);
+            }
+            string target = Path.Combine(Folder, "setup");
+            try
+            {
+                var environment = WriteSelfUnzipSettings(("RunSetup", ""), ("UnzipDirectory", target), ("ArgumentString.dat", "--silent"));
+                environment["ProgramFiles"] = Path.Combine(Folder, "ProgramFiles");
+                environment["ProgramData"] = Path.Combine(Folder, "ProgramData");
+                var (exitCode, output) = Run("SelfUnzip.exe", string.Empty, environment);
+
+                Assert.AreEqual(0, exitCode, output);
+                // Nothing was installed before and nothing was asked for.
+                StringAssert.Contains("Installation was cancelled", File.ReadAllText(Path.Combine(Folder, "temp", "lemrsetuplog.txt")));
+                Assert.IsFalse(Directory.Exists(target));
+            }
+            finally
+            {
+                using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(releaseKey))
+                {
+                    if (releaseBefore == null)
+                        key.DeleteValue("Release");
+                    else
+                        key.SetValue("Release", releaseBefore);
+                }
             }
         }
 
@@ -427,6 +471,71 @@ namespace UnitTestSpec
             // cannot wait for a click.
             var (exitCode, _) = Run("VALRARIXUpdate.exe", "--silent --do-not-run-package --run-package-if-already-present", new Dictionary<string, string> { ["TMPDIR"] = Folder, ["DISPLAY"] = null });
             Assert.AreEqual(1, exitCode);
+        }
+
+        #endregion
+
+        #region 032 VALRARIXSetup
+
+        [Test]
+        public void Setup_RefusesWithoutAdministratorRights()
+        {
+            if (!IsRoot)
+                Assert.Ignore("Needs a user without administrator rights");
+            var environment = new Dictionary<string, string> { ["TMPDIR"] = Folder, ["ProgramData"] = Path.Combine(Folder, "ProgramData") };
+            Directory.CreateDirectory(environment["ProgramData"]);
+            using (Process setup = StartUnprivileged("VALRARIXSetup.exe", "--silent --install-client", environment))
+            {
+                Assert.IsTrue(setup.WaitForExit(60000));
+                Assert.AreEqual(5, setup.ExitCode);
+            }
+        }
+
+        /// <summary>
+        /// Setup run by the system (--with-responder) shows its progress through the responder in
+        /// the user's session: it checks the internet and the cloud (the stand-in), then makes the
+        /// server's folders, which under Mono ends the install (it cannot set their access
+        /// control).
+        /// </summary>
+        [Test]
+        public void Setup_ShowsItsProgressThroughTheResponder()
+        {
+            if (Environment.GetEnvironmentVariable("CLOUDSQL_SERVER") == null)
+                Assert.Ignore("Needs the cloud stand-in (stubs/cloud/start.sh)");
+            string temp = Path.Combine(Folder, "temp"), log = Path.Combine(Folder, "responder.txt");
+            Directory.CreateDirectory(temp);
+            var environment = new Dictionary<string, string>
+            {
+                ["TMPDIR"] = temp,
+                ["ProgramFiles"] = Path.Combine(Folder, "ProgramFiles"),
+                ["ProgramData"] = Path.Combine(Folder, "ProgramData")
+            };
+            using (Process setup = Process.Start(MonoStart("VALRARIXSetup.exe", "--with-responder --install-server", environment)))
+            {
+                string socket = Path.Combine(temp, "CoreFxPipe_VALRARIXServiceResponder_In");
+                WaitFor(() => File.Exists(socket));
+                using (Process responder = StartUnprivileged("ServiceResponder.exe", $"-p VALRARIXServiceResponder_In -l \"{log}\"", new Dictionary<string, string> { ["TMPDIR"] = temp }))
+                {
+                    try
+                    {
+                        WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("Concluded"), 60000);
+                        string shown = File.ReadAllText(log);
+                        Assert.IsFalse(responder.HasExited, File.ReadAllText(Path.Combine(Folder, "ServiceResponder.exe.txt")));
+                        StringAssert.Contains("Steps: Confirm prerequisites, Creating local database, Create program files and folders, Integrate with EMRs, Finalise install", shown);
+                        StringAssert.Contains("[Confirm prerequisites] Prerequisites met (finished)", shown);
+                        StringAssert.Contains("Creating directories", shown);
+                        StringAssert.Contains("Concluded", shown);
+                    }
+                    finally
+                    {
+                        // The responder waits for the user to close its window; setup then ends.
+                        responder.Kill();
+                        responder.WaitForExit(10000);
+                        if (!setup.WaitForExit(30000))
+                            setup.Kill();
+                    }
+                }
+            }
         }
 
         #endregion
