@@ -191,8 +191,9 @@ namespace BobsMethods
                         }
                     }
                 }
-                catch (EndOfStreamException)
+                catch (IOException)
                 {
+                    // The setup ended (or broke the pipe) without saying so.
                     form.AddNote("The setup stopped answering");
                 }
                 if (!concluded)
