@@ -2816,10 +2816,11 @@ namespace VALRARIX.Client
 				pinKey = GetPinKeyFromFile();
 			if (pinKey == null)
 				return false;
-			// The pin key is installed first and then checked by asking for the key. A null key
-			// means the PIN failed the site key hash check, and the password key is removed again.
+			// The pin key is installed first and then checked by asking for the local key (not
+			// GetKey, which falls back to the default key). A null key means the PIN failed the
+			// site key hash check, and the password key is removed again.
 			SetPasswordKey(pinKey);
-			byte[] key = Shared.GetKey();
+			byte[] key = GetLocalKey(null);
 			if (key != null)
 			{
 				// Only the result matters here. The key copy is wiped at once so it does not

@@ -178,12 +178,12 @@ namespace VALRARIX.Client
 
 			object deviceIDVer;
 			// A missing or different device-ID version is migrated once. If the old and new
-			// computer IDs differ, the stored login is dropped. Otherwise version 1 is recorded so
-			// this check passes next time.
+			// computer IDs differ, the stored login (if any) is dropped. Otherwise version 1 is
+			// recorded so this check passes next time.
 			if (!Settings.CurrentSettings.TryGetValue(Settings.UserSettings.DeviceIDVersion, out deviceIDVer) || ((byte)deviceIDVer) != 1)
 			{
 				if (!Shared.OldComputerID.SequenceEqual(Shared.ComputerID))
-					Settings.Logout();
+				{ if (Settings.IsLoggedIn()) Settings.Logout(); }
 				else
 				{
 					Settings.CurrentSettings[Settings.UserSettings.DeviceIDVersion] = (byte)1;

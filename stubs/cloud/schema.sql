@@ -248,14 +248,15 @@ BEGIN
 END //
 
 -- A VALRARIX Client joins the site and gets its serial number (UserID) and the site's wrapped
--- key. Success -2 bad credentials, -3 the device belongs to another site; otherwise -1: the
--- device is registered but no licence is granted (a licence is never granted here).
+-- key. Success -2 bad credentials, -3 the device belongs to another site (until it signs out);
+-- otherwise -1: the device is registered but no licence is granted (a licence is never granted
+-- here).
 CREATE PROCEDURE `RegisterBear`(pDeviceID VARBINARY(256), pUsername VARCHAR(20), pHashKey VARBINARY(64), OUT pPasswordKey VARBINARY(255), OUT pUserID BINARY(4), OUT pSuccess TINYINT)
 BEGIN
 	DECLARE vSiteID VARCHAR(20) DEFAULT NULL;
 	DECLARE vUserID BINARY(4);
 	SET pPasswordKey = NULL, pUserID = NULL;
-	SELECT `SiteID` INTO vSiteID FROM `Device` WHERE `DeviceID` = pDeviceID AND `Program` = 'valrarix-client';
+	SELECT `SiteID` INTO vSiteID FROM `Device` WHERE `DeviceID` = pDeviceID AND `Program` = 'valrarix-client' AND `DateSignedOut` IS NULL;
 	IF `_IsSite`(pUsername, pHashKey) = 0 THEN
 		SET pSuccess = -2;
 	ELSEIF vSiteID IS NOT NULL AND vSiteID <> pUsername THEN
@@ -265,7 +266,8 @@ BEGIN
 			REPEAT
 				SET vUserID = RANDOM_BYTES(4);
 			UNTIL NOT EXISTS(SELECT 1 FROM `Device` WHERE `UserID` = vUserID) END REPEAT;
-			INSERT INTO `Device` (`DeviceID`, `Program`, `SiteID`, `UserID`, `DateRegistered`) VALUES (pDeviceID, 'valrarix-client', pUsername, vUserID, `_NowTicks`());
+			INSERT INTO `Device` (`DeviceID`, `Program`, `SiteID`, `UserID`, `DateRegistered`) VALUES (pDeviceID, 'valrarix-client', pUsername, vUserID, `_NowTicks`())
+				ON DUPLICATE KEY UPDATE `SiteID` = pUsername, `DateRegistered` = `_NowTicks`(), `DateSignedOut` = NULL;
 		ELSE
 			UPDATE `Device` SET `DateSignedOut` = NULL WHERE `DeviceID` = pDeviceID AND `Program` = 'valrarix-client';
 		END IF;
