@@ -320,26 +320,34 @@ namespace UnitTestSpec
         [Test]
         public void SelfUnzip_RunsTheSetupInItsPackage()
         {
+            string target = Path.Combine(Folder, "setup");
+            var environment = WriteSelfUnzipSettings(("RunSetup", ""), ("UnzipDirectory", target), ("ArgumentString.dat", "--silent"));
+            environment["ProgramFiles"] = Path.Combine(Folder, "ProgramFiles");
+            environment["ProgramData"] = Path.Combine(Folder, "ProgramData");
+            var (exitCode, output) = WithFrameworkRelease(() => Run("SelfUnzip.exe", string.Empty, environment));
+
+            Assert.AreEqual(0, exitCode, output);
+            // Nothing was installed before and nothing was asked for.
+            StringAssert.Contains("Installation was cancelled", File.ReadAllText(Path.Combine(Folder, "temp", "lemrsetuplog.txt")));
+            Assert.IsFalse(Directory.Exists(target));
+        }
+
+        /// <summary>
+        /// Runs with the registry's record of the .NET Framework 4.8 that Mono stands for (a setup
+        /// package needs it).
+        /// </summary>
+        private static T WithFrameworkRelease<T>(Func<T> action)
+        {
             string releaseKey = @"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full";
             object releaseBefore;
             using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(releaseKey))
             {
                 releaseBefore = key.GetValue("Release");
-                // The .NET Framework 4.8 that Mono stands for.
                 key.SetValue("Release", 528040);
             }
-            string target = Path.Combine(Folder, "setup");
             try
             {
-                var environment = WriteSelfUnzipSettings(("RunSetup", ""), ("UnzipDirectory", target), ("ArgumentString.dat", "--silent"));
-                environment["ProgramFiles"] = Path.Combine(Folder, "ProgramFiles");
-                environment["ProgramData"] = Path.Combine(Folder, "ProgramData");
-                var (exitCode, output) = Run("SelfUnzip.exe", string.Empty, environment);
-
-                Assert.AreEqual(0, exitCode, output);
-                // Nothing was installed before and nothing was asked for.
-                StringAssert.Contains("Installation was cancelled", File.ReadAllText(Path.Combine(Folder, "temp", "lemrsetuplog.txt")));
-                Assert.IsFalse(Directory.Exists(target));
+                return action();
             }
             finally
             {
@@ -399,7 +407,8 @@ namespace UnitTestSpec
             {
                 ["ProgramFiles"] = Path.Combine(Folder, "ProgramFiles"),
                 ["ProgramData"] = Path.Combine(Folder, "ProgramData"),
-                ["TMPDIR"] = temp
+                ["TMPDIR"] = temp,
+                ["MONO_IOMAP"] = "all"
             };
             var (exitCode, output) = Run("VALRARIXUpdate.exe", args, environment);
             string log = Path.Combine(temp, "lemrupdatelog.txt");
@@ -408,23 +417,43 @@ namespace UnitTestSpec
 
         private string InstalledSetup => Path.Combine(Folder, "ProgramFiles", "VALRARIX", "VALRARIXSetup.exe");
 
+        /// <summary>
+        /// The whole update: the cloud offers a newer package (013's SelfUnzip.exe, which holds
+        /// the suite) signed like the installed setup; it is downloaded, checked and run silently,
+        /// and runs the setup inside it (nothing is installed, so that has nothing to do).
+        /// </summary>
         [Test]
-        public void Update_DownloadsANewerPackageSignedLikeTheInstalledSetup()
+        public void Update_DownloadsANewerSignedPackageAndRunsIt()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(InstalledSetup));
             Directory.CreateDirectory(CloudUpdates);
             string package = Path.Combine(CloudUpdates, "UtilityProgramsTest_2099.1.2.3.exe");
-            File.Copy(Path.Combine(OutFolder, "ServiceStarter.exe"), InstalledSetup);
-            File.Copy(Path.Combine(OutFolder, "ForceClosure.exe"), package);
+            File.Copy(Path.Combine(OutFolder, "VALRARIXSetup.exe"), InstalledSetup);
+            File.Copy(Path.Combine(OutFolder, "SelfUnzip.exe"), package);
+            // The package's settings (013 Program.cacheDir, named after the package).
+            string unzipped = Path.Combine(Folder, "unzipped"), packageSettings = Path.Combine(Folder, "temp", Path.GetFileNameWithoutExtension(package), "SelfUnzip");
+            Directory.CreateDirectory(packageSettings);
+            File.WriteAllText(Path.Combine(packageSettings, "RunSetup"), string.Empty);
+            File.WriteAllText(Path.Combine(packageSettings, "UnzipDirectory"), unzipped);
+            File.WriteAllText(Path.Combine(packageSettings, "ArgumentString.dat"), "--silent");
+            string setupLog = Path.Combine(Folder, "temp", "lemrsetuplog.txt");
             try
             {
                 SignAs("VALRARIX Test", InstalledSetup, package);
-                var (exitCode, log) = RunUpdate("--silent --do-not-run-package");
+                WithFrameworkRelease(() =>
+                {
+                    var (exitCode, log) = RunUpdate("--silent");
 
-                Assert.AreEqual(0, exitCode, log);
-                StringAssert.Contains("A newer version is available", log);
-                StringAssert.Contains("Verified package", log);
-                CollectionAssert.AreEqual(File.ReadAllBytes(package), File.ReadAllBytes(Path.Combine(Folder, "temp", Path.GetFileName(package))));
+                    Assert.AreEqual(0, exitCode, log);
+                    StringAssert.Contains("A newer version is available", log);
+                    StringAssert.Contains("Verified package", log);
+                    CollectionAssert.AreEqual(File.ReadAllBytes(package), File.ReadAllBytes(Path.Combine(Folder, "temp", Path.GetFileName(package))));
+                    // The updater does not wait for the package.
+                    WaitFor(() => File.Exists(setupLog) && File.ReadAllText(setupLog).Contains("Concluded") && !Directory.Exists(unzipped), 60000);
+                    return log;
+                });
+                StringAssert.Contains("Installation was cancelled", File.ReadAllText(setupLog));
+                Assert.IsFalse(Directory.Exists(unzipped));
             }
             finally
             {

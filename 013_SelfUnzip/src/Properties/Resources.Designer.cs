@@ -33,6 +33,17 @@ namespace SelfUnzip.Properties
             set => resourceCulture = value;
         }
 
+        /// <summary>
+        /// The images are embedded as PNG files of their own (SelfUnzip.Resources.&lt;name&gt;.png),
+        /// not in the .resx: read through System.Resources.Extensions, they would need that
+        /// library beside the package, which runs alone.
+        /// </summary>
+        private static global::System.Drawing.Bitmap GetImage(string name)
+        {
+            using (var stream = typeof(Resources).Assembly.GetManifestResourceStream("SelfUnzip.Resources." + name + ".png"))
+                return new global::System.Drawing.Bitmap(stream);
+        }
+
         /// <summary>The event log source of the package.</summary>
         internal static string Package_Title => ResourceManager.GetString("Package_Title", resourceCulture);
         internal static string Program_Name => ResourceManager.GetString("Program_Name", resourceCulture);
@@ -42,10 +53,10 @@ namespace SelfUnzip.Properties
         internal static string Iterations => ResourceManager.GetString("Iterations", resourceCulture);
         internal static string Salt => ResourceManager.GetString("Salt", resourceCulture);
         internal static string EncryptedHash => ResourceManager.GetString("EncryptedHash", resourceCulture);
-        internal static global::System.Drawing.Bitmap SetupImage => (global::System.Drawing.Bitmap)ResourceManager.GetObject("SetupImage", resourceCulture);
-        internal static global::System.Drawing.Bitmap Gear => (global::System.Drawing.Bitmap)ResourceManager.GetObject("Gear", resourceCulture);
-        internal static global::System.Drawing.Bitmap RightArrow => (global::System.Drawing.Bitmap)ResourceManager.GetObject("RightArrow", resourceCulture);
-        internal static global::System.Drawing.Bitmap Tick => (global::System.Drawing.Bitmap)ResourceManager.GetObject("Tick", resourceCulture);
-        internal static global::System.Drawing.Bitmap Cross => (global::System.Drawing.Bitmap)ResourceManager.GetObject("Cross", resourceCulture);
+        internal static global::System.Drawing.Bitmap SetupImage => GetImage("SetupImage");
+        internal static global::System.Drawing.Bitmap Gear => GetImage("Gear");
+        internal static global::System.Drawing.Bitmap RightArrow => GetImage("RightArrow");
+        internal static global::System.Drawing.Bitmap Tick => GetImage("Tick");
+        internal static global::System.Drawing.Bitmap Cross => GetImage("Cross");
     }
 }
