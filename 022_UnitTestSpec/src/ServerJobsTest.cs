@@ -75,7 +75,7 @@ namespace UnitTestSpec
             CloudSqlParameter success = Out("@Success", CloudSqlDbType.Byte);
             CloudSqlMisc.OpenNonQuery("AddSite2", null, In("@DeviceID", CloudSqlDbType.VarBinary, RandomBytes(32)), In("@Username", CloudSqlDbType.VarChar, SiteID),
                 In("@HashKey", CloudSqlDbType.Binary, Sha512(GeneratedKey)), In("@WeakHashKey", CloudSqlDbType.Binary, Sha512(SiteKey)),
-                In("@PasswordKey", CloudSqlDbType.Binary, Misc.Encrypt(SiteKey, GeneratedKey, false)), In("@RSAKey", CloudSqlDbType.VarBinary, RandomBytes(256)),
+                In("@PasswordKey", CloudSqlDbType.Binary, BobsMethods.Misc.Encrypt(SiteKey, GeneratedKey, false)), In("@RSAKey", CloudSqlDbType.VarBinary, RandomBytes(256)),
                 In("@Details", CloudSqlDbType.VarBinary, RandomBytes(80)), success);
             Assert.AreEqual((sbyte)1, success.Value);
         }
@@ -127,7 +127,7 @@ namespace UnitTestSpec
 
         private void SaveCredentials(byte[] generatedKey)
         {
-            Shared.WriteEncryptedContentToFile(Misc.ConcatenateArrays(Encoding.UTF8.GetBytes(SiteID + ";"), generatedKey), CredentialsPath, false, Shared.CREDENTIALS_SALT);
+            Shared.WriteEncryptedContentToFile(BobsMethods.Misc.ConcatenateArrays(Encoding.UTF8.GetBytes(SiteID + ";"), generatedKey), CredentialsPath, false, Shared.CREDENTIALS_SALT);
         }
 
         /// <summary>
@@ -152,8 +152,8 @@ namespace UnitTestSpec
             long now = DateTime.UtcNow.Ticks;
             byte[] Encrypt(byte[] data)
             {
-                using (RijndaelManaged rij = Misc.GetRijndael(SiteKey))
-                    return Misc.Encrypt(data, rij);
+                using (RijndaelManaged rij = BobsMethods.Misc.GetRijndael(SiteKey))
+                    return BobsMethods.Misc.Encrypt(data, rij);
             }
             CloudSqlParameter success = Out("@Success", CloudSqlDbType.Byte);
             if (patientID == null)

@@ -18,8 +18,8 @@ namespace UnitTestSpec
             byte[] key = Enumerable.Range(1, 32).Select(i => (byte)i).ToArray();
             byte[] pdf = Encoding.ASCII.GetBytes("%PDF-1.4 spirometry report");
 
-            using (var rijndael = Misc.GetRijndael(key))
-                CollectionAssert.AreEqual(pdf, (byte[])AESReader.Decode(Misc.Encrypt(pdf, rijndael), typeof(byte[]), false, key));
+            using (var rijndael = BobsMethods.Misc.GetRijndael(key))
+                CollectionAssert.AreEqual(pdf, (byte[])AESReader.Decode(BobsMethods.Misc.Encrypt(pdf, rijndael), typeof(byte[]), false, key));
             CollectionAssert.AreEqual(pdf, (byte[])AESReader.Decode(AESWriter.Encode(pdf, false, key), typeof(byte[]), false, key));
         }
     }
