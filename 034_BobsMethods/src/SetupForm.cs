@@ -47,7 +47,7 @@ namespace BobsMethods
         }
 
         /// <summary>
-        /// Shows the window on a new UI thread and returns it once it is up.
+        /// Shows the window on a new UI thread and returns it once it is shown.
         /// </summary>
         public static ISetup SplashAsync(string title, string logFile, Image image, Icon icon)
         {
@@ -57,7 +57,8 @@ namespace BobsMethods
                 var thread = new Thread(() =>
                 {
                     form = new SetupForm(title, logFile, image, icon);
-                    form.HandleCreated += (s, e) => shown.Set();
+                    // Once shown, all its controls exist: calls from other threads come after.
+                    form.Shown += (s, e) => shown.Set();
                     Application.Run(form);
                     shown.Set();
                 })
