@@ -126,8 +126,10 @@ namespace VALRARIX.Client
 			get
 			{
 				// The hash covers only name and birth date, so it matches the same person across
-				// records with different IDs.
-				return Misc.GenerateGroupHash(Misc.HashEnum.SHA512, new object[3] { FirstName, LastName, BirthDate });
+				// records with different IDs. It is the identity the patient is uploaded and
+				// scheduled under (Cloud.UploadPatientAsync, the server), which the sync and the
+				// cloud match it by.
+				return Misc.GenerateGroupHash(Misc.HashEnum.FName_LName_DoB, new object[3] { FirstName, LastName, BirthDate });
 			}
 		}
 

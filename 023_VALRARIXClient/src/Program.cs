@@ -540,7 +540,12 @@ namespace VALRARIX.Client
 			try
 			{
 				Shared.LoggingNote(Shared.NotableTypeEnum.NORMAL, "HandleThread");
-				Shared.ReportError(e.Exception, true, "Handled Exception", true);
+				// Reported without ending the program here, so the user then sees the error (its
+				// details a click away) before the finally block ends it: a dialog shown once the
+				// program is exiting is dismissed at once.
+				Shared.ReportError(e.Exception, false, "Handled Exception", true);
+				using (ErrorForm errorForm = new ErrorForm(e.Exception.ToString()))
+					errorForm.ShowDialog();
 			}
 			catch { }
 			finally

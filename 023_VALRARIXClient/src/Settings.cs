@@ -585,6 +585,16 @@ namespace VALRARIX.Client
 				DeleteCommonFile(dbOldPath);
 			if (siteID != null)
 			{
+				// The site database is written ahead (WAL, see CreateLocalDatabase), and a command
+				// left undisposed keeps its connection from folding the log back in on close: the
+				// log is folded in first, so the copy holds the latest changes.
+				using (SQLiteConnection conn = new SQLiteConnection(GetSiteConnectionString(false, siteID)))
+				using (SQLiteCommand cmd = conn.CreateCommand())
+				{
+					conn.Open();
+					cmd.CommandText = "PRAGMA wal_checkpoint(TRUNCATE);";
+					cmd.ExecuteNonQuery();
+				}
 				try
 				{
 					CopyCommonFile(GetSiteDatabasePath(siteID), dbSiteBackupPath, 10000);

@@ -650,6 +650,12 @@ namespace VALRARIX.Client
 
 				if (!methodExitHandled)
 					this.HandleCloudSyncException(null);
+
+				// However it ended, the sync gives back the semaphore (taken here or handed over by
+				// the caller), then serves a request that was refused while it ran.
+				this.DataSyncSemaphore.Release();
+				if (this.syncAgain)
+					this.DoDataSyncAsync(true).ContinueWith(Shared.ReportOnErrorResultQuietly);
 			}
 		}
 
@@ -1313,6 +1319,11 @@ namespace VALRARIX.Client
 				this.HandleCloudSyncException(ex);
 
 				return false;
+			}
+			finally
+			{
+				if (requireLock)
+					this.DataSyncSemaphore.Release();
 			}
 		}
 
