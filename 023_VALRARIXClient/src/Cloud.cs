@@ -278,7 +278,7 @@ namespace VALRARIX.Client
 					{
 						// A second intent for the same patient hits the UNIQUE constraint. That
 						// case is only logged. Any other SQLite error is reported and rethrown.
-						if (!ex.Message.StartsWith("constraint failed\r\nUNIQUE constraint failed:"))
+						if (!ex.Message.StartsWith("constraint failed" + Environment.NewLine + "UNIQUE constraint failed:"))
 						{ Shared.ReportError(ex, false, "", true); throw; }
 						Shared.LoggingNote(2, "Prevented duplicate of PatientIntent being added");
 					}
@@ -1726,8 +1726,8 @@ namespace VALRARIX.Client
 					// A new site with no free licence is still counted as a success.
 					if (success == SiteResultEnum.NoLicences) { success = SiteResultEnum.Success; }
 					// This must run after RegisterDeviceAsync, which otherwise overwrites these
-					// details.
-					Settings.SetSiteDetails(username, details, null); //After RegisterDevice or it gets overwritten
+					// details, and only once it registered the device to this site.
+					if (success == SiteResultEnum.Success) { Settings.SetSiteDetails(username, details, null); } //After RegisterDevice or it gets overwritten
 				}
 				else { success = SiteResultEnum.SiteCredentials; }
 
