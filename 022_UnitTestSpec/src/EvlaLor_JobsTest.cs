@@ -603,9 +603,11 @@ namespace UnitTestSpec
 			Page("cefSharp_Common", "saveSettings", new Dictionary<string, object> { { "HideHelpMessage", true } });
 			CloudSqlMisc.OpenNonQuery("INSERT INTO `SmallDeviceSettings` (`DeviceID`, `Program`, `Setting`, `State`, `Value`) VALUES (@DeviceID, 'valrarix-client', 'AutoStartTests', 2, 0) ON DUPLICATE KEY UPDATE `State` = 2, `Value` = 0;", null,
 				In("@DeviceID", CloudSqlDbType.VarBinary, Shared.ComputerID));
-			long archived = AddPatient("Archived", "Archie", "1944-04-04");
+			long archived = AddPatient("Archived", "Archie", "1944-04-04"), gone = AddPatient("Archived", "Agnes", "1945-05-05");
 			AddTest(archived, DateTime.Now.AddDays(-20), false).SetArchiveFlag(DateTime.UtcNow.AddDays(-8), null);
 			AddTest(archived, DateTime.Now.AddDays(-19), false).SetArchiveFlag(DateTime.UtcNow.AddDays(-1), null);
+			AddTest(gone, DateTime.Now.AddDays(-30), false);
+			Settings.IndexedPatients[gone].SetArchiveFlag(DateTime.UtcNow.AddDays(-9), null);
 
 			SyncAfterLicenceCheck();
 
@@ -625,6 +627,35 @@ namespace UnitTestSpec
 			Assert.AreEqual(false, Settings.CurrentSettings[Settings.UserSettings.AutoStartTests]);
 
 			Assert.AreEqual(1, Count("SELECT COUNT(1) FROM [Test] WHERE [PatientID] = @ID;", new SQLiteParameter("@ID", archived)));
+			Assert.AreEqual(0, Count("SELECT COUNT(1) FROM [Patient] WHERE [ID] = @ID;", new SQLiteParameter("@ID", gone)));
+			Assert.AreEqual(0, Count("SELECT COUNT(1) FROM [Test] WHERE [PatientID] = @ID;", new SQLiteParameter("@ID", gone)));
+			Assert.IsFalse(Settings.IndexedPatients.ContainsKey(gone));
+		}
+
+		[Test]
+		public void PatientUploadCutShort_UploadedAgainAtTheNextSyncUnderItsIntent()
+		{
+			// An upload cut short before the cloud had it leaves its intent row (UploadPatientAsync
+			// writes it first); the next sync uploads the patient again, the intent row already there.
+			long id = AddPatient("Interrupted", "Ida", "1949-09-09");
+			AddTest(id, DateTime.Now.AddMinutes(-10), true);
+			using (var connection = new SQLiteConnection(Settings.GetSiteConnectionString()))
+			using (SQLiteCommand command = connection.CreateCommand())
+			{
+				connection.Open();
+				command.CommandText = "INSERT INTO [UploadPatientIntent] ([PatientID], [Date]) VALUES (@ID, @Date);";
+				command.Parameters.Add(new SQLiteParameter("@ID", id));
+				command.Parameters.Add(new SQLiteParameter("@Date", System.Data.DbType.DateTime) { Value = DateTime.UtcNow.AddMinutes(-5) });
+				command.ExecuteNonQuery();
+			}
+
+			SyncAfterLicenceCheck();
+
+			Patient patient = Settings.IndexedPatients[id];
+			Assert.IsNotNull(patient.CloudID);
+			Assert.AreEqual(0, Count("SELECT COUNT(1) FROM [UploadPatientIntent];"));
+			Assert.AreEqual(1L, Convert.ToInt64(CloudScalar("SELECT COUNT(*) FROM `Patient` WHERE `SiteID` = @SiteID AND `IdentityHash` = @Hash;",
+				In("@SiteID", CloudSqlDbType.VarChar, SiteID), In("@Hash", CloudSqlDbType.Binary, patient.IdentityHash))));
 		}
 
 		[Test]
