@@ -40,6 +40,8 @@ namespace UnitTestSpec
 		private static readonly Type Program = typeof(Settings).Assembly.GetType("VALRARIX.Client.Program", true);
 		private const string WspKey = @"SOFTWARE\WSP\VERS";
 
+		private static readonly ThreadExceptionEventHandler HandleThread = (ThreadExceptionEventHandler)Delegate.CreateDelegate(typeof(ThreadExceptionEventHandler), Program.GetMethod("HandleThread", Any));
+
 		private string SiteID, MovedAside;
 		private VALRARIXForm Form;
 		private Thread UiThread;
@@ -80,7 +82,8 @@ namespace UnitTestSpec
 			var shown = new ManualResetEventSlim();
 			UiThread = new Thread(() =>
 			{
-				Application.ThreadException += (ThreadExceptionEventHandler)Delegate.CreateDelegate(typeof(ThreadExceptionEventHandler), Program.GetMethod("HandleThread", Any));
+				Application.ThreadException -= HandleThread;
+				Application.ThreadException += HandleThread;
 				if ((int)Get(Program, "AlreadySetToSleep") == 0)
 				{
 					Form = new VALRARIXForm();
@@ -162,6 +165,9 @@ namespace UnitTestSpec
 				Directory.Move(Settings.DATA_FOLDER, MovedAside);
 			}
 			Directory.CreateDirectory(Settings.DATA_FOLDER);
+			// A new process holds no key, site or settings yet.
+			foreach (string field in new[] { "_PasswordKey", "_SiteID", "_SiteDetails", "CurrentSettings" })
+				Set(typeof(Settings), field, null);
 			// Setup's database (032, stubs/setup), then Main: the settings, the plug-ins (WinSpiroPRO,
 			// its stand-in program registered as SpirometryPluginTest registers it).
 			Settings.CreateLocalDatabase();
