@@ -266,6 +266,7 @@ namespace UnitTestSpec
 			Assert.IsNull(CloudSiteOfThisDevice());
 			Assert.IsFalse(Settings.IsLoggedIn());
 			Assert.IsFalse(Settings.IsPinnedIn());
+			Assert.Throws<InvalidOperationException>(() => Settings.GetSiteDatabasePath());
 			Assert.AreEqual("eula.html", PageShown);
 			StartClient();
 			Assert.AreEqual("eula.html", PageShown);

@@ -1422,7 +1422,10 @@ namespace VALRARIX.Client
 					{UserSettings.DoNotShowEULA, false}
 				}, null, null, null, true, false);
 			// Settings are reloaded after the site ID was cleared, so only VALRARIX-database settings
-			// and factory defaults are read.
+			// and factory defaults are read. SaveSettings read the site ID back from the old settings,
+			// so it is cleared again, there too.
+			CurrentSettings?.Remove(UserSettings.Username);
+			_SiteID = null;
 			CurrentSettings = GetUserSettings(null, false);
 			LoggedOut?.Invoke();
 		}
