@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
@@ -375,12 +374,12 @@ namespace UnitTestSpec
 			Assert.AreEqual(50, Page("cefSharp_Summary", "getPercentageImproved"));
 		}
 
-		private static IDictionary<string, object> Settings_(object json) => (IDictionary<string, object>)Json(json);
+		private static IDictionary<string, object> JsonObject(object json) => (IDictionary<string, object>)Json(json);
 
 		[Test]
 		public void Settings_DefaultsCurrentAndSaveWithTheAutostartRunEntry()
 		{
-			var defaults = Settings_(Page("cefSharp_Common", "getDefaultsSettings"));
+			var defaults = JsonObject(Page("cefSharp_Common", "getDefaultsSettings"));
 			Assert.AreEqual((int)Settings.AutoStartSoftwareEnum.YesButMinimized, defaults["AutoStartSoftware"]);
 			Assert.AreEqual(true, defaults["MinimiseAfterReport"]);
 			Assert.IsFalse(defaults.ContainsKey("Key"));
@@ -388,7 +387,7 @@ namespace UnitTestSpec
 			// The page sends back the values it changed.
 			Page("cefSharp_Common", "saveSettings", new Dictionary<string, object> { { "AutoStartSoftware", 2 }, { "MinimiseAfterReport", false } });
 
-			var current = Settings_(Page("cefSharp_Common", "getCurrentSettings"));
+			var current = JsonObject(Page("cefSharp_Common", "getCurrentSettings"));
 			Assert.AreEqual(2, current["AutoStartSoftware"]);
 			Assert.AreEqual(false, current["MinimiseAfterReport"]);
 			Assert.AreEqual(SiteID, current["Username"]);
@@ -405,11 +404,11 @@ namespace UnitTestSpec
 		public void Settings_ResetWarningsShowsThePromptsAgain()
 		{
 			Page("cefSharp_Common", "saveSettings", new Dictionary<string, object> { { "HideArchiveWarning", true }, { "HideUploadWarning", true } });
-			Assert.AreEqual(true, Settings_(Page("cefSharp_Common", "getCurrentSettings"))["HideUploadWarning"]);
+			Assert.AreEqual(true, JsonObject(Page("cefSharp_Common", "getCurrentSettings"))["HideUploadWarning"]);
 
 			Page("cefSharp_Common", "btnOptionsGeneral_ResetWarnings_Click", null, null);
 
-			var current = Settings_(Page("cefSharp_Common", "getCurrentSettings"));
+			var current = JsonObject(Page("cefSharp_Common", "getCurrentSettings"));
 			Assert.AreEqual(false, current["HideArchiveWarning"]);
 			Assert.AreEqual(false, current["HideUploadWarning"]);
 		}
