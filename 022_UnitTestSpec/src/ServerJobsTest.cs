@@ -456,6 +456,8 @@ namespace UnitTestSpec
                     sidebar.Show();
                     Application.DoEvents();
                     sidebar.Controls.Find("pnlButtons", false)[0].Controls.OfType<Button>().Single(b => b.Text == "ECG").PerformClick();
+                    // Closed as the user closes it, so its patient timer stops with it.
+                    sidebar.Close();
                 }
 
                 string filed = Directory.GetFiles(Path.Combine(renmera, "4242", "Images"), "*.pdf").Single();
