@@ -463,8 +463,8 @@ namespace VALRARIX.Client
 
 		/// <summary>
 		/// Returns null when the cloud query throws CloudSqlException. A Disabled result turns the
-		/// local licence switch off, and Valid turns it on. A None result (not licensed) leaves
-		/// the switch unchanged.
+		/// local licence switch off, and Valid (or any unnamed value) turns it on. A None result
+		/// (not licensed; the code's Invalid) leaves the switch unchanged.
 		/// </summary>
 		internal async Task<Cloud.LicenceEnum?> ConfirmLicenceAsync()
 		{
