@@ -77,7 +77,9 @@ namespace UnitTestSpec
             Unregister();
             try
             {
-                Assert.IsNull(Load(plugin));
+                // Asked in a fresh domain, as a new client would: WinSpiro keeps what its install
+                // check found for the whole process.
+                Assert.IsFalse(ECGPluginTest.IsOfferedInFreshDomain(plugin));
             }
             finally
             {
