@@ -1,9 +1,10 @@
-// Shared by the stand-in ECG programs of stubs/devices (touchECG, s05Main, Norav, EldeRa,
-// CardioPerfect): what a vendor program does with files. Reads and writes GDT 2.10 records (the
-// German device-exchange format: lines "LLLFFFFcontent" in ISO 8859-1), writes an SCP-ECG file
-// (header, section 0 with the section pointers, section 1 with the patient and test fields,
-// CRC-CCITT over each) and a one-page PDF report, and turns the Windows paths that the plug-ins
-// write into paths of this machine. It stands in for no program of its own.
+// Shared by the stand-in programs of stubs/devices (touchECG, s05Main, Norav, EldeRa,
+// CardioPerfect; winspiroPRO and MIR Spiro use its PDF): what a vendor program does with files.
+// Reads and writes GDT 2.10 records (the German device-exchange format: lines "LLLFFFFcontent" in
+// ISO 8859-1), writes an SCP-ECG file (header, section 0 with the section pointers, section 1 with
+// the patient and test fields, CRC-CCITT over each) and a one-page PDF report, and turns the
+// Windows paths that the plug-ins write into paths of this machine. It stands in for no program of
+// its own.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

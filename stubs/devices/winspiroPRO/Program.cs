@@ -76,7 +76,7 @@ static class Program
         }
         File.WriteAllText(Path.Combine(folder, "SpiroResults.wsp"), head + "ID\t" + patient["ID"]
             + "\r\nPREDICTION EQUATIONS\tStand-in sample values\r\nSERIAL\tSTANDIN-0001\r\nBTPS\t1.09\r\nTEMPERATURE\t72\u00b0F\r\n");
-        File.WriteAllBytes(Path.Combine(folder, "SpiroResults.pdf"), Pdf(report));
+        File.WriteAllBytes(Path.Combine(folder, "SpiroResults.pdf"), StandIn.Pdf(report));
         return 0;
     }
 
@@ -93,34 +93,5 @@ static class Program
 #else
         return AppDomain.CurrentDomain.BaseDirectory;
 #endif
-    }
-
-    /// <summary>A one-page PDF showing the given lines in Helvetica.</summary>
-    static byte[] Pdf(List<string> lines)
-    {
-        var text = new StringBuilder("BT /F1 11 Tf 50 780 Td 14 TL");
-        foreach (string line in lines)
-            text.Append(" (" + line.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)") + ") '");
-        text.Append(" ET");
-        string[] objects =
-        {
-            "<< /Type /Catalog /Pages 2 0 R >>",
-            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
-            "<< /Length " + text.Length + " >>\nstream\n" + text + "\nendstream",
-            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>"
-        };
-        var pdf = new StringBuilder("%PDF-1.4\n");
-        var offsets = new List<int>();
-        for (int i = 0; i < objects.Length; i++)
-        {
-            offsets.Add(pdf.Length);
-            pdf.Append(i + 1).Append(" 0 obj\n").Append(objects[i]).Append("\nendobj\n");
-        }
-        int xref = pdf.Length;
-        pdf.Append("xref\n0 ").Append(objects.Length + 1).Append("\n0000000000 65535 f \n");
-        foreach (int offset in offsets) pdf.Append(offset.ToString("D10")).Append(" 00000 n \n");
-        pdf.Append("trailer\n<< /Size ").Append(objects.Length + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
-        return Encoding.ASCII.GetBytes(pdf.ToString());
     }
 }
