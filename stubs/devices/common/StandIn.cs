@@ -1,5 +1,6 @@
 // Shared by the stand-in programs of stubs/devices (touchECG, s05Main, Norav, EldeRa,
-// CardioPerfect; winspiroPRO and MIR Spiro use its PDF): what a vendor program does with files.
+// CardioPerfect; Blue Cherry, Veldano, UIADriven with ../StandIn.cs; winspiroPRO and MIR Spiro
+// for its PDF): what a vendor program does with files.
 // Reads and writes GDT 2.10 records (the German device-exchange format: lines "LLLFFFFcontent" in
 // ISO 8859-1), writes an SCP-ECG file (header, section 0 with the section pointers, section 1 with
 // the patient and test fields, CRC-CCITT over each) and a one-page PDF report, and turns the
@@ -12,7 +13,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 
-static class StandIn
+static partial class StandIn
 {
     public static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
