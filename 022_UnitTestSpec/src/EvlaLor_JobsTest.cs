@@ -573,7 +573,9 @@ namespace UnitTestSpec
 		{
 			Form.LoadBrowserPage(VALRARIXForm.AvailablePageEnum.Home);
 
-			Assert.AreEqual(true, Page("cefSharp_Common", "startDataSync", true));
+			// A sync an earlier step started (sign-up, a push message) may still hold the
+			// data-sync semaphore: the page's call is accepted once it is back.
+			Assert.That(() => Page("cefSharp_Common", "startDataSync", true), Is.True.After(10000, 200));
 
 			// The licence stand-in answers "disabled": the client shows its no-licence page.
 			WaitForPage("nolicence.html");
