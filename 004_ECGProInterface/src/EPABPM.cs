@@ -78,7 +78,12 @@ namespace ECGProInterface
             Diagnostic.Log("EPABPM Perform");
             if (State == StateEnum.TestFinished)
                 throw new InvalidOperationException("Cannot perform an EPABPM if it has already been performed.");
-            return ((ECGPro)Software).Run(this, GDTInterface.CommandType.Begin);
+            if (!_Software.Run(this, GDTInterface.CommandType.Begin))
+                return false;
+            // The report ECGpro exported on reading out the recorder; programming it exports none.
+            if (File.Exists(ECGPro.OutputPDFPath) && File.GetLastWriteTimeUtc(ECGPro.OutputPDFPath) >= _Software.DateOfStart)
+                AddFile("pdf", File.ReadAllBytes(ECGPro.OutputPDFPath));
+            return true;
         }
 
         /// <summary>

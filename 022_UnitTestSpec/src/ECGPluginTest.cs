@@ -3,10 +3,14 @@ using Microsoft.Win32;
 using NUnit.Framework;
 using System;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 
 namespace UnitTestSpec
 {
@@ -199,6 +203,50 @@ namespace UnitTestSpec
             Assert.AreEqual(DateTime.Today, ecg.TestDateTime.ToLocalTime().Date);
             Assert.AreEqual("VX4711", new SCPInterface.SCP(ecg.DataFiles["scp"].Content).ID);
             AssertPdf(ecg);
+        }
+
+        /// <summary>
+        /// An ABPM recorder: the first perform programs it for the patient, the second, on the
+        /// patient's return, reads it out with its report. Each perform first looks for the
+        /// recorder's serial cable; with no serial port the user presses Skip. Where a port exists
+        /// Mono stops that search at its WMI query, so the test cannot run there.
+        /// </summary>
+        [Test]
+        public void ECGPro_ABPM_ProgramsTheRecorderThenReadsItOutWithItsReport()
+        {
+            Assume.That(SerialPort.GetPortNames(), Is.Empty, "a serial port: Mono has no WMI for the search of the recorder's cable");
+            InstallECGPro(true);
+            DeviceSoftware ecgPro = Load(ECGProPlugin);
+            ecgPro.SaveSettings();
+            File.Delete(Path.Combine(Devices, "s05Main", "Recorder.gdt")); // the recorder holds no patient
+            var abpm = NewTest<ABPM>(ecgPro, TestTypeEnum.ABPM);
+
+            Assert.IsTrue(PerformSkippingTheCableSearch(abpm));
+            Assert.AreEqual(Test.StateEnum.NotDone, abpm.State);
+            abpm.StartRecordingDateTime = abpm.TestDateTime; // as the client keeps the recording started
+            Assert.IsTrue(PerformSkippingTheCableSearch(abpm));
+
+            Assert.AreEqual(Test.StateEnum.Done, abpm.State);
+            AssertPdf(abpm);
+        }
+
+        /// <summary>Perform, with Skip pressed in its window looking for the recorder's cable.</summary>
+        static bool PerformSkippingTheCableSearch(Test test)
+        {
+            MethodInfo click = typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance);
+            Task skip = Task.Run(() => Assert.IsTrue(SpinWait.SpinUntil(() =>
+            {
+                try
+                {
+                    Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "DeviceConnectionForm" && f.IsHandleCreated && f.Visible);
+                    form?.BeginInvoke(new Action(() => click.Invoke(form.Controls.Find("skipLabel", true)[0], new object[] { EventArgs.Empty })));
+                    return form != null;
+                }
+                catch (InvalidOperationException) { return false; } // the list changed while read
+            }, 20000), "no search for the recorder"));
+            bool performed = test.Perform();
+            skip.Wait();
+            return performed;
         }
 
         [Test]
