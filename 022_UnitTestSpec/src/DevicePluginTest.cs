@@ -201,6 +201,30 @@ namespace UnitTestSpec
             Assert.IsFalse(reviewed);
         }
 
+        /// <summary>
+        /// Perform's last step, once DR4 has saved: its answer (DR4.gdt, naming the report it
+        /// printed), the report and the test's .abi are taken. UI Automation's empty desktop ends a
+        /// perform before, so the step runs on files of the test's own.
+        /// </summary>
+        [Test]
+        public void Huntleigh_AddFilesAndFinish_StoresTheAbiAndTheReportDR4sGDTNames()
+        {
+            var test = NewTest<ABPM>(Load("BraraTix.HuntleighInterface.dll"), TestTypeEnum.ABPM);
+            const BindingFlags Own = BindingFlags.NonPublic | BindingFlags.Instance;
+            string folder = Tmp(@"VALRARIX\Huntleigh"), report = Path.Combine(folder, "ABI report.pdf");
+            Directory.CreateDirectory(folder);
+            test.GetType().GetField("DateOfStart", Own).SetValue(test, DateTime.UtcNow.AddSeconds(-1));
+            File.WriteAllText(Path.Combine(folder, "DR4.gdt"), Gdt("80006310", "3000VX4711", "3101Example", "3102Anna", "6305" + report));
+            File.WriteAllBytes(report, Encoding.ASCII.GetBytes("%PDF-1.4 ABI report"));
+            File.WriteAllText(Path.Combine(folder, "test.abi"), "stand-in ABI test");
+            test.GetType().GetField("newGDT", Own).SetValue(test, test.GetType().GetMethod("MakeGDTPatient", Own).Invoke(test, null));
+
+            test.GetType().GetMethod("AddFilesAndFinish", Own).Invoke(test, null);
+
+            Assert.AreEqual("stand-in ABI test", Encoding.ASCII.GetString(test.DataFiles["abi"].Content));
+            Assert.AreEqual("%PDF-1.4 ABI report", Encoding.ASCII.GetString(test.DataFiles["pdf"].Content));
+        }
+
         static string RecordType(string gdtFile) => File.ReadAllLines(gdtFile).First(line => line.Substring(3, 4) == "8000").Substring(7);
 
         [Test]

@@ -375,7 +375,7 @@ namespace BraraTix.HuntleighInterface
 			// This runs before AddFilesToDB, so a mismatched patient throws before anything is
 			// stored.
 			CheckCorrectPatient(newGDT);
-			AddFilesToDB(newGDT);
+			AddFilesToDB(newGDT, requiredpaths);
 			SaveTimes();
 		}
 
@@ -493,7 +493,7 @@ namespace BraraTix.HuntleighInterface
 			}
 		}
 
-		protected void AddFilesToDB(GDTPatient newGDT)
+		protected void AddFilesToDB(GDTPatient newGDT, IEnumerable<string> testFiles)
 		{
 			Diagnostic.Log("AddFilesToDB");
 			this.PopulateFromGDT(newGDT);
@@ -501,6 +501,14 @@ namespace BraraTix.HuntleighInterface
 			using (FileStream fileStream = new FileStream(OutputABIPath, FileMode.Open, FileAccess.Read))
 			{
 				this.AddFile("abi", fileStream.WringStream(2000));
+			}
+			// Each named file under its extension, e.g. the report as "pdf".
+			foreach (var path in testFiles)
+			{
+				using (FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read))
+				{
+					this.AddFile(Path.GetExtension(path).TrimStart('.').ToLowerInvariant(), fileStream.WringStream(2000));
+				}
 			}
 			Diagnostic.Log("DataFiles = ");
 			foreach (var kvp in DataFiles)
