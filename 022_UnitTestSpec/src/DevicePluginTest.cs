@@ -116,9 +116,12 @@ namespace UnitTestSpec
             return found;
         }
 
-        static string CommandLine(int pid)
+        static string CommandLine(int pid) => TextOf("/proc/" + pid + "/cmdline");
+
+        /// <summary>The file's text; "" while it is missing, being written (a sharing violation) or not readable.</summary>
+        static string TextOf(string file)
         {
-            try { return File.ReadAllText("/proc/" + pid + "/cmdline"); }
+            try { return File.ReadAllText(file); }
             catch (IOException) { return ""; }
             catch (UnauthorizedAccessException) { return ""; }
         }
@@ -382,7 +385,7 @@ namespace UnitTestSpec
             Process program = WaitForProgram("PersonsAndStudies.exe");
 
             // The program, reading "system=2" (GDT 3), took the GDT request; then Veldano is set back to XML.
-            Assert.IsTrue(SpinWait.SpinUntil(() => !File.Exists(Path.Combine(exchange, "Input.gdt")) && File.ReadAllText(@"C:\ProgramData\Veldano\Veldano.ini").Contains("\nsystem=3\n"), 20000));
+            Assert.IsTrue(SpinWait.SpinUntil(() => !File.Exists(Path.Combine(exchange, "Input.gdt")) && TextOf(@"C:\ProgramData\Veldano\Veldano.ini").Contains("\nsystem=3\n"), 20000));
             var request = new GDTPatient(Path.Combine(diagnostic, "Input.gdt"));
             Assert.AreEqual("VX4711", request.ID);
             Assert.AreEqual("3.00", request.Version);
