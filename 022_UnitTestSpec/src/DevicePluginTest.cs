@@ -357,6 +357,8 @@ namespace UnitTestSpec
             string exchange = RegisterVeldano(), diagnostic = Tmp("veldano-diagnostic");
             Directory.CreateDirectory(diagnostic);
             var test = NewTest<VeldanoSpirometry>(Load("MireTroInterface.dll", diagnostic), TestTypeEnum.Spirometry);
+            string output = Path.Combine(exchange, "Output.xml");
+            File.Delete(output);
             bool? performed = null;
             Thread perform = StartPerform(test, r => performed = r);
             Process program = WaitForProgram("PersonsAndStudies.exe");
@@ -364,11 +366,15 @@ namespace UnitTestSpec
             Assert.IsTrue(SpinWait.SpinUntil(() => !File.Exists(Path.Combine(exchange, "Input.xml")), 20000), "Veldano did not take the request");
             StringAssert.Contains("N=\"PersonalID\" T=\"C\" V=\"VX4711\"", File.ReadAllText(Path.Combine(diagnostic, "Input.xml")));
             Assert.IsTrue(perform.IsAlive);
+            Assert.IsTrue(SpinWait.SpinUntil(() => TextOf(output).EndsWith("</SpiroXML2>"), 20000), "Veldano wrote no session");
             program.Kill();
 
             Assert.IsTrue(perform.Join(20000));
             Assert.IsFalse(performed);
             Assert.AreEqual(0, test.SpirometryTests.Count);
+            // The session as the plug-in imports it once Veldano closes: each blow under a number of its own.
+            test.PopulateFromSpiroXML(new SpiroXML2(output));
+            CollectionAssert.AreEquivalent(new[] { 1, 2, 3, 4 }, test.SpirometryTests.Select(blow => blow.TestSequenceNumber));
         }
 
         [Test]

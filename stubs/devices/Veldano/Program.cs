@@ -60,15 +60,14 @@ static class Program
         File.Delete(input);
         session = new DateTime(session.Year, session.Month, session.Day, session.Hour, session.Minute, session.Second, DateTimeKind.Local);
 
-        // Three blows before and one after the bronchodilator, a second apart.
+        // Three blows before and one after the bronchodilator, a second apart, numbered through the session.
         var signal = new StringBuilder();
         string[] phases = { "Pre Phase", "Pre Phase", "Pre Phase", "Post Phase" };
-        int[] orders = { 0, 1, 2, 0 };
         for (int i = 0; i < phases.Length; i++)
         {
             string curve = string.Join(":", Enumerable.Range(0, 40).Select(t => ((int)(8000 * t * Math.Exp(-t / (6.0 + i)) / (6.0 + i))).ToString(Inv)));
             signal.Append("<E T=\"R\">" + Element("InstrumentInfo", "DeviceFullSerial=STANDIN0001;Model=Stand-in") + Element("StartTime", session.AddSeconds(i).ToString("yyyy-MM-dd HH:mm:ss", Inv))
-                + Element("Phase", phases[i]) + Element("Order", orders[i].ToString(Inv)) + Element("Data", curve) + "</E>");
+                + Element("Phase", phases[i]) + Element("Order", i.ToString(Inv)) + Element("Data", curve) + "</E>");
         }
         string V(string name) => SecurityElement.Escape(patient[name]);
         string person = "<E N=\"PersonalID\" T=\"C\" V=\"" + V("PersonalID") + "\"/><E N=\"LastName\" T=\"C\" V=\"" + V("LastName") + "\"/>"
