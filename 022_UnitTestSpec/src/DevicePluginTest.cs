@@ -116,9 +116,12 @@ namespace UnitTestSpec
             return found;
         }
 
-        static string CommandLine(int pid)
+        static string CommandLine(int pid) => TextOf("/proc/" + pid + "/cmdline");
+
+        /// <summary>The file's text; "" while it is missing, being written (a sharing violation) or not readable.</summary>
+        static string TextOf(string file)
         {
-            try { return File.ReadAllText("/proc/" + pid + "/cmdline"); }
+            try { return File.ReadAllText(file); }
             catch (IOException) { return ""; }
             catch (UnauthorizedAccessException) { return ""; }
         }
@@ -199,6 +202,30 @@ namespace UnitTestSpec
 
             Assert.IsTrue(review.Join(20000));
             Assert.IsFalse(reviewed);
+        }
+
+        /// <summary>
+        /// Perform's last step, once DR4 has saved: its answer (DR4.gdt, naming the report it
+        /// printed), the report and the test's .abi are taken. UI Automation's empty desktop ends a
+        /// perform before, so the step runs on files of the test's own.
+        /// </summary>
+        [Test]
+        public void Huntleigh_AddFilesAndFinish_StoresTheAbiAndTheReportDR4sGDTNames()
+        {
+            var test = NewTest<ABPM>(Load("BraraTix.HuntleighInterface.dll"), TestTypeEnum.ABPM);
+            const BindingFlags Own = BindingFlags.NonPublic | BindingFlags.Instance;
+            string folder = Tmp(@"VALRARIX\Huntleigh"), report = Path.Combine(folder, "ABI report.pdf");
+            Directory.CreateDirectory(folder);
+            test.GetType().GetField("DateOfStart", Own).SetValue(test, DateTime.UtcNow.AddSeconds(-1));
+            File.WriteAllText(Path.Combine(folder, "DR4.gdt"), Gdt("80006310", "3000VX4711", "3101Example", "3102Anna", "6305" + report));
+            File.WriteAllBytes(report, Encoding.ASCII.GetBytes("%PDF-1.4 ABI report"));
+            File.WriteAllText(Path.Combine(folder, "test.abi"), "stand-in ABI test");
+            test.GetType().GetField("newGDT", Own).SetValue(test, test.GetType().GetMethod("MakeGDTPatient", Own).Invoke(test, null));
+
+            test.GetType().GetMethod("AddFilesAndFinish", Own).Invoke(test, null);
+
+            Assert.AreEqual("stand-in ABI test", Encoding.ASCII.GetString(test.DataFiles["abi"].Content));
+            Assert.AreEqual("%PDF-1.4 ABI report", Encoding.ASCII.GetString(test.DataFiles["pdf"].Content));
         }
 
         static string RecordType(string gdtFile) => File.ReadAllLines(gdtFile).First(line => line.Substring(3, 4) == "8000").Substring(7);
@@ -330,6 +357,8 @@ namespace UnitTestSpec
             string exchange = RegisterVeldano(), diagnostic = Tmp("veldano-diagnostic");
             Directory.CreateDirectory(diagnostic);
             var test = NewTest<VeldanoSpirometry>(Load("MireTroInterface.dll", diagnostic), TestTypeEnum.Spirometry);
+            string output = Path.Combine(exchange, "Output.xml");
+            File.Delete(output);
             bool? performed = null;
             Thread perform = StartPerform(test, r => performed = r);
             Process program = WaitForProgram("PersonsAndStudies.exe");
@@ -337,11 +366,15 @@ namespace UnitTestSpec
             Assert.IsTrue(SpinWait.SpinUntil(() => !File.Exists(Path.Combine(exchange, "Input.xml")), 20000), "Veldano did not take the request");
             StringAssert.Contains("N=\"PersonalID\" T=\"C\" V=\"VX4711\"", File.ReadAllText(Path.Combine(diagnostic, "Input.xml")));
             Assert.IsTrue(perform.IsAlive);
+            Assert.IsTrue(SpinWait.SpinUntil(() => TextOf(output).EndsWith("</SpiroXML2>"), 20000), "Veldano wrote no session");
             program.Kill();
 
             Assert.IsTrue(perform.Join(20000));
             Assert.IsFalse(performed);
             Assert.AreEqual(0, test.SpirometryTests.Count);
+            // The session as the plug-in imports it once Veldano closes: each blow under a number of its own.
+            test.PopulateFromSpiroXML(new SpiroXML2(output));
+            CollectionAssert.AreEquivalent(new[] { 1, 2, 3, 4 }, test.SpirometryTests.Select(blow => blow.TestSequenceNumber));
         }
 
         [Test]
@@ -358,7 +391,7 @@ namespace UnitTestSpec
             Process program = WaitForProgram("PersonsAndStudies.exe");
 
             // The program, reading "system=2" (GDT 3), took the GDT request; then Veldano is set back to XML.
-            Assert.IsTrue(SpinWait.SpinUntil(() => !File.Exists(Path.Combine(exchange, "Input.gdt")) && File.ReadAllText(@"C:\ProgramData\Veldano\Veldano.ini").Contains("\nsystem=3\n"), 20000));
+            Assert.IsTrue(SpinWait.SpinUntil(() => !File.Exists(Path.Combine(exchange, "Input.gdt")) && TextOf(@"C:\ProgramData\Veldano\Veldano.ini").Contains("\nsystem=3\n"), 20000));
             var request = new GDTPatient(Path.Combine(diagnostic, "Input.gdt"));
             Assert.AreEqual("VX4711", request.ID);
             Assert.AreEqual("3.00", request.Version);
