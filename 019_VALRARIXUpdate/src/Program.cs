@@ -384,7 +384,9 @@ namespace VALRARIX.Update
                                 UpdateInterface.FinishStep(String.Format("Download failed with {0}", packageDownloadStatus), false);
                                 return; // couldn't download program package.
                             }
-                            packageDownloadLength = packageDownload.Content.Headers.ContentLength;
+                            // Content-Length covers only this response: after a resume it is the
+                            // remaining bytes, so the bytes already on disk are added to it.
+                            packageDownloadLength = packageDownload.Content.Headers.ContentLength + partialPackageFileStream.Position;
                             stream = packageDownload.Content.ReadAsStreamAsync().Result;
                             stream.CopyTo( partialPackageFileStream );
                         }
@@ -399,10 +401,7 @@ namespace VALRARIX.Update
                         }
                     }
                     actualPackageLength = new FileInfo(offeredPartialDownloadLocation).Length;
-                    // Content-Length covers only this response. After a resume it is the remaining
-                    // bytes, so a resumed file fails this check against its total size unless
-                    // ContentLength was absent. A failed check leaves the ".part" file, and the
-                    // next run resumes from it.
+                    // A failed check leaves the ".part" file, and the next run resumes from it.
                     if(packageDownloadLength != null && packageDownloadLength != actualPackageLength)
                     {
                         Shared.LoggingNote(Shared.NoteLogType.WARNING, String.Format("Package download finished with wrong length ({0} instead of {1})", actualPackageLength, packageDownloadLength));

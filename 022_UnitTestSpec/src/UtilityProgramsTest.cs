@@ -419,7 +419,8 @@ namespace UnitTestSpec
 
         /// <summary>
         /// The whole update: the cloud offers a newer package (013's SelfUnzip.exe, which holds
-        /// the suite) signed like the installed setup; it is downloaded, checked and run silently,
+        /// the suite) signed like the installed setup; its download, cut short earlier, is
+        /// resumed, checked and run silently,
         /// and runs the setup inside it (nothing is installed, so that has nothing to do).
         /// </summary>
         [Test]
@@ -440,6 +441,9 @@ namespace UnitTestSpec
             try
             {
                 SignAs("VALRARIX Test", InstalledSetup, package);
+                // An earlier download cut short: the updater resumes it (a Range request).
+                byte[] packageBytes = File.ReadAllBytes(package);
+                File.WriteAllBytes(Path.Combine(Folder, "temp", Path.GetFileName(package) + ".part"), packageBytes.Take(packageBytes.Length / 2).ToArray());
                 WithFrameworkRelease(() =>
                 {
                     var (exitCode, log) = RunUpdate("--silent");
@@ -447,7 +451,7 @@ namespace UnitTestSpec
                     Assert.AreEqual(0, exitCode, log);
                     StringAssert.Contains("A newer version is available", log);
                     StringAssert.Contains("Verified package", log);
-                    CollectionAssert.AreEqual(File.ReadAllBytes(package), File.ReadAllBytes(Path.Combine(Folder, "temp", Path.GetFileName(package))));
+                    CollectionAssert.AreEqual(packageBytes, File.ReadAllBytes(Path.Combine(Folder, "temp", Path.GetFileName(package))));
                     // The updater does not wait for the package.
                     WaitFor(() => File.Exists(setupLog) && File.ReadAllText(setupLog).Contains("Concluded") && !Directory.Exists(unzipped), 60000);
                     return log;
