@@ -74,7 +74,7 @@ namespace UnitTestSpec
 
 		private static string NewSiteName() => "acct" + DateTime.UtcNow.Ticks.ToString("x");
 
-		private int SignUp(string site) => (int)Page("cefSharp_Login", "signupAsync", "Account Practice", "", "Dr Account", "0400 000 000", "account@example.com", site, Password, Pin);
+		private int SignUp(string site, string pin = Pin) => (int)Page("cefSharp_Login", "signupAsync", "Account Practice", "", "Dr Account", "0400 000 000", "account@example.com", site, Password, pin);
 
 		/// <summary>The site the cloud holds this device for (signed in), or null.</summary>
 		private static string CloudSiteOfThisDevice() =>
@@ -150,6 +150,8 @@ namespace UnitTestSpec
 		{
 			Page("cefSharp_Login", "confirmEULA", true);
 			string site = NewSiteName();
+			// A PIN of 3 characters is refused, named, before the cloud makes the site (the name stays free).
+			Assert.AreEqual("pin", Assert.Throws<ArgumentException>(() => SignUp(site, "135")).ParamName);
 
 			Assert.AreEqual((int)Cloud.SiteResultEnum.Success, SignUp(site));
 
@@ -200,6 +202,9 @@ namespace UnitTestSpec
 			Settings.LicenceSwitch(true);
 			Assert.AreEqual((int)Cloud.LicenceEnum.Disabled, Page("cefSharp_Login", "checkForBaseLicenceAsync"));
 			Assert.AreEqual("nolicence.html", PageShown);
+			// No page the client serves leads to the dashboard (the information page's Back goes back): only the client loads it, once licensed.
+			foreach (string page in Directory.GetFiles(Path.Combine(Shared.PROGRAM_FOLDER, "HTML"), "*.html"))
+				StringAssert.DoesNotContain("href=\"dashboard.html\"", File.ReadAllText(page), page);
 			StartClient();
 			Assert.AreEqual("pin.html", PageShown);
 			Page("cefSharp_Login", "enterPin", Pin, false);
@@ -227,6 +232,8 @@ namespace UnitTestSpec
 				Page("cefSharp_Common", "lock");
 				Assert.IsFalse(Settings.IsPinnedIn());
 				Assert.AreEqual("pin.html", PageShown);
+				// Signing out needs the key the PIN unlocks, so the PIN page does not offer it.
+				StringAssert.DoesNotContain("logoutAsync", File.ReadAllText(Path.Combine(Shared.PROGRAM_FOLDER, "HTML", PageShown)));
 
 				Page("cefSharp_Login", "enterPin", "2468", false);
 				Assert.IsFalse(Settings.IsPinnedIn());

@@ -272,7 +272,7 @@ namespace UnitTestSpec
 			Assert.AreEqual(61, Convert.ToDouble(patient["weightKG"]));
 			Assert.AreEqual("Caucasian", patient["race"]);
 			Assert.AreEqual(12, patient["packYears"]);
-			Assert.AreEqual(SmokingEnum.Quit, Settings.IndexedPatients[id].SmokingStatus);
+			Assert.AreEqual("Quit", patient["smokingStatus"]);
 			Assert.AreEqual("Manual", patient["status"]);
 
 			int count = Settings.Patients.Count;
@@ -289,12 +289,16 @@ namespace UnitTestSpec
 			object[] changed = { id, "Edits", "Eddie", "1950-01-02", "Male", "181", "90", "Black", "3", "Yes" };
 
 			Assert.AreEqual(true, Page("cefSharp_Patient", "savePatient", changed));
-			Assert.AreEqual(false, Page("cefSharp_Patient", "savePatient", changed));
 			Settings.RefreshPatients(null);
 			var patient = Find(Json(Page("cefSharp_Lists", "getPatients")), id);
 			Assert.AreEqual("Male", patient["gender"]);
 			Assert.AreEqual(181, Convert.ToDouble(patient["height"]));
 			Assert.AreEqual("Black", patient["race"]);
+
+			// Saved again as the page shows it (showPatient fills every field from the list): nothing changed, the smoking status kept.
+			var shown = new[] { "lastName", "firstName", "dob", "gender", "height", "weightKG", "race", "packYears", "smokingStatus" }.Select(k => (object)Convert.ToString(patient[k]));
+			Assert.AreEqual(false, Page("cefSharp_Patient", "savePatient", new object[] { id }.Concat(shown).ToArray()));
+			Assert.AreEqual(SmokingEnum.Yes, Settings.IndexedPatients[id].SmokingStatus);
 		}
 
 		[Test]
@@ -322,6 +326,8 @@ namespace UnitTestSpec
 			Assert.AreEqual("WinSpiro", only["software"]);
 			CollectionAssert.AreEqual(new[] { "pdf" }, (object[])only["fileType"]);
 			Assert.AreEqual(false, only["allowUpload"]);
+			// The page offers Review only where this is true.
+			Assert.AreEqual(true, only["canReview"]);
 		}
 
 		[Test]
@@ -616,8 +622,12 @@ namespace UnitTestSpec
 			AddTest(gone, DateTime.Now.AddDays(-30), false);
 			Settings.IndexedPatients[gone].SetArchiveFlag(DateTime.UtcNow.AddDays(-9), null);
 
+			int updates = System.Text.RegularExpressions.Regex.Matches(ClientLog(), "StartUpdate --silent").Count;
+
 			SyncAfterLicenceCheck();
 
+			// The sync's update check runs in the background, without the updater's window.
+			Assert.AreEqual(updates + 1, System.Text.RegularExpressions.Regex.Matches(ClientLog(), "StartUpdate --silent").Count);
 			Patient patient = Settings.IndexedPatients[up];
 			Assert.IsNotNull(patient.CloudID);
 			CollectionAssert.AreEqual(patient.IdentityHash, (byte[])CloudScalar("SELECT `IdentityHash` FROM `Patient` WHERE `ID` = @ID;", In("@ID", CloudSqlDbType.Int64, patient.CloudID)));
@@ -862,7 +872,7 @@ namespace UnitTestSpec
 		}
 
 		[Test]
-		public void Electron_CoviuFoundFromItsUninstallKeyAndStarted()
+		public void Coviu_OfferedWhereAllowedAndInstalledAndStartedFromTheDashboard()
 		{
 			const string uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\coviu";
 			var before = System.Diagnostics.Process.GetProcessesByName("COVIU").Select(p => p.Id).ToList();
@@ -870,15 +880,19 @@ namespace UnitTestSpec
 				key.SetValue("UninstallString", Path.Combine(Shared.PROGRAM_FOLDER, "coviu", "Update.exe") + " --uninstall");
 			try
 			{
-				Assert.IsTrue(Electron.IsInstalled());
-				Electron.Start();
+				Assert.AreEqual(false, Page("cefSharp_Common", "isCoviuOffered"));
+				Page("cefSharp_Common", "saveSettings", new Dictionary<string, object> { { "COVIU_ClientAllow", true } });
+				Assert.AreEqual(true, Page("cefSharp_Common", "isCoviuOffered"));
+
+				Page("cefSharp_Common", "startCoviu");
 				Assert.That(() => System.Diagnostics.Process.GetProcessesByName("COVIU").Length, Is.EqualTo(before.Count + 1).After(10000, 100));
 				// Open already: not started twice.
-				Assert.IsTrue(Electron.Start());
+				Assert.AreEqual(true, Page("cefSharp_Common", "startCoviu"));
 				Assert.AreEqual(before.Count + 1, System.Diagnostics.Process.GetProcessesByName("COVIU").Length);
 			}
 			finally
 			{
+				Page("cefSharp_Common", "saveSettings", new Dictionary<string, object> { { "COVIU_ClientAllow", false } });
 				Registry.CurrentUser.DeleteSubKeyTree(uninstall, false);
 				foreach (var process in System.Diagnostics.Process.GetProcessesByName("COVIU").Where(p => !before.Contains(p.Id)))
 					process.Kill();

@@ -212,8 +212,8 @@ namespace VALRARIX.Client
 
 		public string ToJSON()
 		{
-			// Missing values are written as the bare word null; gender and race are still quoted,
-			// so a missing one becomes the string "null".
+			// Missing values are written as the bare word null; gender, race and smoking status are
+			// still quoted, so a missing one becomes the string "null".
 			object text = "null";
             var convertValue = Gender.HasValue ? (object)Gender.Value : text;
             var width = Height.HasValue ? (object)Height.Value : text;
@@ -221,7 +221,7 @@ namespace VALRARIX.Client
             var race = Race.HasValue ? (object)Race.Value : text;
 			var packYears = PackYears.HasValue ? (object)PackYears.Value : text;
 
-            return string.Format("{{\"id\":{0},\"lastName\":\"{1}\",\"firstName\":\"{2}\",\"gender\":\"{3}\",\"dob\":\"{4:yyyy-MM-dd}\",\"status\":\"{5}\",\"dateAdded\":\"{6:yyyy-MM-dd HH:mm:ss.fff}\",\"isArchived\":{7},\"height\":{8},\"weightKG\":{9},\"race\":\"{10}\",\"packYears\":{11},\"software\":\"{12}\",\"doctor\":\"{13}\"}}", new object[14]{
+            return string.Format("{{\"id\":{0},\"lastName\":\"{1}\",\"firstName\":\"{2}\",\"gender\":\"{3}\",\"dob\":\"{4:yyyy-MM-dd}\",\"status\":\"{5}\",\"dateAdded\":\"{6:yyyy-MM-dd HH:mm:ss.fff}\",\"isArchived\":{7},\"height\":{8},\"weightKG\":{9},\"race\":\"{10}\",\"packYears\":{11},\"software\":\"{12}\",\"doctor\":\"{13}\",\"smokingStatus\":\"{14}\"}}", new object[15]{
                         GetNumericID(),
                         Settings.EscapeForJsonString(LastName),
                         Settings.EscapeForJsonString(FirstName),
@@ -235,7 +235,8 @@ namespace VALRARIX.Client
                         race,
                         packYears,
                         Settings.EscapeForJsonString(EMRSoftware),
-                        string.Empty
+                        string.Empty,
+                        SmokingStatus.HasValue ? (object)SmokingStatus.Value : text
                     });
 		}
 

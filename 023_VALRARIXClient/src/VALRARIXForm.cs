@@ -1692,6 +1692,11 @@ namespace VALRARIX.Client
 
 			public async Task<int> SignupAsync(string practiceName, string organisationName, string contactName, string phoneNumber, string email, string username, string password, string pin)
 			{
+				// The cloud makes the site before it takes the PIN, so each field is held to
+				// LoginAsync's rule (4 to 20 characters) before the cloud is asked.
+				foreach (var (name, value) in new[] { ("username", username), ("password", password), ("pin", pin) })
+					if (value == null || value.Length < 4 || value.Length > 20)
+						throw new ArgumentException("Argument must be between 4 and 20 characters (inclusive)", name);
 				try
 				{
 					return (int)await Cloud.CreateSiteAsync(username, password, pin, practiceName, organisationName, contactName, phoneNumber, email).ConfigureAwait(false);
@@ -2637,6 +2642,17 @@ namespace VALRARIX.Client
 			public void ForgetPin()
 			{
 				Settings.ForgetPin();
+			}
+
+			/// <summary>The video consultation app is offered where COVIU_ClientAllow is set and the app is installed.</summary>
+			public bool IsCoviuOffered()
+			{
+				return Settings.CurrentSettings.TryGetValue(Settings.UserSettings.COVIU_ClientAllow, out object allow) && allow is true && Electron.IsInstalled();
+			}
+
+			public bool StartCoviu()
+			{
+				return IsCoviuOffered() && Electron.Start();
 			}
 
 			public string GetInformation()

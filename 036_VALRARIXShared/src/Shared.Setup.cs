@@ -211,7 +211,7 @@ namespace VALRARIX
         /// <summary>
         /// Starts VALRARIXUpdate.exe with the flags 019 reads.
         /// </summary>
-        public static void StartUpdate(bool silent = false, RunSetupPackageEnum runSetupPackage = RunSetupPackageEnum.Always)
+        public static void StartUpdate(bool silent = true, RunSetupPackageEnum runSetupPackage = RunSetupPackageEnum.Always)
         {
             if (runSetupPackage == RunSetupPackageEnum.IfNothingRunning)
                 runSetupPackage = CLOSABLE_PROGRAMS.Any(IsVALRARIXProcessOpen) ? RunSetupPackageEnum.DoNotRun : RunSetupPackageEnum.Always;
