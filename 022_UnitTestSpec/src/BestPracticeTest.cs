@@ -19,10 +19,10 @@ namespace UnitTestSpec
     class BestPracticeTest
     {
         const string BPKey = @"SOFTWARE\Best Practice Software";
-        static string BPFolder => Path.Combine(TestContext.CurrentContext.TestDirectory, "devices", "BestPractice");
-        static string DeviceFolder => Path.Combine(BPFolder, "Device");
+        internal static string BPFolder => Path.Combine(TestContext.CurrentContext.TestDirectory, "devices", "BestPractice");
+        internal static string DeviceFolder => Path.Combine(BPFolder, "Device");
 
-        static void Register(bool installed)
+        internal static void Register(bool installed)
         {
             using (RegistryKey hklm32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
             {

@@ -382,12 +382,13 @@ namespace UnitTestSpec
         }
 
         /// <summary>
-        /// Best Practice asks LORVEMEX for an ECG of its patient 5150, whose ECG the server had
-        /// scheduled and the client has uploaded: the test comes from the cloud, goes back to
+        /// Best Practice (the stand-in, registered as register-ecg.sh does, with LORVEMEX in its
+        /// Tests menu) starts LORVEMEX for an ECG of its patient 5150, whose ECG the server had
+        /// scheduled and the client has uploaded: the test comes from the cloud, is saved into
         /// Best Practice with its file, and is archived once Best Practice has kept it.
         /// </summary>
         [Test]
-        public void LORVEMEX_BestPracticesECG_ComesFromTheCloudAndIsConcluded()
+        public void LORVEMEX_StartedByBestPractice_SavesTheECGFromTheCloudAndConcludesIt()
         {
             Assert.IsTrue(Cloud.Login(Cloud.LoginUIEnum.Silent));
             ScheduledTest scheduled = new ScheduledTest("Bob", "Practice", new DateTime(1955, 1, 2)) { EMR = "Best Practice", EMRID = "5150", Type = ScheduledTest.TypeEnum.ECG, Gender = ScheduledTest.GenderEnum.Male };
@@ -396,24 +397,31 @@ namespace UnitTestSpec
             long id = Convert.ToInt64(CloudSqlMisc.OpenScalar("SELECT `ID` FROM `Patient` WHERE `SiteID` = @SiteID AND `EMRID` = '5150';", null, In("@SiteID", CloudSqlDbType.VarChar, SiteID)));
             byte[] pdf = RandomBytes(800);
             UploadECG(scheduled, id, ("pdf", pdf));
-            string downloads = Settings.DEFAULT_DOWNLOAD_FOLDER;
+            string downloads = Settings.DEFAULT_DOWNLOAD_FOLDER, saved = Path.Combine(BestPracticeTest.DeviceFolder, "Saved"), lorvemex = Path.Combine(OutFolder, "LORVEMEX.exe");
             bool hadDownloads = Directory.Exists(downloads);
+            BestPracticeTest.Register(true);
+            SolsaRix.BestPractice.Integrate(SolsaRix.Test.TypeEnum.ECG, lorvemex);
+            Process bestPractice = Process.Start(Path.Combine(BestPracticeTest.BPFolder, "Best Practice.EXE"), "/test:ECG /user:drwho /patient:5150 /first:Bob /last:Practice /dob:1955-01-02 /height:180 /weight:80 /gender:Male");
             try
             {
-                BPIntegration integration = new BPIntegration();
-                var bpTest = new SolsaRix.Test { EMRID = "5150", FirstName = "Bob", LastName = "Practice", BirthDate = new DateTime(1955, 1, 2), Type = SolsaRix.Test.TypeEnum.ECG, Gender = SolsaRix.Test.GenderEnum.Male };
+                var waited = Stopwatch.StartNew();
+                while (FindTest(id, true)?.IsArchived != true && waited.ElapsedMilliseconds < 90000)
+                    Thread.Sleep(500);
 
-                var tests = integration.HandleTest(bpTest);
-                SolsaRix.Test returned = integration.ConvertToEMRTest(tests.Single());
-                integration.ConcludeTest(tests);
-
-                Assert.AreEqual("5150", returned.EMRID);
-                Assert.AreEqual("VALRARIX", returned.Device);
-                CollectionAssert.AreEqual(pdf, File.ReadAllBytes(returned.DataFiles.Single()));
                 Assert.IsTrue(FindTest(id, true).IsArchived);
+                var record = System.Xml.Linq.XElement.Load(Directory.GetFiles(saved, "*.xml").Single());
+                Assert.AreEqual("5150", (string)record.Attribute("Patient"));
+                Assert.AreEqual("VALRARIX", (string)record.Attribute("Device"));
+                CollectionAssert.AreEqual(pdf, File.ReadAllBytes(Path.Combine(saved, (string)record.Attribute("Image"))));
             }
             finally
             {
+                // LORVEMEX, Best Practice's child, waits for the user to close its "Import successful".
+                using (Process kill = Process.Start(new ProcessStartInfo("pkill", "-P " + bestPractice.Id) { UseShellExecute = false }))
+                    kill.WaitForExit();
+                bestPractice.WaitForExit(10000);
+                SolsaRix.BestPractice.Disintegrate(SolsaRix.Test.TypeEnum.ECG, lorvemex);
+                Directory.Delete(BestPracticeTest.DeviceFolder, true);
                 if (!hadDownloads)
                     foreach (string made in Directory.GetDirectories(Path.GetDirectoryName(downloads), Path.GetFileName(downloads) + "*"))
                         if (Directory.Exists(made))

@@ -13,7 +13,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
-using System.Threading;
+using System.Windows.Forms;
 using System.Xml.Linq;
 
 [assembly: AssemblyVersion("1.1.9.0")]
@@ -187,8 +187,16 @@ namespace BPS
                     Gender = Parse<Gender>(text("Gender")),
                 },
             };
-            SynchronizationContext context = SynchronizationContext.Current ?? new SynchronizationContext();
-            context.Post(state => eOnNewTest?.Invoke(), null);
+            // Best Practice tells of the test with a message to a window of the creating thread,
+            // so the event runs in that thread's message loop (Mono's WinForms synchronization
+            // context would post it to the thread that made the process's first window).
+            var window = new Control();
+            window.CreateControl();
+            window.BeginInvoke((Action)(() =>
+            {
+                window.Dispose();
+                eOnNewTest?.Invoke();
+            }));
         }
 
         static T Parse<T>(string name) where T : struct
