@@ -385,7 +385,7 @@ namespace VALRARIX.Server
                     {
                         try
                         {
-                            System.IO.Directory.CreateDirectory(dir).SetAccessControl(Shared.DesiredDirectorySecurity);
+                            System.IO.Directory.CreateDirectory(dir, Shared.DesiredDirectorySecurity);
                             directoryExists = true;
                         }
                         catch (Exception ex) { MessageBox.Show(ex.Message, "Couldn't create directory"); }

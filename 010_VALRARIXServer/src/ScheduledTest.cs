@@ -671,7 +671,7 @@ namespace VALRARIX.Server
 
             string directory = Path.GetDirectoryName(filepath);
             if (!Directory.Exists(directory))
-                Directory.CreateDirectory(directory).SetAccessControl(Shared.DesiredDirectorySecurity);
+                Directory.CreateDirectory(directory, Shared.DesiredDirectorySecurity);
 
             try
                 {

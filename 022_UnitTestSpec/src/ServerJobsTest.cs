@@ -430,13 +430,14 @@ namespace UnitTestSpec
         }
 
         /// <summary>
-        /// The sidebar's ECG button for the patient open in Renmera, whose ECG the server had
-        /// scheduled on a client and the client has uploaded: the test comes from the cloud
-        /// (EMRIntegration.HandleEMRTest), its PDF is filed in the patient's images in Renmera
-        /// and the test is archived.
+        /// The sidebar's first test on this machine (no Server\Renmera folder yet): its ECG
+        /// button for the patient open in Renmera, who has no ECG in the cloud. The user picks the
+        /// client device and gives the missing details, the ECG is scheduled there, the client
+        /// uploads it and tells it is ready (EMRIntegration.HandleEMRTest), and its PDF is filed
+        /// in the patient's images in Renmera and the test archived.
         /// </summary>
         [Test]
-        public void Sidebar_ECGOfTheOpenPatient_IsFiledInRenmeraAndArchived()
+        public void Sidebar_FirstECGOfTheOpenPatient_IsScheduledOnTheClientThenFiledInRenmera()
         {
             string renmera = Path.Combine(Folder, "Renmera");
             int port = 20000 + new Random().Next(20000);
@@ -447,26 +448,48 @@ namespace UnitTestSpec
             {
                 standIn.StandardOutput.ReadLine();
                 RunRenmera("open 4242 Jane Sidebar 1970-03-04 Female");
-
-                // The server scheduled the ECG of Renmera's patient 4242 on a client, which
-                // performed it and uploaded it for the patient the cloud made.
                 Assert.IsTrue(Cloud.Login(Cloud.LoginUIEnum.Silent));
-                ScheduledTest scheduled = new ScheduledTest("Jane", "Sidebar", new DateTime(1970, 3, 4)) { EMR = "Renmera", EMRID = "4242", Type = ScheduledTest.TypeEnum.ECG, Gender = ScheduledTest.GenderEnum.Female };
-                scheduled.TargetMachineID = RegisterClientDevice(RandomBytes(32));
-                Assert.IsTrue(Cloud.ScheduleTest(scheduled, false));
-                long id = Convert.ToInt64(CloudSqlMisc.OpenScalar("SELECT `ID` FROM `Patient` WHERE `SiteID` = @SiteID AND `EMRID` = '4242';", null, In("@SiteID", CloudSqlDbType.VarChar, SiteID)));
-                byte[] pdf = RandomBytes(900);
-                UploadECG(scheduled, id, ("pdf", pdf));
+                string device = RegisterClientDevice(RandomBytes(32));
+                string demographics = Path.Combine(Settings.DATA_FOLDER, "Renmera");
+                if (Directory.Exists(demographics))
+                    Directory.Delete(demographics, true);
 
                 Program.Integration = new RenmeraIntegration();
-                using (Background sidebar = new Background())
+                var sidebarThread = new Thread(() =>
                 {
-                    sidebar.Show();
-                    Application.DoEvents();
-                    sidebar.Controls.Find("pnlButtons", false)[0].Controls.OfType<Button>().Single(b => b.Text == "ECG").PerformClick();
-                    // Closed as the user closes it, so its patient timer stops with it.
-                    sidebar.Close();
+                    using (Background sidebar = new Background())
+                    {
+                        sidebar.Show();
+                        Application.DoEvents();
+                        sidebar.Controls.Find("pnlButtons", false)[0].Controls.OfType<Button>().Single(b => b.Text == "ECG").PerformClick();
+                        // Closed as the user closes it, so its patient timer stops with it.
+                        sidebar.Close();
+                    }
+                }) { IsBackground = true };
+                sidebarThread.Start();
+                T Shown<T>() where T : Form
+                {
+                    T form = null;
+                    Assert.IsTrue(SpinWait.SpinUntil(() => (form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.IsHandleCreated && f.Visible)) != null, 60000), typeof(T).Name);
+                    return form;
                 }
+                ClientDeviceForm choice = Shown<ClientDeviceForm>();
+                choice.BeginInvoke(new Action(() => typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(choice.Controls.Find("pnlChoices", true)[0].Controls.OfType<DeviceButton>().Single(b => b.Device.FormattedUserID == device), new object[] { EventArgs.Empty })));
+                DetailsForm details = Shown<DetailsForm>();
+                details.BeginInvoke(new Action(() =>
+                {
+                    details.Controls.Find("txtHeight", true)[0].Text = "165";
+                    details.Controls.Find("txtWeight", true)[0].Text = "60";
+                    ((Button)details.Controls.Find("btnOK", true)[0]).PerformClick();
+                }));
+                // The client performs the scheduled ECG, uploads it and tells that it is ready.
+                Shown<TestActionDialog>();
+                long id = Convert.ToInt64(CloudSqlMisc.OpenScalar("SELECT `ID` FROM `Patient` WHERE `SiteID` = @SiteID AND `EMRID` = '4242';", null, In("@SiteID", CloudSqlDbType.VarChar, SiteID)));
+                byte[] pdf = RandomBytes(900);
+                UploadECG(new ScheduledTest("Jane", "Sidebar", new DateTime(1970, 3, 4)) { Gender = ScheduledTest.GenderEnum.Female, Height = 165, Weight = 60 }, id, ("pdf", pdf));
+                Shared.SendNotifyBroadcastSSEAsync(SiteID, "4242", "importReady 4242 ECG").Wait();
+                Assert.IsTrue(sidebarThread.Join(60000));
 
                 string filed = Directory.GetFiles(Path.Combine(renmera, "4242", "Images"), "*.pdf").Single();
                 CollectionAssert.AreEqual(pdf, File.ReadAllBytes(filed));
