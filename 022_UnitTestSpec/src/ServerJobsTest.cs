@@ -382,12 +382,13 @@ namespace UnitTestSpec
         }
 
         /// <summary>
-        /// Best Practice asks LORVEMEX for an ECG of its patient 5150, whose ECG the server had
-        /// scheduled and the client has uploaded: the test comes from the cloud, goes back to
+        /// Best Practice (the stand-in, registered as register-ecg.sh does, with LORVEMEX in its
+        /// Tests menu) starts LORVEMEX for an ECG of its patient 5150, whose ECG the server had
+        /// scheduled and the client has uploaded: the test comes from the cloud, is saved into
         /// Best Practice with its file, and is archived once Best Practice has kept it.
         /// </summary>
         [Test]
-        public void LORVEMEX_BestPracticesECG_ComesFromTheCloudAndIsConcluded()
+        public void LORVEMEX_StartedByBestPractice_SavesTheECGFromTheCloudAndConcludesIt()
         {
             Assert.IsTrue(Cloud.Login(Cloud.LoginUIEnum.Silent));
             ScheduledTest scheduled = new ScheduledTest("Bob", "Practice", new DateTime(1955, 1, 2)) { EMR = "Best Practice", EMRID = "5150", Type = ScheduledTest.TypeEnum.ECG, Gender = ScheduledTest.GenderEnum.Male };
@@ -396,24 +397,31 @@ namespace UnitTestSpec
             long id = Convert.ToInt64(CloudSqlMisc.OpenScalar("SELECT `ID` FROM `Patient` WHERE `SiteID` = @SiteID AND `EMRID` = '5150';", null, In("@SiteID", CloudSqlDbType.VarChar, SiteID)));
             byte[] pdf = RandomBytes(800);
             UploadECG(scheduled, id, ("pdf", pdf));
-            string downloads = Settings.DEFAULT_DOWNLOAD_FOLDER;
+            string downloads = Settings.DEFAULT_DOWNLOAD_FOLDER, saved = Path.Combine(BestPracticeTest.DeviceFolder, "Saved"), lorvemex = Path.Combine(OutFolder, "LORVEMEX.exe");
             bool hadDownloads = Directory.Exists(downloads);
+            BestPracticeTest.Register(true);
+            SolsaRix.BestPractice.Integrate(SolsaRix.Test.TypeEnum.ECG, lorvemex);
+            Process bestPractice = Process.Start(Path.Combine(BestPracticeTest.BPFolder, "Best Practice.EXE"), "/test:ECG /user:drwho /patient:5150 /first:Bob /last:Practice /dob:1955-01-02 /height:180 /weight:80 /gender:Male");
             try
             {
-                BPIntegration integration = new BPIntegration();
-                var bpTest = new SolsaRix.Test { EMRID = "5150", FirstName = "Bob", LastName = "Practice", BirthDate = new DateTime(1955, 1, 2), Type = SolsaRix.Test.TypeEnum.ECG, Gender = SolsaRix.Test.GenderEnum.Male };
+                var waited = Stopwatch.StartNew();
+                while (FindTest(id, true)?.IsArchived != true && waited.ElapsedMilliseconds < 90000)
+                    Thread.Sleep(500);
 
-                var tests = integration.HandleTest(bpTest);
-                SolsaRix.Test returned = integration.ConvertToEMRTest(tests.Single());
-                integration.ConcludeTest(tests);
-
-                Assert.AreEqual("5150", returned.EMRID);
-                Assert.AreEqual("VALRARIX", returned.Device);
-                CollectionAssert.AreEqual(pdf, File.ReadAllBytes(returned.DataFiles.Single()));
                 Assert.IsTrue(FindTest(id, true).IsArchived);
+                var record = System.Xml.Linq.XElement.Load(Directory.GetFiles(saved, "*.xml").Single());
+                Assert.AreEqual("5150", (string)record.Attribute("Patient"));
+                Assert.AreEqual("VALRARIX", (string)record.Attribute("Device"));
+                CollectionAssert.AreEqual(pdf, File.ReadAllBytes(Path.Combine(saved, (string)record.Attribute("Image"))));
             }
             finally
             {
+                // LORVEMEX, Best Practice's child, waits for the user to close its "Import successful".
+                using (Process kill = Process.Start(new ProcessStartInfo("pkill", "-P " + bestPractice.Id) { UseShellExecute = false }))
+                    kill.WaitForExit();
+                bestPractice.WaitForExit(10000);
+                SolsaRix.BestPractice.Disintegrate(SolsaRix.Test.TypeEnum.ECG, lorvemex);
+                Directory.Delete(BestPracticeTest.DeviceFolder, true);
                 if (!hadDownloads)
                     foreach (string made in Directory.GetDirectories(Path.GetDirectoryName(downloads), Path.GetFileName(downloads) + "*"))
                         if (Directory.Exists(made))
@@ -422,13 +430,14 @@ namespace UnitTestSpec
         }
 
         /// <summary>
-        /// The sidebar's ECG button for the patient open in Renmera, whose ECG the server had
-        /// scheduled on a client and the client has uploaded: the test comes from the cloud
-        /// (EMRIntegration.HandleEMRTest), its PDF is filed in the patient's images in Renmera
-        /// and the test is archived.
+        /// The sidebar's first test on this machine (no Server\Renmera folder yet): its ECG
+        /// button for the patient open in Renmera, who has no ECG in the cloud. The user picks the
+        /// client device and gives the missing details, the ECG is scheduled there, the client
+        /// uploads it and tells it is ready (EMRIntegration.HandleEMRTest), and its PDF is filed
+        /// in the patient's images in Renmera and the test archived.
         /// </summary>
         [Test]
-        public void Sidebar_ECGOfTheOpenPatient_IsFiledInRenmeraAndArchived()
+        public void Sidebar_FirstECGOfTheOpenPatient_IsScheduledOnTheClientThenFiledInRenmera()
         {
             string renmera = Path.Combine(Folder, "Renmera");
             int port = 20000 + new Random().Next(20000);
@@ -439,26 +448,48 @@ namespace UnitTestSpec
             {
                 standIn.StandardOutput.ReadLine();
                 RunRenmera("open 4242 Jane Sidebar 1970-03-04 Female");
-
-                // The server scheduled the ECG of Renmera's patient 4242 on a client, which
-                // performed it and uploaded it for the patient the cloud made.
                 Assert.IsTrue(Cloud.Login(Cloud.LoginUIEnum.Silent));
-                ScheduledTest scheduled = new ScheduledTest("Jane", "Sidebar", new DateTime(1970, 3, 4)) { EMR = "Renmera", EMRID = "4242", Type = ScheduledTest.TypeEnum.ECG, Gender = ScheduledTest.GenderEnum.Female };
-                scheduled.TargetMachineID = RegisterClientDevice(RandomBytes(32));
-                Assert.IsTrue(Cloud.ScheduleTest(scheduled, false));
-                long id = Convert.ToInt64(CloudSqlMisc.OpenScalar("SELECT `ID` FROM `Patient` WHERE `SiteID` = @SiteID AND `EMRID` = '4242';", null, In("@SiteID", CloudSqlDbType.VarChar, SiteID)));
-                byte[] pdf = RandomBytes(900);
-                UploadECG(scheduled, id, ("pdf", pdf));
+                string device = RegisterClientDevice(RandomBytes(32));
+                string demographics = Path.Combine(Settings.DATA_FOLDER, "Renmera");
+                if (Directory.Exists(demographics))
+                    Directory.Delete(demographics, true);
 
                 Program.Integration = new RenmeraIntegration();
-                using (Background sidebar = new Background())
+                var sidebarThread = new Thread(() =>
                 {
-                    sidebar.Show();
-                    Application.DoEvents();
-                    sidebar.Controls.Find("pnlButtons", false)[0].Controls.OfType<Button>().Single(b => b.Text == "ECG").PerformClick();
-                    // Closed as the user closes it, so its patient timer stops with it.
-                    sidebar.Close();
+                    using (Background sidebar = new Background())
+                    {
+                        sidebar.Show();
+                        Application.DoEvents();
+                        sidebar.Controls.Find("pnlButtons", false)[0].Controls.OfType<Button>().Single(b => b.Text == "ECG").PerformClick();
+                        // Closed as the user closes it, so its patient timer stops with it.
+                        sidebar.Close();
+                    }
+                }) { IsBackground = true };
+                sidebarThread.Start();
+                T Shown<T>() where T : Form
+                {
+                    T form = null;
+                    Assert.IsTrue(SpinWait.SpinUntil(() => (form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.IsHandleCreated && f.Visible)) != null, 60000), typeof(T).Name);
+                    return form;
                 }
+                ClientDeviceForm choice = Shown<ClientDeviceForm>();
+                choice.BeginInvoke(new Action(() => typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(choice.Controls.Find("pnlChoices", true)[0].Controls.OfType<DeviceButton>().Single(b => b.Device.FormattedUserID == device), new object[] { EventArgs.Empty })));
+                DetailsForm details = Shown<DetailsForm>();
+                details.BeginInvoke(new Action(() =>
+                {
+                    details.Controls.Find("txtHeight", true)[0].Text = "165";
+                    details.Controls.Find("txtWeight", true)[0].Text = "60";
+                    ((Button)details.Controls.Find("btnOK", true)[0]).PerformClick();
+                }));
+                // The client performs the scheduled ECG, uploads it and tells that it is ready.
+                Shown<TestActionDialog>();
+                long id = Convert.ToInt64(CloudSqlMisc.OpenScalar("SELECT `ID` FROM `Patient` WHERE `SiteID` = @SiteID AND `EMRID` = '4242';", null, In("@SiteID", CloudSqlDbType.VarChar, SiteID)));
+                byte[] pdf = RandomBytes(900);
+                UploadECG(new ScheduledTest("Jane", "Sidebar", new DateTime(1970, 3, 4)) { Gender = ScheduledTest.GenderEnum.Female, Height = 165, Weight = 60 }, id, ("pdf", pdf));
+                Shared.SendNotifyBroadcastSSEAsync(SiteID, "4242", "importReady 4242 ECG").Wait();
+                Assert.IsTrue(sidebarThread.Join(60000));
 
                 string filed = Directory.GetFiles(Path.Combine(renmera, "4242", "Images"), "*.pdf").Single();
                 CollectionAssert.AreEqual(pdf, File.ReadAllBytes(filed));
