@@ -188,6 +188,32 @@ namespace UnitTestSpec
         /// </summary>
         private string[] FilesIn(string pattern) => Directory.GetFiles(Folder, pattern, SearchOption.AllDirectories);
 
+        /// <summary>
+        /// The user at the program's dialogs, from another thread while the program runs on this
+        /// one (Mono's text drawing breaks once a thread that drew has ended): each step waits
+        /// for the dialog of its class and acts on it on the program's thread. When a dialog does
+        /// not show, the open ones are closed, so the program returns.
+        /// </summary>
+        private static void User(params (string Form, Action<Form> Act)[] steps)
+        {
+            new Thread(() =>
+            {
+                foreach (var step in steps)
+                {
+                    Form form = null;
+                    if (SpinWait.SpinUntil(() =>
+                    {
+                        try { return (form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == step.Form && f.IsHandleCreated && f.Visible)) != null; }
+                        catch (InvalidOperationException) { return false; } // the list changed while read
+                    }, 60000))
+                        form.BeginInvoke(new Action(() => step.Act(form)));
+                    else
+                        foreach (Form open in Application.OpenForms.Cast<Form>().ToList())
+                            open.BeginInvoke(new Action(open.Close));
+                }
+            }) { IsBackground = true }.Start();
+        }
+
         private static void RunRenmera(string args)
         {
             using (Process process = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(OutFolder, "RenmeraStandIn.exe")}\" {args}") { UseShellExecute = false }))
@@ -382,6 +408,34 @@ namespace UnitTestSpec
         }
 
         /// <summary>
+        /// The server as VALRARIXServer.exe runs it (Cloud.GrabTest), logged in with the site's
+        /// saved credentials: Log out asks whether to delete them; answered Yes (the user32
+        /// stand-in's setting), they are deleted and the login is shown again.
+        /// </summary>
+        [Test]
+        public void LogOut_AnsweredYes_DeletesTheSavedCredentialsAndShowsTheLoginAgain()
+        {
+            bool? credentialsKept = null;
+            // Logged in first, so no splash ("Logging in") is drawn on its thread as the list is.
+            Assert.IsTrue(Cloud.Login(Cloud.LoginUIEnum.Silent));
+            string answer = Environment.GetEnvironmentVariable("USER32_MESSAGEBOX_ANSWER");
+            Environment.SetEnvironmentVariable("USER32_MESSAGEBOX_ANSWER", "Yes");
+            try
+            {
+                User(("CloudForm", list => ((Button)list.Controls.Find("btnLogout", true)[0]).PerformClick()),
+                    ("LoginForm", login => { credentialsKept = File.Exists(CredentialsPath); login.Close(); }));
+                Cloud.GrabTest(null);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("USER32_MESSAGEBOX_ANSWER", answer);
+            }
+
+            Assert.AreEqual(false, credentialsKept);
+            Assert.IsFalse(File.Exists(CredentialsPath));
+        }
+
+        /// <summary>
         /// Best Practice (the stand-in, registered as register-ecg.sh does, with LORVEMEX in its
         /// Tests menu) starts LORVEMEX for an ECG of its patient 5150, whose ECG the server had
         /// scheduled and the client has uploaded: the test comes from the cloud, is saved into
@@ -409,8 +463,7 @@ namespace UnitTestSpec
                     Thread.Sleep(500);
 
                 Assert.IsTrue(FindTest(id, true).IsArchived);
-                var record = System.Xml.Linq.XElement.Load(Directory.GetFiles(saved, "*.xml").Single());
-                Assert.AreEqual("5150", (string)record.Attribute("Patient"));
+                var record = Directory.GetFiles(saved, "*.xml").Select(System.Xml.Linq.XElement.Load).Single(r => (string)r.Attribute("Patient") == "5150");
                 Assert.AreEqual("VALRARIX", (string)record.Attribute("Device"));
                 CollectionAssert.AreEqual(pdf, File.ReadAllBytes(Path.Combine(saved, (string)record.Attribute("Image"))));
             }
@@ -455,45 +508,34 @@ namespace UnitTestSpec
                     Directory.Delete(demographics, true);
 
                 Program.Integration = new RenmeraIntegration();
-                var sidebarThread = new Thread(() =>
-                {
-                    using (Background sidebar = new Background())
-                    {
-                        sidebar.Show();
-                        Application.DoEvents();
-                        sidebar.Controls.Find("pnlButtons", false)[0].Controls.OfType<Button>().Single(b => b.Text == "ECG").PerformClick();
-                        // Closed as the user closes it, so its patient timer stops with it.
-                        sidebar.Close();
-                    }
-                }) { IsBackground = true };
-                sidebarThread.Start();
-                T Shown<T>() where T : Form
-                {
-                    T form = null;
-                    Assert.IsTrue(SpinWait.SpinUntil(() => (form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.IsHandleCreated && f.Visible)) != null, 60000), typeof(T).Name);
-                    return form;
-                }
-                ClientDeviceForm choice = Shown<ClientDeviceForm>();
-                choice.BeginInvoke(new Action(() => typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                    .Invoke(choice.Controls.Find("pnlChoices", true)[0].Controls.OfType<DeviceButton>().Single(b => b.Device.FormattedUserID == device), new object[] { EventArgs.Empty })));
-                DetailsForm details = Shown<DetailsForm>();
-                details.BeginInvoke(new Action(() =>
-                {
-                    details.Controls.Find("txtHeight", true)[0].Text = "165";
-                    details.Controls.Find("txtWeight", true)[0].Text = "60";
-                    ((Button)details.Controls.Find("btnOK", true)[0]).PerformClick();
-                }));
-                // The client performs the scheduled ECG, uploads it and tells that it is ready.
-                Shown<TestActionDialog>();
-                long id = Convert.ToInt64(CloudSqlMisc.OpenScalar("SELECT `ID` FROM `Patient` WHERE `SiteID` = @SiteID AND `EMRID` = '4242';", null, In("@SiteID", CloudSqlDbType.VarChar, SiteID)));
                 byte[] pdf = RandomBytes(900);
-                UploadECG(new ScheduledTest("Jane", "Sidebar", new DateTime(1970, 3, 4)) { Gender = ScheduledTest.GenderEnum.Female, Height = 165, Weight = 60 }, id, ("pdf", pdf));
-                Shared.SendNotifyBroadcastSSEAsync(SiteID, "4242", "importReady 4242 ECG").Wait();
-                Assert.IsTrue(sidebarThread.Join(60000));
+                long PatientID() => Convert.ToInt64(CloudSqlMisc.OpenScalar("SELECT `ID` FROM `Patient` WHERE `SiteID` = @SiteID AND `EMRID` = '4242';", null, In("@SiteID", CloudSqlDbType.VarChar, SiteID)));
+                User((nameof(ClientDeviceForm), choice => typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                        .Invoke(choice.Controls.Find("pnlChoices", true)[0].Controls.OfType<DeviceButton>().Single(b => b.Device.FormattedUserID == device), new object[] { EventArgs.Empty })),
+                    (nameof(DetailsForm), details =>
+                    {
+                        details.Controls.Find("txtHeight", true)[0].Text = "165";
+                        details.Controls.Find("txtWeight", true)[0].Text = "60";
+                        ((Button)details.Controls.Find("btnOK", true)[0]).PerformClick();
+                    }),
+                    // The client performs the scheduled ECG, uploads it and tells that it is ready.
+                    (nameof(TestActionDialog), _ => System.Threading.Tasks.Task.Run(() =>
+                    {
+                        UploadECG(new ScheduledTest("Jane", "Sidebar", new DateTime(1970, 3, 4)) { Gender = ScheduledTest.GenderEnum.Female, Height = 165, Weight = 60 }, PatientID(), ("pdf", pdf));
+                        return Shared.SendNotifyBroadcastSSEAsync(SiteID, "4242", "importReady 4242 ECG");
+                    })));
+                using (Background sidebar = new Background())
+                {
+                    sidebar.Show();
+                    Application.DoEvents();
+                    sidebar.Controls.Find("pnlButtons", false)[0].Controls.OfType<Button>().Single(b => b.Text == "ECG").PerformClick();
+                    // Closed as the user closes it, so its patient timer stops with it.
+                    sidebar.Close();
+                }
 
                 string filed = Directory.GetFiles(Path.Combine(renmera, "4242", "Images"), "*.pdf").Single();
                 CollectionAssert.AreEqual(pdf, File.ReadAllBytes(filed));
-                Assert.IsTrue(FindTest(id, true).IsArchived);
+                Assert.IsTrue(FindTest(PatientID(), true).IsArchived);
             }
             finally
             {

@@ -574,9 +574,9 @@ namespace UnitTestSpec
         [Test]
         public void ForceClosure_TellsThatTheProgramsAreClosed()
         {
-            var (exitCode, output) = Run("ForceClosure.exe", string.Empty, new Dictionary<string, string> { ["ProgramData"] = Folder });
+            var (exitCode, output) = Run("ForceClosure.exe", string.Empty, new Dictionary<string, string> { ["ProgramData"] = Folder, ["USER32_MESSAGEBOX_ANSWER"] = "OK" });
             Assert.AreEqual(0, exitCode, output);
-            // The note is a message box (the user32 stand-in prints it).
+            // The note is a message box (the user32 stand-in prints it, and is answered OK).
             StringAssert.Contains("All VALRARIX programs have been closed", output);
         }
 

@@ -6,25 +6,33 @@
  * top-level window and nothing is in the foreground. A NULL window handle fails as on Windows
  * (ERROR_INVALID_WINDOW_HANDLE). Any other handle is taken as a window of the X desktop that the
  * stand-in cannot reach: calls on it succeed and change nothing (not minimized, no title, no
- * system menu, owner unknown). A message box is written to stderr and, with nobody at the screen
- * to answer, dismissed: Cancel where the box offers it, No for a Yes/No box, else OK.
+ * system menu, owner unknown). A message box is written to stderr and asks the user on the X
+ * display, as Windows asks: xmessage (Debian's x11-utils) shows it with the box's buttons, and
+ * the button clicked is the answer. A test gives the answer instead with the environment variable
+ * USER32_MESSAGEBOX_ANSWER, the label of the button to click (OK, Cancel, Yes, No …).
  */
+#include <spawn.h>
 #include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/wait.h>
+#include <unistd.h>
 #include "win32.h"
 
 /* The desktop window, the one window the stand-in has. */
 #define DESKTOP_WINDOW ((HWND)(intptr_t)0x10010)
 
 #define MB_TYPEMASK 0xF
-#define MB_OK 0x0
-#define MB_OKCANCEL 0x1
-#define MB_YESNOCANCEL 0x3
-#define MB_YESNO 0x4
-#define MB_RETRYCANCEL 0x5
-#define MB_CANCELTRYCONTINUE 0x6
-#define IDOK 1
-#define IDCANCEL 2
-#define IDNO 7
+
+extern char **environ;
+
+/* The buttons of each box type (uType & MB_TYPEMASK) as xmessage takes them, label:exit code;
+ * the exit code is 100 + the ID MessageBox returns for the button (IDOK 1 … IDCONTINUE 11). */
+static const char *const Buttons[] =
+{
+    "OK:101", "OK:101,Cancel:102", "Abort:103,Retry:104,Ignore:105", "Yes:106,No:107,Cancel:102",
+    "Yes:106,No:107", "Retry:104,Cancel:102", "Cancel:102,Try Again:110,Continue:111",
+};
 
 static BOOL IsWindowHandle(HWND hWnd)
 {
@@ -56,36 +64,76 @@ static void PutWide(const WCHAR *s, FILE *f)
     }
 }
 
-static int DismissedAnswer(UINT uType)
+/* The text as UTF-8, to be freed. */
+static char *Utf8(const WCHAR *s)
 {
-    switch (uType & MB_TYPEMASK)
+    char *utf8 = NULL;
+    size_t size;
+    FILE *f = open_memstream(&utf8, &size);
+    PutWide(s, f);
+    fclose(f);
+    return utf8;
+}
+
+/* The ID of the button of that label among the buttons, else 0. */
+static int ButtonID(const char *buttons, const char *label)
+{
+    size_t n = strlen(label);
+    for (const char *b = buttons; b != NULL; b = strchr(b, ','))
     {
-    case MB_OKCANCEL:
-    case MB_YESNOCANCEL:
-    case MB_RETRYCANCEL:
-    case MB_CANCELTRYCONTINUE:
-        return IDCANCEL;
-    case MB_YESNO:
-        return IDNO;
-    default:
-        return IDOK;
+        b += *b == ',';
+        if (strncmp(b, label, n) == 0 && b[n] == ':')
+            return atoi(b + n + 1) - 100;
     }
+    return 0;
+}
+
+/* Asks on the display and returns the ID of the button clicked; 0 (a failed call) when the box
+ * cannot be shown (no display, no xmessage) or is closed without a button. */
+static int Ask(const char *caption, const char *text, UINT uType)
+{
+    fprintf(stderr, "[MessageBox] %s: %s\n", caption, text);
+    UINT type = uType & MB_TYPEMASK;
+    const char *buttons = Buttons[type < sizeof Buttons / sizeof *Buttons ? type : 0];
+    const char *answer = getenv("USER32_MESSAGEBOX_ANSWER");
+    if (answer != NULL)
+        return ButtonID(buttons, answer);
+
+    int text_pipe[2], status;
+    pid_t pid;
+    if (pipe(text_pipe) != 0)
+        return 0;
+    char *argv[] = { "xmessage", "-center", "-title", (char *)caption, "-buttons", (char *)buttons, "-file", "-", NULL };
+    posix_spawn_file_actions_t actions;
+    posix_spawn_file_actions_init(&actions);
+    posix_spawn_file_actions_adddup2(&actions, text_pipe[0], 0);
+    posix_spawn_file_actions_addclose(&actions, text_pipe[1]);
+    int failed = posix_spawnp(&pid, "xmessage", &actions, NULL, argv, environ);
+    posix_spawn_file_actions_destroy(&actions);
+    close(text_pipe[0]);
+    FILE *to = fdopen(text_pipe[1], "w");
+    fputs(text, to);
+    fclose(to);
+    if (failed)
+        return 0;
+    while (waitpid(pid, &status, 0) < 0)
+        if (errno != EINTR)
+            return 0;
+    return WIFEXITED(status) && WEXITSTATUS(status) > 100 ? WEXITSTATUS(status) - 100 : 0;
 }
 
 EXPORT int MessageBoxW(HWND hWnd, const WCHAR *lpText, const WCHAR *lpCaption, UINT uType)
 {
-    fputs("[MessageBox] ", stderr);
-    PutWide(lpCaption, stderr);
-    fputs(": ", stderr);
-    PutWide(lpText, stderr);
-    fputc('\n', stderr);
-    return DismissedAnswer(uType);
+    char *caption = Utf8(lpCaption), *text = Utf8(lpText);
+    int answer = Ask(caption, text, uType);
+    free(caption);
+    free(text);
+    return answer;
 }
 
 EXPORT int MessageBoxA(HWND hWnd, const char *lpText, const char *lpCaption, UINT uType)
 {
-    fprintf(stderr, "[MessageBox] %s: %s\n", lpCaption ? lpCaption : "", lpText ? lpText : "");
-    return DismissedAnswer(uType);
+    return Ask(lpCaption ? lpCaption : "", lpText ? lpText : "", uType);
 }
 
 /* [DllImport(EntryPoint = "MessageBox")] with the default (Ansi) character set. */
