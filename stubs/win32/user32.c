@@ -111,11 +111,14 @@ static int Ask(const char *caption, const char *text, UINT uType)
     int failed = posix_spawnp(&pid, "xmessage", &actions, NULL, argv, environ);
     posix_spawn_file_actions_destroy(&actions);
     close(text_pipe[0]);
+    if (failed)
+    {
+        close(text_pipe[1]); /* nothing reads the text: writing it would raise SIGPIPE */
+        return 0;
+    }
     FILE *to = fdopen(text_pipe[1], "w");
     fputs(text, to);
     fclose(to);
-    if (failed)
-        return 0;
     while (waitpid(pid, &status, 0) < 0)
         if (errno != EINTR)
             return 0;
