@@ -363,7 +363,7 @@ namespace BraraTix.HuntleighInterface
 			List<string> outFilePaths = new List<string>() { OutputGDTPath, OutputABIPath };
 			// Optional test files are included only if they were produced in this run. Missing
 			// ones are skipped rather than waited for.
-			var requiredpaths = newGDT.TestFiles.Where(path => RecentExistingFileTrigger(path)); //will be added when there is a file there
+			var requiredpaths = newGDT.TestFiles.Where(path => RecentExistingFileTrigger(path)).ToList(); //will be added when there is a file there
 			foreach (var path in requiredpaths)
 			{
 				outFilePaths.Add(path);
