@@ -686,9 +686,22 @@ namespace UnitTestSpec
 			Assert.AreEqual(1L, Convert.ToInt64(CloudScalar("SELECT COUNT(*) FROM `ScheduledTest` WHERE `PatientID` = @ID;", cloudID)));
 
 			Assert.AreEqual(false, Page("cefSharp_Patient", "deletePatientAsync", patient.GetNumericID()));
-			// The page's call queued the cancelling, which runs once the cloud-sync check lets it (DeleteScheduledAsync after its validation).
-			Assert.AreEqual(true, ((System.Threading.Tasks.Task<bool>)Run(typeof(VALRARIXForm), "DeleteScheduledAsync", Form, false, true)).GetAwaiter().GetResult());
+			// The page's call queued the cancelling and started DeleteScheduledAsync in the background, which stops at
+			// its licence check here (the site has no licence) before it takes the sync lock; the queue is run by
+			// whoever holds that lock next. The test waits for the lock (a sync an earlier step asked for may hold it),
+			// then runs the queue under it, as a sync does (OnDataSyncFinishedAsync).
+			var semaphore = (SemaphoreSlim)Get(typeof(VALRARIXForm), "DataSyncSemaphore", Form);
+			Assert.IsTrue(semaphore.Wait(60000), "a sync did not end");
+			try
+			{
+				Assert.AreEqual(true, ((System.Threading.Tasks.Task<bool>)Run(typeof(VALRARIXForm), "DeleteScheduledAsync", Form, false, false)).GetAwaiter().GetResult());
+			}
+			finally
+			{
+				semaphore.Release();
+			}
 
+			Assert.IsTrue(Cloud.DeleteScheduledPatientList.IsEmpty);
 			Assert.AreEqual(0L, Convert.ToInt64(CloudScalar("SELECT COUNT(*) FROM `ScheduledTest` WHERE `PatientID` = @ID;", In("@ID", CloudSqlDbType.Int64, patient.CloudID))));
 			Assert.IsTrue(patient.GetIsArchived());
 			Assert.AreEqual(0, Count("SELECT COUNT(1) FROM [ScheduledTest] WHERE [PatientID] = @ID;", new SQLiteParameter("@ID", patient.GetNumericID())));

@@ -455,17 +455,30 @@ namespace UnitTestSpec
             bool hadDownloads = Directory.Exists(downloads);
             BestPracticeTest.Register(true);
             SolsaRix.BestPractice.Integrate(SolsaRix.Test.TypeEnum.ECG, lorvemex);
-            // Mono writes a crash report (mono_crash.*.json) into the crashed program's folder.
-            string[] crashes = Directory.GetFiles(Environment.CurrentDirectory, "mono_crash.*.json");
-            Process bestPractice = Process.Start(Path.Combine(BestPracticeTest.BPFolder, "Best Practice.EXE"), "/test:ECG /user:drwho /patient:5150 /first:Bob /last:Practice /dob:1955-01-02 /height:180 /weight:80 /gender:Male");
+            // A native crash inside Mono ends the program by a signal (Best Practice ends with its
+            // code) and leaves Mono's crash report files (mono_crash.*) in the working folder, even
+            // when the reporter fails itself. It says nothing of the job, so LORVEMEX is started once
+            // more from Best Practice; a second crash leaves the test inconclusive.
+            string[] crashes = Directory.GetFiles(Environment.CurrentDirectory, "mono_crash.*");
+            bool NewCrash() => Directory.GetFiles(Environment.CurrentDirectory, "mono_crash.*").Except(crashes).Any();
+            Process bestPractice = null;
             try
             {
-                var waited = Stopwatch.StartNew();
-                while (FindTest(id, true)?.IsArchived != true && waited.ElapsedMilliseconds < 90000)
-                    Thread.Sleep(500);
-
-                if (FindTest(id, true)?.IsArchived != true && Directory.GetFiles(Environment.CurrentDirectory, "mono_crash.*.json").Except(crashes).Any(f => File.ReadAllText(f).Contains("LORVEMEX")))
-                    Assert.Inconclusive("Mono crashed in LORVEMEX's text drawing (see README)");
+                for (int start = 1; ; start++)
+                {
+                    bestPractice = Process.Start(Path.Combine(BestPracticeTest.BPFolder, "Best Practice.EXE"), "/test:ECG /user:drwho /patient:5150 /first:Bob /last:Practice /dob:1955-01-02 /height:180 /weight:80 /gender:Male");
+                    var waited = Stopwatch.StartNew();
+                    while (FindTest(id, true)?.IsArchived != true && !bestPractice.HasExited && !NewCrash() && waited.ElapsedMilliseconds < 90000)
+                        Thread.Sleep(500);
+                    if (FindTest(id, true)?.IsArchived == true || !(bestPractice.WaitForExit(10000) && bestPractice.ExitCode >= 128 || NewCrash()))
+                        break;
+                    if (start == 2)
+                        Assert.Inconclusive("Mono crashed natively in LORVEMEX twice (see README)");
+                    EndBestPractice(bestPractice);
+                    crashes = Directory.GetFiles(Environment.CurrentDirectory, "mono_crash.*");
+                    if (Directory.Exists(saved))
+                        Directory.Delete(saved, true);
+                }
                 Assert.IsTrue(FindTest(id, true).IsArchived);
                 var record = Directory.GetFiles(saved, "*.xml").Select(System.Xml.Linq.XElement.Load).Single(r => (string)r.Attribute("Patient") == "5150");
                 Assert.AreEqual("VALRARIX", (string)record.Attribute("Device"));
@@ -473,10 +486,8 @@ namespace UnitTestSpec
             }
             finally
             {
-                // LORVEMEX, Best Practice's child, waits for the user to close its "Import successful".
-                using (Process kill = Process.Start(new ProcessStartInfo("pkill", "-P " + bestPractice.Id) { UseShellExecute = false }))
-                    kill.WaitForExit();
-                bestPractice.WaitForExit(10000);
+                if (bestPractice != null)
+                    EndBestPractice(bestPractice);
                 SolsaRix.BestPractice.Disintegrate(SolsaRix.Test.TypeEnum.ECG, lorvemex);
                 Directory.Delete(BestPracticeTest.DeviceFolder, true);
                 if (!hadDownloads)
@@ -484,6 +495,14 @@ namespace UnitTestSpec
                         if (Directory.Exists(made))
                             Directory.Delete(made, true);
             }
+        }
+
+        /// <summary>LORVEMEX, Best Practice's child, waits for the user to close its "Import successful".</summary>
+        private static void EndBestPractice(Process bestPractice)
+        {
+            using (Process kill = Process.Start(new ProcessStartInfo("pkill", "-P " + bestPractice.Id) { UseShellExecute = false }))
+                kill.WaitForExit();
+            bestPractice.WaitForExit(10000);
         }
 
         /// <summary>

@@ -9,7 +9,8 @@
 // records that test as Device\CurrentTest.xml (which the BPDevice library of the device program
 // reads, see stubs/BPDevice) and starts the program registered for that test in
 // ...\Best Practice\Device (<name>Path, <name> being ECG, Spiro, BP or BG), waiting until it
-// exits; with none registered it leaves the test open for the device program started otherwise.
+// exits, and ends with its exit code (128 + the signal's number when a signal ended it); with none
+// registered it leaves the test open for the device program started otherwise.
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -53,7 +54,9 @@ static class Program
         if (program == null || !File.Exists(program))
             return 0;
         using (Process process = Process.Start(program))
+        {
             process.WaitForExit();
-        return 0;
+            return process.ExitCode;
+        }
     }
 }
