@@ -93,7 +93,8 @@ namespace UnitTestSpec
                 Assert.IsFalse(ecg.Perform());
 
                 Assert.IsNotNull(run.ProcessCPWS); // found by its name, mdw
-                Assert.IsFalse(cpws.IsOpen());
+                // Killed (no main window to close under Mono), it is gone once its parent has reaped it.
+                Assert.That(() => cpws.IsOpen(), Is.False.After(10000, 200));
                 Assert.IsFalse(File.Exists(BraraTix.CPWSInterface.CPWS.InputGDTPath)); // taken by the GDT Interface
                 Assert.AreEqual(Test.StateEnum.NotDone, ecg.State);
             }

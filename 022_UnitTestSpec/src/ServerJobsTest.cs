@@ -455,6 +455,8 @@ namespace UnitTestSpec
             bool hadDownloads = Directory.Exists(downloads);
             BestPracticeTest.Register(true);
             SolsaRix.BestPractice.Integrate(SolsaRix.Test.TypeEnum.ECG, lorvemex);
+            // Best Practice, and so LORVEMEX, runs on one processor: Mono's text drawing, measuring
+            // on LORVEMEX's splash thread and main thread at once, crashes now and then on two.
             // A native crash inside Mono ends the program by a signal (Best Practice ends with its
             // code) and leaves Mono's crash report files (mono_crash.*) in the working folder, even
             // when the reporter fails itself. It says nothing of the job, so LORVEMEX is started once
@@ -466,7 +468,7 @@ namespace UnitTestSpec
             {
                 for (int start = 1; ; start++)
                 {
-                    bestPractice = Process.Start(Path.Combine(BestPracticeTest.BPFolder, "Best Practice.EXE"), "/test:ECG /user:drwho /patient:5150 /first:Bob /last:Practice /dob:1955-01-02 /height:180 /weight:80 /gender:Male");
+                    bestPractice = Process.Start(new ProcessStartInfo("taskset", $"-c 0 mono \"{Path.Combine(BestPracticeTest.BPFolder, "Best Practice.EXE")}\" /test:ECG /user:drwho /patient:5150 /first:Bob /last:Practice /dob:1955-01-02 /height:180 /weight:80 /gender:Male") { UseShellExecute = false });
                     var waited = Stopwatch.StartNew();
                     while (FindTest(id, true)?.IsArchived != true && !bestPractice.HasExited && !NewCrash() && waited.ElapsedMilliseconds < 90000)
                         Thread.Sleep(500);
