@@ -548,11 +548,7 @@ namespace UnitTestSpec
 		/// DoDataSyncAsync's steps after its licence check (ValidateForCloudSyncAsync), holding the
 		/// data-sync semaphore as it holds it.
 		/// </summary>
-		private void SyncAfterLicenceCheck()
-		{
-			var semaphore = (SemaphoreSlim)Get(typeof(VALRARIXForm), "DataSyncSemaphore", Form);
-			Assert.IsTrue(semaphore.Wait(60000), "a sync did not end");
-			try
+		private void SyncAfterLicenceCheck() => UnderSyncLock(() =>
 			{
 				Set(typeof(VALRARIXForm), "_OldScheduledTestIDs", Settings.IndexedScheduledTests.Keys.ToList(), Form);
 				Cloud.GetPendingDeactivationStatusAsync().GetAwaiter().GetResult();
@@ -563,6 +559,16 @@ namespace UnitTestSpec
 					Assert.IsTrue(Cloud.SynchroniseDataAsync(cnnSite.CreateCommand()).GetAwaiter().GetResult());
 				}
 				((System.Threading.Tasks.Task)Run(typeof(VALRARIXForm), "OnDataSyncFinishedAsync", Form)).GetAwaiter().GetResult();
+			});
+
+		/// <summary>Runs <paramref name="act"/> holding the client's data-sync lock, once a sync that holds it has ended.</summary>
+		private void UnderSyncLock(Action act)
+		{
+			var semaphore = (SemaphoreSlim)Get(typeof(VALRARIXForm), "DataSyncSemaphore", Form);
+			Assert.IsTrue(semaphore.Wait(60000), "a sync did not end");
+			try
+			{
+				act();
 			}
 			finally
 			{
@@ -690,16 +696,7 @@ namespace UnitTestSpec
 			// its licence check here (the site has no licence) before it takes the sync lock; the queue is run by
 			// whoever holds that lock next. The test waits for the lock (a sync an earlier step asked for may hold it),
 			// then runs the queue under it, as a sync does (OnDataSyncFinishedAsync).
-			var semaphore = (SemaphoreSlim)Get(typeof(VALRARIXForm), "DataSyncSemaphore", Form);
-			Assert.IsTrue(semaphore.Wait(60000), "a sync did not end");
-			try
-			{
-				Assert.AreEqual(true, ((System.Threading.Tasks.Task<bool>)Run(typeof(VALRARIXForm), "DeleteScheduledAsync", Form, false, false)).GetAwaiter().GetResult());
-			}
-			finally
-			{
-				semaphore.Release();
-			}
+			UnderSyncLock(() => Assert.AreEqual(true, ((System.Threading.Tasks.Task<bool>)Run(typeof(VALRARIXForm), "DeleteScheduledAsync", Form, false, false)).GetAwaiter().GetResult()));
 
 			Assert.IsTrue(Cloud.DeleteScheduledPatientList.IsEmpty);
 			Assert.AreEqual(0L, Convert.ToInt64(CloudScalar("SELECT COUNT(*) FROM `ScheduledTest` WHERE `PatientID` = @ID;", In("@ID", CloudSqlDbType.Int64, patient.CloudID))));

@@ -461,8 +461,9 @@ namespace UnitTestSpec
             // code) and leaves Mono's crash report files (mono_crash.*) in the working folder, even
             // when the reporter fails itself. It says nothing of the job, so LORVEMEX is started once
             // more from Best Practice; a second crash leaves the test inconclusive.
-            string[] crashes = Directory.GetFiles(Environment.CurrentDirectory, "mono_crash.*");
-            bool NewCrash() => Directory.GetFiles(Environment.CurrentDirectory, "mono_crash.*").Except(crashes).Any();
+            string[] CrashFiles() => Directory.GetFiles(Environment.CurrentDirectory, "mono_crash.*");
+            string[] crashes = CrashFiles();
+            bool NewCrash() => CrashFiles().Except(crashes).Any();
             Process bestPractice = null;
             try
             {
@@ -477,7 +478,7 @@ namespace UnitTestSpec
                     if (start == 2)
                         Assert.Inconclusive("Mono crashed natively in LORVEMEX twice (see README)");
                     EndBestPractice(bestPractice);
-                    crashes = Directory.GetFiles(Environment.CurrentDirectory, "mono_crash.*");
+                    crashes = CrashFiles();
                     if (Directory.Exists(saved))
                         Directory.Delete(saved, true);
                 }
