@@ -854,7 +854,7 @@ namespace SolsaRix
                             throw;
                         else
                         {
-                            BestPractice.SendNote(2, "Couldn't save test to database a second time because '"+FileInUse+"' is locked. Giving up.");
+                            BestPractice.SendNote(2, "Couldn't save test to database a second time because '"+StillFileInUse+"' is locked. Giving up.");
                             BestPractice.ShowMessage("Couldn't save test to database a second time because '"+StillFileInUse+"' is locked. Giving up.\nPlease note that there are likely 2 invalid records because it failed to import twice.", "Import failed");
                             // After a second locked-file failure the method gives up without
                             // notifying the device that the test completed.
