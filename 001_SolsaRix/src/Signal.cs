@@ -46,6 +46,8 @@ namespace SolsaRix
         {
             // Unsubscribing first ensures Close runs once even if another tick is already queued.
             TmrClosure.Tick-=new EventHandler(TmrClosure_Tick);
+            TmrClosure.Stop();
+            TmrClosure.Dispose();
             Close();
         }
     }
