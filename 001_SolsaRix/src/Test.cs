@@ -323,7 +323,8 @@ namespace SolsaRix
                 BestPractice.SendNote(2, "Test: Offset used");
                 // Only the Kind changes here; the result is the device's wall-clock time, not a
                 // conversion through this machine's time zone.
-                return DateTime.SpecifyKind(dateTime.AddMinutes(offset.Value), DateTimeKind.Local);
+                DateTime shifted = offset.Value < 0 && dateTime < DateTime.MinValue.AddMinutes(-(double)offset.Value) ? DateTime.MinValue : dateTime.AddMinutes(offset.Value);
+                return DateTime.SpecifyKind(shifted, DateTimeKind.Local);
             }
         }
 
