@@ -178,7 +178,7 @@ namespace SCPInterface
                         scpFields--;
                         break;
                 }
-                if (scpFields >= 11) break;
+                if (scpFields >= 12) break;
             }
         }
 
@@ -216,6 +216,7 @@ namespace SCPInterface
             byte[] tempArray = null;
             byte[] section1 = null;
             byte[] section0 = null;
+            int inputSection1Length = 0;
 
             //Construct Section 1
             using (MemoryStream infoStream = new MemoryStream())
@@ -236,6 +237,7 @@ namespace SCPInterface
 
                 inputStream.Seek(SectionPointers[1] - 1, SeekOrigin.Begin);
                 inputStream.Read(buf, 0, 16);
+                inputSection1Length = LittleEndianBitConverter.ToInt32(buf, 4);
                 infoStream.Write(buf, 0, 16);
                 inputStream.Read(buf, 0, 3);
                 while(buf[0] != 0xFF)
@@ -349,7 +351,7 @@ namespace SCPInterface
                     infoStream.WriteByte((byte)Section1Field.EldeRa_Interpretation);
                     tempArray = Encoding.ASCII.GetBytes(this.EldeRa_Interpretation);
                     infoStream.Write(LittleEndianBitConverter.GetBytes((ushort)(tempArray.Length + 2)), 0, 2);
-                    infoStream.WriteByte((byte)(this.EldeRa_Comments == null ? 0x00 : 0x01));
+                    infoStream.WriteByte((byte)(this.EldeRa_InterpretationConfirmed ? 0x01 : 0x00));
                     infoStream.Write(tempArray, 0, tempArray.Length);
                     infoStream.WriteByte(0x00);
                     newSection1Length += (tempArray.Length + 5);
@@ -426,7 +428,7 @@ namespace SCPInterface
             outputStream.Write(LittleEndianBitConverter.GetBytes(this.Length), 0, 4);
             outputStream.Write(section0, 0, section0.Length);
             outputStream.Write(section1, 0, section1.Length);
-            inputStream.Seek(this.SectionPointers[1]-1+this.SectionLengths[1]-section1SizeChange, SeekOrigin.Begin);
+            inputStream.Seek(this.SectionPointers[1]-1+inputSection1Length, SeekOrigin.Begin);
             Int32 readSize = inputStream.Read(buf, 0, buf.Length);
             while (readSize > 0)
             {
