@@ -314,7 +314,7 @@ namespace TouchECGInterface
                     this.PerformTest_FirstAttempt = false;
 
                     Misc.Note("Please close TouchECG before you proceed.");
-                    Perform();
+                    return Perform();
                 }
 
                 if (process != null)
