@@ -149,7 +149,7 @@ namespace TouchECGInterface
                 }
 
 
-                if (String.Compare(versionA, versionB) < 0)
+                if (CompareVersions(versionA, versionB) < 0)
                 {
                     RunPath = apath;
                     return true;
@@ -207,6 +207,22 @@ namespace TouchECGInterface
                 return null;
 
             return MultiPartVersion.GetFileVersionString(runPath);
+        }
+
+        private static int CompareVersions(string a, string b)
+        {
+            string[] pa = a.Split('.');
+            string[] pb = b.Split('.');
+            for (int i = 0; i < Math.Max(pa.Length, pb.Length); ++i)
+            {
+                string sa = i < pa.Length ? pa[i] : "0";
+                string sb = i < pb.Length ? pb[i] : "0";
+                int x, y;
+                int c = (int.TryParse(sa, out x) && int.TryParse(sb, out y)) ? x.CompareTo(y) : String.Compare(sa, sb);
+                if (c != 0)
+                    return c;
+            }
+            return 0;
         }
 
 
