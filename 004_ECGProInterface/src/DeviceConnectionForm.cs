@@ -290,10 +290,11 @@ namespace ECGProInterface
             // see the following: https://forum.digital-loggers.com/t/ftdi-driver-apc-and-serial-number/146/9
           );
 
-        ManagementObjectCollection moc =
-          new ManagementObjectSearcher(scope, query).Get();
-
         List<string> valids = new List<string>();
+        using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query))
+        using (ManagementObjectCollection moc = searcher.Get())
+        {
+
         foreach (ManagementObject mo in moc)
         {
           PropertyDataCollection pc = mo.Properties;
@@ -366,6 +367,7 @@ namespace ECGProInterface
              );
             }
           }
+        }
         }
         // Only names that the OS lists as serial ports and that also came from a matching hardware
         // ID survive. Intersect also drops duplicates, so two entries for one COM name count once.
@@ -784,6 +786,8 @@ namespace ECGProInterface
       this.skipLabel.TabIndex = 7;
       this.skipLabel.Text = "Skip >";
       this.skipLabel.Click += new System.EventHandler(this.SkipLabel_Click);
+      this.skipLabel.MouseEnter += new System.EventHandler(this.SkipLabel_Hover_Enter);
+      this.skipLabel.MouseLeave += new System.EventHandler(this.SkipLabel_Hover_Leave);
       // 
       // DeviceConnectionForm
       // 
