@@ -166,7 +166,7 @@ namespace ECGProInterface
                 // then read its cached answer.
                 Monitor.Enter(IsInstalledLock);
                 if (_IsInstalled.HasValue)
-                    return _IsInstalled.Value;
+                    return rtn = _IsInstalled.Value;
 
                 // The 32-bit view is probed first, so an entry there wins over the 64-bit one; a
                 // 32-bit process on 64-bit Windows would otherwise miss entries written to the
@@ -284,6 +284,7 @@ namespace ECGProInterface
                                     isMainDatabaseServerBlank = true;
                                     continue;
                                 }
+                                isMainDatabaseServerBlank = false;
                                 databaseServer = val;
                                 break;
                             }
