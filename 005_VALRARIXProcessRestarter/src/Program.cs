@@ -244,10 +244,10 @@ namespace VALRARIX.ProcessRestarter
                 RestartUs = new ConcurrentBag<string>();
                 RestartUs.Add(initialMessage);
 
+                ProgressIndicator = MiniSplash.Splash(Properties.Resources.Loading, "Running setup");
+
                 SetupClosed = GetSetupClosedHandle();
                 SetupClosedWait = ThreadPool.RegisterWaitForSingleObject(SetupClosed, RestartEventHandler, null, Timeout.Infinite, true);
-
-                ProgressIndicator = MiniSplash.Splash(Properties.Resources.Loading, "Running setup");
 
                 while (true)
                     using (NamedPipeServerStream pipeServer = new NamedPipeServerStream(ProcessRestarterPipeName, PipeDirection.In, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous, 0, 0, EverybodyPipeSecurity))
