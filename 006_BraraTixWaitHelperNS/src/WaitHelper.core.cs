@@ -125,7 +125,7 @@ namespace BraraTix.WaitHelperNS
                 ss = string.Format("{0}", s);
 
                 if (ms > 0)
-                    ss += string.Format(".{0}", ms);
+                    ss += string.Format(".{0:D3}", ms);
 
                 ss += "s";
 
