@@ -78,9 +78,12 @@ namespace BraraTix.BenewareABPMInterface
 			}
 
 			//show the instruction and allow the user to exit if it appears	
-			if (new InstructionForm().ShowDialog() == DialogResult.Cancel)
+			using (InstructionForm instructionForm = new InstructionForm())
 			{
-				return false;
+				if (instructionForm.ShowDialog() == DialogResult.Cancel)
+				{
+					return false;
+				}
 			}
 
 			using (MiniSplashManager.Create(null, "Preparing Test for Patient"))
