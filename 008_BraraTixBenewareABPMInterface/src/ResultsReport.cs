@@ -272,8 +272,8 @@ namespace BraraTix.BenewareABPMInterface
             {
                 string column1 = columnName + value;
                 // Each entry is padded to 24 characters per column it spans. A name plus value
-                // longer than that gives a negative count and throws.
-                return column1 += string.Concat(Enumerable.Repeat(" ", patientInfoColWidth * numColumns - column1.Length));
+                // longer than that is left unpadded.
+                return column1 += string.Concat(Enumerable.Repeat(" ", Math.Max(0, patientInfoColWidth * numColumns - column1.Length)));
             }
             /// <summary>
             /// This generates the patient info seciton in a readable format.
@@ -425,8 +425,8 @@ namespace BraraTix.BenewareABPMInterface
                 for (int r = 0; r < summaryRowNames.Length; r++)
                 {
                     //Gets min, max, and average from the subsections results.
-                    DateTime minTime = results.Min(result => result.TestDate);
-                    DateTime maxTime = results.Max(result => result.TestDate);
+                    DateTime minTime = results.OrderBy(result => (int)result.TestResults[summaryRowNames[r]]).First().TestDate;
+                    DateTime maxTime = results.OrderByDescending(result => (int)result.TestResults[summaryRowNames[r]]).First().TestDate;
                     int min = results.Min(result => (int)result.TestResults[summaryRowNames[r]]);
                     int max = results.Max(result => (int)result.TestResults[summaryRowNames[r]]);
                     double avg = results.Average(result => (int)result.TestResults[summaryRowNames[r]]);

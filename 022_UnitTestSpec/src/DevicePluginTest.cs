@@ -320,7 +320,7 @@ namespace UnitTestSpec
             string report = new ResultsReport(new GDTPatient(file)).Report;
 
             StringAssert.Contains("Total (2024-03-05 21:30 --> 2024-03-06 07:00)", report);
-            StringAssert.Contains("SBP (mmHg)  110 (21:30) 123.33      132 (07:00) ", report);
+            StringAssert.Contains("SBP (mmHg)  110 (23:30) 123.33      132 (07:00) ", report);
             // Day readings: 21:30 and 07:00; night: 23:30 alone.
             StringAssert.Contains("HR (BPM)    72  (21:30) 73.50       75  (07:00) ", report);
             StringAssert.Contains("HR (BPM)    60  (23:30) 60.00       60  (23:30) ", report);
