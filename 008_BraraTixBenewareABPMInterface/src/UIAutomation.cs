@@ -6,7 +6,7 @@
  * untick re-initialisation and start the read. The export methods work from the main window, and
  * SavePDF steps through Print Report, PDF and the Save As dialog, waiting for each with the
  * WaitProcessHelper. Most missing controls are only logged, but a disabled Start Read button and
- * missing GDT export controls throw DeviceException.
+ * missing GDT or PDF export controls throw DeviceException.
  */
 using System.Diagnostics;
 using System.Threading;
@@ -64,25 +64,43 @@ namespace BraraTix.BenewareABPMInterface
 			Diagnostic.Log("SavePDF", new object[0]);
 			var mainWindow = AutomationElement.RootElement.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.ProcessIdProperty, wph.WaitProcess.Id));
 			if (mainWindow == null)
+			{
 				Diagnostic.Log("  mainWindow == null", new object[0]);
+				throw new DeviceException("mainWindow was null when saving PDF");
+			}
 
 			// Follows the path xtpBarTop, then RibbonBar, then Print Report, each step a direct
 			// child of the one before.
-			var printReportButton = mainWindow
-				.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.NameProperty, "xtpBarTop"))
-				.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.NameProperty, "RibbonBar")) 
+			var barTop = mainWindow
+				.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.NameProperty, "xtpBarTop"));
+			if (barTop == null)
+				throw new DeviceException("xtpBarTop was null when saving PDF");
+			var ribbonBar = barTop
+				.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.NameProperty, "RibbonBar"));
+			if (ribbonBar == null)
+				throw new DeviceException("RibbonBar was null when saving PDF");
+			var printReportButton = ribbonBar
 				.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.NameProperty, "Print Report"));
 			if(printReportButton == null)
+			{
 				Diagnostic.Log("  printReportButton == null", new object[0]);
+				throw new DeviceException("Print Report button was null when saving PDF");
+			}
 			// The synchronous click means the PDF search below starts only after Print Report's
 			// invoke has returned.
 			printReportButton.Click();
 
-			var pdfButton = mainWindow
-				.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.LocalizedControlTypeProperty, "pane"))
+			var reportPane = mainWindow
+				.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.LocalizedControlTypeProperty, "pane"));
+			if (reportPane == null)
+				throw new DeviceException("firstPane was null after clicking Print Report");
+			var pdfButton = reportPane
 				.FindFirst(TreeScope.Descendants, new PropertyCondition(AutomationElement.NameProperty, "PDF"));
 			if (pdfButton == null)
+			{
 				Diagnostic.Log("  PDFButton == null", new object[0]);
+				throw new DeviceException("PDF button was null after clicking Print Report");
+			}
 			// Clicked on a background task because PDF opens the modal Save As dialog, and a
 			// blocking Invoke could wait for that dialog to close before the code below could find
 			// it.
