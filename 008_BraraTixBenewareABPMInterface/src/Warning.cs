@@ -47,7 +47,9 @@ namespace BraraTix.BenewareABPMInterface
                 $"\nfrom VALRARIX Client as shown above? This could result in the wrong patient data being " +
                 $"\nimported into VALRARIX Client.";
             // Blocks until a button sets DialogResult; setting it on a modal form closes the form.
-            return warning.ShowDialog();
+            DialogResult result = warning.ShowDialog();
+            warning.Dispose();
+            return result;
         }
 
         void YesButton_Click(object sender, EventArgs e)
