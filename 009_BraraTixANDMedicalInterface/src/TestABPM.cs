@@ -323,8 +323,8 @@ namespace BraraTix.ANDMedicalInterface
         while ((currentLine = reader.ReadLine()) != null)
         {
           // Removes the first and last character of every field, on the assumption that each field
-          // is wrapped in quotes. A field shorter than two characters makes Substring throw.
-          var valueStrings = currentLine.Split(',').ToList().Select(item => item.Substring(1, item.Length - 2)).ToList();
+          // is wrapped in quotes. A field shorter than two characters is kept as it is.
+          var valueStrings = currentLine.Split(',').ToList().Select(item => item.Length >= 2 ? item.Substring(1, item.Length - 2) : item).ToList();
           
           if (isNextPatient)
           {
