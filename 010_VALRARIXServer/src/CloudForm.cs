@@ -64,10 +64,11 @@ namespace VALRARIX.Server
             dgvTests.SelectionChanged -= DgvTests_SelectionChanged;
             try
             {
+                // Captured before the rebind. The first row is only auto-selected when none of
+                // the rows selected before it is in the new list.
+                List<object> selectedRows = dgvTests.SelectedRows.Cast<DataGridViewRow>().Select(r => r.DataBoundItem).ToList();
                 ScheduledTestBindingSource.DataSource = newSource;
-                // Captured after the rebind. The first row is only auto-selected when the rebind
-                // left nothing selected.
-                DataGridViewSelectedRowCollection selectedRows = dgvTests.SelectedRows;
+                dgvTests.ClearSelection();
                 if (ListSortColumnIndex >= 0)
                     dgvTests.Columns[ListSortColumnIndex].HeaderCell.SortGlyphDirection = ListSortOrder;
                 for (int i = 0; i < dgvTests.Rows.Count; i++)
@@ -91,14 +92,14 @@ namespace VALRARIX.Server
                         // IdentityHash match LikeTest are selected, and all others are deselected.
                         row.Selected = !scheduledTest.IsArchived && scheduledTest.EMRID != null && scheduledTest.EMRID.Equals(LikeTest.EMRID) && scheduledTest.IdentityHash.SequenceEqual(LikeTest.IdentityHash);
                     } 
-                    else if(i==0 && selectedRows.Count == 0)
+                    else if(i==0 && !selectedRows.OfType<ScheduledTest>().Any(newSource.Contains))
                     {
                         row.Selected = true;
                     }
                     else
                     {
                         for (int j = 0; j < selectedRows.Count; j++)
-                            if (row.DataBoundItem.Equals(selectedRows[j].DataBoundItem))
+                            if (row.DataBoundItem.Equals(selectedRows[j]))
                             {
                                 row.Selected = true;
                                 break;
@@ -330,6 +331,7 @@ namespace VALRARIX.Server
             string propertyName = dgvTests.Columns[ListSortColumnIndex].DataPropertyName;
             var lhsValue = typeof(ScheduledTest).GetProperty(propertyName).GetValue(lhs, null);
             var rhsValue = typeof(ScheduledTest).GetProperty(propertyName).GetValue(rhs, null);
+            if (lhsValue == null && rhsValue == null) return 0;
             if (ListSortOrder == SortOrder.Ascending)
             {
                 if (lhsValue == null) return 1;
@@ -377,12 +379,12 @@ namespace VALRARIX.Server
             }
             else
             {
-                // The order here is the reverse of the Date and EMRID branches: Ascending compares
-                // rhs against lhs.
+                // The order here matches the Date and EMRID branches: Ascending compares
+                // lhs against rhs.
                 if (ListSortOrder == SortOrder.Ascending)
-                    return string.Compare(rhsValue.ToString(), lhsValue.ToString(), true);
-                else
                     return string.Compare(lhsValue.ToString(), rhsValue.ToString(), true);
+                else
+                    return string.Compare(rhsValue.ToString(), lhsValue.ToString(), true);
             }
         }
         /// <summary>
