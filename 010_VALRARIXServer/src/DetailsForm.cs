@@ -147,9 +147,15 @@ namespace VALRARIX.Server
                 dtpDOB.MinDate = MinDOB < DateTimePicker.MinimumDateTime ? DateTimePicker.MinimumDateTime : MinDOB;
                 dtpDOB.MaxDate = MaxDOB > DateTimePicker.MaximumDateTime ? DateTimePicker.MaximumDateTime : MaxDOB;
                 // An invalid stored date is not assigned, because Value outside MinDate and
-                // MaxDate would throw. The picker keeps its default value.
+                // MaxDate would throw. The picker keeps its default value, unticked until a date
+                // is chosen.
                 if (this.IsDOBValid())
                     dtpDOB.Value = DetailedTest.DateOfBirth;
+                else
+                {
+                    dtpDOB.ShowCheckBox = true;
+                    dtpDOB.Checked = false;
+                }
             }
 
             // Gender stays visible but read-only, and the stored value is still ticked below.
@@ -204,7 +210,7 @@ namespace VALRARIX.Server
             DateTime dob = DateTime.MinValue;
             if (dtpDOB.Parent != null)
             {
-                dob = dtpDOB.Value.Date;
+                dob = dtpDOB.Checked ? dtpDOB.Value.Date : DateTime.MinValue;
                 // Only the date part is kept, so a time of day can never take part in the range
                 // check.
                 if (dob == DateTime.MinValue)
