@@ -112,8 +112,8 @@ namespace VALRARIX.Server
             outputStream.Write(string.Format("OBX|{0}|ED|{1}^{2}^{3}||^{4}^Base64^", id, typeNum, description, dataSubType, dataType));
 
             // 4095 is a multiple of 3, so each block encodes to Base64 with no padding and the
-            // pieces join into one valid string. A short read that is not a multiple of 3 would
-            // put padding mid-string.
+            // pieces join into one valid string. Short reads are topped up until the block is full
+            // or the stream ends, so padding can only come at the end.
             int blocksize = 4095;
             // a block size that is a multiple of 3 rolls over evenly into Base64, with no remainder to carry over.
             byte[] buffer = new byte[blocksize];
@@ -122,6 +122,9 @@ namespace VALRARIX.Server
             int bytesRead = dataStream.Read(buffer, 0, buffer.Length);
             while (bytesRead > 0)
             {
+                int more;
+                while (bytesRead < buffer.Length && (more = dataStream.Read(buffer, bytesRead, buffer.Length - bytesRead)) > 0)
+                    bytesRead += more;
                 outputStream.Write(Convert.ToBase64String(buffer, 0, bytesRead));
                 bytesRead = dataStream.Read(buffer, 0, buffer.Length);
             }
