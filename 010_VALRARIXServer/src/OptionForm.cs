@@ -292,9 +292,23 @@ namespace VALRARIX.Server
 			txtOutputDirectory.Text = rgxDirectoryName.Match(txtOutputDirectory.Text).Value;
 
 			// create output subdirectories
-			Directory.CreateDirectory(txtOutputDirectory.Text + "\\SCP");
-			Directory.CreateDirectory(txtOutputDirectory.Text + "\\XML");
-			Directory.CreateDirectory(txtOutputDirectory.Text + "\\PDF");
+			try
+			{
+				Directory.CreateDirectory(txtOutputDirectory.Text + "\\SCP");
+				Directory.CreateDirectory(txtOutputDirectory.Text + "\\XML");
+				Directory.CreateDirectory(txtOutputDirectory.Text + "\\PDF");
+			}
+			catch (Exception ex)
+			{
+				MessageBox.Show(this, ex.Message);
+				if (tabControl1.SelectedTab != tabInputOutput)
+				{
+					tabControl1.SelectedTab = tabInputOutput;
+				}
+				txtOutputDirectory.SelectAll();
+				txtOutputDirectory.Focus();
+				return;
+			}
 
 			// save options to settings
 			Settings.SetSetting(Settings.SettingsEnum.DefaultInputDirectory, txtInputDirectory.Text, false);
@@ -447,7 +461,7 @@ namespace VALRARIX.Server
 				&& File.Exists(DoctorList.DOCTOR_LIST_PATH))
 			{
 				// Up to 11 delete attempts with 500 ms between them, about 5 seconds in all. If
-				// every attempt hits an IOException, the loop ends quietly and the file stays.
+				// every attempt hits an IOException, the loop ends, the file stays and the user is told.
 				for (int numberOfRetries = 0; numberOfRetries < 11; numberOfRetries++)
 				{
 					try
@@ -462,7 +476,11 @@ namespace VALRARIX.Server
 					// Successfully done!
 					break;
 				}
-				// Too many retries... just bail out then.
+				// Too many retries... tell the user the list was not cleared.
+				if (File.Exists(DoctorList.DOCTOR_LIST_PATH))
+				{
+					MessageBox.Show(this, "The list of doctors could not be cleared because the file is in use. Please try again later.", "Clear List");
+				}
 			}
 		}
 
