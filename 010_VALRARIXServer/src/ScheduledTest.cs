@@ -218,7 +218,7 @@ namespace VALRARIX.Server
                         if (rslt == true || rslt == null)
                             return rslt ?? false;
                         }
-                    catch { }
+                    catch { if (attempt == 1) return false; }
                     finally
                         {
                         if (stream1 != null)
@@ -1006,9 +1006,9 @@ namespace VALRARIX.Server
             argDateTestUploaded.Value = doCancel || this.DateUploaded == null ? DBNull.Value : (object)this.DateUploaded.Value.Ticks;
             argTestType.Value = this.Type.ToString();
 
-            // A template test takes priority over this test's own EMR details. Because the EMRID
-            // getter never returns null, this branch is reached only with a template test.
-            if (templateTest == null && this.EMRID == null)
+            // A template test takes priority over this test's own EMR details. Without a template
+            // and without an EMR ID, nulls are sent for the EMR fields.
+            if (templateTest == null && string.IsNullOrEmpty(this.EMRID))
                 argEMRSoftware.Value = argEMRID.Value = argEMRIdentityHash.Value = DBNull.Value;
             else if (templateTest != null)
                 {
@@ -1079,7 +1079,7 @@ namespace VALRARIX.Server
 
         void _WriteHL7(StreamWriter hl7Writer, long dateTimeTicks, string description)
             {
-            if (this.EMRID == null && !this.ID.HasValue)
+            if (string.IsNullOrEmpty(this.EMRID) && !this.ID.HasValue)
                 throw new InvalidOperationException("Expects scheduled test to have a either a non-null ID or a non-null EMRID.");
             if (!this.DateComplete.HasValue)
                 throw new InvalidOperationException("Expects scheduled test to have a non-null DateComplete.");
@@ -1133,7 +1133,7 @@ namespace VALRARIX.Server
                 throw new ArgumentException("Must have non-whitespace content", "description");
             if (!this.DateComplete.HasValue)
                 throw new InvalidOperationException("Expects scheduled test to have a non-null DateComplete.");
-            if (this.EMRID == null && !this.ID.HasValue)
+            if (string.IsNullOrEmpty(this.EMRID) && !this.ID.HasValue)
                 throw new InvalidOperationException("Expects scheduled test to have a either a non-null ID or a non-null EMRID.");
 
             var files = new List<string>();
