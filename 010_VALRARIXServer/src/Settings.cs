@@ -716,10 +716,10 @@ namespace VALRARIX.Server
 									settingsReader.Read();
 									if (unknownName)
 									{
-										// An unknown setting name stops the whole parse. Settings
-										// after it in the file are not read, although the method
-										// still returns true.
-										break;
+										// An unknown setting name is skipped, and parsing carries
+										// on with the node after it.
+										advance = settingsReader.NodeType != XmlNodeType.Text;
+										continue;
 									}
 									if (settingsReader.NodeType == XmlNodeType.Text)
 									{
