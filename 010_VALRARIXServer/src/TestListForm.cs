@@ -67,10 +67,11 @@ namespace VALRARIX.Server
             dgvTests.SelectionChanged -= DgvTests_SelectionChanged;
             try
             {
+                // Taken before the new source is bound, so it holds the user's selection; rows are
+                // matched back by DataBoundItem equality, not by index.
+                List<object> selectedItems = dgvTests.SelectedRows.Cast<DataGridViewRow>().Select(r => r.DataBoundItem).ToList();
                 ScheduledTestBindingSource.DataSource = newSource;
-                // Taken after the new source is bound, so it holds whatever the grid selected on
-                // rebinding; rows are matched back by DataBoundItem equality, not by index.
-                DataGridViewSelectedRowCollection selectedRows = dgvTests.SelectedRows;
+                dgvTests.ClearSelection();
                 if (ListSortColumnIndex >= 0)
                 {
                     dgvTests.Columns[ListSortColumnIndex].HeaderCell.SortGlyphDirection = ListSortOrder;
@@ -96,15 +97,15 @@ namespace VALRARIX.Server
                         // non-null, which UpdateTests guarantees by passing LikeTest != null.
                         dataGridViewRow.Selected = !scheduledTest.IsArchived && scheduledTest.EMRID != null && scheduledTest.EMRID.Equals(LikeTest.EMRID) && scheduledTest.IdentityHash.SequenceEqual(LikeTest.IdentityHash);
                     }
-                    else if (i == 0 && selectedRows.Count == 0)
+                    else if (i == 0 && selectedItems.Count == 0)
                     {
                         dataGridViewRow.Selected = true;
                     }
                     else
                     {
-                        for (int j = 0; j < selectedRows.Count; j++)
+                        for (int j = 0; j < selectedItems.Count; j++)
                         {
-                            if (dataGridViewRow.DataBoundItem.Equals(selectedRows[j].DataBoundItem))
+                            if (dataGridViewRow.DataBoundItem.Equals(selectedItems[j]))
                             {
                                 dataGridViewRow.Selected = true;
                                 break;
@@ -315,6 +316,10 @@ namespace VALRARIX.Server
             object value2 = typeof(ScheduledTest).GetProperty(dataPropertyName).GetValue(rhs, null);
             // Nulls go last in ascending order and first in descending, so they stay at the bottom
             // relative to the reversed list.
+            if (value == null && value2 == null)
+            {
+                return 0;
+            }
             if (ListSortOrder == SortOrder.Ascending)
             {
                 if (value == null)
