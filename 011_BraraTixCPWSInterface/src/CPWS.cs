@@ -380,7 +380,7 @@ namespace BraraTix.CPWSInterface
                         AddLog(2, $"GDT Interface File Deleted: {path}");
                 }
                 // clean up the starter for the GDT interface
-                var process = GetProcess(GDT_PROCESS_NAME);
+                using (var process = GetProcess(GDT_PROCESS_NAME))
                 if (process != null)
                 {
                     process.Kill();
