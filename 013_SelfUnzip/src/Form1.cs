@@ -359,6 +359,7 @@ namespace SelfUnzip
             string tempFile = null;
             Stream readersStream = null;
             ZipStructure targetStructure = null;
+            bool createdSetupDirectory = false;
             try
             {
                 if (myForm != null) myForm.State = StateEnum.Processing;
@@ -479,6 +480,8 @@ namespace SelfUnzip
                         if (!sha.ComputeHash(readersStream).SequenceEqual(targetHash))
                         {
                             MessageBox.Show("Incorrect password");
+                            if (myForm != null) myForm.State = StateEnum.Password;
+                            else System.Environment.ExitCode = 1;
                             return;
                         }
                     }
@@ -528,7 +531,7 @@ namespace SelfUnzip
                 else
                 {
                     // The setup folder must not already exist. Finding it is treated as failure,
-                    // and it is deleted again in the finally block.
+                    // and it is left as it is.
                     if (Program.UnzipDirectory == null) Program.UnzipDirectory = Program.TEMPORARY_SETUP_DIRECTORY;
                     if (Directory.Exists(Program.UnzipDirectory))
                     {
@@ -537,6 +540,7 @@ namespace SelfUnzip
                         return;
                     }
                     Directory.CreateDirectory(Program.UnzipDirectory);
+                    createdSetupDirectory = true;
                 }
                 targetStructure = new ZipStructure(readersStream, ZipArchiveMode.Read, false);
                 targetStructure.Extract(Program.UnzipDirectory);
@@ -653,7 +657,7 @@ namespace SelfUnzip
                 }
                 // Only the setup working folder is removed. A folder the user chose to unzip into
                 // is kept.
-                if (Program.UnzipDirectory != null && Program.DoRunSetup && Directory.Exists(Program.UnzipDirectory))
+                if (Program.UnzipDirectory != null && Program.DoRunSetup && createdSetupDirectory && Directory.Exists(Program.UnzipDirectory))
                 {
                     int i;
                     // Up to 10 attempts with 400 ms between them, about 3.6 seconds in total, to
