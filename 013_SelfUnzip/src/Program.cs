@@ -114,9 +114,9 @@ namespace SelfUnzip
         public static void AddLog(string message, params object[] details)
         {
             var time = DateTime.Now.ToString("HHmm/d-MMMyy");
-            // The seed is ", " and each item adds ", " again. With details (1, 2) the suffix is ",
-            // , 1, , 2", and with none it is ", ".
-            var messageDetails = details.Aggregate(", ", (accumulate, item) => $"{accumulate}, {item}");
+            // The seed is empty and each item adds ", " before it. With details (1, 2) the suffix is
+            // ", 1, 2", and with none it is empty.
+            var messageDetails = details.Aggregate("", (accumulate, item) => $"{accumulate}, {item}");
 
             try
             {
