@@ -585,11 +585,11 @@ namespace WinSpiroPROInterface {
         public void WriteStudy(string inputPath, bool review) {
             using (StreamWriter writer = new StreamWriter(inputPath, append: false)) {
                 if (review) {
-                    writer.Write(Properties.Resources.ReviewStudyTemplate, ID, LastName, FirstName, BirthDate.ToString("dd/MM/yyyy"), (int)Gender, (int)Race, Height, Weight, (int)SmokerStatus, sessionDateTime.ToString("dd/MM/yyyy"), sessionDateTime.ToString("HH:mm:ss"));
+                    writer.Write(Properties.Resources.ReviewStudyTemplate, ID, LastName, FirstName, BirthDate.ToString("dd'/'MM'/'yyyy"), (int)Gender, (int)Race, Height, Weight, (int)SmokerStatus, sessionDateTime.ToString("dd'/'MM'/'yyyy"), sessionDateTime.ToString("HH':'mm':'ss"));
                     return;
                 }
 
-                writer.Write(Properties.Resources.NewStudyTemplate, ID, LastName, FirstName, BirthDate.ToString("dd/MM/yyyy"), (int)Gender, (int)Race, Height, Weight, (int)SmokerStatus);
+                writer.Write(Properties.Resources.NewStudyTemplate, ID, LastName, FirstName, BirthDate.ToString("dd'/'MM'/'yyyy"), (int)Gender, (int)Race, Height, Weight, (int)SmokerStatus);
             }
         }
     }
