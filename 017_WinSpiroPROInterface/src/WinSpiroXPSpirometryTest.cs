@@ -160,7 +160,7 @@ namespace WinSpiroPROInterface
 			if (float.TryParse(currentLine.Split(new char[1]
 			{
 			'\t'
-			})[2], out parsedResult) && parsedResult != 0f)
+			})[2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out parsedResult) && parsedResult != 0f)
 			{
 				result = parsedResult;
 				return true;
@@ -233,8 +233,8 @@ namespace WinSpiroPROInterface
 						else if (Regex.Match(line, "BTPS").Success)
 						{
 							float result;
-							float.TryParse(line.Substring(4), out result);
-							base.BTPS = result;
+							if (float.TryParse(line.Substring(4), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
+								base.BTPS = result;
 						}
 						else if (Regex.Match(line, "TEMPERATURE").Success)
 						{
@@ -243,7 +243,7 @@ namespace WinSpiroPROInterface
 							if (match.Success)
 							{
 								// Drops the degree sign and "F", leaving the Fahrenheit number.
-								float.TryParse(match.Value.Remove(match.Value.Length - 2), out result2);
+								float.TryParse(match.Value.Remove(match.Value.Length - 2), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result2);
 								base.Temperature = result2;
 							}
 						}
