@@ -213,7 +213,7 @@ namespace BraraTix.MIRSpiroInterface
             }
 
             Diagnostic.Log("about to write patient input file to '" + InputWSPPath +"'");
-            mirSpiroXP.WriteStudy(InputWSPPath, false);
+            mirSpiroXP.WriteStudy(InputWSPPath, second_attempt);
 
             #endregion
 
