@@ -1,5 +1,6 @@
 using DeviceInterfaces;
 using System;
+using System.Globalization;
 using BraraTix.MIRSpiroInterface.Properties;
 
 namespace BraraTix.MIRSpiroInterface
@@ -117,11 +118,11 @@ namespace BraraTix.MIRSpiroInterface
                 if (review)
                 {
                     //MIR SPIRO expects DATES in the format "dd/MM/yyyy".
-                    sw.Write(Resources.ReviewStudyTemplate, ID, LastName, FirstName, BirthDate.ToString("dd/MM/yyyy"), (int)Gender, (int)Race, Height, Weight, (int)SmokerStatus, sessionDateTime.ToString("dd/MM/yyyy"), sessionDateTime.ToString("HH:mm:ss"));
+                    sw.Write(Resources.ReviewStudyTemplate, ID, LastName, FirstName, BirthDate.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), (int)Gender, (int)Race, Height, Weight, (int)SmokerStatus, sessionDateTime.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), sessionDateTime.ToString("HH:mm:ss", CultureInfo.InvariantCulture));
                 }
                 else
                 {
-                    sw.Write(Resources.NewStudyTemplate, ID, LastName, FirstName, BirthDate.ToString("dd/MM/yyyy"), (int)Gender, (int)Race, Height, Weight, (int)SmokerStatus);
+                    sw.Write(Resources.NewStudyTemplate, ID, LastName, FirstName, BirthDate.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), (int)Gender, (int)Race, Height, Weight, (int)SmokerStatus);
                 }
             }
         }
