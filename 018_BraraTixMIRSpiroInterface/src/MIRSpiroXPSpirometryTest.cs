@@ -90,7 +90,7 @@ namespace BraraTix.MIRSpiroInterface
             if (!m.Success) return false;
             string temp = currentLine.Split('\t')[2];
             float floatValue;
-            if (float.TryParse(temp, out floatValue))
+            if (float.TryParse(temp, NumberStyles.Float, CultureInfo.InvariantCulture, out floatValue))
             {
                 if (floatValue != 0)
                 {
@@ -155,8 +155,8 @@ namespace BraraTix.MIRSpiroInterface
                         if (m.Success)
                         {
                             float value;
-                            float.TryParse(line.Substring(4), out value);
-                            BTPS = value;
+                            if (float.TryParse(line.Substring(4), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+                                BTPS = value;
                             line = sr.ReadLine();
                             continue;
                         }
@@ -167,7 +167,7 @@ namespace BraraTix.MIRSpiroInterface
                             Match f = Regex.Match(line, @"[\d.]{1,5}[°�]F");
                             if (f.Success)
                             {
-                                float.TryParse(f.Value.Remove(f.Value.Length - 2), out value);
+                                float.TryParse(f.Value.Remove(f.Value.Length - 2), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
                                 Temperature = value;
                             }
                             line = sr.ReadLine();
