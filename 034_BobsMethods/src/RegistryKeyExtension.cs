@@ -100,13 +100,19 @@ namespace BobsMethods
                 }
             }
 
-            string subKeyFullPath = (from subkey in subkeys
-                                   where subkey.HasDataContaining(valueDataContains)
-                                   orderby subkey.GetStringDataFromName("InstallDate") ?? ""
-                                   select subkey)
-                                  .LastOrDefault()?.GetStringDataFromName("InstallLocation");
-
-            subkeys.ForEach((subkey) => subkey.Close());
+            string subKeyFullPath;
+            try
+            {
+                subKeyFullPath = (from subkey in subkeys
+                                  where subkey.HasDataContaining(valueDataContains)
+                                  orderby subkey.GetStringDataFromName("InstallDate") ?? ""
+                                  select subkey)
+                                 .LastOrDefault()?.GetStringDataFromName("InstallLocation");
+            }
+            finally
+            {
+                subkeys.ForEach((subkey) => subkey.Close());
+            }
 
             if (string.IsNullOrEmpty(subKeyFullPath))
             {
