@@ -40,6 +40,7 @@ namespace UnitTestSpec
 			});
 		}
 
+		[Test]
 		public void GetHL7DateTime_2Parameter_InvalidDateTime()
         {
 			// A Local-kind DateTime is expected to be rejected even with a zero offset.
