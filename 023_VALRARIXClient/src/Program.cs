@@ -109,7 +109,8 @@ namespace VALRARIX.Client
 				CefSharpSettings.ShutdownOnExit = false;
 				CefSharpSettings.ConcurrentTaskExecution = true;
 				exceptionTransfer = false;
-				Cef.Initialize(settings);
+				if (!Cef.Initialize(settings))
+					throw new InvalidOperationException("CefSharp could not be initialized");
 			}
 			finally
 			{
@@ -182,7 +183,7 @@ namespace VALRARIX.Client
 					MainForm?.Close();
 				else if (Application.OpenForms[0] is NonDialogMessageBox nondialog && nondialog.Modal)
 				{
-					if (!nondialog.InvokeRequired)
+					if (nondialog.InvokeRequired)
 						Shared.LoggingNote(Shared.NotableTypeEnum.ERROR, "SetToSleep should be on the UI thread");
 					nondialog.DialogResult = DialogResult.Cancel;
 				}
@@ -356,6 +357,7 @@ namespace VALRARIX.Client
 								StartSleepRestarter();
 								return;
 							}
+							break;
 						}
 					}
 					// No other-session process was found to wait on, so the holder may have just
@@ -606,7 +608,7 @@ namespace VALRARIX.Client
 						}
 					}
 					catch { }
-					finally { cnSite.Close(); }
+					finally { cmdSite.Dispose(); cnSite.Close(); cnSite.Dispose(); }
 				}
 				try
 				{
