@@ -124,12 +124,12 @@ namespace VALRARIX.Client
 					cmdSite.CommandText = $"UPDATE [Patient] SET [ArchiveFlag] = @ArchiveFlag WHERE [ID] = @ID;";
 					cmdSite.ExecuteNonQuery();
 				}
-				cmdSite.Transaction.Commit();
+				trans?.Commit();
 			}
 			catch
 			{
-				if (cmdSite.Transaction != null)
-					cmdSite.Transaction.Rollback();
+				if (trans != null)
+					trans.Rollback();
 				throw;
 			}
 			finally
