@@ -34,15 +34,15 @@ namespace UnitTestSpec
 		}
 
 		/// <summary>
-		/// Unlike the JavaScript escaper, a single quote is left alone here. Backslash, double
-		/// quote and newline each get a backslash in front.
+		/// Unlike the JavaScript escaper, a single quote is left alone here. Backslash and double
+		/// quote each get a backslash in front; a newline is written as its \u escape.
 		/// </summary>
 		[TestCase("Alan Poe", "Alan Poe")]
 		[TestCase("Alan \"CodeGuy\" Poe", "Alan \\\"CodeGuy\\\" Poe")]
 		[TestCase("Alan O'Poe", "Alan O'Poe")]
 		[TestCase("Alan \\ Poe", "Alan \\\\ Poe")]
-		[TestCase("Alan \n Poe", "Alan \\\n Poe")]
-		[TestCase("\"Alan \\ \n O'Poe\"", "\\\"Alan \\\\ \\\n O'Poe\\\"")]
+		[TestCase("Alan \n Poe", "Alan \\u000a Poe")]
+		[TestCase("\"Alan \\ \n O'Poe\"", "\\\"Alan \\\\ \\u000a O'Poe\\\"")]
 		public void JsonStringsRequiresEscaping(string escapeMe, string expected)
 		{
 			Assert.AreEqual(expected, VALRARIX.Client.Settings.EscapeForJsonString(escapeMe));

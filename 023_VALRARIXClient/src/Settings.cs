@@ -773,8 +773,9 @@ namespace VALRARIX.Client
 			for (int i = 0; i < escaped.Length; i++)
 			{
 				if (escaped[i] < ' ')
-					result.Append("\\");
-				result.Append(escaped[i]);
+					result.Append("\\u").Append(((int)escaped[i]).ToString("x4"));
+				else
+					result.Append(escaped[i]);
 			}
 			return result.ToString();
 		}
@@ -1524,7 +1525,7 @@ namespace VALRARIX.Client
 			if (IsBigSetting(setting))
 			{
 				if (StringSettings.Contains(setting))
-					return "\"" + (string)value + "\"";
+					return "\"" + EscapeForJsonString((string)value) + "\"";
 				if (BinaryStringSettings.Contains(setting))
 					return "\"" + Misc.bin2hex((byte[])value) + "\"";
 				if (IntSettings.Contains(setting) || LongSettings.Contains(setting) || UnsignedLongSettings.Contains(setting))
@@ -1583,6 +1584,10 @@ namespace VALRARIX.Client
 				}
 				else if (int.TryParse(jsonValue, out int numericKey))
 					result.Add(key, numericKey);
+				else if (long.TryParse(jsonValue, out long longKey))
+					result.Add(key, longKey);
+				else if (bool.TryParse(jsonValue, out bool boolKey))
+					result.Add(key, boolKey);
 				else
 					throw new ArgumentException($"Passed json is invalid", nameof(json));
 			}
@@ -2979,10 +2984,10 @@ namespace VALRARIX.Client
 		{
 			CurrentSettings = GetUserSettings(null);
 			// A missing or empty SiteName falls back to the practice name from the site details.
-			// GetSiteDetails returns null when the details are absent or undecryptable, which
-			// makes this line throw.
+			// GetSiteDetails returns null when the details are absent or undecryptable, in which
+			// case an empty name is used.
 			if (!HasSetting(CurrentSettings, UserSettings.SiteName) || object.Equals(CurrentSettings[UserSettings.SiteName], string.Empty))
-				CurrentSettings[UserSettings.SiteName] = GetSiteDetails(null).PracticeName;
+				CurrentSettings[UserSettings.SiteName] = GetSiteDetails(null)?.PracticeName ?? string.Empty;
 
 			foreach (var kvp in DeviceIntegrations)
 			{
@@ -3478,7 +3483,7 @@ namespace VALRARIX.Client
 					isNewDatabase = false;
 				if (!isNewDatabase)
 				{
-					siteID = (string)GetDBSetting(UserSettings.Username, true, cmd);
+					siteID = (string)GetDBSetting(UserSettings.Username, true, null);
 					if (!string.IsNullOrEmpty(siteID))
 					{
 						siteDatabasePath = GetSiteDatabasePath(siteID);
