@@ -275,12 +275,14 @@ namespace VALRARIX.Client
 
 						break;
 					} catch {
-						// On the second failure the error is swallowed, so a file that cannot be
-						// read either way leaves the test only partly filled.
+						// On the second failure the error is passed on, so a file that cannot be
+						// read either way is reported to the caller.
 						if(tryCount == 0) {
 							inputStream.Seek(startPos, SeekOrigin.Begin);
 							inputStream = IVCryptoStream.CreateReadDecryptionStream(inputStream, defRij, false);
 						}
+						else
+							throw;
 					} finally {
 						// Closing after the second try also closes the stream the decryption
 						// wrapper sits on.
