@@ -566,6 +566,7 @@ namespace VALRARIX.Client
 			{
 				// On a database failure the in-memory state is reloaded from the row, undoing the
 				// SetDateArchived above, and then the original error is rethrown.
+				Instance.DataFiles.Clear();
 				using (var rij = Misc.GetRijndael(Shared.GetKey(), null))
 					Populate(cmdSite, rij);
 				throw;
