@@ -179,7 +179,7 @@ namespace MireTro
 
         public SpiroXML2(string filePath)
         {
-            while (true)
+            for (int attempt = 1; ; attempt++)
             {
                 try
                 {
@@ -192,7 +192,7 @@ namespace MireTro
                 }
                 catch (IOException e)
                 {
-                    if (e.Message.EndsWith("' because it is being used by another process."))
+                    if (attempt < 20 && ((e.HResult & 0xFFFF) == 32 || (e.HResult & 0xFFFF) == 33))
                         System.Threading.Thread.Sleep(500);
                     else
                         throw;
@@ -325,11 +325,11 @@ namespace MireTro
                                 while (eIterator.MoveNext())
                                 {
                                     if (eIterator.Current.Matches("E[@N='Height']"))
-                                        Height = float.Parse(eIterator.Current.GetAttribute("V", ""));
+                                        Height = float.Parse(eIterator.Current.GetAttribute("V", ""), CultureInfo.InvariantCulture);
                                     else if (eIterator.Current.Matches("E[@N='Weight']"))
-                                        Weight = float.Parse(eIterator.Current.GetAttribute("V", ""));
+                                        Weight = float.Parse(eIterator.Current.GetAttribute("V", ""), CultureInfo.InvariantCulture);
                                     else if (eIterator.Current.Matches("E[@N='RefSetID']"))
-                                        Predictor = indexPredictorCodeIn[int.Parse(eIterator.Current.GetAttribute("V", ""))];
+                                        Predictor = indexPredictorCodeIn.TryGetValue(int.Parse(eIterator.Current.GetAttribute("V", "")), out PredictorEnum predictor) ? predictor : PredictorEnum.None;
                                     else if (eIterator.Current.Matches("E[@N='Smoking']"))
                                     {
                                         if (int.TryParse(eIterator.Current.GetAttribute("V", ""), out int result))
@@ -371,7 +371,7 @@ namespace MireTro
                                                 throw new InvalidDataException("SpiroXML2 data was invalid (A)");
                                             DateTime startTime = DateTime.ParseExact(vIterator.Current.GetAttribute("V", ""), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal | DateTimeStyles.AdjustToUniversal);
                                             currentTest.TestDate = startTime;
-                                            if (startTime < TestDateTime)
+                                            if (TestDateTime == DateTime.MinValue || startTime < TestDateTime)
                                                 TestDateTime = startTime;
                                             testDate = true;
                                         }
