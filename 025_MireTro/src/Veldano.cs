@@ -195,6 +195,7 @@ namespace MireTro
                                 // SAVING_SESSION. That key's numeric suffix identifies the export
                                 // action that the rest of this block adjusts.
                                 if (iniWriter.ReadSetting() && !iniWriter.IsHeader && (!iniWriter.CurrentSetting.StartsWith("ActionName") || !iniWriter.CurrentValue.Equals("SAVING_SESSION"))) continue;
+                                if (iniWriter.IsEOF || iniWriter.IsHeader) break;
                                 IniEnumerator.Position positionInIni = iniWriter.GetCurrentPosition();
 
                                 // The text after "ActionName" is the action's suffix. For example,
@@ -1104,6 +1105,7 @@ namespace MireTro
             }
 
             // The window's process id is used because it can differ from the process started here.
+            SpiroTestProcess?.Dispose();
             SpiroTestProcess = Process.GetProcessById(testWindow.Current.ProcessId);
             Diagnostic.Log("Test: test window process was saved");
 
