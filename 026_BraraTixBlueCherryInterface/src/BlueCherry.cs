@@ -495,8 +495,8 @@ namespace BraraTix.BlueCherryInterface
 
         /// <summary>
         /// Each output file is renamed by patient and test time, for example
-        /// Jane_Doe_05_03_2024_02_30.gdt. The hh format is 12-hour with no AM/PM, so morning and
-        /// afternoon runs can collide; a failed move, such as an existing target, deletes the file
+        /// Jane_Doe_05_03_2024_02_30.gdt. The HH format is 24-hour, so morning and afternoon runs
+        /// get distinct names; a failed move, such as an existing target, deletes the file
         /// instead, so the output directory is always emptied.
         /// </summary>
         private static void ArchivePreviousTests()
@@ -506,7 +506,7 @@ namespace BraraTix.BlueCherryInterface
             {
                 new FileInfo(files[i]);
                 GDTPatient patient = new GDTPatient(files[i]);
-                string destFileName = Path.Combine(ArchiveDirectory, patient.FirstName + "_" + patient.LastName + "_" + patient.TestDateTime.ToString("dd_MM_yyyy_hh_mm") + ".gdt");
+                string destFileName = Path.Combine(ArchiveDirectory, patient.FirstName + "_" + patient.LastName + "_" + patient.TestDateTime.ToString("dd_MM_yyyy_HH_mm") + ".gdt");
                 try
                 {
                     File.Move(files[i], destFileName);
