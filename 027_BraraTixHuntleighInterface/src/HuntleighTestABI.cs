@@ -85,7 +85,7 @@ namespace BraraTix.HuntleighInterface
 				CreateNecessaryDirectories();
 
 				var reviewPath = Path.Combine(TempPath, "DR4Review.abi");
-				using (BinaryWriter outWriter = new BinaryWriter(File.OpenWrite(reviewPath)))
+				using (BinaryWriter outWriter = new BinaryWriter(File.Create(reviewPath)))
 				{
 					outWriter.Write(DataFiles["abi"].Content);
 				}
