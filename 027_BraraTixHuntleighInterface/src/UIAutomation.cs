@@ -311,9 +311,9 @@ namespace BraraTix.HuntleighInterface
 				new PropertyCondition(AutomationElement.ProcessIdProperty, process.Id));
 
 			if (windows.Count == 0) { return true; }
-			// A single top-level window for the process is counted as the test window being gone,
-			// so the AutomationId check below only runs when two or more windows exist.
-			if (windows.Count == 1) { return true; }
+			// A single top-level window for the process is counted as the test window being gone
+			// unless that window is the test form itself; otherwise the check below decides.
+			if (windows.Count == 1 && windows[0].Current.AutomationId != "AbilityTestForm") { return true; }
 
 			AutomationElement testWindow = AutomationElement.RootElement.FindFirst(TreeScope.Children,
 				new AndCondition(

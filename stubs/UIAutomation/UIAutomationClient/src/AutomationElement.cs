@@ -121,6 +121,7 @@ namespace System.Windows.Automation
         internal AutomationElementInformation(AutomationElement element) { Element = element; }
 
         public string Name => (string)Element.GetCurrentPropertyValue(AutomationElement.NameProperty);
+        public string AutomationId => (string)Element.GetCurrentPropertyValue(AutomationElement.AutomationIdProperty);
         public bool IsEnabled => (bool)Element.GetCurrentPropertyValue(AutomationElement.IsEnabledProperty);
         public string LocalizedControlType => (string)Element.GetCurrentPropertyValue(AutomationElement.LocalizedControlTypeProperty);
         public int NativeWindowHandle => (int)Element.GetCurrentPropertyValue(AutomationElement.NativeWindowHandleProperty);
