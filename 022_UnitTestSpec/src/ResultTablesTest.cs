@@ -49,11 +49,11 @@ namespace UnitTestSpec
         }
 
         [Test]
-        public void ABlankLineEndsTheScan()
+        public void ABlankLineBetweenTablesIsSkipped()
         {
             var tables = new ResultTables("A   B \r\n--  --\r\n1   2 \r\n\r\nC   D \r\n--  --\r\n3   4 \r\n");
-            Assert.AreEqual(1, tables.Value.Count);
-            Assert.IsNull(tables.FindTableByColumnNames("C"));
+            Assert.AreEqual(2, tables.Value.Count);
+            Assert.AreEqual("3", tables.FindTableByColumnNames("C").Rows[0]["C"]);
         }
     }
 }

@@ -39,8 +39,8 @@ namespace BraraTix
             // line. Because only "\r\n" splits, a lone "\n" stays inside a line.
             FormattedData = rgxLineSeparater.Split(formattedData.Trim(new char[] { '\n', '\r' }));
             DataTable t = GetTable();
-            // Parsing stops as soon as the line at the cursor does not begin a header. A blank
-            // line between two tables therefore ends the scan.
+            // Lines that do not begin a header, such as a blank line between two tables, are
+            // skipped; parsing stops when no further header is found.
             while (RecordIndex <= FormattedData.Length)
             {
                 if (t == null) return;
@@ -53,6 +53,7 @@ namespace BraraTix
         {
             ColumnPositioning = new List<Tuple<int, int>>();
             CurrentTable = new DataTable();
+            while (RecordIndex < FormattedData.Length && !IsHeaderLine(RecordIndex)) RecordIndex++;
             if (!ParseHeader()) return null;
             // A table ends at a blank line, at the end of the data, or at a line that itself
             // starts a new header; that header stays at the cursor for the next GetTable.
@@ -60,7 +61,7 @@ namespace BraraTix
             {
                 string[] res = SplitTableLine();
                 // SplitTableLine never returns null, so every table line becomes a row. Rows
-                // shorter than the header's column extents make Substring throw.
+                // shorter than the header's column extents get shortened or empty cells.
                 if (res != null)
                 {
                     CurrentTable.Rows.Add(res);
@@ -133,10 +134,12 @@ namespace BraraTix
                 string str = null;
                 // Blue Cherry cells are always 12 characters from the start. Otherwise the span is
                 // inclusive, so a 0..4 column takes 5 characters.
-                if(_isBlueCherry)
-                    str = dataBlock.Substring(t.Item1, 12).Trim();
+                if (t.Item1 >= dataBlock.Length)
+                    str = string.Empty;
+                else if(_isBlueCherry)
+                    str = dataBlock.Substring(t.Item1, Math.Min(12, dataBlock.Length - t.Item1)).Trim();
                 else
-                    str = dataBlock.Substring(t.Item1, (t.Item2 - t.Item1) + 1).Trim();
+                    str = dataBlock.Substring(t.Item1, Math.Min((t.Item2 - t.Item1) + 1, dataBlock.Length - t.Item1)).Trim();
                 splitCells[i] = str;
             }
             return splitCells;
