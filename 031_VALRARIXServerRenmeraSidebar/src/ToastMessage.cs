@@ -45,6 +45,9 @@ namespace VALRARIX.Server.RenmeraSidebar
                     if (lstMessages[i].ShowDate.AddMilliseconds(Duration) <= DateTime.UtcNow)
                     {
                         lstMessages[i].Parent.Controls.Remove(lstMessages[i]);
+                        Font labelFont = lstMessages[i].Controls[0].Font;
+                        lstMessages[i].Dispose();
+                        labelFont.Dispose();
                         lstMessages.RemoveAt(i);
                     }
                 }
