@@ -395,7 +395,7 @@ namespace VALRARIX.Setup
                 {
                     // On a pure install a bad server path is fatal; when the run also uninstalls,
                     // it carries on.
-                    if (IsInstall)
+                    if (!IsUninstall)
                     {
                         SetupInterface.FinishStep("Couldn't retrieve valid server path", false);
                         return;
@@ -934,7 +934,7 @@ namespace VALRARIX.Setup
                 ClearProcesses("TalriVex");
             // The variable is named the opposite of the question: Yes means keep settings, so
             // deleteSettings is true when settings are kept and the block below is skipped.
-            bool deleteSettings = DialogResult.Yes == MessageBox.Show((IWin32Window)SetupInterface, "Do you want to keep settings and data?", "Keep Settings?", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
+            bool deleteSettings = UIState != Shared.UISetupStateEnum.Normal || DialogResult.Yes == MessageBox.Show(SetupInterface as Form, "Do you want to keep settings and data?", "Keep Settings?", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
             if (uninstallOnWhole)
                 UninstallService(Shared.SERVICE_NAME);
             if (DoInstallServer == false)
