@@ -69,7 +69,7 @@ namespace VALRARIX.Server.RenmeraSidebar
             if (handleMe == null) throw new ArgumentNullException(nameof(handleMe));
             // EMRID names the per-patient folder for temporary demographics, so it must be
             // present.
-            if (handleMe.EMRID == null) throw new ArgumentException("Must have an EMRID", nameof(handleMe));
+            if (string.IsNullOrEmpty(handleMe.EMRID)) throw new ArgumentException("Must have an EMRID", nameof(handleMe));
 
             OldShared.LoggingNote(OldShared.LogLevelEnum.Debug, "RenmeraIntegration.HandleTest");
 
