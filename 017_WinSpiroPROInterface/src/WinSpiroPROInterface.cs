@@ -177,14 +177,12 @@ namespace WinSpiroPROInterface {
                 return false;
             }
 
-            // The diagnostic copy honours review mode, but the file the program reads is always
-            // written as a new study.
             WinSpiroXP newXPStudy = new WinSpiroXP(test, test.Software);
             if (!String.IsNullOrWhiteSpace(IOManager.DiagnosticDirectory)) {
                 newXPStudy.WriteStudy(Path.Combine(IOManager.DiagnosticDirectory, Path.GetFileName(InputWSPPath)), reviewMode);
             }
 
-            newXPStudy.WriteStudy(InputWSPPath, false);
+            newXPStudy.WriteStudy(InputWSPPath, reviewMode);
             Process process = null;
             // Each entry is {path, exists flag (unused here), FileInfo or null}; FileInfo is
             // captured only after the program closes or is focused.
