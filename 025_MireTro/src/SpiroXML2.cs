@@ -453,13 +453,13 @@ namespace MireTro
         {
             using (var output = new StreamWriter(path, false))
             {
-                output.Write(Resources.NewStudyTemplate, SecurityElement.Escape(FirstName), SecurityElement.Escape(LastName),
+                output.Write(string.Format(CultureInfo.InvariantCulture, Resources.NewStudyTemplate, SecurityElement.Escape(FirstName), SecurityElement.Escape(LastName),
                 BirthDate,
                 SecurityElement.Escape(ID),
                 (int)Gender, (int)Race,
                 Height, Weight,
                 indexPredictorCodeOut[Predictor],
-                    (int)SmokerStatus);
+                    (int)SmokerStatus));
             }
         }
         #endregion
