@@ -134,10 +134,12 @@ namespace BraraTix.ANDMedicalInterface
     {
       Diagnostic.Log("Perform");
 
-      var instructionForm = new InstructionForm();
-      if (instructionForm.ShowDialog() == DialogResult.Cancel)
+      using (var instructionForm = new InstructionForm())
       {
-        return false;
+        if (instructionForm.ShowDialog() == DialogResult.Cancel)
+        {
+          return false;
+        }
       }
 
       using (MiniSplashManager.Create(null, "Preparing Test"))
