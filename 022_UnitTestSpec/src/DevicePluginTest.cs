@@ -257,6 +257,24 @@ namespace UnitTestSpec
             Assert.AreEqual(Test.StateEnum.Done, session.State);
         }
 
+        /// <summary>
+        /// Results of one patient from the morning and the afternoon of one day are both archived.
+        /// </summary>
+        [Test]
+        public void BlueCherry_ArchivesAMorningAndAnAfternoonResultOfOneDay()
+        {
+            const BindingFlags Own = BindingFlags.NonPublic | BindingFlags.Static;
+            string archive = (string)typeof(BlueCherry).GetProperty("ArchiveDirectory", Own).GetValue(null);
+            Directory.CreateDirectory(archive);
+            foreach (string old in Directory.GetFiles(archive, "Anna_Example_05_03_2024_*")) File.Delete(old);
+            File.WriteAllText(Path.Combine(BlueCherry.OutputGDTDirectory, "output-am.gdt"), Gdt("80006310", "30004711", "3101Example", "3102Anna", "620005032024", "6201023000"));
+            File.WriteAllText(Path.Combine(BlueCherry.OutputGDTDirectory, "output-pm.gdt"), Gdt("80006310", "30004711", "3101Example", "3102Anna", "620005032024", "6201143000"));
+
+            typeof(BlueCherry).GetMethod("ArchivePreviousTests", Own).Invoke(null, null);
+
+            Assert.AreEqual(2, Directory.GetFiles(archive, "Anna_Example_05_03_2024_*").Length);
+        }
+
         static bool WaitForNoProgram(string file) => !Process.GetProcesses().Any(p => CommandLine(p.Id).Contains(file));
 
         static string Gdt(params string[] fields) => string.Concat(fields.Select(f => (f.Length + 5).ToString("000") + f + "\r\n"));
@@ -325,6 +343,20 @@ namespace UnitTestSpec
             StringAssert.Contains("HR (BPM)    72  (21:30) 73.50       75  (07:00) ", report);
             StringAssert.Contains("HR (BPM)    60  (23:30) 60.00       60  (23:30) ", report);
             StringAssert.Contains("Normal 24 hour blood pressure.", report);
+        }
+
+        [Test]
+        public void BenewareResults_WithALongFirstNameStillMakeAReport()
+        {
+            string file = Tmp("beneware-longname.gdt");
+            File.WriteAllText(file, Gdt("80006310", "30004711", "3101Example", "3102Annabelle-Christina", "310303041970", "31102",
+                "6220Beneware ABPM results", "6220Anna Example", "6220No, Date Time, SBP DBP, MBP, HR",
+                "62201, 2024-03-05 21:30, 128 84, 99, 72", "62202, 2024-03-05 23:30, 110 70, 83, 60", "62203, 2024-03-06 07:00, 132 86, 101, 75",
+                "6220", "6220Interpretation:", "6220Normal 24 hour blood pressure."));
+
+            string report = new ResultsReport(new GDTPatient(file)).Report;
+
+            StringAssert.Contains("First name: Annabelle-Christina", report);
         }
 
         /// <summary>
@@ -451,6 +483,22 @@ namespace UnitTestSpec
             string file = Tmp("veldano-output.xml");
             File.WriteAllText(file, string.Format(VeldanoOutput, "<E T=\"C\" N=\"Phase\" V=\"Pre Phase\"/>"));
             Assert.Throws<InvalidDataException>(() => new SpiroXML2(file));
+        }
+
+        /// <summary>
+        /// A reference set that the plug-in does not map, and a session without its time, still
+        /// give a session, dated by its first blow.
+        /// </summary>
+        [Test]
+        public void VeldanoOutput_WithoutSessionTimeOrAKnownReferenceSet_IsDatedByItsFirstBlow()
+        {
+            string file = Tmp("veldano-output.xml");
+            File.WriteAllText(file, string.Format(VeldanoOutput, "").Replace("V=\"20123\"", "V=\"0\"").Replace("<E N=\"SessionTimeUTC\" V=\"2024-03-05 10:00:00\"/>", ""));
+
+            var session = new SpiroXML2(file);
+
+            Assert.AreEqual(SpiroXML2.PredictorEnum.None, session.Predictor);
+            Assert.AreEqual(new DateTime(2024, 3, 5, 10, 5, 0), session.TestDateTime.ToLocalTime());
         }
     }
 }

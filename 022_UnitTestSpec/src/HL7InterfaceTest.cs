@@ -49,5 +49,28 @@ namespace UnitTestSpec
 				VALRARIX.Server.HL7Interface.GetHL7DateTime(new DateTime(TestDateTime.Ticks, DateTimeKind.Local), 0);
 			});
 		}
+
+		/// <summary>
+		/// A stream may give fewer bytes than asked for; the attachment must still be one Base64
+		/// string of the whole file.
+		/// </summary>
+		[Test]
+		public void WriteOBXImport_ShortReads_GiveOneValidBase64()
+		{
+			byte[] pdf = new byte[10000];
+			new Random(7).NextBytes(pdf);
+			var output = new System.IO.MemoryStream();
+			using (var writer = new System.IO.StreamWriter(output))
+				VALRARIX.Server.HL7Interface.WriteOBXImport(writer, 2, "pdf", "Display segment as PDF", new DateTime(TestDateTime.Ticks, DateTimeKind.Utc), new TrickleStream(pdf));
+			string obx = System.Text.Encoding.UTF8.GetString(output.ToArray());
+			CollectionAssert.AreEqual(pdf, Convert.FromBase64String(obx.Split('|')[5].Split('^')[4]));
+		}
+
+		/// <summary>Gives at most 1000 bytes a read, as a network stream may.</summary>
+		class TrickleStream : System.IO.MemoryStream
+		{
+			public TrickleStream(byte[] data) : base(data) { }
+			public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 1000));
+		}
 	}
 }

@@ -306,6 +306,37 @@ namespace UnitTestSpec
         }
 
         /// <summary>
+        /// Concluding the test of a patient that no EMR knows leaves the patient without an EMR
+        /// ID in the cloud, so an EMR can still claim it later.
+        /// </summary>
+        [Test]
+        public void DownloadAll_APatientWithoutAnEMR_KeepsNoEMRIDInTheCloud()
+        {
+            long id = UploadECG(NewPatient(), null, ("pdf", RandomBytes(100)));
+            Assert.IsTrue(Cloud.Login(Cloud.LoginUIEnum.Silent));
+
+            Cloud.DownloadAll(true, true);
+
+            Assert.IsTrue(FindTest(id, true).IsArchived);
+            Assert.AreEqual(DBNull.Value, CloudSqlMisc.OpenScalar("SELECT `EMRID` FROM `Patient` WHERE `ID` = @ID;", null, In("@ID", CloudSqlDbType.Int64, id)));
+        }
+
+        /// <summary>
+        /// A setting that this version does not know (one of a newer version) is skipped, and the
+        /// settings after it are still read.
+        /// </summary>
+        [Test]
+        public void GetSettings_ASettingThisVersionDoesNotKnow_IsSkippedAndTheRestRead()
+        {
+            File.WriteAllText(Settings.USER_SETTINGS_FILE, "<?xml version=\"1.0\" encoding=\"utf-8\"?><VALRARIXServerSettings xmlns=\"" + Settings.SETTINGS_XSD_NAMESPACE
+                + "\"><Setting name=\"ASettingOfANewerVersion\">1</Setting><Setting name=\"RenmeraIconTop\">321</Setting></VALRARIXServerSettings>");
+
+            Settings.GetSettings();
+
+            Assert.AreEqual(321, Settings.GetSetting(Settings.SettingsEnum.RenmeraIconTop));
+        }
+
+        /// <summary>
         /// One of the test's files arrives corrupted three times: the download fails, the file
         /// is not written and the test is not archived.
         /// </summary>

@@ -103,6 +103,22 @@ namespace UnitTestSpec
             Assert.AreEqual("Stand-in sample values", Encoding.UTF8.GetString(session.GetExtraDetails()));
         }
 
+        /// <summary>
+        /// The program reads dates with slashes and writes its values with dots, whatever the
+        /// machine's culture.
+        /// </summary>
+        [TestCase(WinSpiroPlugin), TestCase(MIRSpiroPlugin), SetCulture("de-DE")]
+        public void Perform_UnderACommaCulture_WritesSlashDatesAndReadsDotValues(string plugin)
+        {
+            Spirometry session = NewSession(Load(plugin));
+
+            Assert.IsTrue(session.Perform());
+
+            StringAssert.Contains("BIRTHDATE\t03/04/1970", File.ReadAllText(Path.Combine(ExchangeFolder(plugin), "Patient.srv")));
+            Assert.Less(session.SpirometryTests[0].FVC.Value, 10f);
+            Assert.AreEqual(1.09f, session.SpirometryTests[0].BTPS);
+        }
+
         [TestCase(WinSpiroPlugin), TestCase(MIRSpiroPlugin)]
         public void Review_ReplacesTheReportAndKeepsTheTests(string plugin)
         {
@@ -114,6 +130,8 @@ namespace UnitTestSpec
 
             Assert.AreEqual(4, session.SpirometryTests.Count);
             Assert.IsTrue(File.Exists(Path.Combine(ExchangeFolder(plugin), "SpiroResults.pdf")));
+            // The program is asked for the reviewed session, not a new one.
+            StringAssert.Contains("SESSIONTIME\t" + session.TestDateTime.ToLocalTime().ToString("HH:mm:ss"), File.ReadAllText(Path.Combine(ExchangeFolder(plugin), "Patient.srv")));
         }
 
         [TestCase(WinSpiroPlugin), TestCase(MIRSpiroPlugin)]

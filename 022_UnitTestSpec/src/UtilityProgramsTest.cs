@@ -333,6 +333,22 @@ namespace UnitTestSpec
         }
 
         /// <summary>
+        /// A setup package does not unzip into a folder that is already there, and leaves it and
+        /// its files as they are.
+        /// </summary>
+        [Test]
+        public void SelfUnzip_LeavesASetupFolderThatAlreadyExists()
+        {
+            string target = Path.Combine(Folder, "setup");
+            Directory.CreateDirectory(target);
+            File.WriteAllText(Path.Combine(target, "kept.txt"), "kept");
+            var (exitCode, output) = WithFrameworkRelease(() => Run("SelfUnzip.exe", string.Empty, WriteSelfUnzipSettings(("RunSetup", ""), ("UnzipDirectory", target))));
+
+            Assert.AreEqual(1, exitCode, output);
+            Assert.IsTrue(File.Exists(Path.Combine(target, "kept.txt")));
+        }
+
+        /// <summary>
         /// Runs with the registry's record of the .NET Framework 4.8 that Mono stands for (a setup
         /// package needs it).
         /// </summary>
