@@ -191,6 +191,9 @@ namespace UnitTestSpec
         {
             var test = NewTest<ABPM>(Load("BraraTix.HuntleighInterface.dll"), TestTypeEnum.ABPM);
             test.AddFile("abi", Encoding.ASCII.GetBytes("stand-in ABI test"));
+            // An earlier review's longer file is replaced whole.
+            Directory.CreateDirectory(Tmp(@"VALRARIX\Huntleigh"));
+            File.WriteAllText(Tmp(@"VALRARIX\Huntleigh\DR4Review.abi"), "an earlier review's much longer ABI test");
             bool? reviewed = null;
             var review = new Thread(() => reviewed = test.Review()) { IsBackground = true };
             review.Start();

@@ -55,5 +55,16 @@ namespace UnitTestSpec
             Assert.AreEqual(2, tables.Value.Count);
             Assert.AreEqual("3", tables.FindTableByColumnNames("C").Rows[0]["C"]);
         }
+
+        [Test]
+        public void ARowShorterThanItsHeaderGetsEmptyCells()
+        {
+            var tables = new ResultTables(
+                "Index  Base        Post1     \r\n" +
+                "-----  ----------  ----------\r\n" +
+                "PEF     412 l/min\r\n");
+            Assert.AreEqual("412 l/min", tables.Value[0].Rows[0]["Base"]);
+            Assert.AreEqual("", tables.Value[0].Rows[0]["Post1"]);
+        }
     }
 }
