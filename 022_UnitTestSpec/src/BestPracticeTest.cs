@@ -122,5 +122,15 @@ namespace UnitTestSpec
             Assert.IsFalse(File.Exists(pdf) || File.Exists(scp));
             Assert.IsFalse(File.Exists(Path.Combine(DeviceFolder, "CurrentTest.xml")));
         }
+
+        /// <summary>
+        /// A patient with no spirometry yet, in a time zone west of UTC, is still described.
+        /// </summary>
+        [Test]
+        public void Spirometry_ToString_WithOffsetWestOfUtcAndNoLastTest()
+        {
+            var spirometry = new Spirometry { LastTestAddedDateTimeOffset = -300 };
+            StringAssert.Contains("Has post tests: False", spirometry.ToString());
+        }
     }
 }

@@ -189,6 +189,15 @@ namespace UnitTestSpec
         }
 
         [Test]
+        public void ECGPro_IsInstalled_StaysTrueWhenAskedAgain()
+        {
+            InstallECGPro(true);
+            DeviceSoftware ecgPro = Load(ECGProPlugin);
+            Assert.IsTrue(ecgPro.IsInstalled());
+            Assert.IsTrue(ecgPro.IsInstalled());
+        }
+
+        [Test]
         public void ECGPro_SettingsThenPerform_ImportsTheECG()
         {
             InstallECGPro(true);

@@ -36,7 +36,7 @@ namespace UnitTestSpec
         /// A small SCP-ECG file: section 0 (pointers to sections 0-2), section 1 (patient fields)
         /// and a section 2 that only has to survive a rewrite unchanged.
         /// </summary>
-        static byte[] BuildScp()
+        static byte[] BuildScp(Action<List<byte>> extraFields = null)
         {
             var s1 = new List<byte>(SectionHeader(1, 0));
             Field(s1, 0x00, Text("SMITH"));
@@ -48,6 +48,7 @@ namespace UnitTestSpec
             Field(s1, 0x08, 1);                    // male
             Field(s1, 0x19, 0xE8, 0x07, 6, 2);     // 2024-06-02
             Field(s1, 0x1A, 9, 30, 15);            // 09:30:15
+            extraFields?.Invoke(s1);
             s1.AddRange(new byte[] { 0xFF, 0, 0 });
             if (s1.Count % 2 != 0) s1.Add(0);
             var section1 = s1.ToArray();
@@ -114,6 +115,19 @@ namespace UnitTestSpec
             AssertCRC(saved, 6 + section0Length, section1Length);
             int section2Pointer = BitConverter.ToInt32(saved, 6 + 16 + 20 + 6);
             Assert.AreEqual("ECGDATA!", Encoding.ASCII.GetString(saved, section2Pointer - 1 + 16, 8));
+        }
+
+        [Test]
+        public void ReadsTheConfirmedFlagAfterElevenOtherFields()
+        {
+            var scp = new SCP(BuildScp(s1 =>
+            {
+                Field(s1, 0xC9, new List<byte> { 1 }.Concat2(Text("Normal ECG")));
+                Field(s1, 0xCA, Text("Sinus rhythm"));
+                Field(s1, 0xCC, 1);
+            }));
+            Assert.AreEqual("Normal ECG", scp.EldeRa_Interpretation);
+            Assert.IsTrue(scp.EldeRa_InterpretationConfirmed);
         }
     }
 
