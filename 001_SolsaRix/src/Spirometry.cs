@@ -7,8 +7,8 @@ namespace SolsaRix
         public bool HasPostTests;
 
         /// <summary>
-        /// MinValue marks that no test time was set; the offset is applied to it like any other
-        /// time.
+        /// MinValue marks that no test time was set; an offset that would take it below MinValue
+        /// leaves it at MinValue.
         /// </summary>
         public DateTime LastTestAddedDateTime = DateTime.MinValue;
 
