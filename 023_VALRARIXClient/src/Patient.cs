@@ -322,25 +322,25 @@ namespace VALRARIX.Client
 				throw new InvalidOperationException("Patient.Save needs IsPinnedIn to be true");
 			}
 			long siteConnectionID = Settings.SetupSiteCommand(ref cmdSite);
-			SQLiteParameter val = new SQLiteParameter("@ID", DbType.Int64, 8, "ID")
+			SQLiteParameter sqliteprmID = new SQLiteParameter("@ID", DbType.Int64, 8, "ID")
 			{
-				Value = (object)GetNumericID()
+				Value = GetNumericID()
 			};
-			SQLiteParameter val2 = new SQLiteParameter("@Details", DbType.Binary, 272, "Details");
-			SQLiteParameter val3 = new SQLiteParameter("@IdentityHash", DbType.Binary, 64, "IdentityHash")
+			SQLiteParameter sqliteprmDetails = new SQLiteParameter("@Details", DbType.Binary, 272, "Details");
+			SQLiteParameter sqliteprmIdentityHash = new SQLiteParameter("@IdentityHash", DbType.Binary, 64, "IdentityHash")
 			{
-				Value = (object)IdentityHash
+				Value = IdentityHash
 			};
-			SQLiteParameter val4 = new SQLiteParameter("@ArchiveFlag", DbType.DateTime, 8, "ArchiveFlag")
+			SQLiteParameter sqliteprmArchiveFlag = new SQLiteParameter("@ArchiveFlag", DbType.DateTime, 8, "ArchiveFlag")
 			{
 				Value = (object)GetDateArchived() ?? DBNull.Value
 			};
-			SQLiteParameter val5 = new SQLiteParameter("@DateRecorded", DbType.DateTime, 8, "DateRecorded");
-			SQLiteParameter val6 = new SQLiteParameter("@Software", DbType.String, 20, "EMRSoftware")
+			SQLiteParameter sqliteprmDateRecorded = new SQLiteParameter("@DateRecorded", DbType.DateTime, 8, "DateRecorded");
+			SQLiteParameter sqliteprmEMRSoftware = new SQLiteParameter("@Software", DbType.String, 20, "EMRSoftware")
 			{
-				Value = (object)EMRSoftware
+				Value = EMRSoftware
 			};
-			SQLiteParameter val7 = new SQLiteParameter("@EMRID", DbType.String, 25, "EMRID")
+			SQLiteParameter sqliteprmEMRID = new SQLiteParameter("@EMRID", DbType.String, 25, "EMRID")
 			{
 				Value = (object)EMRID ?? DBNull.Value
 			};
@@ -348,9 +348,9 @@ namespace VALRARIX.Client
 			{
 				using BlobWriter writer = new BlobWriter(6, mStream, Encoding.UTF8, false);
 				PatientInfoExtension.UnfillPatientParameters(this, writer);
-				val2.Value = (object)Misc.Encrypt(mStream.ToArray(), rij, true);
+				sqliteprmDetails.Value = Misc.Encrypt(mStream.ToArray(), rij, true);
 			}
-			cmdSite.Parameters.AddRange(new SQLiteParameter[] { val, val2, val3, val4, val5, val6, val7 });
+			cmdSite.Parameters.AddRange(new SQLiteParameter[] { sqliteprmID, sqliteprmDetails, sqliteprmIdentityHash, sqliteprmArchiveFlag, sqliteprmDateRecorded, sqliteprmEMRSoftware, sqliteprmEMRID });
 			try
 			{
 				Settings.SetupOpen(siteConnectionID, cmdSite);
@@ -363,9 +363,9 @@ namespace VALRARIX.Client
 					try
 					{
 						long newNextID = Patient.GetNextID();
-						val.Value = (object)newNextID;
+						sqliteprmID.Value = newNextID;
 						DateRecorded = DateTime.UtcNow;
-						val5.Value = (object)DateRecorded;
+						sqliteprmDateRecorded.Value = DateRecorded;
 						cmdSite.CommandText = "INSERT INTO [Patient] ([ID], [DateRecorded], [Details], [IdentityHash], [EMRSoftware], [EMRID], [ArchiveFlag]) VALUES (@ID, @DateRecorded, @Details, @IdentityHash, @Software, @EMRID, @ArchiveFlag);";
 						cmdSite.ExecuteNonQuery();
 
@@ -447,16 +447,16 @@ namespace VALRARIX.Client
 						GetActiveTests()[i].SetArchiveFlag(GetDateArchived(), cmdSite);
 					}
 				}
-				SQLiteParameter val = new SQLiteParameter("@ID", DbType.Int64, 8)
+				SQLiteParameter sqliteprmID = new SQLiteParameter("@ID", DbType.Int64, 8)
 				{
-					Value = (object)GetNumericID()
+					Value = GetNumericID()
 				};
-				cmdSite.Parameters.Add(val);
-				SQLiteParameter val2 = new SQLiteParameter("@ArchiveFlag", DbType.DateTime, 8, "ArchiveFlag")
+				cmdSite.Parameters.Add(sqliteprmID);
+				SQLiteParameter sqliteprmArchiveFlag = new SQLiteParameter("@ArchiveFlag", DbType.DateTime, 8, "ArchiveFlag")
 				{
 					Value = (object)GetDateArchived() ?? DBNull.Value
 				};
-				cmdSite.Parameters.Add(val2);
+				cmdSite.Parameters.Add(sqliteprmArchiveFlag);
 				if (GetIsArchived())
 				{
 					cmdSite.CommandText = "DELETE FROM [ScheduledTest] WHERE [PatientID] = @ID;";
@@ -473,9 +473,9 @@ namespace VALRARIX.Client
 			{
 				// On failure the in-memory state (already changed by SetDateArchived) is reloaded
 				// from the database so it matches what was stored.
-				using (RijndaelManaged value = Misc.GetRijndael(Shared.GetKey.Invoke()))
+				using (RijndaelManaged rij = Misc.GetRijndael(Shared.GetKey()))
 				{
-					Populate(cmdSite, value);
+					Populate(cmdSite, rij);
 				}
 				throw;
 			}
@@ -514,17 +514,17 @@ namespace VALRARIX.Client
 		public void DeleteScheduledTests(SQLiteCommand cmdSite)
 		{
 			long siteConnectionID = Settings.SetupSiteCommand(ref cmdSite);
-			SQLiteParameter val = new SQLiteParameter("@ID", DbType.Int64, 8, "PatientID")
+			SQLiteParameter sqliteprmID = new SQLiteParameter("@ID", DbType.Int64, 8, "PatientID")
 			{
-				Value = (object)GetNumericID()
+				Value = GetNumericID()
 			};
-			cmdSite.Parameters.Add(val);
-			SQLiteParameter val2 = new SQLiteParameter("@ArchiveFlag", DbType.DateTime, 8, "ArchiveFlag")
+			cmdSite.Parameters.Add(sqliteprmID);
+			SQLiteParameter sqliteprmArchiveFlag = new SQLiteParameter("@ArchiveFlag", DbType.DateTime, 8, "ArchiveFlag")
 			{
-				Value = (object)DateTime.UtcNow
+				Value = DateTime.UtcNow
 			};
-			cmdSite.Parameters.Add(val2);
-			SQLiteTransaction val3 = null;
+			cmdSite.Parameters.Add(sqliteprmArchiveFlag);
+			SQLiteTransaction trans = null;
 			try
 			{
 				Settings.SetupOpen(siteConnectionID, cmdSite);
@@ -532,8 +532,8 @@ namespace VALRARIX.Client
 				// transaction opened here is rolled back or disposed here.
 				if (cmdSite.Transaction == null)
 				{
-					val3 = cmdSite.Connection.BeginTransaction(IsolationLevel.Serializable);
-					cmdSite.Transaction = val3;
+					trans = cmdSite.Connection.BeginTransaction(IsolationLevel.Serializable);
+					cmdSite.Transaction = trans;
 				}
 				cmdSite.CommandText = "DELETE FROM [ScheduledTest] WHERE [PatientID] = @ID;";
 				cmdSite.ExecuteNonQuery();
@@ -545,7 +545,7 @@ namespace VALRARIX.Client
 				cmdSite.Transaction.Commit();
 				// The in-memory archive state is updated only after the commit, using the same
 				// timestamp written to the database.
-				SetDateArchived((DateTime?)val2.Value);
+				SetDateArchived((DateTime?)sqliteprmArchiveFlag.Value);
 				for (int i = GetActiveTests().Count - 1; i >= 0; i--)
 				{
 					GetArchivedTests().Add(GetActiveTests()[i]);
@@ -554,7 +554,7 @@ namespace VALRARIX.Client
 			}
 			catch
 			{
-				if (val3 != null)
+				if (trans != null)
 				{
 					cmdSite.Transaction.Rollback();
 				}
@@ -562,9 +562,9 @@ namespace VALRARIX.Client
 			}
 			finally
 			{
-				if (val3 != null)
+				if (trans != null)
 				{
-					val3.Dispose();
+					trans.Dispose();
 					cmdSite.Transaction = null;
 				}
 				Settings.UnsetupCommand(siteConnectionID, cmdSite);
@@ -581,11 +581,11 @@ namespace VALRARIX.Client
 			}
 			ClearTests();
 			long siteConnectionID = Settings.SetupSiteCommand(ref cmdSite);
-			SQLiteParameter val = new SQLiteParameter("@ID", DbType.Int64, 8, "ID")
+			SQLiteParameter sqliteprmID = new SQLiteParameter("@ID", DbType.Int64, 8, "ID")
 			{
-				Value = (object)GetNumericID()
+				Value = GetNumericID()
 			};
-			cmdSite.Parameters.Add(val);
+			cmdSite.Parameters.Add(sqliteprmID);
 			cmdSite.CommandText = "DELETE FROM [Patient] WHERE [ID] = @ID;";
 			try
 			{
@@ -657,7 +657,7 @@ namespace VALRARIX.Client
 				using SQLiteCommand cmdTest = cnSite.CreateCommand();
 				SQLiteParameter parameterIdTest = new SQLiteParameter("@ID", DbType.Int64, 8, "ID")
 				{
-					Value = (object)GetNumericID()
+					Value = GetNumericID()
 				};
 				cmdTest.Parameters.Add(parameterIdTest);
 				try
@@ -689,11 +689,11 @@ namespace VALRARIX.Client
 		protected internal void Populate(SQLiteCommand cmdSite, RijndaelManaged rij)
 		{
 			long siteConnectionID = Settings.SetupSiteCommand(ref cmdSite);
-			SQLiteParameter val = new SQLiteParameter("@ID", DbType.Int64, 8, "ID")
+			SQLiteParameter sqliteprmID = new SQLiteParameter("@ID", DbType.Int64, 8, "ID")
 			{
-				Value = (object)GetNumericID()
+				Value = GetNumericID()
 			};
-			cmdSite.Parameters.Add(val);
+			cmdSite.Parameters.Add(sqliteprmID);
 			try
 			{
 				Settings.SetupOpen(siteConnectionID, cmdSite);
@@ -720,7 +720,7 @@ namespace VALRARIX.Client
 			// Unsaved tests are saved first, which gives them their local ID.
 			if (!addMe.GetSaved())
 			{
-				using RijndaelManaged rij = Misc.GetRijndael(Shared.GetKey.Invoke());
+				using RijndaelManaged rij = Misc.GetRijndael(Shared.GetKey());
 				addMe.Save(null, rij);
 			}
 			string localID = addMe.GetLocalID();
@@ -868,8 +868,8 @@ namespace VALRARIX.Client
 		{
 			if (!patient.GetSaved())
 			{
-				using RijndaelManaged value = Misc.GetRijndael(Shared.GetKey.Invoke());
-				patient.Save(cmdSite, value);
+				using RijndaelManaged rij = Misc.GetRijndael(Shared.GetKey());
+				patient.Save(cmdSite, rij);
 			}
 			if (!Settings.Patients.Contains(patient))
 			{
@@ -924,7 +924,7 @@ namespace VALRARIX.Client
 				cnSite.Open();
 				cmdPatient.CommandText = "SELECT * FROM [Patient];";
 				using SQLiteDataReader rstPatient = cmdPatient.ExecuteReader();
-				using RijndaelManaged rij = Misc.GetRijndael(Shared.GetKey.Invoke());
+				using RijndaelManaged rij = Misc.GetRijndael(Shared.GetKey());
 				while (rstPatient.Read())
 				{
 					Patient.IncludePatient(Patient.CreatePatient(rstPatient, cmdSite, rij), cmdSite);
