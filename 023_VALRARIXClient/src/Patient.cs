@@ -214,29 +214,29 @@ namespace VALRARIX.Client
 		{
 			// Missing values are written as the bare word null; gender, race and smoking status are
 			// still quoted, so a missing one becomes the string "null".
-			object text = "null";
-            var convertValue = Gender.HasValue ? (object)Gender.Value : text;
-            var width = Height.HasValue ? (object)Height.Value : text;
-            var weight = WeightKG.HasValue ? (object)WeightKG.Value : text;
-            var race = Race.HasValue ? (object)Race.Value : text;
-			var packYears = PackYears.HasValue ? (object)PackYears.Value : text;
+			object missing = "null";
+            var gender = Gender.HasValue ? (object)Gender.Value : missing;
+            var height = Height.HasValue ? (object)Height.Value : missing;
+            var weight = WeightKG.HasValue ? (object)WeightKG.Value : missing;
+            var race = Race.HasValue ? (object)Race.Value : missing;
+			var packYears = PackYears.HasValue ? (object)PackYears.Value : missing;
 
             return string.Format("{{\"id\":{0},\"lastName\":\"{1}\",\"firstName\":\"{2}\",\"gender\":\"{3}\",\"dob\":\"{4:yyyy-MM-dd}\",\"status\":\"{5}\",\"dateAdded\":\"{6:yyyy-MM-dd HH:mm:ss.fff}\",\"isArchived\":{7},\"height\":{8},\"weightKG\":{9},\"race\":\"{10}\",\"packYears\":{11},\"software\":\"{12}\",\"doctor\":\"{13}\",\"smokingStatus\":\"{14}\"}}", new object[15]{
                         GetNumericID(),
                         Settings.EscapeForJsonString(LastName),
                         Settings.EscapeForJsonString(FirstName),
-                        convertValue,
+                        gender,
                         BirthDate,
                         GetHasScheduledTests() ? ScheduleStatusEnum.Scheduled : ScheduleStatusEnum.Manual,
                         DateRecorded,
                         GetIsArchived().ToString().ToLower(),
-                        width,
+                        height,
                         weight,
                         race,
                         packYears,
                         Settings.EscapeForJsonString(EMRSoftware),
                         string.Empty,
-                        SmokingStatus.HasValue ? (object)SmokingStatus.Value : text
+                        SmokingStatus.HasValue ? (object)SmokingStatus.Value : missing
                     });
 		}
 
@@ -269,7 +269,7 @@ namespace VALRARIX.Client
 		public override bool Equals(object obj)
 		{
 			Patient patient = obj as Patient;
-			if ((object)patient == null)
+			if (patient == null)
 			{
 				return false;
 			}
@@ -859,7 +859,7 @@ namespace VALRARIX.Client
 			{
 				// The in-memory setting is zeroed so GetNextID skips it and reads the file value
 				// instead; zero is treated as "not set".
-				Settings.CurrentSettings[Settings.UserSettings.NextPatientID] = (object)0L;
+				Settings.CurrentSettings[Settings.UserSettings.NextPatientID] = 0L;
 			}
 			Shared.SetFileLong(SiteID + "_NextID", value);
 		}
