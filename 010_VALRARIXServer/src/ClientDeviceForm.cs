@@ -22,7 +22,7 @@ namespace VALRARIX.Server
 		/// (including both null) by FormattedUserID. Equal LastUsed values are checked first, so
 		/// two nulls never reach the null branches.
 		/// </summary>
-		private int SortDevices(Cloud.EvlaLorDevice lhs, Cloud.EvlaLorDevice rhs) => object.Equals((object)lhs.LastUsed, (object)rhs.LastUsed) ? string.Compare(lhs.FormattedUserID, rhs.FormattedUserID) : (!lhs.LastUsed.HasValue ? 1 : (!rhs.LastUsed.HasValue ? -1 : DateTime.Compare((DateTime)rhs.LastUsed, (DateTime)lhs.LastUsed)));
+		private int SortDevices(Cloud.EvlaLorDevice lhs, Cloud.EvlaLorDevice rhs) => object.Equals(lhs.LastUsed, rhs.LastUsed) ? string.Compare(lhs.FormattedUserID, rhs.FormattedUserID) : (!lhs.LastUsed.HasValue ? 1 : (!rhs.LastUsed.HasValue ? -1 : DateTime.Compare((DateTime)rhs.LastUsed, (DateTime)lhs.LastUsed)));
 		public ClientDeviceForm(string text, List<Cloud.EvlaLorDevice> deviceList)
 		{
 			if (deviceList == null)

@@ -186,19 +186,19 @@ namespace VALRARIX.Server
             List<ScheduledTest> list = new List<ScheduledTest>();
             foreach (DataGridViewRow row in dgvTests.SelectedRows)
             {
-                ScheduledTest scheduledTest2 = (ScheduledTest)row.DataBoundItem;
+                ScheduledTest scheduledTest = (ScheduledTest)row.DataBoundItem;
                 try
                 {
                     // A test is added to the list only after its download returns, so archiving
                     // below never touches a failed one.
-                    Cloud.DownloadTest(scheduledTest2, LikeTest == null, LikeTest == null);
-                    list.Add(scheduledTest2);
+                    Cloud.DownloadTest(scheduledTest, LikeTest == null, LikeTest == null);
+                    list.Add(scheduledTest);
                 }
                 catch (CloudSql.CloudSqlException ex)
                 {
                     // A lost connection stops the loop; tests already downloaded are neither
                     // returned nor archived.
-                    if (((Exception)(object)ex).Message.Contains("Unable to connect"))
+                    if (ex.Message.Contains("Unable to connect"))
                     {
                         Settings.HideSplashAsync();
                         MessageBox.Show("Could not download all desired files");
@@ -248,8 +248,8 @@ namespace VALRARIX.Server
                             }
                             try
                             {
-                                Cloud.DownloadTest(scheduledTest2, LikeTest == null, LikeTest == null);
-                                list.Add(scheduledTest2);
+                                Cloud.DownloadTest(scheduledTest, LikeTest == null, LikeTest == null);
+                                list.Add(scheduledTest);
                                 continue;
                             }
                             catch (Exception)
