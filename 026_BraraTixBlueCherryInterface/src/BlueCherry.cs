@@ -71,41 +71,41 @@ namespace BraraTix.BlueCherryInterface
             // Uninstall entries even in a 64-bit process.
             using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
             {
-                using (RegistryKey key2 = key.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall"))
+                using (RegistryKey uninstallKey = key.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall"))
                 {
-                    if (key2 == null)
+                    if (uninstallKey == null)
                     {
                         base.AddLog(2, "Couldn't get location of Blue Cherry (Uninstall key not found)", new object[0]);
                         this._IsInstalled = false;
                         return this._IsInstalled.Value;
                     }
-                    foreach (string str in key2.GetSubKeyNames())
+                    foreach (string subKeyName in uninstallKey.GetSubKeyNames())
                     {
                         Guid guid;
                         // Only subkeys named as GUIDs are considered; a matching entry also needs
                         // the exact DisplayName, an InstallLocation and an existing executable
                         // before the scan stops.
-                        if (!Guid.TryParse(str, out guid))
+                        if (!Guid.TryParse(subKeyName, out guid))
                         {
                             continue;
                         }
-                        using (RegistryKey key3 = key2.OpenSubKey(str))
+                        using (RegistryKey entryKey = uninstallKey.OpenSubKey(subKeyName))
                         {
-                            if (!object.Equals(key3.GetValue("DisplayName"), "Blue Cherry"))
+                            if (!object.Equals(entryKey.GetValue("DisplayName"), "Blue Cherry"))
                             {
                                 continue;
                             }
-                            string path = (string) key3.GetValue("InstallLocation");
+                            string path = (string) entryKey.GetValue("InstallLocation");
                             if (path == null)
                             {
                                 continue;
                             }
-                            string str3 = Path.Combine(path, "HealthManager.exe");
-                            if (!File.Exists(str3))
+                            string runPath = Path.Combine(path, "HealthManager.exe");
+                            if (!File.Exists(runPath))
                             {
                                 continue;
                             }
-                            RunPath = str3;
+                            RunPath = runPath;
                             break;
                         }
                     }
