@@ -312,32 +312,32 @@ namespace VALRARIX.Server
                 return Cloud.CompareByLike(lhs, rhs);
             }
             string dataPropertyName = dgvTests.Columns[ListSortColumnIndex].DataPropertyName;
-            object value = typeof(ScheduledTest).GetProperty(dataPropertyName).GetValue(lhs, null);
-            object value2 = typeof(ScheduledTest).GetProperty(dataPropertyName).GetValue(rhs, null);
+            object lhsValue = typeof(ScheduledTest).GetProperty(dataPropertyName).GetValue(lhs, null);
+            object rhsValue = typeof(ScheduledTest).GetProperty(dataPropertyName).GetValue(rhs, null);
             // Nulls go last in ascending order and first in descending, so they stay at the bottom
             // relative to the reversed list.
-            if (value == null && value2 == null)
+            if (lhsValue == null && rhsValue == null)
             {
                 return 0;
             }
             if (ListSortOrder == SortOrder.Ascending)
             {
-                if (value == null)
+                if (lhsValue == null)
                 {
                     return 1;
                 }
-                if (value2 == null)
+                if (rhsValue == null)
                 {
                     return -1;
                 }
             }
             else
             {
-                if (value == null)
+                if (lhsValue == null)
                 {
                     return -1;
                 }
-                if (value2 == null)
+                if (rhsValue == null)
                 {
                     return 1;
                 }
@@ -348,23 +348,23 @@ namespace VALRARIX.Server
             {
                 if (ListSortOrder == SortOrder.Ascending)
                 {
-                    return DateTime.Compare((DateTime)value, (DateTime)value2);
+                    return DateTime.Compare((DateTime)lhsValue, (DateTime)rhsValue);
                 }
-                return DateTime.Compare((DateTime)value2, (DateTime)value);
+                return DateTime.Compare((DateTime)rhsValue, (DateTime)lhsValue);
             }
             if (dataPropertyName.Equals("EMRID"))
             {
-                if (value.Equals(value2))
+                if (lhsValue.Equals(rhsValue))
                 {
                     return 0;
                 }
                 // Numeric IDs compare as numbers, so "9" sorts before "10"; if either fails to
                 // parse, both fall back to a case-insensitive string compare.
-                if (long.TryParse((string)value, out var result) && long.TryParse((string)value2, out var result2))
+                if (long.TryParse((string)lhsValue, out var lhsNumber) && long.TryParse((string)rhsValue, out var rhsNumber))
                 {
                     // Equal numbers that differ as strings, such as "007" and "7", land here and
                     // compare as greater, not equal.
-                    if (result < result2)
+                    if (lhsNumber < rhsNumber)
                     {
                         if (ListSortOrder == SortOrder.Ascending)
                         {
@@ -389,15 +389,15 @@ namespace VALRARIX.Server
                 }
                 if (ListSortOrder == SortOrder.Ascending)
                 {
-                    return string.Compare(value.ToString(), value2.ToString(), ignoreCase: true);
+                    return string.Compare(lhsValue.ToString(), rhsValue.ToString(), ignoreCase: true);
                 }
-                return string.Compare(value2.ToString(), value.ToString(), ignoreCase: true);
+                return string.Compare(rhsValue.ToString(), lhsValue.ToString(), ignoreCase: true);
             }
             if (ListSortOrder == SortOrder.Ascending)
             {
-                return string.Compare(value.ToString(), value2.ToString(), ignoreCase: true);
+                return string.Compare(lhsValue.ToString(), rhsValue.ToString(), ignoreCase: true);
             }
-            return string.Compare(value2.ToString(), value.ToString(), ignoreCase: true);
+            return string.Compare(rhsValue.ToString(), lhsValue.ToString(), ignoreCase: true);
         }
 
         private void DgvTests_ColumnHeaderMouseClick(object sender, DataGridViewCellMouseEventArgs e)
