@@ -155,7 +155,7 @@ namespace VALRARIX.Client
 		{
 			Shared.LoggingNote(3, "SetLocalPatientToEnclouded");
 
-			Int64 sitesemID = Settings.SetupSiteCommand(ref cmdSite);
+			Int64 siteConnectionID = Settings.SetupSiteCommand(ref cmdSite);
 
 			SQLiteParameter sqliteprmCloudID = new SQLiteParameter("@CloudID", DbType.Int64, 8) { Value = cloudID };
 			cmdSite.Parameters.Add(sqliteprmCloudID);
@@ -166,7 +166,7 @@ namespace VALRARIX.Client
 
 			try
 			{
-				Settings.SetupOpen(sitesemID, cmdSite);
+				Settings.SetupOpen(siteConnectionID, cmdSite);
 
 				// Any other local patient still holding this cloud ID is detached first, so that
 				// after the next statement only one local row maps to a given cloud patient.
@@ -180,7 +180,7 @@ namespace VALRARIX.Client
 				cmdSite.CommandText = "DELETE FROM [UploadPatientIntent] WHERE [PatientID] = @ID;";
 				cmdSite.ExecuteNonQuery();
 			}
-			finally { Settings.UnsetupCommand(sitesemID, cmdSite); }
+			finally { Settings.UnsetupCommand(siteConnectionID, cmdSite); }
 		} //End SetLocalPatientToEnclouded
 
 		/// <summary>
@@ -1025,16 +1025,16 @@ namespace VALRARIX.Client
 
 			SQLiteConnection cnnSite;
 			SQLiteCommand cmdSite2;
-			Int64 sitesemID = 0;
+			Int64 siteConnectionID = 0;
 			if (Settings.GetSiteID() != null)
-			{ sitesemID = Settings.SetupSiteCommand(ref cmdSite); }
+			{ siteConnectionID = Settings.SetupSiteCommand(ref cmdSite); }
 			else { cmdSite = null; }
 			cnnSite = new SQLiteConnection(Settings.GetConnectionString(true));
 			cmdSite2 = cnnSite.CreateCommand();
 
 			try
 			{
-				Settings.SetupOpen(sitesemID, cmdSite);
+				Settings.SetupOpen(siteConnectionID, cmdSite);
 				cnnSite.Open();
 
 				Shared.SynchroniseErrorReporting();
@@ -1235,7 +1235,7 @@ namespace VALRARIX.Client
 			}
 			finally
 			{
-				Settings.UnsetupCommand(sitesemID, cmdSite);
+				Settings.UnsetupCommand(siteConnectionID, cmdSite);
 				cnnSite.Close();
 			}
 		} //End UpdateSettingsAsync

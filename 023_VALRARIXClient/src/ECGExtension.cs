@@ -4,7 +4,7 @@
  * ECG and forward the call to it. ECGExtensionInfo.Save and Populate each run the base
  * TestExtensionInfo step on the same command first. They then write or read the ECG table row for
  * that patient and test time, which holds the IsStatTest flag. Both bracket their work with
- * SetupSiteCommand, SetupOpen and UnsetupCommand, pass the same refund value to each, and make the
+ * SetupSiteCommand, SetupOpen and UnsetupCommand, pass the same siteConnectionID to each, and make the
  * last call from a finally block.
  */
 using System;
@@ -73,13 +73,13 @@ namespace VALRARIX.Client
             }
 
             // Setup
-            var refund = Client.Settings.SetupSiteCommand(ref cmdSite);
+            var siteConnectionID = Client.Settings.SetupSiteCommand(ref cmdSite);
 
 
             try
             {
                 // Setup
-                Client.Settings.SetupOpen(refund, cmdSite);
+                Client.Settings.SetupOpen(siteConnectionID, cmdSite);
                 base.Save(cmdSite, rij);
 
                 // Isn't already saved
@@ -101,7 +101,7 @@ namespace VALRARIX.Client
             finally
             {
                 // Unset command
-                Client.Settings.UnsetupCommand(refund, cmdSite);
+                Client.Settings.UnsetupCommand(siteConnectionID, cmdSite);
             }
 
             // All done
@@ -112,11 +112,11 @@ namespace VALRARIX.Client
         {
             Shared.LoggingNote(2, "ECGExtensionInfo.Populate");
             // Setup
-            var refund = Client.Settings.SetupSiteCommand(ref cmdSite);
+            var siteConnectionID = Client.Settings.SetupSiteCommand(ref cmdSite);
             try
             {
                 // Setup
-                Client.Settings.SetupOpen(refund, cmdSite);
+                Client.Settings.SetupOpen(siteConnectionID, cmdSite);
 
                 // Populate the test
                 base.Populate(reader, cmdSite, rij);
@@ -138,7 +138,7 @@ namespace VALRARIX.Client
             finally
             {
                 // Unset command
-                Client.Settings.UnsetupCommand(refund, cmdSite);
+                Client.Settings.UnsetupCommand(siteConnectionID, cmdSite);
             }
         }
     }

@@ -78,14 +78,14 @@ namespace VALRARIX.Client
                 throw new InvalidOperationException("HiddenTest.Save assumes logged in");
 
             // Setup
-            var refund = Client.Settings.SetupSiteCommand(ref cmdSite);
+            var siteConnectionID = Client.Settings.SetupSiteCommand(ref cmdSite);
 
             // The patient check below runs inside the try, so a rejected ID of -1, or one missing
             // from IndexedPatients, still reaches UnsetupCommand in the finally block.
             try
             {
                 // Setup
-                Client.Settings.SetupOpen(refund, cmdSite);
+                Client.Settings.SetupOpen(siteConnectionID, cmdSite);
 
                 // Must be an existing patient
                 if (GetNumericID() == -1 || Client.Settings.IndexedPatients.ContainsKey(GetNumericID()) == false)
@@ -114,7 +114,7 @@ namespace VALRARIX.Client
             finally
             {
                 // Unset command
-                Client.Settings.UnsetupCommand(refund, cmdSite);
+                Client.Settings.UnsetupCommand(siteConnectionID, cmdSite);
             }
 
             // Mark as saved

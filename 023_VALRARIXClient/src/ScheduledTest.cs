@@ -56,11 +56,11 @@ namespace VALRARIX.Client
 			// Replaced with a fresh dictionary before the query. If the query throws, the index
 			// stays empty. A later row with the same LocalID overwrites an earlier one.
 			Settings.IndexedScheduledTests = new Dictionary<string, ScheduledTest>();
-			long ticket = Settings.SetupSiteCommand(ref cmdSite);
+			long siteConnectionID = Settings.SetupSiteCommand(ref cmdSite);
 			cmdSite.CommandText = $"SELECT * FROM [ScheduledTest];";
 			try
 			{
-				Settings.SetupOpen(ticket, cmdSite);
+				Settings.SetupOpen(siteConnectionID, cmdSite);
 				using (SQLiteDataReader reader = cmdSite.ExecuteReader())
 				{
 					while (reader.Read())
@@ -72,7 +72,7 @@ namespace VALRARIX.Client
 			}
 			finally
 			{
-				Settings.UnsetupCommand(ticket, cmdSite);
+				Settings.UnsetupCommand(siteConnectionID, cmdSite);
 			}
 		}
 		/// <summary>
@@ -83,7 +83,7 @@ namespace VALRARIX.Client
 		/// </summary>
 		public void Delete(SQLiteCommand cmdSite)
 		{
-			long ticket = Settings.SetupSiteCommand(ref cmdSite);
+			long siteConnectionID = Settings.SetupSiteCommand(ref cmdSite);
 			SQLiteParameter _ID = new SQLiteParameter("@ID", DbType.Int64, 8)
 			{
 				Value = PatientID
@@ -102,7 +102,7 @@ namespace VALRARIX.Client
 			SQLiteTransaction trans = null;
 			try
 			{
-				Settings.SetupOpen(ticket, cmdSite);
+				Settings.SetupOpen(siteConnectionID, cmdSite);
 				if (cmdSite.Transaction == null)
 				{
 					trans = cmdSite.Connection.BeginTransaction(IsolationLevel.Serializable);
@@ -139,7 +139,7 @@ namespace VALRARIX.Client
 					trans.Dispose();
 					cmdSite.Transaction = null;
 				}
-				Settings.UnsetupCommand(ticket, cmdSite);
+				Settings.UnsetupCommand(siteConnectionID, cmdSite);
 			}
 		}
 		public override string ToString()

@@ -27,9 +27,9 @@ namespace VALRARIX.Client
 			if(spirometry == null)
 				throw new InvalidOperationException("Expects Instance to be a Spirometry");
 
-			long siteID = Settings.SetupSiteCommand(ref cmdSite);
+			long siteConnectionID = Settings.SetupSiteCommand(ref cmdSite);
 			try {
-				Settings.SetupOpen(siteID, cmdSite);
+				Settings.SetupOpen(siteConnectionID, cmdSite);
 
 				// Removes the "sp1", "sp2", ... entries in order until one is missing, so a gap
 				// stops the sweep and later entries stay.
@@ -69,7 +69,7 @@ namespace VALRARIX.Client
 					+ " SET [BestPre] = @BestPre, [BestPost] = @BestPost, [Predictors] = NULL;";
 				cmdSite.ExecuteNonQuery();
 			} finally {
-				Settings.UnsetupCommand(siteID, cmdSite);
+				Settings.UnsetupCommand(siteConnectionID, cmdSite);
 			}
 			Shared.LoggingNote((byte)2, "Spirometry.Save(SQLiteCommand) ends");
 		}
@@ -84,9 +84,9 @@ namespace VALRARIX.Client
 			if(spirometry == null)
 				throw new InvalidOperationException("Expects Instance to be a Spirometry");
 
-			long siteID = Settings.SetupSiteCommand(ref cmdSite);
+			long siteConnectionID = Settings.SetupSiteCommand(ref cmdSite);
 			try {
-				Settings.SetupOpen(siteID, cmdSite);
+				Settings.SetupOpen(siteConnectionID, cmdSite);
 
 				base.Populate(reader, cmdSite, rij);
 
@@ -141,7 +141,7 @@ namespace VALRARIX.Client
 					}
 				}
 			} finally {
-				Settings.UnsetupCommand(siteID, cmdSite);
+				Settings.UnsetupCommand(siteConnectionID, cmdSite);
 			}
 		}
 	}

@@ -95,7 +95,7 @@ namespace VALRARIX.Client
 		{
 			// SetupSiteCommand may replace a null command, which is why it is passed by ref before
 			// any parameters are added.
-			var transaction = Settings.SetupSiteCommand(ref cmdSite);
+			var siteConnectionID = Settings.SetupSiteCommand(ref cmdSite);
 
 			var idParameter = new SQLiteParameter("@ID", System.Data.DbType.Int64, 8, "PatientID");
 			idParameter.Value = GetNumericID();
@@ -106,7 +106,7 @@ namespace VALRARIX.Client
 
 			try
 			{
-				Settings.SetupOpen(transaction, cmdSite);
+				Settings.SetupOpen(siteConnectionID, cmdSite);
 
 				// Only the [Test] row is deleted here. [TestFile] rows for the same patient and
 				// date are not touched by this statement.
@@ -115,7 +115,7 @@ namespace VALRARIX.Client
 			}
 			finally
 			{
-				Settings.UnsetupCommand(transaction, cmdSite);
+				Settings.UnsetupCommand(siteConnectionID, cmdSite);
 			}
 
 			// The in-memory patient is updated only after the delete has gone through without
@@ -141,14 +141,14 @@ namespace VALRARIX.Client
 			dateParameter.Value = Instance.TestDateTime;
 			var nameParameter = new SQLiteParameter("@FileName", System.Data.DbType.String, 10, "Name");
 			nameParameter.Value = fileID;
-			var transaction = Settings.SetupSiteCommand(ref cmdSite);
+			var siteConnectionID = Settings.SetupSiteCommand(ref cmdSite);
 			cmdSite.CommandText = retrieveFileCommand;
 			cmdSite.Parameters.Add(idParameter);
 			cmdSite.Parameters.Add(dateParameter);
 			cmdSite.Parameters.Add(nameParameter);
 			try
 			{
-				Settings.SetupOpen(transaction, cmdSite);
+				Settings.SetupOpen(siteConnectionID, cmdSite);
 				var encrypted = cmdSite.ExecuteScalar() as byte[];
 
 				// A missing row, or a non-blob content value, returns null instead of throwing.
@@ -171,7 +171,7 @@ namespace VALRARIX.Client
 			}
 			finally
 			{
-				Settings.UnsetupCommand(transaction, cmdSite);
+				Settings.UnsetupCommand(siteConnectionID, cmdSite);
 			}
 		}
 		internal byte[] GetFile(string fileID)
@@ -220,7 +220,7 @@ namespace VALRARIX.Client
 					if (bKey != null)
 						Array.Clear(bKey, 0, bKey.Length);
 				}
-				var transaction = Settings.SetupSiteCommand(ref cmdSite);
+				var siteConnectionID = Settings.SetupSiteCommand(ref cmdSite);
 
 				try
 				{
@@ -229,12 +229,12 @@ namespace VALRARIX.Client
 					cmdSite.Parameters.Add(dateParameter);
 					cmdSite.Parameters.Add(nameParameter);
 					cmdSite.Parameters.Add(contentParameter);
-					Settings.SetupOpen(transaction, cmdSite);
+					Settings.SetupOpen(siteConnectionID, cmdSite);
 					cmdSite.ExecuteNonQuery();
 				}
 				finally
 				{
-					Settings.UnsetupCommand(transaction, cmdSite);
+					Settings.UnsetupCommand(siteConnectionID, cmdSite);
 				}
 
 				// After storing, the in-memory entry is replaced by a loader, so the content is
@@ -251,11 +251,11 @@ namespace VALRARIX.Client
             if (!Settings.IsPinnedIn())
                 throw new InvalidOperationException("Test.Save assumes logged in");
 
-			var transaction = Settings.SetupSiteCommand(ref cmdSite);
+			var siteConnectionID = Settings.SetupSiteCommand(ref cmdSite);
 
 			try
 			{
-				Settings.SetupOpen(transaction, cmdSite);
+				Settings.SetupOpen(siteConnectionID, cmdSite);
 
 				// This only logs an unknown or unset patient ID. The save still goes ahead, and
 				// GetPatient would later throw for an unindexed ID.
@@ -408,7 +408,7 @@ namespace VALRARIX.Client
 			}
 			finally
 			{
-				Settings.UnsetupCommand(transaction, cmdSite);
+				Settings.UnsetupCommand(siteConnectionID, cmdSite);
 			}
 
 			// Marked saved only when every statement succeeded. A throw above leaves the test
@@ -460,7 +460,7 @@ namespace VALRARIX.Client
 			SetPerformUpload((bool)reader["AllowUpload"]);
 			Instance.SetExtraDetails(Misc.Decrypt((byte[])reader["Other"], rij));
 
-			var transaction = Settings.SetupSiteCommand(ref cmdSite);
+			var siteConnectionID = Settings.SetupSiteCommand(ref cmdSite);
 			const string dataFilesCommand = @"SELECT * FROM [TestFile] WHERE [PatientID] = @ID AND [TestDate] = @Date;";
 			cmdSite.CommandText = dataFilesCommand;
 			var idParameter = new SQLiteParameter("@ID", System.Data.DbType.Int64, 8, "PatientID");
@@ -471,7 +471,7 @@ namespace VALRARIX.Client
 			cmdSite.Parameters.Add(dateParameter);
 			try
 			{
-				Settings.SetupOpen(transaction, cmdSite);
+				Settings.SetupOpen(siteConnectionID, cmdSite);
 				using (var otherReader = cmdSite.ExecuteReader())
 				{
 					// Only file names are loaded; content is fetched lazily through
@@ -486,7 +486,7 @@ namespace VALRARIX.Client
 			}
 			finally
 			{
-				Settings.UnsetupCommand(transaction, cmdSite);
+				Settings.UnsetupCommand(siteConnectionID, cmdSite);
 			}
 		}
 
@@ -497,7 +497,7 @@ namespace VALRARIX.Client
 			SetSaved();
 
 			const string fillTestCommand = @"SELECT * FROM [Test] WHERE [PatientID] = @PatientID AND [Date] = @Date;";
-			var transaction = Settings.SetupSiteCommand(ref cmdSite);
+			var siteConnectionID = Settings.SetupSiteCommand(ref cmdSite);
 
 			var patientIDParameter = new SQLiteParameter("@PatientID", System.Data.DbType.Int64, 8, "PatientID");
 			patientIDParameter.Value = GetNumericID();
@@ -508,7 +508,7 @@ namespace VALRARIX.Client
 
 			try
 			{
-				Settings.SetupOpen(transaction, cmdSite);
+				Settings.SetupOpen(siteConnectionID, cmdSite);
 				cmdSite.CommandText = fillTestCommand;
 				using (var testReader = cmdSite.ExecuteReader())
 				{
@@ -520,7 +520,7 @@ namespace VALRARIX.Client
 			}
 			finally
 			{
-				Settings.UnsetupCommand(transaction, cmdSite);
+				Settings.UnsetupCommand(siteConnectionID, cmdSite);
 			}
 		}
 
@@ -606,7 +606,7 @@ namespace VALRARIX.Client
 			}
 			cmdString += @" WHERE [PatientID] = @PatientID AND [Date] = @Date;";
 
-			var transaction = Settings.SetupSiteCommand(ref cmdSite);
+			var siteConnectionID = Settings.SetupSiteCommand(ref cmdSite);
 
 			cmdSite.CommandText = cmdString;
 			cmdSite.Parameters.Add(idParameter);
@@ -614,7 +614,7 @@ namespace VALRARIX.Client
 			cmdSite.Parameters.Add(archiveFlagParameter);
 			try
 			{
-				Settings.SetupOpen(transaction, cmdSite);
+				Settings.SetupOpen(siteConnectionID, cmdSite);
 				cmdSite.ExecuteNonQuery();
 			}
 			catch
@@ -625,7 +625,7 @@ namespace VALRARIX.Client
 			}
 			finally
 			{
-				Settings.UnsetupCommand(transaction, cmdSite);
+				Settings.UnsetupCommand(siteConnectionID, cmdSite);
 			}
 		}
 
@@ -643,19 +643,19 @@ namespace VALRARIX.Client
 				Shared.LoggingNote(Logging.QuickReceiving, "SetToUpload Ends (already set to upload)");
 				return;
 			}
-			var transaction = Settings.SetupSiteCommand(ref cmdSite);
+			var siteConnectionID = Settings.SetupSiteCommand(ref cmdSite);
             const string cmdString = @"UPDATE [Test] SET [DateUploaded] = NULL, [ArchiveFlag] = NULL, [AllowUpload] = 1 WHERE [PatientID] = @ID AND [Date] = @Date";
             cmdSite.Parameters.Add(new SQLiteParameter("@ID", System.Data.DbType.Int64, 8, "PatientID") { Value = GetNumericID() });
             cmdSite.Parameters.Add(new SQLiteParameter("@Date", System.Data.DbType.DateTime, 8, "Date") { Value = Instance.TestDateTime });
             try
 			{
-				Settings.SetupOpen(transaction, cmdSite);
+				Settings.SetupOpen(siteConnectionID, cmdSite);
 				cmdSite.CommandText = cmdString;
 				cmdSite.ExecuteNonQuery();
 			}
 			finally
 			{
-				Settings.UnsetupCommand(transaction, cmdSite);
+				Settings.UnsetupCommand(siteConnectionID, cmdSite);
 			}
 
 			// Memory is updated only after the update succeeds, mirroring the three columns
