@@ -44,8 +44,8 @@ namespace BraraTix.MIRSpiroInterface
             LastName = copyFrom.LastName;
             BirthDate = copyFrom.BirthDate;
 
-            // At some places in this project, software can be null. Everything is fine without this, since get ID returns copyFrom.ID when it is null.
-            // I was just too lazy to compare every usage of PatientInfo to MIRSpiroXP to see if PatientInfo came from TS framework or other place (like tests). #124
+            // At some places in this project, software can be null (tests, for example); the ID is
+            // then copied unchanged.
             if (software != null)
             {
                 ID = software.PatientIDToMedicalSoftware(copyFrom.ID);
