@@ -1676,7 +1676,7 @@ namespace VALRARIX.Client
 					throw new ArgumentException("Argument must be between 4 and 20 characters (inclusive)", "password");
 				if (pin == null)
 					throw new ArgumentNullException("pin");
-				if (pin.Length < 4 || pin.Length > 20)
+				if (pin.Length < Settings.MIN_PIN_LENGTH || pin.Length > Settings.MAX_PIN_LENGTH)
 					throw new ArgumentException("Argument must be between 4 and 20 characters (inclusive)", "pin");
 
 				byte[] passwordKey = await BobsMethods.Cryptography.GeneratePasswordKeyAsync(username, password).ConfigureAwait(false);
@@ -1732,7 +1732,7 @@ namespace VALRARIX.Client
 			{
 				if (pin == null)
 					throw new ArgumentNullException("pin");
-				if (pin.Length < 4 || pin.Length > 20)
+				if (pin.Length < Settings.MIN_PIN_LENGTH || pin.Length > Settings.MAX_PIN_LENGTH)
 					throw new ArgumentException("Argument must be between 4 and 20 characters (inclusive)", "pin");
 
 				Program.MainForm?.EnterPin(pin, doSaveCredentials);
