@@ -34,11 +34,11 @@ namespace VALRARIX.Client
 			// 1. We can set the parent form as owner for our popup window.
 			// 2. Our popup can have an icon, etc.
 
-			Shared.LoggingNote((byte)3, $"LifeSpanHandler - {targetFrameName}, {targetUrl}");
+			Shared.LoggingNote(3, $"LifeSpanHandler - {targetFrameName}, {targetUrl}");
 
 			ChromiumWebBrowser sourceBrowser = (ChromiumWebBrowser)browserControl;
 
-			Shared.LoggingNote((byte)3, string.Format("INIT - windowX: {0}, windowY: {1}, windowWidth: {2}, windowHeight: {3}",
+			Shared.LoggingNote(3, string.Format("INIT - windowX: {0}, windowY: {1}, windowWidth: {2}, windowHeight: {3}",
 				windowInfo.X, windowInfo.Y, windowInfo.Width, windowInfo.Height));
 
 			int windowX = windowInfo.X;
@@ -52,7 +52,7 @@ namespace VALRARIX.Client
 			// that owns the source browser; Invoke blocks until done, so popupBrowser is set
 			// before it is handed back below.
 			sourceBrowser.Invoke((Action)(() => {
-				Form frmParent = (Form)sourceBrowser.FindForm();
+				Form frmParent = sourceBrowser.FindForm();
 				// Turning the parent's top-most state off keeps it from covering the popup it now
 				// owns.
 				if(frmParent is VALRARIXForm valrarix)

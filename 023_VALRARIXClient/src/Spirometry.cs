@@ -19,7 +19,7 @@ namespace VALRARIX.Client
 		public SpirometryExtensionInfo(Spirometry test): base(test) {}
 
 		public override void Save(SQLiteCommand cmdSite, RijndaelManaged rij) {
-			Shared.LoggingNote((byte)2, "Spirometry.Save(SQLiteCommand) starts");
+			Shared.LoggingNote(2, "Spirometry.Save(SQLiteCommand) starts");
 			if(!Settings.IsPinnedIn())
 				throw new InvalidOperationException("Spirometry.Save assumes logged in");
 
@@ -71,11 +71,11 @@ namespace VALRARIX.Client
 			} finally {
 				Settings.UnsetupCommand(siteConnectionID, cmdSite);
 			}
-			Shared.LoggingNote((byte)2, "Spirometry.Save(SQLiteCommand) ends");
+			Shared.LoggingNote(2, "Spirometry.Save(SQLiteCommand) ends");
 		}
 
 		protected internal override void Populate(SQLiteDataReader reader, SQLiteCommand cmdSite, RijndaelManaged rij) {
-			Shared.LoggingNote((byte)2, "SpirometryExtensionInfo.Populate");
+			Shared.LoggingNote(2, "SpirometryExtensionInfo.Populate");
 
 			if(!Settings.IsPinnedIn())
 				throw new InvalidOperationException("Spirometry.Populate assumes logged in");
