@@ -38,14 +38,14 @@ namespace BraraTix
             // Outer CR/LF characters are trimmed so the data does not begin or end with an empty
             // line. Because only "\r\n" splits, a lone "\n" stays inside a line.
             FormattedData = rgxLineSeparater.Split(formattedData.Trim(new char[] { '\n', '\r' }));
-            DataTable t = GetTable();
+            DataTable table = GetTable();
             // Lines that do not begin a header, such as a blank line between two tables, are
             // skipped; parsing stops when no further header is found.
             while (RecordIndex <= FormattedData.Length)
             {
-                if (t == null) return;
-                Value.Add(t);
-                t = GetTable();
+                if (table == null) return;
+                Value.Add(table);
+                table = GetTable();
             }
 
         }
@@ -130,17 +130,17 @@ namespace BraraTix
             string[] splitCells = new string[ColumnPositioning.Count];
             for (int i = 0; i < ColumnPositioning.Count; i++)
             {
-                Tuple<int, int> t = ColumnPositioning[i];
-                string str = null;
+                Tuple<int, int> span = ColumnPositioning[i];
+                string cell = null;
                 // Blue Cherry cells are always 12 characters from the start. Otherwise the span is
                 // inclusive, so a 0..4 column takes 5 characters.
-                if (t.Item1 >= dataBlock.Length)
-                    str = string.Empty;
+                if (span.Item1 >= dataBlock.Length)
+                    cell = string.Empty;
                 else if(_isBlueCherry)
-                    str = dataBlock.Substring(t.Item1, Math.Min(12, dataBlock.Length - t.Item1)).Trim();
+                    cell = dataBlock.Substring(span.Item1, Math.Min(12, dataBlock.Length - span.Item1)).Trim();
                 else
-                    str = dataBlock.Substring(t.Item1, Math.Min((t.Item2 - t.Item1) + 1, dataBlock.Length - t.Item1)).Trim();
-                splitCells[i] = str;
+                    cell = dataBlock.Substring(span.Item1, Math.Min((span.Item2 - span.Item1) + 1, dataBlock.Length - span.Item1)).Trim();
+                splitCells[i] = cell;
             }
             return splitCells;
         }
@@ -224,13 +224,13 @@ namespace BraraTix
             // Slots 0–1 hold pre FEV1/FVC, 2–3 hold post FEV1/FVC, and 4–5 hold base/post PEF. A
             // slot stays empty when its value is not found.
             string[] pft = { string.Empty, string.Empty, string.Empty, string.Empty,  string.Empty, string.Empty  };
-            DataTable dt1 = FindTableByColumnNames("Stage", "FEV1", "PEF", "FVC");
-            if (dt1 != null)
+            DataTable stageTable = FindTableByColumnNames("Stage", "FEV1", "PEF", "FVC");
+            if (stageTable != null)
             {
                 // "Test" is not among the searched names, so a matching table without that column
                 // makes Field throw. Only the first row marked "+" in table order is used.
-                List<DataRow> rowsPre = dt1.AsEnumerable().Where(t => t.Field<string>("Stage") == "Base" && t.Field<string>("Test") == "+").ToList();
-                List<DataRow> rowsPost = dt1.AsEnumerable().Where(t => t.Field<string>("Stage") == "Post1" && t.Field<string>("Test") == "+").ToList();
+                List<DataRow> rowsPre = stageTable.AsEnumerable().Where(row => row.Field<string>("Stage") == "Base" && row.Field<string>("Test") == "+").ToList();
+                List<DataRow> rowsPost = stageTable.AsEnumerable().Where(row => row.Field<string>("Stage") == "Post1" && row.Field<string>("Test") == "+").ToList();
                 if (rowsPre.Count > 0)
                 {
                     DataRow r = rowsPre[0];
@@ -244,14 +244,14 @@ namespace BraraTix
                     pft[3] = r["FVC"] as string;
                 }
             }
-            DataTable dt2 = FindTableByColumnNames("Index", "Base", "Post1");
-            if (dt2 != null)
+            DataTable indexTable = FindTableByColumnNames("Index", "Base", "Post1");
+            if (indexTable != null)
             {
-                DataRow pr = dt2.AsEnumerable().Where(t => t.Field<string>("Index") == "PEF").FirstOrDefault();
-                if (pr != null)
+                DataRow pefRow = indexTable.AsEnumerable().Where(row => row.Field<string>("Index") == "PEF").FirstOrDefault();
+                if (pefRow != null)
                 {
-                    pft[4] = ExtractValue(pr["Base"] as string);
-                    pft[5] = ExtractValue(pr["Post1"] as string);
+                    pft[4] = ExtractValue(pefRow["Base"] as string);
+                    pft[5] = ExtractValue(pefRow["Post1"] as string);
                 }
             }
             return pft;
