@@ -34,21 +34,21 @@ namespace VALRARIX.Server
 			this.lblHeading.Text = text;
 			// Sorts the caller's list in place, so the caller sees the new order too.
 			deviceList.Sort(new Comparison<Cloud.EvlaLorDevice>(this.SortDevices));
-			int num = 0;
+			int nextTop = 0;
 			if (deviceList.Count == 0)
 			{
 				DeviceButton buttonShow = DeviceButton.CreateErrorStateButton("No licensed VALRARIX Client devices", "Please contact VALRARIX support", true);
-				buttonShow.Top = num;
+				buttonShow.Top = nextTop;
 				buttonShow.Left = 0;
-				buttonShow.Click += (EventHandler)((o, e) =>
+				buttonShow.Click += (o, e) =>
 				{
 					using (Process process = new Process())
 					{
 						process.StartInfo.FileName = "https://wiki.valrarix.example/error-message/no-licensed-client";
 						process.Start();
 					}
-				});
-				this.pnlChoices.Controls.Add((Control)buttonShow);
+				};
+				this.pnlChoices.Controls.Add(buttonShow);
 			}
 			else
 			{
@@ -56,14 +56,14 @@ namespace VALRARIX.Server
 				{
 					DeviceButton deviceButton = new DeviceButton(deviceList[index])
 					{
-						Top = num,
+						Top = nextTop,
 						Left = 0
 					};
 					deviceButton.Click += new EventHandler(this.btnAcceptChoice_Click);
-					this.pnlChoices.Controls.Add((Control)deviceButton);
+					this.pnlChoices.Controls.Add(deviceButton);
 					// Stacks buttons downward with a 5-pixel gap; the panel's AutoScroll handles
 					// overflow past its height.
-					num = deviceButton.Bottom + 5;
+					nextTop = deviceButton.Bottom + 5;
 				}
 			}
 		}
@@ -90,9 +90,9 @@ namespace VALRARIX.Server
 		{
 			DeviceButton deviceButton = (DeviceButton)sender;
 			this.DeviceChoice = deviceButton.Device;
-			Cloud.SetClientDeviceLastUsedDate(this.DeviceChoice.FormattedUserID, new DateTime?(DateTime.UtcNow));
+			Cloud.SetClientDeviceLastUsedDate(this.DeviceChoice.FormattedUserID, DateTime.UtcNow);
 			// The stored last target device is cleared whenever a device is chosen here.
-			Settings.SetSetting(Settings.SettingsEnum.LastTargetDevice, (string)null, false);
+			Settings.SetSetting(Settings.SettingsEnum.LastTargetDevice, null, false);
 			Settings.SaveSettings();
 			this.DialogResult = DialogResult.OK;
 		}
@@ -150,10 +150,10 @@ namespace VALRARIX.Server
 			this.AutoScaleDimensions = new SizeF(9f, 18f);
 			this.AutoScaleMode = AutoScaleMode.Font;
 			this.ClientSize = new Size(625, 515);
-			this.Controls.Add((Control)this.pnlChoices);
-			this.Controls.Add((Control)this.btnImportTest);
-			this.Controls.Add((Control)this.lblInstruction);
-			this.Controls.Add((Control)this.lblHeading);
+			this.Controls.Add(this.pnlChoices);
+			this.Controls.Add(this.btnImportTest);
+			this.Controls.Add(this.lblInstruction);
+			this.Controls.Add(this.lblHeading);
 			this.Font = new Font("Arial", 12f, FontStyle.Regular, GraphicsUnit.Point, (byte)0);
 			this.FormBorderStyle = FormBorderStyle.FixedDialog;
 			this.Icon = Shared.FormIcon;
