@@ -51,8 +51,7 @@ namespace BraraTix.WaitHelperNS
         {
             try
             {
-                var result = method();
-                return result;
+                return method();
             }
             catch
             {

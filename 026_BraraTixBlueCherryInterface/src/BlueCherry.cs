@@ -61,7 +61,6 @@ namespace BraraTix.BlueCherryInterface
         /// </summary>
         public override bool IsInstalled()
         {
-            bool flag;
             if (this._IsInstalled != null)
             {
                 return this._IsInstalled.Value;
@@ -115,14 +114,13 @@ namespace BraraTix.BlueCherryInterface
             {
                 base.AddLog(2, "Couldn't get location of Blue Cherry", new object[0]);
                 this._IsInstalled = false;
-                flag = this._IsInstalled.Value;
+                return this._IsInstalled.Value;
             }
             else
             {
                 this._IsInstalled = true;
-                flag = this._IsInstalled.Value;
+                return this._IsInstalled.Value;
             }
-            return flag;
         }
 
         public override bool IsOpen()
