@@ -99,7 +99,7 @@ namespace BraraTix
 			{
 				// Writes one line per child, for example "  Start Read~button", to help find names
 				// for the searches.
-				Diagnostic.Log("  " + child.Current.Name + "~" + child.Current.LocalizedControlType, new object[0]);
+				Diagnostic.Log("  " + child.Current.Name + "~" + child.Current.LocalizedControlType);
 			}
 		}
 	}

@@ -24,12 +24,12 @@ namespace BraraTix.BenewareABPMInterface
 		/// <returns>True if the window is open, false if it is closed</returns>
 		public static bool IsMainWindowOpen(Process process)
 		{
-			Diagnostic.Log("IsMainWindowOpen", new object[0]);
+			Diagnostic.Log("IsMainWindowOpen");
 			// The search covers only direct children of the desktop root and matches on process ID
 			// alone, so any top-level window of the process counts as open, a dialog included.
 			if (AutomationElement.RootElement.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.ProcessIdProperty, process.Id)) == null)
 			{
-				Diagnostic.Log("  mainWindow == null", new object[0]);
+				Diagnostic.Log("  mainWindow == null");
 				return false;
 			}
 			return true;
@@ -39,7 +39,7 @@ namespace BraraTix.BenewareABPMInterface
 		/// <param name="wph">a WaitProcessHelper for the Beneware main UI</param>
 		public static void SaveGDT(BraraTix.WaitHelperNS.WaitProcessHelper wph)
 		{
-			Diagnostic.Log("SaveGDT", new object[0]);
+			Diagnostic.Log("SaveGDT");
 			var mainWindow = AutomationElement.RootElement.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.ProcessIdProperty, wph.WaitProcess.Id));
 			if (mainWindow == null)
 				throw new DeviceException("mainWindow was null after finding patient info button");
@@ -61,11 +61,11 @@ namespace BraraTix.BenewareABPMInterface
 		/// <param name="TempPath">the path to the users's temporary folder</param>
 		public static void SavePDF(BraraTix.WaitHelperNS.WaitProcessHelper wph, string TempPath)
 		{
-			Diagnostic.Log("SavePDF", new object[0]);
+			Diagnostic.Log("SavePDF");
 			var mainWindow = AutomationElement.RootElement.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.ProcessIdProperty, wph.WaitProcess.Id));
 			if (mainWindow == null)
 			{
-				Diagnostic.Log("  mainWindow == null", new object[0]);
+				Diagnostic.Log("  mainWindow == null");
 				throw new DeviceException("mainWindow was null when saving PDF");
 			}
 
@@ -83,7 +83,7 @@ namespace BraraTix.BenewareABPMInterface
 				.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.NameProperty, "Print Report"));
 			if(printReportButton == null)
 			{
-				Diagnostic.Log("  printReportButton == null", new object[0]);
+				Diagnostic.Log("  printReportButton == null");
 				throw new DeviceException("Print Report button was null when saving PDF");
 			}
 			// The synchronous click means the PDF search below starts only after Print Report's
@@ -98,7 +98,7 @@ namespace BraraTix.BenewareABPMInterface
 				.FindFirst(TreeScope.Descendants, new PropertyCondition(AutomationElement.NameProperty, "PDF"));
 			if (pdfButton == null)
 			{
-				Diagnostic.Log("  PDFButton == null", new object[0]);
+				Diagnostic.Log("  PDFButton == null");
 				throw new DeviceException("PDF button was null after clicking Print Report");
 			}
 			// Clicked on a background task because PDF opens the modal Save As dialog, and a
@@ -110,11 +110,11 @@ namespace BraraTix.BenewareABPMInterface
 			// its child. Matching both the title "Save As" and the standard Windows dialog class
 			// #32770 avoids picking another window with the same title.
 			AutomationElement saveAsDialog = wph.WaitTillExists(() => {
-				Diagnostic.Log("  saveAsDialog getter", new object[0]);
+				Diagnostic.Log("  saveAsDialog getter");
 				mainWindow = AutomationElement.RootElement.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.ProcessIdProperty, wph.WaitProcess.Id));
 				if (mainWindow == null)
 				{
-					Diagnostic.Log("    mainWindow == null", new object[0]);
+					Diagnostic.Log("    mainWindow == null");
 					return null;
 				}
 				return mainWindow.FindFirst(TreeScope.Children, new AndCondition(new Condition[]
@@ -132,7 +132,7 @@ namespace BraraTix.BenewareABPMInterface
 					new PropertyCondition(AutomationElement.LocalizedControlTypeProperty, "edit")
 				})),
 				-1, null, 250, null);
-			Diagnostic.Log("  fileNameEdit found", new object[0]);
+			Diagnostic.Log("  fileNameEdit found");
 
 			// we need the filename to be focused for it to register SetText
 			fileNameEdit.SetFocus();
@@ -144,7 +144,7 @@ namespace BraraTix.BenewareABPMInterface
 			// the same file name.
 			var fileName = System.IO.Path.Combine(TempPath, "test.pdf");
 			fileNameEdit.SetText(fileName);
-			Diagnostic.Log("  SetText to '" + fileName + "'", new object[0]);
+			Diagnostic.Log("  SetText to '" + fileName + "'");
 
 			// Only a direct child of the dialog that is a Button named "Save" matches, so other
 			// controls with that name are skipped.
@@ -154,11 +154,11 @@ namespace BraraTix.BenewareABPMInterface
 				new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Button)
 			})),
 			-1, null, 250, null);
-			Diagnostic.Log("  saveButton found", new object[0]);
+			Diagnostic.Log("  saveButton found");
 			// The method returns right after this click and does not wait for the file to be
 			// written.
 			saveButton.Click();
-			Diagnostic.Log("  saveButton clicked once", new object[0]);
+			Diagnostic.Log("  saveButton clicked once");
 		}
 
 		/// <summary>Close a dialog asking to update VALRARIX Reminders</summary>
@@ -169,7 +169,7 @@ namespace BraraTix.BenewareABPMInterface
 			var connectionDialog = AutomationElement.RootElement.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.NameProperty, "Beneware ABPM"));
 			if (connectionDialog == null)
 			{
-				Diagnostic.Log("  connectionDialog == null", new object[0]);
+				Diagnostic.Log("  connectionDialog == null");
 				return;
 			}
 			// Both conditions must match, so only a button named "Close" is clicked, at any depth
@@ -181,7 +181,7 @@ namespace BraraTix.BenewareABPMInterface
 			}));
 			if (closeButton == null)
 			{
-				Diagnostic.Log("  closeButton == null", new object[0]);
+				Diagnostic.Log("  closeButton == null");
 				return;
 			}
 			closeButton.Click();
@@ -192,11 +192,11 @@ namespace BraraTix.BenewareABPMInterface
 		/// <returns>The connect/init window element</returns>
 		public static AutomationElement GetWindowInitReadOrConnect(Process process)
 		{
-			Diagnostic.Log("GetWindowInitReadOrConnect", new object[0]);
+			Diagnostic.Log("GetWindowInitReadOrConnect");
 			var mainWindow = AutomationElement.RootElement.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.ProcessIdProperty, process.Id));
 			if (mainWindow == null)
 			{
-				Diagnostic.Log("  mainWindow == null", new object[0]);
+				Diagnostic.Log("  mainWindow == null");
 				return null;
 			}
 			// Returns whichever of the three windows is found first. For example, while the device
@@ -211,7 +211,7 @@ namespace BraraTix.BenewareABPMInterface
 			// windows appears.
 			if (window == null)
 			{
-				Diagnostic.Log("  window == null", new object[0]);
+				Diagnostic.Log("  window == null");
 				return null;
 			}
 			return window;
@@ -222,11 +222,11 @@ namespace BraraTix.BenewareABPMInterface
 		/// <returns>True if no connect window, false if connect window still open</returns>
 		public static bool IsConnectWindowGone(Process process)
 		{
-			Diagnostic.Log("IsConnectWindowGone", new object[0]);
+			Diagnostic.Log("IsConnectWindowGone");
 			var mainWindow = AutomationElement.RootElement.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.ProcessIdProperty, process.Id));
 			if (mainWindow == null)
 			{
-				Diagnostic.Log("  mainWindow == null", new object[0]);
+				Diagnostic.Log("  mainWindow == null");
 				// A missing main window counts as gone, so a wait on this check ends if the
 				// application closes.
 				return true;
@@ -236,7 +236,7 @@ namespace BraraTix.BenewareABPMInterface
 			{
 				return true;
 			}
-			Diagnostic.Log("  waiting for connectWindow to go", new object[0]);
+			Diagnostic.Log("  waiting for connectWindow to go");
 			return false;
 		}
 
@@ -245,11 +245,11 @@ namespace BraraTix.BenewareABPMInterface
 		/// <returns>True if the 'Init Monitor' window is missing, false otherwise</returns>
 		public static bool IsInitWindowGone(Process process)
 		{
-			Diagnostic.Log("IsInitWindowGone", new object[0]);
+			Diagnostic.Log("IsInitWindowGone");
 			var mainWindow = AutomationElement.RootElement.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.ProcessIdProperty, process.Id));
 			if (mainWindow == null)
 			{
-				Diagnostic.Log("  mainWindow == null", new object[0]);
+				Diagnostic.Log("  mainWindow == null");
 				// As in IsConnectWindowGone, a closed application also ends the wait.
 				return true;
 			}
@@ -258,7 +258,7 @@ namespace BraraTix.BenewareABPMInterface
 			{
 				return true;
 			}
-			Diagnostic.Log("  waiting for initWindow to go", new object[0]);
+			Diagnostic.Log("  waiting for initWindow to go");
 			return false;
 		}
 
@@ -266,7 +266,7 @@ namespace BraraTix.BenewareABPMInterface
 		/// <param name="readImportWindow">the pane beneath the monitor window</param>
 		public static void ClickImportGDT(AutomationElement readImportWindow)
 		{
-			Diagnostic.Log("ClickImportGDT", new object[0]);
+			Diagnostic.Log("ClickImportGDT");
 			// Only direct children of the pane are searched, and a missing button is logged and
 			// skipped, not thrown.
 			var importGDTButton = readImportWindow.FindFirst(TreeScope.Children, new AndCondition(new Condition[]
@@ -276,7 +276,7 @@ namespace BraraTix.BenewareABPMInterface
 			}));
 			if (importGDTButton == null)
 			{
-				Diagnostic.Log("  importGDTButton == null", new object[0]);
+				Diagnostic.Log("  importGDTButton == null");
 				return;
 			}
 			importGDTButton.Click();
@@ -287,8 +287,8 @@ namespace BraraTix.BenewareABPMInterface
 		/// <param name="inputIdGDT">the patient ID to overwrite the device patient ID with</param>
 		public static void OverwriteReadMonitorPatientId(AutomationElement readImportWindow, string inputIdGDT)
 		{
-			Diagnostic.Log("OverwriteReadMonitorPatientId", new object[0]);
-			Diagnostic.Log("  inputIdGDT = " + inputIdGDT, new object[0]);
+			Diagnostic.Log("OverwriteReadMonitorPatientId");
+			Diagnostic.Log("  inputIdGDT = " + inputIdGDT);
 			// Writes to the second Edit child, index 1, in the order FindAll returns them.
 			// GetDevicePatientID reads the same index, so both work on one field. If the pane has
 			// fewer than two edit children, the indexer throws.
@@ -299,7 +299,7 @@ namespace BraraTix.BenewareABPMInterface
 		/// <param name="readImportWindow">the 'Read Monitor' window pane</param>
 		public static string GetDevicePatientID(AutomationElement readImportWindow)
 		{
-			Diagnostic.Log("GetDevicePatientID", new object[0]);
+			Diagnostic.Log("GetDevicePatientID");
 			// Uses the same index as OverwriteReadMonitorPatientId, so a value written there is
 			// what this returns.
 			return readImportWindow.FindAll(TreeScope.Children, new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Edit))[1].GetText();
@@ -311,11 +311,11 @@ namespace BraraTix.BenewareABPMInterface
 		/// <param name="readImportWindow">the 'Read Monitor' window pane</param>
 		public static void UntickInitMonitorAfterRead(WaitProcessHelper wph, AutomationElement readImportWindow)
 		{
-			Diagnostic.Log("UntickInitMonitorAfterRead", new object[0]);
+			Diagnostic.Log("UntickInitMonitorAfterRead");
 			// Waits up to 2000 ms for the checkbox. On timeout, the handler from
 			// WaitHelper.ThrowTimeout gets the given description.
 			var initAfterReadCheckBox = wph.WaitTillExists(() => readImportWindow.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.NameProperty, "Init Monitor after reading data")), 2000, WaitHelper.ThrowTimeout("Finding checkbox for 'Init Monitor after reading data'"), 250, null);
-			Diagnostic.Log(string.Format("  initAfterReadCheckBox != null = {0}", initAfterReadCheckBox != null), new object[0]);
+			Diagnostic.Log(string.Format("  initAfterReadCheckBox != null = {0}", initAfterReadCheckBox != null));
 			// IsToggledOn returns false both for an unchecked box and for an element with no
 			// toggle pattern. Toggle therefore runs only on a checked box, and a second call
 			// leaves the box unticked.
@@ -329,7 +329,7 @@ namespace BraraTix.BenewareABPMInterface
 		/// <param name="readImportWindow">the 'Read Monitor' window pane</param>
 		public static void ClickStartRead(AutomationElement readImportWindow)
 		{
-			Diagnostic.Log("ClickStartRead", new object[0]);
+			Diagnostic.Log("ClickStartRead");
 			var startReadButton = readImportWindow.FindFirst(TreeScope.Children, new AndCondition(new Condition[]
 			{
 				new PropertyCondition(AutomationElement.NameProperty, "Start Read"),
@@ -337,7 +337,7 @@ namespace BraraTix.BenewareABPMInterface
 			}));
 			if (startReadButton == null)
 			{
-				Diagnostic.Log("  startReadButton == null", new object[0]);
+				Diagnostic.Log("  startReadButton == null");
 				return;
 			}
 			// A present but disabled button throws, so the caller learns the read cannot start. An
@@ -356,21 +356,21 @@ namespace BraraTix.BenewareABPMInterface
 		/// <returns>True if success dialog and clicked OK, false otherwise</returns>
 		public static bool IsSuccessDialogAndClickOK(WaitProcessHelper wph)
 		{
-			Diagnostic.Log("IsSuccessDialogAndClickOK", new object[0]);
+			Diagnostic.Log("IsSuccessDialogAndClickOK");
 			// Looks on the whole desktop for a top-level window titled "BeneABPMonitor" for up to
 			// 2000 ms. No timeout handler is given, so a null result means no success dialog
 			// appeared.
 			var monitorDialog = wph.WaitTillExists(() => AutomationElement.RootElement.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.NameProperty, "BeneABPMonitor")), 2000, null, 250, null);
 			if (monitorDialog == null)
 			{
-				Diagnostic.Log("  no success dialog after 2s", new object[0]);
+				Diagnostic.Log("  no success dialog after 2s");
 				return false;
 			}
 			// Looks only at direct children of the dialog for an element named "OK".
 			var okButton = wph.WaitTillExists(() => monitorDialog.FindFirst(TreeScope.Children, new PropertyCondition(AutomationElement.NameProperty, "OK")), -1, null, 250, null);
 			if (okButton == null)
 			{
-				Diagnostic.Log("  okButton == null", new object[0]);
+				Diagnostic.Log("  okButton == null");
 				return false;
 			}
 			okButton.Click();

@@ -74,7 +74,7 @@ namespace BraraTix.BlueCherryInterface
                 {
                     if (uninstallKey == null)
                     {
-                        base.AddLog(2, "Couldn't get location of Blue Cherry (Uninstall key not found)", new object[0]);
+                        base.AddLog(2, "Couldn't get location of Blue Cherry (Uninstall key not found)");
                         this._IsInstalled = false;
                         return this._IsInstalled.Value;
                     }
@@ -112,7 +112,7 @@ namespace BraraTix.BlueCherryInterface
             }
             if (RunPath == null)
             {
-                base.AddLog(2, "Couldn't get location of Blue Cherry", new object[0]);
+                base.AddLog(2, "Couldn't get location of Blue Cherry");
                 this._IsInstalled = false;
                 return this._IsInstalled.Value;
             }
@@ -172,11 +172,11 @@ namespace BraraTix.BlueCherryInterface
             {
                 if (IOManager.IsDiagnostic)
                 {
-                    base.AddLog(2, "*** result:", new object[0]);
+                    base.AddLog(2, "*** result:");
                 }
                 if (IOManager.IsDiagnostic)
                 {
-                    base.AddLog(2, Encoding.UTF8.GetString(stream.ToArray()), new object[0]);
+                    base.AddLog(2, Encoding.UTF8.GetString(stream.ToArray()));
                 }
             }
             foreach (MemoryStream stream2 in results)
@@ -247,12 +247,12 @@ namespace BraraTix.BlueCherryInterface
                 if (localTestDate.Date < DateTime.Today && testMe.TestDateTime != DateTime.MinValue)
                 {
                     patient.WriteFile(INPUT_GDT_Path, CommandType.REVIEW, new KeyValuePair<ParameterType, object>[0]);
-                    base.AddLog(2, "the input gdt was written as a review see input2.gdt in DiagnosticDirectory", new object[0]);
+                    base.AddLog(2, "the input gdt was written as a review see input2.gdt in DiagnosticDirectory");
                 }
                 else
                 {
                     patient.WriteFile(INPUT_GDT_Path, CommandType.NEW_TEST, new KeyValuePair<ParameterType, object>[0]);
-                    base.AddLog(2, "the input gdt was written as a new test see input2.gdt in DiagnosticDirectory", new object[0]);
+                    base.AddLog(2, "the input gdt was written as a new test see input2.gdt in DiagnosticDirectory");
                 }
                 try
                 {
@@ -262,7 +262,7 @@ namespace BraraTix.BlueCherryInterface
                 }
                 catch
                 {
-                    base.AddLog(2, "failed to copy the newer gdt file to the diagnostic directory", new object[0]);
+                    base.AddLog(2, "failed to copy the newer gdt file to the diagnostic directory");
                 }
             }
 
@@ -275,24 +275,24 @@ namespace BraraTix.BlueCherryInterface
                 // manual start.
                 if ((proGeratherm == null) && (proWatchDog == null))
                 {
-                    base.AddLog(2, "Neither Blue Cherry nor Watch Dog was running; need to start Blue Cherry", new object[0]);
+                    base.AddLog(2, "Neither Blue Cherry nor Watch Dog was running; need to start Blue Cherry");
                     bool adjustSettings = true;
                     proGeratherm = StartProcess(adjustSettings, true);
                 }
                 else if (proGeratherm == null)
                 {
-                    base.AddLog(2, "Only Watch Dog was running; confirm the start of Blue Cherry", new object[0]);
+                    base.AddLog(2, "Only Watch Dog was running; confirm the start of Blue Cherry");
                     Thread.Sleep(0xbb8);
                     proGeratherm = GetProcess(PROCESS_NAME);
                     if (proGeratherm == null)
                     {
-                        base.AddLog(2, "Watch Dog hasn't started Blue Cherry after 3 seconds; start it manually", new object[0]);
+                        base.AddLog(2, "Watch Dog hasn't started Blue Cherry after 3 seconds; start it manually");
                         bool adjustSettings = true;
                         proGeratherm = StartProcess(adjustSettings, true);
                     }
                     else
                     {
-                        base.AddLog(2, "Watch Dog successfully started Blue Cherry on its own", new object[0]);
+                        base.AddLog(2, "Watch Dog successfully started Blue Cherry on its own");
                     }
                 }
             }
@@ -312,7 +312,7 @@ namespace BraraTix.BlueCherryInterface
             if (!testMe.Validate(out enum2) || (enum2 != DemographicEnum.None))
             {
                 MessageBox.Show(string.Format("BlueCherry Spirometry Software can't start a test with the specified demographics.The limit(s) exceeded are as follows:\n\n{0}", enum2), enum2.ToString());
-                base.AddLog(1, "BlueCherry.Run({0}) should pass a BlueCherry-valid test", new object[0]);
+                base.AddLog(1, "BlueCherry.Run({0}) should pass a BlueCherry-valid test");
                 return false;
             }
             CreateNecessaryDirectories();
@@ -330,7 +330,7 @@ namespace BraraTix.BlueCherryInterface
                 // results, and none means the test produced nothing, both returning false.
                 if (files.Length > 1)
                 {
-                    base.AddLog(1, "BlueCherryInterface is unable to determine the right output GDT file. Please ensure archiving was completed successfully.", new object[0]);
+                    base.AddLog(1, "BlueCherryInterface is unable to determine the right output GDT file. Please ensure archiving was completed successfully.");
                     return false;
                 }
                 if (files.Length == 0)
@@ -345,38 +345,38 @@ namespace BraraTix.BlueCherryInterface
                 {
                     foreach (KeyValuePair<string, DataFile> pair in testMe.DataFiles)
                     {
-                        base.AddLog(2, string.Format(" DataFiles[\"{0}\"].Content.Length =  {1}", pair.Key, pair.Value.Content.Length), new object[0]);
+                        base.AddLog(2, string.Format(" DataFiles[\"{0}\"].Content.Length =  {1}", pair.Key, pair.Value.Content.Length));
                     }
                 }
                 catch (Exception exception)
                 {
-                    base.AddLog(2, string.Format("error getting DataFiles content: {0}", exception), new object[0]);
+                    base.AddLog(2, string.Format("error getting DataFiles content: {0}", exception));
                 }
                 if (IOManager.IsDiagnostic)
                 {
-                    base.AddLog(2, string.Format("SpirometryTests.Count = {0}", ((Spirometry) testMe).SpirometryTests.Count), new object[0]);
+                    base.AddLog(2, string.Format("SpirometryTests.Count = {0}", ((Spirometry) testMe).SpirometryTests.Count));
                 }
                 try
                 {
                     if (IOManager.IsDiagnostic)
                     {
-                        base.AddLog(2, string.Format("BestPostTest = {0}", ((Spirometry) testMe).BestPostTest.TestSequenceNumber), new object[0]);
+                        base.AddLog(2, string.Format("BestPostTest = {0}", ((Spirometry) testMe).BestPostTest.TestSequenceNumber));
                     }
                 }
                 catch (Exception exception2)
                 {
-                    base.AddLog(2, string.Format("error getting BestPostTest: {0}", exception2), new object[0]);
+                    base.AddLog(2, string.Format("error getting BestPostTest: {0}", exception2));
                 }
                 try
                 {
                     if (IOManager.IsDiagnostic)
                     {
-                        base.AddLog(2, string.Format("BestPreTest = {0}", ((Spirometry) testMe).BestPreTest.TestSequenceNumber), new object[0]);
+                        base.AddLog(2, string.Format("BestPreTest = {0}", ((Spirometry) testMe).BestPreTest.TestSequenceNumber));
                     }
                 }
                 catch (Exception exception3)
                 {
-                    base.AddLog(2, string.Format("error getting BestPreTest: {0}", exception3), new object[0]);
+                    base.AddLog(2, string.Format("error getting BestPreTest: {0}", exception3));
                 }
                 return true;
             }
