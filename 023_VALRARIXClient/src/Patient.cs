@@ -157,18 +157,15 @@ namespace VALRARIX.Client
 			}
 			if (ID != null)
 			{
-				InvalidOperationException ex = new InvalidOperationException("Cannot set Patient's numeric ID after it has already been set");
-                throw(ex);
+				throw new InvalidOperationException("Cannot set Patient's numeric ID after it has already been set");
 			}
 			if (value == -1L)
 			{
-				InvalidOperationException ex2 = new InvalidOperationException("This shouldn't happen");
-                throw(ex2);
+				throw new InvalidOperationException("This shouldn't happen");
             }
 			if (!Settings.IndexedPatients.TryAdd(value, this))
 			{
-				InvalidOperationException ex4 = new InvalidOperationException("Cannot set Patient's numeric ID to an numeric ID of an already existing patient");
-				throw(ex4);
+				throw new InvalidOperationException("Cannot set Patient's numeric ID to an numeric ID of an already existing patient");
 			}
 			ID = value.ToString();
 		}
@@ -614,8 +611,7 @@ namespace VALRARIX.Client
 			Shared.LoggingNote(2, "Patient.Populate");
 			if (!Settings.IsPinnedIn())
 			{
-				InvalidOperationException ex = new InvalidOperationException("Cannot Populate patients without being pinned in");
-				throw(ex);
+				throw new InvalidOperationException("Cannot Populate patients without being pinned in");
 			}
 			// Existing tests are removed before reloading; they must already be saved so no
 			// unsaved data is lost.
@@ -623,8 +619,7 @@ namespace VALRARIX.Client
 			{
 				if (!Tests[i].GetSaved())
 				{
-					InvalidOperationException ex2 = new InvalidOperationException("Expects all the Patient's Tests to be saved in the database");
-					throw(ex2);
+					throw new InvalidOperationException("Expects all the Patient's Tests to be saved in the database");
 				}
 				RemoveTest(Tests[i]);
 			}
@@ -713,9 +708,8 @@ namespace VALRARIX.Client
 		{
 			if (addMe == null)
 			{
-				ArgumentNullException ex = new ArgumentNullException(
+				throw new ArgumentNullException(
 				paramName: "addMe");
-				throw(ex);
 			}
 			// Unsaved tests are saved first, which gives them their local ID.
 			if (!addMe.GetSaved())
@@ -909,8 +903,7 @@ namespace VALRARIX.Client
 		{
 			if (!Settings.IsPinnedIn())
 			{
-				InvalidOperationException ex = new("LoadPatients can only be run when the user has successfully entered their pin");
-				throw(ex);
+				throw new InvalidOperationException("LoadPatients can only be run when the user has successfully entered their pin");
 			}
 			// Previously loaded patients are cleared so reloading cannot produce duplicates or ID
 			// clashes.
