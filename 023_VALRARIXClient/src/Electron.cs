@@ -75,25 +75,25 @@ namespace VALRARIX.Client
                 process.Start();
             }
 
-            Process p = null;
-            Int32 i = 0;
+            Process coviuProcess = null;
+            Int32 waitedMs = 0;
 
             // Wait, "GetProcess" gets the main window
-            p = GetProcess();
-            // Polls every 100 ms, with i counting elapsed milliseconds. After 14 sleeps, about 1.4
+            coviuProcess = GetProcess();
+            // Polls every 100 ms, with waitedMs counting elapsed milliseconds. After 14 sleeps, about 1.4
             // seconds, without a main window, Start returns false.
-            while (p == null || p.MainWindowHandle == IntPtr.Zero)
+            while (coviuProcess == null || coviuProcess.MainWindowHandle == IntPtr.Zero)
             {
                 // If we exceed the alloted time
-                if (i >= 1400)
+                if (waitedMs >= 1400)
                     return false;
-                i += 100;
+                waitedMs += 100;
                 System.Threading.Thread.Sleep(100);
-                p = GetProcess();
+                coviuProcess = GetProcess();
             }
 
             // Put it in the front
-            Win32.SetWindowPos(p.MainWindowHandle, new IntPtr(-1), 0, 0, 0, 0, 67u);
+            Win32.SetWindowPos(coviuProcess.MainWindowHandle, new IntPtr(-1), 0, 0, 0, 0, 67u);
             return true;
         }
     }
