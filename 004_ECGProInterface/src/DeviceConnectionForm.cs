@@ -137,32 +137,32 @@ namespace ECGProInterface
 
     public void UpdateStatus(string[] ports)
     {
-      int n = ports.Length;
+      int portCount = ports.Length;
 
-      string text;
-      Bitmap b;
+      string message;
+      Bitmap image;
 
-      if (n == 0)
+      if (portCount == 0)
       {
         this.status = -1; // searching...
-        b = Resources.LoadingEclipse128px;
-        text = "Searching for device...";
+        image = Resources.LoadingEclipse128px;
+        message = "Searching for device...";
       }
-      else if (n == 1)
+      else if (portCount == 1)
       {
         this.status = 1; // one valid device, OK to connect
-        b = Resources.tick_50;
-        text = "Device found on: " + ports[0];
+        image = Resources.tick_50;
+        message = "Device found on: " + ports[0];
       }
       else
       {
         this.status = 0; // multiple valid devices, wait...
-        b = Resources.cross_50;
-        text = "Multiple devices where found.\r\n" +
+        image = Resources.cross_50;
+        message = "Multiple devices where found.\r\n" +
                   " Please disconnect other devices.";
       }
 
-      this.UpdateStatus(text, b);
+      this.UpdateStatus(message, image);
     }
 
     public void UpdateStatus(string message, Bitmap image)
