@@ -238,13 +238,13 @@ namespace WinSpiroPROInterface
 						}
 						else if (Regex.Match(line, "TEMPERATURE").Success)
 						{
-							float result2;
+							float fahrenheit;
 							Match match = Regex.Match(line, "[\\d.]{1,5}[°�]F");
 							if (match.Success)
 							{
 								// Drops the degree sign and "F", leaving the Fahrenheit number.
-								float.TryParse(match.Value.Remove(match.Value.Length - 2), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result2);
-								base.Temperature = result2;
+								float.TryParse(match.Value.Remove(match.Value.Length - 2), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out fahrenheit);
+								base.Temperature = fahrenheit;
 							}
 						}
 					}

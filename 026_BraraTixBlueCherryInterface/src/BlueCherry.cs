@@ -179,9 +179,9 @@ namespace BraraTix.BlueCherryInterface
                     base.AddLog(2, Encoding.UTF8.GetString(stream.ToArray()));
                 }
             }
-            foreach (MemoryStream stream2 in results)
+            foreach (MemoryStream stream in results)
             {
-                GDTInterfaceExtensions.PopulateBlueCherryFormattedResults(patient, stream2);
+                GDTInterfaceExtensions.PopulateBlueCherryFormattedResults(patient, stream);
                 GDTInterfaceExtensions.PopulateBlueCherrySpiroTest(patient, (Spirometry) testMe);
             }
         }

@@ -181,9 +181,9 @@ namespace BobsMethods
         public void Dispose()
         {
             if (Output == null) return;
-            byte[] text = Encoding.GetBytes(string.Join(NewLine, Lines) + (EndsWithNewLine ? NewLine : ""));
+            byte[] bytes = Encoding.GetBytes(string.Join(NewLine, Lines) + (EndsWithNewLine ? NewLine : ""));
             Output.Write(Preamble, 0, Preamble.Length);
-            Output.Write(text, 0, text.Length);
+            Output.Write(bytes, 0, bytes.Length);
             Output.Flush();
         }
     }
