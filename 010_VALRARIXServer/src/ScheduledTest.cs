@@ -189,7 +189,7 @@ namespace VALRARIX.Server
             if (testFileIn == null)
                 throw new ArgumentNullException("testFileIn");
 
-            IVCryptoStream stream1 = null, stream2 = null;
+            IVCryptoStream plainStream = null, outerLayerStream = null;
             long testFileInIntialPosition = testFileIn.Position;
 
             using (RijndaelManaged crypto = Misc.GetRijndael(Shared.GetKey(), (byte[])null))
@@ -204,14 +204,14 @@ namespace VALRARIX.Server
                     try
                         {
                         if (attempt == 0)
-                            stream1 = IVCryptoStream.CreateReadDecryptionStream(testFileIn, crypto, true);
+                            plainStream = IVCryptoStream.CreateReadDecryptionStream(testFileIn, crypto, true);
                         else
                             {
-                            stream2 = IVCryptoStream.CreateReadDecryptionStream(testFileIn, crypto, false);
-                            stream1 = IVCryptoStream.CreateReadDecryptionStream(stream2, crypto, false);
+                            outerLayerStream = IVCryptoStream.CreateReadDecryptionStream(testFileIn, crypto, false);
+                            plainStream = IVCryptoStream.CreateReadDecryptionStream(outerLayerStream, crypto, false);
                             }
 
-                        var rslt = PopulateSpiroStuffFromBinaryTestFile_NoEncryption(stream1);
+                        var rslt = PopulateSpiroStuffFromBinaryTestFile_NoEncryption(plainStream);
                         // A true result ends the loop. A false result means the version byte
                         // didn't fit, so the other decryption layout is tried. If both passes
                         // fail, or either throws, the method returns true.
@@ -221,22 +221,22 @@ namespace VALRARIX.Server
                     catch { if (attempt == 1) return false; }
                     finally
                         {
-                        if (stream1 != null)
+                        if (plainStream != null)
                             {
                             // The rest of each decryption stream is drained, up to the given
                             // limit, before it is cleared. The clear and null then run even when
                             // the pass returned early.
-                            if (stream1.CanRead)
-                                Misc.WringStream(stream1, 2000);
-                            stream1.Clear();
-                            stream1 = null;
+                            if (plainStream.CanRead)
+                                Misc.WringStream(plainStream, 2000);
+                            plainStream.Clear();
+                            plainStream = null;
                             }
-                        if (stream2 != null)
+                        if (outerLayerStream != null)
                             {
-                            if (stream2.CanRead)
-                                Misc.WringStream(stream2, 2000);
-                            stream2.Clear();
-                            stream2 = null;
+                            if (outerLayerStream.CanRead)
+                                Misc.WringStream(outerLayerStream, 2000);
+                            outerLayerStream.Clear();
+                            outerLayerStream = null;
                             }
                         }
                     }
