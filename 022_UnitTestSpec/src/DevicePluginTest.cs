@@ -329,16 +329,24 @@ namespace UnitTestSpec
             Assert.AreEqual(Test.StateEnum.LikelyNotDone, session.State);
         }
 
-        [Test]
-        public void BenewareResults_MakeAReportWithDayAndNightSummaries()
+        /// <summary>
+        /// The report of three readings (21:30, 23:30 and 07:00) that Beneware gives back for a
+        /// patient of this first name.
+        /// </summary>
+        static string BenewareReport(string firstName)
         {
             string file = Tmp("beneware-test.gdt");
-            File.WriteAllText(file, Gdt("80006310", "30004711", "3101Example", "3102Anna", "310303041970", "31102",
+            File.WriteAllText(file, Gdt("80006310", "30004711", "3101Example", "3102" + firstName, "310303041970", "31102",
                 "6220Beneware ABPM results", "6220Anna Example", "6220No, Date Time, SBP DBP, MBP, HR",
                 "62201, 2024-03-05 21:30, 128 84, 99, 72", "62202, 2024-03-05 23:30, 110 70, 83, 60", "62203, 2024-03-06 07:00, 132 86, 101, 75",
                 "6220", "6220Interpretation:", "6220Normal 24 hour blood pressure."));
+            return new ResultsReport(new GDTPatient(file)).Report;
+        }
 
-            string report = new ResultsReport(new GDTPatient(file)).Report;
+        [Test]
+        public void BenewareResults_MakeAReportWithDayAndNightSummaries()
+        {
+            string report = BenewareReport("Anna");
 
             StringAssert.Contains("Total (2024-03-05 21:30 --> 2024-03-06 07:00)", report);
             StringAssert.Contains("SBP (mmHg)  110 (23:30) 123.33      132 (07:00) ", report);
@@ -351,13 +359,7 @@ namespace UnitTestSpec
         [Test]
         public void BenewareResults_WithALongFirstNameStillMakeAReport()
         {
-            string file = Tmp("beneware-longname.gdt");
-            File.WriteAllText(file, Gdt("80006310", "30004711", "3101Example", "3102Annabelle-Christina", "310303041970", "31102",
-                "6220Beneware ABPM results", "6220Anna Example", "6220No, Date Time, SBP DBP, MBP, HR",
-                "62201, 2024-03-05 21:30, 128 84, 99, 72", "62202, 2024-03-05 23:30, 110 70, 83, 60", "62203, 2024-03-06 07:00, 132 86, 101, 75",
-                "6220", "6220Interpretation:", "6220Normal 24 hour blood pressure."));
-
-            string report = new ResultsReport(new GDTPatient(file)).Report;
+            string report = BenewareReport("Annabelle-Christina");
 
             StringAssert.Contains("First name: Annabelle-Christina", report);
         }
