@@ -608,7 +608,7 @@ namespace VALRARIX.Client
 						}
 					}
 					catch { }
-					finally { cmdSite.Dispose(); cnSite.Close(); cnSite.Dispose(); }
+					finally { cmdSite.Dispose(); cnSite.Dispose(); }
 				}
 				try
 				{
