@@ -68,8 +68,10 @@ namespace VALRARIX.Server.LORVEMEX
 				case SolsaRix.Test.RaceEnum.ATSI:
 				case SolsaRix.Test.RaceEnum.Aboroginal:
 				case SolsaRix.Test.RaceEnum.TSI:
-				case SolsaRix.Test.RaceEnum.Other:
 					adjustMe.Race = ScheduledTest.RaceEnum.AboriginalTorresStraitIslander;
+					break;
+				case SolsaRix.Test.RaceEnum.Other:
+					adjustMe.Race = ScheduledTest.RaceEnum.Other;
 					break;
 				case SolsaRix.Test.RaceEnum.Maori:
 					adjustMe.Race = ScheduledTest.RaceEnum.MaoriPasifika;

@@ -619,6 +619,7 @@ namespace UnitTestSpec
         [TestCase(SolsaRix.Test.RaceEnum.Maori, ScheduledTest.RaceEnum.MaoriPasifika)]
         [TestCase(SolsaRix.Test.RaceEnum.Chinese, ScheduledTest.RaceEnum.Default)]
         [TestCase(SolsaRix.Test.RaceEnum.English, ScheduledTest.RaceEnum.NotSet)]
+        [TestCase(SolsaRix.Test.RaceEnum.Other, ScheduledTest.RaceEnum.Other)]
         public void BestPracticesEthnicity_GivesTheRace(SolsaRix.Test.RaceEnum ethnicity, ScheduledTest.RaceEnum race)
         {
             var bpTest = new SolsaRix.Test { EMRID = "1", FirstName = "A", LastName = "B", BirthDate = new DateTime(1980, 1, 1), Type = SolsaRix.Test.TypeEnum.ECG, Race = ethnicity };
