@@ -538,8 +538,8 @@ namespace VALRARIX.Client
 				cmdSite.ExecuteNonQuery();
 				cmdSite.CommandText = "UPDATE [Test] SET [ArchiveFlag] = @ArchiveFlag WHERE [PatientID] = @ID;";
 				cmdSite.ExecuteNonQuery();
-				// This commits cmdSite.Transaction even when the caller supplied it.
-				cmdSite.Transaction.Commit();
+				// A transaction the caller supplied is left for the caller to commit.
+				trans?.Commit();
 				// The in-memory archive state is updated only after the commit, using the same
 				// timestamp written to the database.
 				SetDateArchived((DateTime?)sqliteprmArchiveFlag.Value);
