@@ -458,7 +458,7 @@ namespace MireTro
                 SecurityElement.Escape(ID),
                 (int)Gender, (int)Race,
                 Height, Weight,
-                indexPredictorCodeOut[Predictor],
+                indexPredictorCodeOut[Predictor == PredictorEnum.None ? PredictorEnum.GLI2012OtherOrMixed : Predictor],
                     (int)SmokerStatus));
             }
         }
