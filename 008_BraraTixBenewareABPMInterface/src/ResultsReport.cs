@@ -491,8 +491,8 @@ namespace BraraTix.BenewareABPMInterface
             string interpretation = "";
             interpretation += GenerateHeader("Interpretation");
             // The first interpretation line is written as a heading and the rest are tab-indented.
-            // This throws if no interpretation line was found.
-            interpretation += interpretationLines[0] + "\r\n";
+            // Without an interpretation line the section is left empty.
+            interpretation += interpretationLines.FirstOrDefault() + "\r\n";
             for (int t = 1; t < interpretationLines.Count; t++)
                 interpretation += "\t" + interpretationLines[t] + "\r\n";
             return interpretation;
