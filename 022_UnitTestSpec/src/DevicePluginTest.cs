@@ -331,15 +331,15 @@ namespace UnitTestSpec
 
         /// <summary>
         /// The report of three readings (21:30, 23:30 and 07:00) that Beneware gives back for a
-        /// patient of this first name.
+        /// patient of this first name, with or without its interpretation.
         /// </summary>
-        static string BenewareReport(string firstName)
+        static string BenewareReport(string firstName, bool interpreted = true)
         {
             string file = Tmp("beneware-test.gdt");
-            File.WriteAllText(file, Gdt("80006310", "30004711", "3101Example", "3102" + firstName, "310303041970", "31102",
+            File.WriteAllText(file, Gdt(new[] { "80006310", "30004711", "3101Example", "3102" + firstName, "310303041970", "31102",
                 "6220Beneware ABPM results", "6220Anna Example", "6220No, Date Time, SBP DBP, MBP, HR",
-                "62201, 2024-03-05 21:30, 128 84, 99, 72", "62202, 2024-03-05 23:30, 110 70, 83, 60", "62203, 2024-03-06 07:00, 132 86, 101, 75",
-                "6220", "6220Interpretation:", "6220Normal 24 hour blood pressure."));
+                "62201, 2024-03-05 21:30, 128 84, 99, 72", "62202, 2024-03-05 23:30, 110 70, 83, 60", "62203, 2024-03-06 07:00, 132 86, 101, 75" }
+                .Concat(interpreted ? new[] { "6220", "6220Interpretation:", "6220Normal 24 hour blood pressure." } : new string[0]).ToArray()));
             return new ResultsReport(new GDTPatient(file)).Report;
         }
 
@@ -362,6 +362,14 @@ namespace UnitTestSpec
             string report = BenewareReport("Annabelle-Christina");
 
             StringAssert.Contains("First name: Annabelle-Christina", report);
+        }
+
+        [Test]
+        public void BenewareResults_WithoutAnInterpretationStillMakeAReport()
+        {
+            string report = BenewareReport("Anna", interpreted: false);
+
+            StringAssert.Contains("SBP (mmHg)  110 (23:30) 123.33      132 (07:00) ", report);
         }
 
         /// <summary>
@@ -504,6 +512,17 @@ namespace UnitTestSpec
 
             Assert.AreEqual(SpiroXML2.PredictorEnum.None, session.Predictor);
             Assert.AreEqual(new DateTime(2024, 3, 5, 10, 5, 0), session.TestDateTime.ToLocalTime());
+        }
+
+        /// <summary>A patient whose race is unknown is handed to Veldano with the "other or mixed" reference set.</summary>
+        [Test]
+        public void VeldanoNewStudy_ForAnUnknownRace_TakesTheOtherOrMixedReferenceSet()
+        {
+            string file = Tmp("veldano-input.xml");
+
+            new SpiroXML2(new PatientInfo { FirstName = "Anna", LastName = "Example", BirthDate = new DateTime(1970, 4, 3), Race = NationalityEnum.Unknown }, null).WriteNewStudy(file);
+
+            StringAssert.Contains("<E N=\"RefSetID\" T=\"I\" V=\"201215\"/>", File.ReadAllText(file));
         }
     }
 }
