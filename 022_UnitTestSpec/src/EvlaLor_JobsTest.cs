@@ -704,6 +704,53 @@ namespace UnitTestSpec
 			Assert.AreEqual(0, Count("SELECT COUNT(1) FROM [ScheduledTest] WHERE [PatientID] = @ID;", new SQLiteParameter("@ID", patient.GetNumericID())));
 		}
 
+		/// <summary>
+		/// Archiving a patient's schedules inside the caller's transaction leaves that transaction
+		/// to the caller: its rollback undoes the archiving.
+		/// </summary>
+		[Test]
+		public void DeleteScheduledTests_InTheCallersTransaction_IsUndoneByItsRollback()
+		{
+			long id = AddPatient("Undone", "Uma", "1966-06-16");
+			using (var connection = new SQLiteConnection(Settings.GetSiteConnectionString()))
+			{
+				connection.Open();
+				using (SQLiteTransaction transaction = connection.BeginTransaction())
+				using (SQLiteCommand command = connection.CreateCommand())
+				{
+					command.Transaction = transaction;
+					Settings.IndexedPatients[id].DeleteScheduledTests(command);
+					transaction.Rollback();
+				}
+			}
+			Assert.AreEqual(0, Count("SELECT COUNT(1) FROM [Patient] WHERE [ID] = @ID AND [ArchiveFlag] IS NOT NULL;", new SQLiteParameter("@ID", id)));
+		}
+
+		/// <summary>
+		/// A test or a review started while another test holds the client is refused, and leaves
+		/// both locks as they were: syncs run again and the other test keeps its hold.
+		/// </summary>
+		[Test]
+		public void StartOrReviewWhileAnotherTestRuns_RefusedLeavingTheLocksAsTheyWere()
+		{
+			long id = AddPatient("Busy", "Bo", "1972-02-02");
+			Test test = AddTest(id, DateTime.Now.AddHours(-1), false);
+			var testOccurring = (SemaphoreSlim)Get(typeof(VALRARIXForm), "TestOccurringSemaphore", Form);
+			Assert.IsTrue(testOccurring.Wait(60000));
+			try
+			{
+				Assert.Throws<InvalidOperationException>(() => Page("cefSharp_Patient", "reviewTest", test.GetLocalID()));
+				UnderSyncLock(() => { });
+				Assert.IsNull(Page("cefSharp_Patient", "startTest", id, "spirometry", "WinSpiro"));
+				UnderSyncLock(() => { });
+				Assert.IsFalse(SpinWait.SpinUntil(() => testOccurring.CurrentCount != 0, 3000), "the refused start let go of the other test's hold");
+			}
+			finally
+			{
+				testOccurring.Release();
+			}
+		}
+
 		[Test]
 		public void IdentityHash_SameOnTheDeviceAndInTheCloudSoAnEditedCloudPatientStaysOneRow()
 		{

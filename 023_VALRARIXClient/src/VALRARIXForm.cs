@@ -1033,11 +1033,13 @@ namespace VALRARIX.Client
 			// Show popup message
 			this.ShowTestInProgressMessage(test);
 
-			// Checked without waiting. If it is busy, the exception reaches the caller while
-			// DataSyncSemaphore is still held. StartTest's finally block still runs
-			// OnTestFinished, which releases it.
+			// Checked without waiting. If it is busy, DataSyncSemaphore is given back before the
+			// exception reaches the caller, which then does not run OnTestFinished.
 			if (!TestOccurringSemaphore.Wait(0))
+			{
+				this.DataSyncSemaphore.Release();
 				throw new InvalidOperationException("VALRARIX is busy with another test (or trying to enter sleep-restarter mode)");
+			}
 
 			// Prevent sleep and screen locking while the test occurs
 			await Task.Factory.FromAsync(this.BeginInvoke(new Action(this.PreventSleep)), this.EndInvoke).ConfigureAwait(false);
@@ -2218,8 +2220,9 @@ namespace VALRARIX.Client
 				}
 
 				// The status stays Cancelled unless Perform succeeds. An exception sets Error, and
-				// that reaches OnTestFinished.
+				// that reaches OnTestFinished once the start went through.
 				TestStatusEnum status = TestStatusEnum.Cancelled;
+				bool started = false;
 				try
 				{
 					if (!await Program.MainForm.RunStartTestEventAsync(test).ConfigureAwait(false))
@@ -2227,6 +2230,7 @@ namespace VALRARIX.Client
 						Shared.LoggingNote(3, "CefSharp_Patient.StartTest ended (cancelled in OnTestStartedAsync)");
 						return null;
 					}
+					started = true;
 
 					if (test.Perform())
 					{
@@ -2269,9 +2273,10 @@ namespace VALRARIX.Client
 				}
 				finally
 				{
-					// This runs on every path after the start checks, so the semaphores taken in
-					// OnTestStartedAsync are released.
-					Program.MainForm.OnTestFinished(test, new TestFinishedEventArgs(TestActionFlags.Perform, true, status));
+					// This runs on every path after a start that went through, so the semaphores
+					// taken in OnTestStartedAsync are released.
+					if (started)
+						Program.MainForm.OnTestFinished(test, new TestFinishedEventArgs(TestActionFlags.Perform, true, status));
 				}
 			}
 
