@@ -185,7 +185,7 @@ namespace WinSpiroPROInterface {
             newXPStudy.WriteStudy(InputWSPPath, reviewMode);
             Process process = null;
             // Each entry is {path, exists flag (unused here), FileInfo or null}; FileInfo is
-            // captured only after the program closes or is focused.
+            // captured only after the program closes.
             List<object[]> outputFiles = OutputFilePaths.Select(s => new object[] { s, false, null }).ToList<object[]>();
             // Captured before launch so a PDF left from an earlier run can be told apart by its
             // write time.
@@ -197,13 +197,15 @@ namespace WinSpiroPROInterface {
                     process.StartInfo.FileName = RunPath;
                     process.StartInfo.Arguments = "/X";
                     process.Start();
-                    // Blocks until the program exits. When an instance is already open it is only
-                    // brought forward and not waited on, so the files read may be from before this
-                    // session.
+                    // Blocks until the program exits. An instance already open is brought forward
+                    // and waited on the same way.
                     process.WaitForExit();
                 }
                 else if (!Win32.BringToFront(process.MainWindowHandle)) {
                     throw new Win32Exception();
+                }
+                else {
+                    process.WaitForExit();
                 }
 
                 foreach (object[] outputFile in outputFiles) {

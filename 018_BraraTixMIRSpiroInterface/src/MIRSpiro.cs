@@ -236,6 +236,10 @@ namespace BraraTix.MIRSpiroInterface
                 {
                     throw new System.ComponentModel.Win32Exception();
                 }
+                else
+                {
+                    mirProcess.WaitForExit();
+                }
 
                 //Info of generated files
                 foreach (var outputInfo in outputFilesInfo)
